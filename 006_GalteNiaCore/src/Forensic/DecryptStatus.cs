@@ -1,0 +1,13 @@
+namespace GalteNia.Core.Forensic;
+
+/// <summary>
+/// ReadableInPlace is the zero value, so an unset status reads as readable, not Unknown.
+/// </summary>
+public enum DecryptStatus
+{
+    ReadableInPlace,
+    EncryptedNeedsUnlockedDevice,
+    EncryptedNeedsDecryptedImage,
+    NoUserData,
+    Unknown,
+}

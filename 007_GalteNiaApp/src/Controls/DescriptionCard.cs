@@ -1,0 +1,8 @@
+namespace GalteNia.App.Controls;
+
+/// <summary>
+/// Unknown covers a device that is neither Android nor Apple.
+/// </summary>
+public enum DeviceArt { Android, Apple, Unknown }
+
+public enum InfoSeverity { Info, Success, Warning, Error }

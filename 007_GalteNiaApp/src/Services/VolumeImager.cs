@@ -1,0 +1,180 @@
+using System.Diagnostics;
+using System.IO;
+
+using GalteNia.Core.Common;
+
+namespace GalteNia.App.Services;
+
+/// <summary>
+/// Image device: reads a removable volume or a whole physical drive and writes a raw image plus
+/// a <c>.sha256</c> file beside it.
+///
+/// The read runs in an elevated copy of this process, started in imager mode with
+/// <see cref="Switch"/> or <see cref="DriveSwitch"/>. The app process waits for it, reports
+/// progress from the growing output file and maps its exit code to a result.
+/// </summary>
+public static class VolumeImager
+{
+    public const string Switch = "--image-volume";
+    public const string DriveSwitch = "--image-drive";
+    private const int Chunk = 4 * 1024 * 1024;
+
+    /// <summary>Elevated child — volume mode (<c>--image-volume E "outfile"</c>).</summary>
+    public static int RunElevated(string letter, string outPath)
+    {
+        // Exit code 2 is shared with RunElevatedDrive; RunImagerAsync maps it to "not valid", so
+        // any new rejection of the argument should keep that code.
+        if (letter.Length != 1 || !char.IsAsciiLetter(letter[0]))
+        {
+            return 2;
+        }
+
+        // Only a removable volume may be imaged by letter; a fixed disk must go through
+        // PhysicalDrive mode with its index instead.
+        var drive = new DriveInfo(letter + ":");
+        if (drive.DriveType != DriveType.Removable)
+        {
+            return 3;
+        }
+
+        return ImageHandle(@"\\.\" + letter + ":", outPath);
+    }
+
+    /// <summary>Elevated child — PhysicalDrive mode (<c>--image-drive 3 "outfile"</c>).</summary>
+    public static int RunElevatedDrive(string index, string outPath)
+    {
+        // A negative or non-numeric index is refused before any device is opened, so the child
+        // never builds a path like "PhysicalDrive-1".
+        if (!int.TryParse(index, out var i) || i < 0)
+        {
+            return 2;
+        }
+
+        return ImageHandle($@"\\.\PhysicalDrive{i}", outPath);
+    }
+
+    // Reads the device chunk by chunk from offset 0 until it returns no more data, writing the
+    // image and hashing it as it goes.
+    private static int ImageHandle(string devicePath, string outPath)
+    {
+        try
+        {
+            // FileShare.ReadWrite lets the device stay open to other handles while it is read; the
+            // read only takes what the device returns at each offset.
+            using var handle = File.OpenHandle(devicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileOptions.None, 0);
+            // CreateNew fails with IOException when the file already exists, which surfaces as
+            // exit code 5 rather than overwriting an earlier image.
+            using var dst = new FileStream(outPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, Chunk);
+            using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+            // A pinned 4 MiB buffer is reused for every read; uninitialised contents are harmless
+            // because only the first n bytes are written and hashed.
+            var buf = GC.AllocateUninitializedArray<byte>(Chunk, pinned: true);
+            long offset = 0;
+            while (true)
+            {
+                int n;
+                // An IOException on the very first read is not caught here, so a device that
+                // cannot be read at all ends as code 5, not code 4.
+                try { n = RandomAccess.Read(handle, buf.AsSpan(), offset); }
+                catch (IOException) when (offset > 0)
+                {
+                    break; // an error after data has been read is taken as the end of the device
+                }
+                // A zero-byte read means the end of the device and ends the loop.
+                if (n <= 0)
+                {
+                    break;
+                }
+                dst.Write(buf, 0, n);
+                sha.AppendData(buf, 0, n);
+                // The hash covers exactly the bytes written, so the checksum matches the image
+                // file even when the read stopped early on an error.
+                offset += n;
+            }
+
+            // Flushing to disk before writing the checksum means a successful exit code implies
+            // the image is on the disk.
+            dst.Flush(flushToDisk: true);
+
+            // Hex digest, two spaces and the file name match the sha256sum line format, so the
+            // image can be checked with standard tools.
+            File.WriteAllText(outPath + ".sha256", Convert.ToHexString(sha.GetHashAndReset()) + "  " + Path.GetFileName(outPath) + "\n");
+            // A device that yields no bytes still leaves an empty image and checksum, but reports
+            // code 4.
+            return offset > 0 ? 0 : 4;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return 5;
+        }
+    }
+
+    /// <summary>
+    /// Relaunches elevated in PhysicalDrive mode (<c>--image-drive</c>) for the drive with the given
+    /// index and waits for the image.
+    /// </summary>
+    public static Task<Result<string>> ImageDriveAsync(int index, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
+    {
+        return RunImagerAsync($"{DriveSwitch} {index} \"{outPath}\"", outPath, expectedBytes, progress, ct);
+    }
+
+    /// <summary>Relaunches elevated in volume mode (<c>--image-volume</c>) for the given drive letter and waits for the image.</summary>
+    public static Task<Result<string>> ImageAsync(string letter, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
+    {
+        return RunImagerAsync($"{Switch} {letter} \"{outPath}\"", outPath, expectedBytes, progress, ct);
+    }
+
+    private static async Task<Result<string>> RunImagerAsync(string args, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
+    {
+        // The parent creates the output folder, because the elevated child opens the file with
+        // CreateNew and never creates directories.
+        Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);
+        Process? p;
+        try
+        {
+            // Elevation needs UseShellExecute with the "runas" verb; no output can be redirected
+            // in that mode, so the exit code is the only result channel.
+            p = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, args)
+            {
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = ProcessWindowStyle.Hidden,
+            });
+        }
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) // the user declined the elevation prompt
+        {
+            return Result.Fail<string>("Administrator approval was declined, so the image was not created.");
+        }
+
+        if (p is null)
+        {
+            return Result.Fail<string>("Could not start the imaging step.");
+        }
+        using (p)
+        {
+            while (!p.HasExited)
+            {
+                // Cancelling throws from this delay and stops the waiting only; the elevated child
+                // is not killed and keeps writing the image.
+                await Task.Delay(500, ct).ConfigureAwait(true);
+                if (expectedBytes > 0 && File.Exists(outPath))
+                {
+                    // Progress comes from the output file's size and is capped at 1.0; for
+                    // example, 3 GiB written of an expected 4 GiB reports 0.75.
+                    progress?.Report(Math.Min(1.0, new FileInfo(outPath).Length / (double)expectedBytes));
+                }
+            }
+
+            // Exit codes: 0 = success; 2–5 mirror RunElevated/RunElevatedDrive.
+            return p.ExitCode switch
+            {
+                0 => Result.Ok(outPath),
+                2 => Result.Fail<string>("The drive to image was not valid."),
+                3 => Result.Fail<string>("Only removable drives can be imaged by drive letter."),
+                4 => Result.Fail<string>("The drive returned no data."),
+                5 => Result.Fail<string>("The drive could not be read (it may have been removed or is in use)."),
+                _ => Result.Fail<string>($"Imaging failed (code {p.ExitCode})."),
+            };
+        }
+    }
+}
