@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using GalteNia.Core.Plugins;
 using GalteNia.Core.Recovery;
 
 namespace GalteNia.Core.Abstractions;

@@ -1,4 +1,3 @@
-using GalteNia.Core.Plugins;
 
 namespace GalteNia.Core.Abstractions;
 

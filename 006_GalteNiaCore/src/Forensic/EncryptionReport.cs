@@ -29,10 +29,10 @@ public sealed record EncryptionReport
     public string? SecurityConfig { get; init; }
 
     /// <summary>Key material located in the image.</summary>
-    public KeyMaterialSummary KeyMaterial { get; init; } = new();
+    public KeyMaterialSummary? KeyMaterial { get; init; }
 
     /// <summary>Decrypt status of the image.</summary>
-    public DecryptStatus Status { get; init; } = DecryptStatus.Inconclusive;
+    public DecryptStatus Status { get; init; } = DecryptStatus.Unknown;
 
     /// <summary>Plain-language headline shown first.</summary>
     public required string Verdict { get; init; }

@@ -1,4 +1,3 @@
-using GalteNia.Core.Analysis;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;

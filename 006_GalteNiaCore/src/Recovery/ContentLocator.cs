@@ -6,16 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace GalteNia.Core.Recovery;
 
-/// <summary>How a <see cref="RecoveredArtifact"/>'s bytes are retrieved on demand.</summary>
-public enum ContentLocatorKind
-{
-    Inline,        // bytes already in this process / state payload
-    CopyFile,      // looked under the device backup (non-destructive CopyFile path)
-    RawOffset,     // raw bytes from a device volume (deleted items)
-    Carved,        // bytes already written to a carved-file destination; re-readable
-    ZipEntry,      // bytes live inside a parent ZIP container (e.g. an APK in AppData.zip)
-}
-
 /// <summary>
 /// Where to find an artifact's bytes. Every recovery source records one of these so the
 /// differ can pull previews lazily — even for a scan reloaded from history (UI no longer
@@ -60,6 +50,3 @@ public sealed record ContentLocator
     public bool EntryEncrypted { get; init; }
     [JsonIgnore] public byte[]? EntryKey { get; init; }   // per-file AES key, in-process only — never serialized
 }
-
-/// <summary>One contiguous on-device byte range (offset relative to the start of a device volume).</summary>
-public readonly record struct ByteRange(long Offset, long Length);
