@@ -45,4 +45,7 @@ public sealed class ExtractionContext
 
     /// <summary>Resume offsets carried in a mid-stage checkpoint, keyed by extractor name.</summary>
     public Dictionary<string, long> CarveOffsets { get; } = [];
+
+    /// <summary>How far the running stage has got, in its own unit.</summary>
+    public ScanWork Work { get; } = new();
 }
