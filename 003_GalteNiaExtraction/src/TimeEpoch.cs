@@ -10,4 +10,5 @@ public enum TimeEpoch
     UnixMilliseconds,
     AppleAbsolute,
     WebKitMicroseconds,
+    UnixMicroseconds,
 }

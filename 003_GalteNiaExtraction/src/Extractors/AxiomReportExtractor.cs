@@ -10,7 +10,7 @@ public sealed class AxiomReportExtractor : IArtifactExtractor
 {
     public string Name => "Magnet AXIOM XML export";
 
-    public IReadOnlyCollection<ArtifactType> Produces { get; } = ForensicXmlMapper.AllProduced;
+    public IReadOnlyCollection<ArtifactType> Produces { get; } = ForensicXmlReader.Produces;
 
     /// <summary>
     /// Chosen only when the session's device was imported as an AXIOM XML source.

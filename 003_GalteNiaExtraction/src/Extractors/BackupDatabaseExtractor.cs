@@ -19,10 +19,9 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
 
     public string Name => "Backup database & media extractor";
     /// <summary>
-    /// Empty, so this extractor advertises no artifact types up front even though it yields
-    /// databases, messages and carved records.
+    /// Every type: a backup's databases and media can hold any of them.
     /// </summary>
-    public IReadOnlyCollection<ArtifactType> Produces { get; } = [];
+    public IReadOnlyCollection<ArtifactType> Produces { get; } = Enum.GetValues<ArtifactType>();
 
     /// <summary>
     /// Any discovered backup makes this extractor apply, whatever the backup's platform or
