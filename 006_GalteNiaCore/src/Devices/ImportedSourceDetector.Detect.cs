@@ -41,6 +41,7 @@ public static partial class ImportedSourceDetector
             if (name.Contains(".crypt", StringComparison.OrdinalIgnoreCase)) return Result.Ok(ImportedSourceKind.WhatsAppBackup);
             if (HasMagic(path, "PK\u0003\u0004"u8))
             {
+                if (LegacyExtensions.Contains(ext)) return Result.Ok(ImportedSourceKind.LegacyPhoneBackup);
                 if (IsUfdrZip(path)) return Result.Ok(ImportedSourceKind.CellebriteReport);
                 if (IsTakeoutZip(path)) return Result.Ok(ImportedSourceKind.GoogleTakeout);
                 return Result.Ok(ImportedSourceKind.FileSystemDump);
