@@ -1,5 +1,3 @@
-using GalteNia.Core.Domain;
-
 namespace GalteNia.Licensing;
 
 /// <summary>
