@@ -136,28 +136,27 @@ public static class RecycleBin
         // SourceApp.
         if (app is not null) meta["App"] = app; else meta.Remove("App");
 
-        var marked = a with
+        var locator = a.Locator;
+        return a with
         {
             Source = ArtifactSource.RecycleBin,
             Type = FileTypes.Classify(d.Name),
             Title = d.Name,
+            // When the origin is unknown, the bin location is the only path there is.
+            OriginalPath = d.OriginalPath ?? path,
+            SourceApp = app,
+            // An existing locator keeps its path and only takes the real name. Without one, the file
+            // is addressed on the device by its bin path.
+            Locator = locator is not null ? locator with { FileName = d.Name } : new ContentLocator
+            {
+                Kind = ContentLocatorKind.AdbFile,
+                Path = path,
+                DeviceId = a.Metadata.GetValueOrDefault("Listed on device"),
+                Length = a.SizeBytes,
+                FileName = d.Name,
+            },
+            Metadata = meta,
         };
-        // When the origin is unknown, the bin location is the only path there is.
-        marked.OriginalPath = d.OriginalPath ?? path;
-        marked.SourceApp = app;
-        var locator = a.Locator;
-        // An existing locator keeps its path and only takes the real name. Without one, the file
-        // is addressed on the device by its bin path.
-        marked.Locator = locator is not null ? locator with { FileName = d.Name } : new ContentLocator
-        {
-            Kind = ContentLocatorKind.AdbFile,
-            Path = path,
-            DeviceId = a.Metadata.GetValueOrDefault("Listed on device"),
-            Length = a.SizeBytes,
-            FileName = d.Name,
-        };
-        marked.Metadata = meta;
-        return marked;
     }
 
     private static DateTimeOffset? Epoch(long ms)

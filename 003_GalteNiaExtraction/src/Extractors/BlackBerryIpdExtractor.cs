@@ -42,7 +42,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
     public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(ExtractionContext ctx, [EnumeratorCancellation] CancellationToken ct = default)
     {
         var file = ctx.Session.Device.ImportedPath!;
-        ctx.Progress.Report(new(Name, file));
+        ctx.Progress?.Report(new() { Stage = Name, CurrentItem = file });
         IpdBackup backup;
         try
         {

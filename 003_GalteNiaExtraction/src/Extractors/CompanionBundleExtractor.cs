@@ -1,6 +1,9 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using GalteNia.Core;
+using GalteNia.Core.Abstractions;
+using GalteNia.Core.Recovery;
 
 namespace GalteNia.Extraction.Extractors;
 

@@ -27,7 +27,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
 
     public string Name => "Google Takeout export";
 
-    public IReadOnlyCollection<ArtifactType> Produces { get; }
+    public IReadOnlyCollection<ArtifactType> Produces { get; } = Enum.GetValues<ArtifactType>();
 
     public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.Google;
 

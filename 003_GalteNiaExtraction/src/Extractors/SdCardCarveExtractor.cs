@@ -26,6 +26,12 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
     private readonly IFileCarver _carver;
     private readonly IVolumeFileSystemReader _volumes;
 
+    public SdCardCarveExtractor(IFileCarver carver, IVolumeFileSystemReader volumes)
+    {
+        _carver = carver;
+        _volumes = volumes;
+    }
+
     public string Name => "Removable-storage signature carver";
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
