@@ -39,7 +39,7 @@ public sealed partial class AppCloneService : IAppCloneService
         if (dest?.Platform != Core.Devices.DevicePlatform.Android)
             return Result.Fail<AppCloneResult>("App Clone requires an Android destination device in adb mode.");
 
-        var packagesRes = await _adb.ListPackagesAsync(sourceDeviceId, progress, ct).ConfigureAwait(false);
+        var packagesRes = await _adb.ListThirdPartyPackagesAsync(sourceDeviceId, ct).ConfigureAwait(false);
         if (packagesRes.IsFailure) return Result.Fail<AppCloneResult>(packagesRes.Error);
         var packages = packagesRes.Value;
         if (packages.Count == 0)
@@ -88,7 +88,7 @@ public sealed partial class AppCloneService : IAppCloneService
                     continue;
                 }
 
-                var installRes = await _adb.InstallPackageAsync(destinationDeviceId, tempApk, ct).ConfigureAwait(false);
+                var installRes = await _adb.InstallApkAsync(destinationDeviceId, tempApk, ct).ConfigureAwait(false);
                 if (installRes.IsFailure)
                 {
                     failed++;

@@ -39,14 +39,14 @@ public sealed class DeviceSessionFactory : IDeviceSessionFactory
             // after dashes are removed.
             var mtp = mtps.FirstOrDefault(m => string.Equals(m.Serial,
                 device.DeviceId.Replace("-", "", StringComparison.Ordinal), StringComparison.OrdinalIgnoreCase));
-            return Result.Ok<IDeviceSession>(new Mtp.MtpDeviceSession(_runner, _tools, device,
-                mtp?.Id ?? device.DeviceId.Replace("-", "", StringComparison.Ordinal)));
+            return Result.Ok<IDeviceSession>(new Mtp.MtpDeviceSession(device, _mtp,
+                mtp?.ShellPath ?? device.MtpShellPath));
         }
         // Only entries without an MTP path get here; the choice rests on the platform alone.
         return device.Platform switch
         {
-            MobilePlatform.Android or MobilePlatform.BlackBerry => await AndroidSession.TryOpenAsync(_adb, device, ct),
-            MobilePlatform.Ios => Result.Ok<IDeviceSession>(new IosDeviceSession(_ios, device)),
+            MobilePlatform.Android or MobilePlatform.BlackBerry => Result.Ok<IDeviceSession>(new AndroidDeviceSession(device, _adb, _runner, _tools.AdbPath ?? "adb")),
+            MobilePlatform.Ios => Result.Ok<IDeviceSession>(new IosDeviceSession(device, _ios)),
             _ => Result.Fail<IDeviceSession>("Recovery is wired for Android and Apple handsets: " +
                                              device.Platform + " is not supported in this build.")
         };

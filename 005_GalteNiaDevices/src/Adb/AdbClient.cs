@@ -460,6 +460,35 @@ public sealed partial class AdbClient
             .Contains("package:" + package, StringComparer.Ordinal);
     }
 
+    /// <summary>Like <see cref="IsPackageInstalledAsync"/>, but null when pm gave no answer.</summary>
+    public async Task<bool?> PackagePresentAsync(string serial, string package, CancellationToken ct = default)
+    {
+        var r = await ShellAsync(serial, ["pm", "list", "packages", package], ct).ConfigureAwait(false);
+        return r.IsSuccess ? r.Value.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Contains("package:" + package, StringComparer.Ordinal) : null;
+    }
+
+    /// <summary>Grants each runtime permission with <c>pm grant</c>; one that is refused does not stop the rest.</summary>
+    public async Task<Result> GrantPermissionsAsync(string serial, string package, IReadOnlyList<string> permissions,
+        CancellationToken ct = default)
+    {
+        var refused = new List<string>();
+        foreach (var permission in permissions)
+        {
+            var r = await ShellAsync(serial, ["pm", "grant", package, permission], ct).ConfigureAwait(false);
+            if (r.IsFailure) refused.Add(permission);
+        }
+        return refused.Count == 0 ? Result.Ok() : Result.Fail("not granted: " + string.Join(", ", refused));
+    }
+
+    /// <summary>Pulls an installed app's base APK to a local file.</summary>
+    public async Task<Result> PullAppApkAsync(string serial, string package, string localApk,
+        IProgress<long>? bytes = null, CancellationToken ct = default)
+    {
+        var paths = await GetApkPathsAsync(serial, package, ct).ConfigureAwait(false);
+        return paths.IsFailure ? Result.Fail(paths.Error) : await PullAsync(serial, paths.Value[0], localApk, bytes, ct).ConfigureAwait(false);
+    }
+
     /// <summary>Third-party packages only (-3 skips every preinstalled app).</summary>
     public async Task<Result<IReadOnlyList<string>>> ListThirdPartyPackagesAsync(
         string serial, CancellationToken ct = default)

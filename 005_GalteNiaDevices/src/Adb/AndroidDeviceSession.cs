@@ -6,7 +6,7 @@ using GalteNia.Core.Devices;
 namespace GalteNia.Devices.Adb;
 
 /// <summary>Device session for Android over ADB.</summary>
-public sealed partial class AndroidDeviceSession : IWritableDeviceSession, IBulkFileListing, IFileHeaderProbe, IRawBlockSource, ISystemRecordSource
+public sealed partial class AndroidDeviceSession : IDeviceSession, IWritableDeviceSession, IBulkFileListing, IFileHeaderProbe, IRawBlockSource, ISystemRecordSource
 {
     private readonly AdbClient _adb;
     private readonly ProcessRunner _runner;
@@ -516,7 +516,7 @@ public sealed partial class AndroidDeviceSession : IWritableDeviceSession, IBulk
     }
 
     /// <inheritdoc />
-    public async Task<Result<(string Device, long Bytes)>> DataBlockDeviceAsync(CancellationToken ct = default)
+    public async Task<Result<(string Device, long SizeBytes)>> DataBlockDeviceAsync(CancellationToken ct = default)
     {
         if (!Device.Capabilities.IsRooted)
         {

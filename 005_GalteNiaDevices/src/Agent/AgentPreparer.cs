@@ -101,7 +101,7 @@ public sealed class AgentPreparer
                 if (AgentInstallFailure.IsOwnerSide(block))
                 {
                     var phase = block is AgentBlock.VerifierPrompt or AgentBlock.OwnerConfirm
-                        ? AgentPrepPhase.AwaitingConfirmation   // a prompt on the phone is waiting
+                        ? AgentPrepPhase.WaitingForOwner        // a prompt on the phone is waiting
                         : AgentPrepPhase.Blocked;               // toggle blocked / fleet policy
                     Emit(new AgentPrepUpdate(phase, block, false, error));
                     // Patience doesn't unblock this by itself. After OwnerAttempts

@@ -36,6 +36,10 @@ public sealed class MobileDevice
     public string? Imei { get; set; }
     public string? UsbVendorId { get; set; }
     public string? UsbProductId { get; set; }
+    /// <summary>Why a phone seen only on the USB bus is not reachable over adb; None for every other device.</summary>
+    public UsbOnlyReason UsbOnly { get; set; }
+    /// <summary>The driver package (.inf) that holds such a phone, when one does.</summary>
+    public string? UsbBadDriverInf { get; set; }
     public long? TotalStorageBytes { get; set; }
     public long? FreeStorageBytes { get; set; }
     public bool HasRemovableSdCard { get; set; }

@@ -544,7 +544,7 @@ public sealed partial class SetupGuideViewModel : ObservableObject
         if (d is not { IsReady: true }) return;
         try
         {
-            var rows = await _adb.CheckDeviceSettingsAsync(d.DeviceId);
+            var rows = await DeveloperOptionsProbe.ReadAsync(_adb, d.DeviceId);
             // The same stale-phone guard applies here. A failed read leaves the previous Stay
             // Awake value in place.
             if (ReadyDevice?.DeviceId != d.DeviceId || rows.IsFailure) return;
