@@ -55,7 +55,7 @@ public static class AppDataCatalog
     public static readonly IReadOnlyList<AppDataStore> Stores = new List<AppDataStore>
     {
         // ---- Core phone data ----
-        new("SMS/MMS", "com.android.providers.telephony", ArtifactType.SmsMessage,
+        new("SMS/MMS", "com.android.providers.telephony", ArtifactType.Message,
             "com.android.providers.telephony/databases/mmssms.db",
             "Library/SMS/sms.db", new[] { "sms", "message", "pdu" },
             new ColumnMap(new[] { "body" }, "date"),
@@ -67,7 +67,7 @@ public static class AppDataCatalog
             new ColumnMap(new[] { "display_name", "data1" }),
             new ColumnMap(new[] { "First", "Last", "Organization" })),
 
-        new("Call Log", "com.android.providers.contacts", ArtifactType.CallRecord,
+        new("Call Log", "com.android.providers.contacts", ArtifactType.CallLog,
             "com.android.providers.contacts/databases/calllog.db",
             "Library/CallHistoryDB/CallHistory.storedata", new[] { "calls", "ZCALLRECORD" },
             new ColumnMap(new[] { "name", "number" }, "date"),
@@ -111,12 +111,12 @@ public static class AppDataCatalog
             new ColumnMap(new[] { "text" }, "timestamp", TimeEpoch.UnixMicroseconds, BodyFormat.InstagramJson)),
 
         // ---- Browser history ----
-        new("Chrome History", "com.android.chrome", ArtifactType.BrowserHistory,
+        new("Chrome History", "com.android.chrome", ArtifactType.Url,
             "com.android.chrome/app_chrome/Default/History",
             null, new[] { "urls", "visits" },
             new ColumnMap(new[] { "title", "url" }, "last_visit_time", TimeEpoch.WebKitMicroseconds)),
 
-        new("Safari History", "com.apple.mobilesafari", ArtifactType.BrowserHistory,
+        new("Safari History", "com.apple.mobilesafari", ArtifactType.Url,
             null,
             "Library/Safari/History.db", new[] { "history_items", "history_visits" },
             Ios: new ColumnMap(new[] { "title", "url" }, "visit_time", TimeEpoch.AppleAbsolute)),

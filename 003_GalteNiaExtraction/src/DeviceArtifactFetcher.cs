@@ -97,11 +97,11 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
                         Done(j);
                     }
                     break;
-                case ContentLocatorKind.ArchiveFile:
+                case ContentLocatorKind.ArchiveEntry:
                     await FromArchiveAsync(where.Path!, list, stagingDirectory, used, ct).ConfigureAwait(false);
                     foreach (Job j in list) Done(j);
                     break;
-                case ContentLocatorKind.BackupFile:
+                case ContentLocatorKind.BackupEntry:
                     await FromBackupAsync(where.Path!, list, stagingDirectory, used, backupPasswords, ct).ConfigureAwait(false);
                     foreach (Job j in list) Done(j);
                     break;
@@ -145,8 +145,8 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
     private static string SourceKey(Job j) => j.Where.Kind switch
     {
         ContentLocatorKind.DeviceFile or ContentLocatorKind.DeviceContainedFile => "device|" + j.Where.DeviceId,
-        ContentLocatorKind.BackupFile => "backup|" + j.Where.Path,
-        ContentLocatorKind.ArchiveFile => "archive|" + j.Where.Path,
+        ContentLocatorKind.BackupEntry => "backup|" + j.Where.Path,
+        ContentLocatorKind.ArchiveEntry => "archive|" + j.Where.Path,
         _ => "host|" + j.Where.Path,
     };
 
@@ -521,7 +521,7 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
             }
             output = output with
             {
-                Method = a.Method == RecoveryMethod.Copied ? RecoveryMethod.Filesystem : a.Method,
+                Method = a.Method == RecoveryMethod.FileIndex ? RecoveryMethod.DirectCopy : a.Method,
                 OutputPath = j.Local,
                 SizeBytes = length,
                 Sha256 = sha,

@@ -150,7 +150,7 @@ public static class RecycleBin
         // is addressed on the device by its bin path.
         marked.Locator = locator is not null ? locator with { FileName = d.Name } : new ContentLocator
         {
-            Kind = ContentLocatorKind.AdbFile,
+            Kind = ContentLocatorKind.DeviceFile,
             Path = path,
             DeviceId = a.Metadata.GetValueOrDefault("Listed on device"),
             Length = a.SizeBytes,

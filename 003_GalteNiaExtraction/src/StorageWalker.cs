@@ -82,7 +82,7 @@ public static class StorageWalker
                     !n.IsDirectory && !seen.Contains(n.FullPath)).ToList();
                 if (work != null)
                 {
-                    work.Measure(WorkUnit.File);
+                    work.Measure(WorkUnit.Files);
                     // Negative sizes count as zero, so an unknown size cannot shrink the planned
                     // byte total.
                     work.AddPlanned(selected.Count, selected.Sum(n => Math.Max(0L, n.SizeBytes)));

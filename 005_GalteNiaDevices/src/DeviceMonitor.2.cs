@@ -243,7 +243,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
         // number of Apple MTP rows.
         var iosSeen = _devices.Values
             .Count(d => d.MtpShellPath is null && seen.Contains(d.DeviceId)
-                && d.Platform is MobilePlatform.Ios or MobilePlatform.BlackBerry
+                && d.Platform is MobilePlatform.Ios or MobilePlatform.BlackBerry10
                 && d.ConnectionState == ConnectionState.Connected);
         var iosMtps = _mtpCache.Count(m => m.VendorId == "05AC");
 
@@ -264,7 +264,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
                 SerialNumber = m.Serial,
                 Platform = isApple ? MobilePlatform.Ios : MobilePlatform.Android,
                 ConnectionState = ConnectionState.Connected,
-                AccessLevel = AccessLevel.Full,
+                AccessLevel = AccessLevel.MediaTransfer,
                 Model = m.Name + " · MTP",
                 UsbVendorId = m.VendorId,
                 UsbProductId = m.ProductId,
@@ -291,7 +291,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
                 SerialNumber = drive.RootDirectory.FullName,
                 Platform = MobilePlatform.Storage,
                 ConnectionState = ConnectionState.Connected,
-                AccessLevel = AccessLevel.Full,
+                AccessLevel = AccessLevel.MediaTransfer,
                 Manufacturer = isBlackBerry ? "BlackBerry" : "USB storage",
                 Model = isBlackBerry
                     ? $"BlackBerry · memory card ({letter}:)"
@@ -348,7 +348,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
     internal static AccessLevel KeptAccess(MobileDevice existing, MobileDevice incoming, bool identified)
     {
         var downgrades = !identified
-            && incoming.AccessLevel == AccessLevel.LockedDevice
+            && incoming.AccessLevel == AccessLevel.None
             && incoming.MtpShellPath is null
             && incoming.Platform == MobilePlatform.Android
             && incoming.ConnectionState == ConnectionState.Connected
@@ -387,7 +387,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
             // for these platforms, so a later, richer detail set replaces the
             // first snapshot.
             var needsIdentity = !identified
-                && incoming.Platform is MobilePlatform.Ios or MobilePlatform.BlackBerry;
+                && incoming.Platform is MobilePlatform.Ios or MobilePlatform.BlackBerry10;
             if (needsIdentity && incoming.Details.Count > 0
                 && existing.Details.Count != incoming.Details.Count)
                 identified = true;

@@ -210,7 +210,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
                 SerialNumber = m.Serial,
                 Platform = isIphone ? MobilePlatform.Ios : MobilePlatform.Android,
                 ConnectionState = ConnectionState.Connected,
-                AccessLevel = GalteNia.Core.AccessLevel.ReadOnly,
+                AccessLevel = GalteNia.Core.AccessLevel.MediaTransfer,
                 Model = m.Name + " · MTP",
                 UsbVendorId = m.VendorId,
                 UsbProductId = m.ProductId,
@@ -235,9 +235,9 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
             {
                 DeviceId = "drive:" + letter,
                 SerialNumber = drive.RootDirectory.FullName,
-                Platform = MobilePlatform.MassStorage,
+                Platform = MobilePlatform.Storage,
                 ConnectionState = ConnectionState.Connected,
-                AccessLevel = GalteNia.Core.AccessLevel.ReadOnly,
+                AccessLevel = GalteNia.Core.AccessLevel.MediaTransfer,
                 Manufacturer = isBlackBerry ? "BlackBerry" : "USB storage",
                 Model = (isBlackBerry ? "BlackBerry · memory card" : label) + " (" + letter + ":)",
                 OsVersion = drive.DriveFormat,
@@ -348,10 +348,10 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
             };
             d.Capabilities.Notes.Add(p.Reason switch
             {
-                UsbOnlyReason.AdbNotAuthorised => "On the cable, but USB debugging is off: turn it on to read the phone.",
-                UsbOnlyReason.DriverClaimedByOtherPackage => "On the cable, but another program's driver (" + p.BadDriverInf +
+                UsbOnlyReason.DebuggingOff => "On the cable, but USB debugging is off: turn it on to read the phone.",
+                UsbOnlyReason.WrongDriver => "On the cable, but another program's driver (" + p.BadDriverInf +
                                                              ") holds the whole phone, so its USB debugging part never appears.",
-                UsbOnlyReason.DriverMissing => "On the cable, but Windows has no driver for its USB debugging part.",
+                UsbOnlyReason.Driver => "On the cable, but Windows has no driver for its USB debugging part.",
                 _ => "On the cable with USB debugging on, but the phone is not answering. Unplug it and plug it in again.",
             });
             Upsert(d, seen, false);

@@ -45,7 +45,7 @@ public sealed class DeviceSessionFactory : IDeviceSessionFactory
         // Only entries without an MTP path get here; the choice rests on the platform alone.
         return device.Platform switch
         {
-            MobilePlatform.Android or MobilePlatform.BlackBerry => await AndroidSession.TryOpenAsync(_adb, device, ct),
+            MobilePlatform.Android or MobilePlatform.BlackBerry10 => await AndroidSession.TryOpenAsync(_adb, device, ct),
             MobilePlatform.Ios => Result.Ok<IDeviceSession>(new IosDeviceSession(_ios, device)),
             _ => Result.Fail<IDeviceSession>("Recovery is wired for Android and Apple handsets: " +
                                              device.Platform + " is not supported in this build.")

@@ -5,34 +5,38 @@ public enum AccessLevel
 {
     None = 0,
     MediaTransfer = 1, // iOS pairing / Android MTP+PTP only
-    AdbUser = 2, // Android USB debugging, non-root shell
-    iOsTrusted = 3, // trusted + paired, no jailbreak
+    Debug = 2, // Android USB debugging, non-root shell
+    Trusted = 3, // trusted + paired, no jailbreak
     AdbRoot = 4, // su, full filesystem via shell
-    iOsJailbroken = 5, // root over SSH
+    FileSystem = 5, // root over SSH
 }
 
 public enum MobilePlatform
 {
     Unknown = 0,
     Android,
-    iOS,
-    iPadOS,
+    Ios,
+    IPad,
 
     /// <summary>USB Mass Storage: a read-only iTunes/Finder backup volume, not a phone.</summary>
-    MassStorage,
+    Storage,
 
     /// <summary>Not a device at all — an offline evidence source (BFU/AFU archive, dump folder) opened for recovery.</summary>
-    Imported
+    Imported,
+    BlackBerry10,
+    Camera,
+    Mtp,
+    Other
 }
 
 public enum ConnectionState
 {
     Disconnected = 0,
     Detected,
-    Unauthorized, // "trust this computer" not yet accepted
+    NeedsAuthorization, // "trust this computer" not yet accepted
     Recovery,
-    Fastboot, // Android only
-    Ready,
+    Bootloader, // Android only
+    Connected,
 }
 
 public enum ArtifactType
@@ -45,32 +49,32 @@ public enum ArtifactType
     Video,
     Audio,
     Document,
-    AppData,
+    ApplicationData,
     Email,
     CalendarEvent,
     Location,
-    Browser,
+    Url,
     Archive,
-    Other,
+    UnknownBinary,
     Note,
-    SystemRecord,
-    Chat, // a reconstructed conversation: its messages grouped into one thread
+    DeviceSystemInfo,
+    MessengerChat, // a reconstructed conversation: its messages grouped into one thread
 }
 
 public enum RecoveryMethod
 {
     Unknown = 0,
     DirectCopy,
-    BackupExtraction, // iTunes/Finder/adb backup parsing
-    SqliteActiveQuery,
-    SqliteFreelistCarve,
-    SqliteWalCarve,
+    UserExport, // iTunes/Finder/adb backup parsing
+    RelationalParse,
+    FreelistCarve,
+    WalRecovery,
     SqliteUnallocatedCarve,
-    FileSignatureCarve,
+    CarvedContent,
     FileIndex, // parsing metadata/index files (e.g. WhatsApp manifest, iOS Manifest.db)
     CacheRecord,
     FileSystemRecord,
-    SqliteJournalCarve
+    JournalRecovery
 }
 
 public enum IntegrityLevel
@@ -89,7 +93,7 @@ public enum ScanMode
 {
     Quick = 0, // live filesystem + recently deleted index only
     Deep, // + backup parsing, SQLite WAL/freelist, file-signature carving
-    Exhaustive, // + aggressive unallocated-space carving (slow, last resort)
+    Raw, // + aggressive unallocated-space carving (slow, last resort)
 }
 
 /// <summary>
@@ -99,11 +103,11 @@ public enum ArtifactSource
 {
     Unknown = 0,
     LiveFilesystem,
-    LocalBackup,
-    SdCard,
-    SqliteLiveRow,
+    CommandLine,
+    SdCardData,
+    AppDatabase,
     SqliteDeletedRow,
     CarvedFile,
-    Cloud,
+    VendorBackup,
     RecycleBin
 }

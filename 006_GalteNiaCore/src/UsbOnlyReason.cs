@@ -7,7 +7,7 @@ public enum UsbOnlyReason
 {
     None,
     DebuggingOff,
-    DriverMissing,
+    Driver,
     WrongDriver,
     NotAnswering,
 }

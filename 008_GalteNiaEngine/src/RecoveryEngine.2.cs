@@ -347,13 +347,13 @@ public sealed class RecoveryEngine : IRecoveryEngine
     private void DiscoverBackups(ExtractionContext ctx, MobileDevice device, RecoveryResult result)
     {
         // A backup file or folder chosen by the user is scanned as-is.
-        if (device.ImportedKind is ImportedSourceKind.MbdbMbdxBackupLegacy or ImportedSourceKind.MbdbMbdxBackupIos7_10 or ImportedSourceKind.ItunesBackupDirectory or ImportedSourceKind.IosDeviceFileSystemDump
+        if (device.ImportedKind is ImportedSourceKind.IosBackup or ImportedSourceKind.FileSystemDump
             && device.ImportedPath is { } imported)
             ctx.DiscoveredBackups.Add(imported);
 
         // A disk image that holds a phone's file system is decoded like a backup, while
         // every other extractor still searches it for deleted files.
-        if (device.ImportedKind == ImportedSourceKind.DeviceImage && device.ImportedPath is { } imagePath
+        if (device.ImportedKind == ImportedSourceKind.DiskImage && device.ImportedPath is { } imagePath
             && FileSystemDumpParser.Inspect(imagePath) is { IsSuccess: true } dumpProbe
             && dumpProbe.Value.Item1.Platform != DumpPlatform.Unknown)
         {
@@ -380,7 +380,7 @@ public sealed class RecoveryEngine : IRecoveryEngine
         }
 
         // An Apple device's local backups on this computer.
-        if (device.Platform is MobilePlatform.Ios or MobilePlatform.IPadOs)
+        if (device.Platform is MobilePlatform.Ios or MobilePlatform.IPad)
         {
             // Backups of other devices are never read.
             foreach (var folder in MobileSyncFolders().Where(Directory.Exists))

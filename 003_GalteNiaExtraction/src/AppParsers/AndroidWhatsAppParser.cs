@@ -128,7 +128,7 @@ public static class AndroidWhatsAppParser
 
             var artifact = new RecoveredArtifact
             {
-                Type = ArtifactType.Message, Source = ArtifactSource.FileData, Method = RecoveryMethod.StructuredParse,
+                Type = ArtifactType.Message, Source = ArtifactSource.AppDatabase, Method = RecoveryMethod.RelationalParse,
                 Title = $"{conversation}: {Snip(body)}",
                 TextContent = body,
                 SourceApp = app,
@@ -164,7 +164,7 @@ public static class AndroidWhatsAppParser
                 if (c[6] is not null) metadata["Call result code"] = Long(c[6]).ToString(CultureInfo.InvariantCulture);
                 var artifact = new RecoveredArtifact
                 {
-                    Type = ArtifactType.CallRecord, Source = ArtifactSource.FileData, Method = RecoveryMethod.StructuredParse,
+                    Type = ArtifactType.CallLog, Source = ArtifactSource.AppDatabase, Method = RecoveryMethod.RelationalParse,
                     Title = $"{app} {(video ? "video" : "voice")} call · {peer}",
                     TextContent = $"{direction} {(video ? "video" : "voice")} call with {peer}" + (secs > 0 ? $", {span:h\\:mm\\:ss}" : ""),
                     SourceApp = app,

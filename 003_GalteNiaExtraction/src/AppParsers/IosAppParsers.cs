@@ -291,7 +291,7 @@ public static class IosAppParsers
             }
             yield return new RecoveredArtifact
             {
-                Type = ArtifactType.ChatMessage,
+                Type = ArtifactType.Message,
                 Source = ArtifactSource.AppDatabase,
                 Method = RecoveryMethod.RelationalParse,
                 Title = $"{conversation}: {Snip(content)}",
@@ -530,7 +530,7 @@ public static class IosAppParsers
                 if (Str(r[2]) != null) meta["Call type"] = Str(r[2])!;
                 yield return new RecoveredArtifact
                 {
-                    Type = ArtifactType.Call,
+                    Type = ArtifactType.CallLog,
                     Source = ArtifactSource.AppDatabase,
                     Method = RecoveryMethod.RelationalParse,
                     Title = $"Viber call · {who}",
@@ -876,7 +876,7 @@ public static class IosAppParsers
             listed++;
             yield return new RecoveredArtifact
             {
-                Type = ArtifactType.Call,
+                Type = ArtifactType.CallLog,
                 Source = ArtifactSource.AppDatabase,
                 Method = RecoveryMethod.RelationalParse,
                 Title = $"WhatsApp {(video ? "video" : "voice")} call · {label}",
@@ -1093,8 +1093,8 @@ public static class IosAppParsers
                 yield return new RecoveredArtifact
                 {
                     Type = ArtifactType.Location,
-                    Source = ArtifactSource.DeletedArtifact,
-                    Method = RecoveryMethod.DatabaseCarving,
+                    Source = ArtifactSource.SqliteDeletedRow,
+                    Method = RecoveryMethod.SqliteUnallocatedCarve,
                     Title = file + " · " + place,
                     TextContent = "Photo " + file + " taken at " + place,
                     SourceApp = "Photos",
@@ -1255,7 +1255,7 @@ public static class IosAppParsers
             if (folder.Length > 0) meta["Folder"] = folder;
             yield return new RecoveredArtifact
             {
-                Type = ArtifactType.Bookmark, Source = ArtifactSource.AppDatabase, Method = RecoveryMethod.RelationalParse,
+                Type = ArtifactType.Url, Source = ArtifactSource.AppDatabase, Method = RecoveryMethod.RelationalParse,
                 Title = title!, TextContent = title == url ? url! : title + " · " + url,
                 SourceApp = "Safari", OriginalPath = SafariBookmarksDb,
                 ContentTimestampUtc = AppleTime(r[3]), Integrity = IntegrityScore.Verified("bookmark record"), Metadata = meta,
@@ -1275,7 +1275,7 @@ public static class IosAppParsers
         if (group) meta["Group"] = "Yes";
         return new RecoveredArtifact
         {
-            Type = ArtifactType.ChatMessage,
+            Type = ArtifactType.Message,
             Source = ArtifactSource.AppDatabase,
             Method = RecoveryMethod.RelationalParse,
             Title = conversation + ": " + Snip(body),

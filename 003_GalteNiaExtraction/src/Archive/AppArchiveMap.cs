@@ -147,7 +147,7 @@ public static class AppArchiveMap
 
         if (lower.Contains("calllog", StringComparison.Ordinal) || lower.Contains("call_log", StringComparison.Ordinal) ||
             lower == "calllog.db")
-            return ArchiveCategory.Calls;
+            return ArchiveCategory.CallLogs;
 
         if (lower.Contains("contact", StringComparison.Ordinal) || lower == "addressbook.sqlitedb")
             return ArchiveCategory.Contacts;

@@ -16,7 +16,7 @@ namespace GalteNia.Extraction.Archive;
 /// This archive is NOT limited to chats. It puts every file the device exposes
 /// on the PC: app data is filed by app and category, the rest mirrors the
 /// device. Where a chat app's data is sealed inside the Android sandbox, its
-/// <see cref="ArchiveCategory.Chats"/> folder carries the owner's own
+/// <see cref="ArchiveCategory.Messages"/> folder carries the owner's own
 /// legitimate way to recover it, rather than a silently empty folder.
 /// 
 /// Layout:
@@ -65,7 +65,7 @@ public sealed class DeviceArchiver : IDeviceArchiver
     {
         var device = _monitor.CurrentDevices.FirstOrDefault(d => d.DeviceId == request.DeviceId);
         if (device is null) return Result.Fail<ArchiveResult>("The device is not connected.");
-        if (device.Platform is MobilePlatform.Ios or MobilePlatform.Ipados)
+        if (device.Platform is MobilePlatform.Ios or MobilePlatform.IPad)
             return Result.Fail<ArchiveResult>("For an iPhone or iPad, make a device backup (Tools › Device Backup) and open that — iOS does not expose its file system to copy.");
 
         var opened = await _sessions.CreateAsync(device, ct).ConfigureAwait(false);
@@ -185,7 +185,7 @@ public sealed class DeviceArchiver : IDeviceArchiver
             // copied.
             foreach (var locked in await WithheldChatAppsAsync(session, packageSet, apps.Keys, ct).ConfigureAwait(false))
             {
-                Count(locked.Name, ArchiveCategory.Chats, 0, 0, ArchiveReach.Withheld);
+                Count(locked.Name, ArchiveCategory.Messages, 0, 0, ArchiveReach.Withheld);
                 Count(locked.Name, ArchiveCategory.CallLogs, 0, 0, ArchiveReach.Withheld);
                 // Safe is applied as in EntryPath, so the note lands in the same app folder as
                 // that app's files.
@@ -229,7 +229,7 @@ public sealed class DeviceArchiver : IDeviceArchiver
         foreach (var store in AppDataCatalog.Stores)
         {
             // Only the WhatsApp and Messenger message stores get a note.
-            if (store.PrimaryType is not (ArtifactType.WhatsAppMessageDb or ArtifactType.MessengerMessageDb)) continue;
+            if (store.PrimaryType is not ArtifactType.MessengerChat) continue;
             if (!installed.Contains(store.Package)) continue;
 
             var note = store.AppName.StartsWith("WhatsApp", StringComparison.OrdinalIgnoreCase)

@@ -24,10 +24,10 @@ public sealed class AndroidPhoneRecordsExtractor : IArtifactExtractor
     public double ProgressWeight => 9;
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
     [
-        ArtifactType.TextMessage,
+        ArtifactType.Message,
         ArtifactType.Contact,
-        ArtifactType.CallRecord,
-        ArtifactType.ExportedCalendar
+        ArtifactType.CallLog,
+        ArtifactType.CalendarEvent
     ];
 
     /// <summary>
@@ -37,8 +37,8 @@ public sealed class AndroidPhoneRecordsExtractor : IArtifactExtractor
     /// </summary>
     public bool CanHandle(ExtractionContext ctx) =>
         ctx.Session is IPhoneRecordReader
-        && ctx.Session.Device.Platform == MobilePlatform.AndroidPhone
-        && ctx.Session.Device.AccessLevel >= AccessLevel.FileSystem
+        && ctx.Session.Device.Platform == MobilePlatform.Android
+        && ctx.Session.Device.AccessLevel >= AccessLevel.Debug
         && ctx.Session.Device.MtpShellPath is null
         && ctx.Request.Mode != ScanMode.Quick
         && Kinds(ctx.Request).Count > 0
@@ -50,14 +50,14 @@ public sealed class AndroidPhoneRecordsExtractor : IArtifactExtractor
         // An empty list means nothing was asked for, and CanHandle then returns false.
         var kinds = new List<string>();
         if (r.Wants(ArtifactType.Contact)) kinds.Add("contacts");
-        if (r.Wants(ArtifactType.CallRecord)) kinds.Add("calls");
-        if (r.Wants(ArtifactType.TextMessage))
+        if (r.Wants(ArtifactType.CallLog)) kinds.Add("calls");
+        if (r.Wants(ArtifactType.Message))
         {
             // Asking for messages at all means asking for both tables.
             kinds.Add("sms");
             kinds.Add("mms");
         }
-        if (r.Wants(ArtifactType.ExportedCalendar)) kinds.Add("calendar");
+        if (r.Wants(ArtifactType.CalendarEvent)) kinds.Add("calendar");
         return kinds;
     }
 

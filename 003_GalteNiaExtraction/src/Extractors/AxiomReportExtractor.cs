@@ -16,7 +16,7 @@ public sealed class AxiomReportExtractor : IArtifactExtractor
     /// Chosen only when the session's device was imported as an AXIOM XML source.
     /// </summary>
     public bool CanHandle(ExtractionContext ctx) =>
-        ctx.Session.Device.ImportedKind == ImportedSourceKind.AxiomXml;
+        ctx.Session.Device.ImportedKind == ImportedSourceKind.AxiomReport;
 
     /// <summary>
     /// Extraction is delegated to the shared forensic XML reader; the "AXIOM" argument selects the

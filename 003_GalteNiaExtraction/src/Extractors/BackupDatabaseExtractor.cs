@@ -75,7 +75,7 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
         var logical = source.EntryPath;
         var store = GuessStore(logical);
         var columns = store is null ? null : AppDataCatalog.Columns(store, ios);
-        var type = store?.PrimaryType ?? ArtifactType.Database;
+        var type = store?.PrimaryType ?? ArtifactType.ApplicationData;
         var app = store?.AppName ?? Path.GetFileNameWithoutExtension(logical);
 
         // With carveOnly set, table listing and active rows are skipped and only the carved
@@ -107,15 +107,15 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
 
                 yield return new RecoveredArtifact
                 {
-                    Type = ArtifactType.Database,
-                    Source = ArtifactSource.BackupFile,
-                    Method = RecoveryMethod.DeviceBackup,
+                    Type = ArtifactType.ApplicationData,
+                    Source = ArtifactSource.CommandLine,
+                    Method = RecoveryMethod.UserExport,
                     Title = app + " database",
                     TextContent = $"{tables.Count} tables, {rows:N0} rows, {fragments:N0} deleted-record fragments. " +
                                   "Open or export the database file to inspect it.",
                     OriginalPath = logical,
                     SizeBytes = new FileInfo(dbPath).Length,
-                    Integrity = new IntegrityScore(IntegrityLevel.Unverified, 0d, "database found in the backup; copied when saved"),
+                    Integrity = new IntegrityScore(IntegrityLevel.Unknown, 0d, "database found in the backup; copied when saved"),
                     Locator = source,
                     Metadata = new Dictionary<string, string>
                     {
@@ -143,8 +143,8 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
                     yield return new RecoveredArtifact
                     {
                         Type = type,
-                        Source = ArtifactSource.ActiveRow,
-                        Method = RecoveryMethod.DatabaseQuery,
+                        Source = ArtifactSource.AppDatabase,
+                        Method = RecoveryMethod.RelationalParse,
                         Title = app + ": " + table,
                         TextContent = RowInterpreter.Preview(row.Columns, row.Values, columns),
                         ContentTimestampUtc = RowInterpreter.Timestamp(row.Columns, row.Values, columns),
@@ -163,7 +163,7 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
             yield return new RecoveredArtifact
             {
                 Type = type,
-                Source = ArtifactSource.CarvedRecord,
+                Source = ArtifactSource.SqliteDeletedRow,
                 Method = carved.Method,
                 Title = app + ": " + (carved.SourceTableGuess ?? "record"),
                 TextContent = RowInterpreter.Preview(null, carved.Values, null),
@@ -197,7 +197,7 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
             case ".jpeg":
             case ".heic":
             case ".webp":
-                return ArtifactType.Image;
+                return ArtifactType.Photo;
             case ".mp4":
             case ".mov":
             case ".3gp":
@@ -232,7 +232,7 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
     /// </summary>
     private static ArtifactType? DumpFileType(string lower) => FileTypes.Classify(lower) switch
     {
-        ArtifactType.Image => ArtifactType.Image,
+        ArtifactType.Photo => ArtifactType.Photo,
         ArtifactType.Video => ArtifactType.Video,
         ArtifactType.Audio => ArtifactType.Audio,
         _ => MediaType(lower)

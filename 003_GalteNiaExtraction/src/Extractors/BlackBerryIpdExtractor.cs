@@ -32,12 +32,12 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
     {
         get;
     } = [
-        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallRecord,
-        ArtifactType.CalendarEvent, ArtifactType.Task, ArtifactType.Email,
-        ArtifactType.WebHistory, ArtifactType.UnknownBinary,
+        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallLog,
+        ArtifactType.CalendarEvent, ArtifactType.Note, ArtifactType.Email,
+        ArtifactType.Url, ArtifactType.UnknownBinary,
     ];
 
-    public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind is ImportedSourceKind.BlackBerryIpd;
+    public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind is ImportedSourceKind.BlackBerryBackup;
 
     public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(ExtractionContext ctx, [EnumeratorCancellation] CancellationToken ct = default)
     {
@@ -97,13 +97,13 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
                     case ArtifactType.Message:
                         messages++;
                         break;
-                    case ArtifactType.CallRecord:
+                    case ArtifactType.CallLog:
                         calls++;
                         break;
                     case ArtifactType.CalendarEvent:
                         calendar++;
                         break;
-                    case ArtifactType.Task:
+                    case ArtifactType.Note:
                         memos++;
                         break;
                     default:
@@ -143,7 +143,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
         var meta = new Dictionary<string, string> { ["App"] = "BlackBerry", ["Database"] = db, ["In backup"] = Path.GetFileName(file) };
         meta["Record id"] = r.UniqueId.ToString(System.Globalization.CultureInfo.InvariantCulture);
         if (when is { } t)
-            meta[type switch { ArtifactType.CalendarEvent => "Start", ArtifactType.CallRecord => "Time", _ => "Date" }] = Stamp(t);
+            meta[type switch { ArtifactType.CalendarEvent => "Start", ArtifactType.CallLog => "Time", _ => "Date" }] = Stamp(t);
 
         string title;
         string? body = null;
@@ -173,7 +173,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
                 body = text;
                 break;
 
-            case ArtifactType.CallRecord:
+            case ArtifactType.CallLog:
                 var number = phones.FirstOrDefault();
                 var caller = words.OrderByDescending(Lettery).FirstOrDefault();
                 if (number is not null)
@@ -204,7 +204,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
 
         return new RecoveredArtifact
         {
-            Type = type, Source = ArtifactSource.BackupImport, Method = RecoveryMethod.BackupImport,
+            Type = type, Source = ArtifactSource.CommandLine, Method = RecoveryMethod.UserExport,
             Title = title, TextContent = body is {Length: > 0} ? body : string.Join("\n", texts),
             SourceApp = "BlackBerry · " + db, ContentTimestampUtc = when,
             Integrity = IntegrityScore.Partial(0.5, "read from the BlackBerry record by field content (numbers, e-mails, dates, text); not decoded by field code"),
@@ -214,7 +214,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
 
     private static RecoveredArtifact Summary(string db, List<IpdRecord> records, string file) => new()
     {
-        Type = ArtifactType.UnknownBinary, Source = ArtifactSource.BackupImport, Method = RecoveryMethod.BackupImport,
+        Type = ArtifactType.UnknownBinary, Source = ArtifactSource.CommandLine, Method = RecoveryMethod.UserExport,
         Title = $"{db} ({records.Count:N0} records)",
         TextContent = string.Join("\n", records.Take(50).Select(r => string.Join(" · ", Values(r))).Where(s => s.Length > 0)).Trim(),
         SourceApp = "BlackBerry · " + db, Integrity = IntegrityScore.Partial(0.5, "readable fields of a BlackBerry record; this database is not modelled"),
@@ -414,11 +414,11 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
         _ when db.StartsWith("Address Book", StringComparison.OrdinalIgnoreCase) => ArtifactType.Contact,
         _ when db.Contains("SMS", StringComparison.OrdinalIgnoreCase) || db.Contains("MMS", StringComparison.OrdinalIgnoreCase)
             || db.Contains("PIN Message", StringComparison.OrdinalIgnoreCase) || db.Contains("Text Message", StringComparison.OrdinalIgnoreCase) => ArtifactType.Message,
-        _ when db.Contains("Call Log", StringComparison.OrdinalIgnoreCase) || db.Contains("Phone Call", StringComparison.OrdinalIgnoreCase) => ArtifactType.CallRecord,
+        _ when db.Contains("Call Log", StringComparison.OrdinalIgnoreCase) || db.Contains("Phone Call", StringComparison.OrdinalIgnoreCase) => ArtifactType.CallLog,
         _ when db.StartsWith("Calendar", StringComparison.OrdinalIgnoreCase) => ArtifactType.CalendarEvent,
-        _ when db.StartsWith("Memo", StringComparison.OrdinalIgnoreCase) || db.StartsWith("Task", StringComparison.OrdinalIgnoreCase) => ArtifactType.Task,
+        _ when db.StartsWith("Memo", StringComparison.OrdinalIgnoreCase) || db.StartsWith("Task", StringComparison.OrdinalIgnoreCase) => ArtifactType.Note,
         _ when db.Equals("Messages", StringComparison.OrdinalIgnoreCase) || db.StartsWith("Email", StringComparison.OrdinalIgnoreCase) => ArtifactType.Email,
-        _ when db.StartsWith("Browser", StringComparison.OrdinalIgnoreCase) => ArtifactType.WebHistory,
+        _ when db.StartsWith("Browser", StringComparison.OrdinalIgnoreCase) => ArtifactType.Url,
         _ => ArtifactType.UnknownBinary,
     };
 

@@ -32,7 +32,7 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
     public string Name => "Cellebrite report (.ufdr)";
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
-        Enum.GetValues<ArtifactType>().Where(t => t != ArtifactType.FileFragment).ToArray();
+        Enum.GetValues<ArtifactType>().Where(t => t != ArtifactType.UnknownBinary).ToArray();
 
     public bool CanHandle(ExtractionContext ctx) =>
         ctx.Session.Device.ImportedKind == ImportedSourceKind.CellebriteReport;
@@ -96,14 +96,14 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
             produced.Add(new RecoveredArtifact
             {
                 Type = type,
-                Source = ArtifactSource.Export,
-                Method = RecoveryMethod.ImportedExport,
+                Source = ArtifactSource.CommandLine,
+                Method = RecoveryMethod.UserExport,
                 Title = devicePath is { Length: > 0 } ? Path.GetFileName(devicePath.Replace('\\', '/')) : file.Name,
                 OriginalPath = devicePath ?? file.RelativePath,
                 SizeBytes = file.Size,
                 ContentTimestampUtc = Time(el.Descendants()
                     .FirstOrDefault(t => t.Name.LocalName == "timestamp" && (string?)t.Attribute("name") == "ModifyTime")?.Value),
-                Integrity = new IntegrityScore(IntegrityLevel.Confirmed, 0,
+                Integrity = new IntegrityScore(IntegrityLevel.Good, 0,
                     "file included in the Cellebrite report; copied and checked when saved"),
                 Locator = file.Locator with { FileName = devicePath is { Length: > 0 } ? Path.GetFileName(devicePath.Replace('\\', '/')) : file.Name },
                 Metadata = meta,
@@ -173,11 +173,11 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
             var chat = Get(list, "Name") ?? Get(list, "Id") ?? Participants(model) ?? "Chat";
             var app = Get(list, "Source");
             foreach (var message in Children(model, "Messages"))
-                yield return Message(message, ArtifactType.InstantMessage, app, chat, IsDeleted(model), files);
+                yield return Message(message, ArtifactType.Message, app, chat, IsDeleted(model), files);
             yield break;
         }
         var type = TypeOf(kind);
-        if (type is ArtifactType.Message or ArtifactType.InstantMessage)
+        if (type is ArtifactType.Message)
         {
             yield return Message(model, type, null, null, false, files);
             yield break;
@@ -192,7 +192,7 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
             ?? Get(list2, "Value") ?? Get(list2, "Identifier") ?? Snip(text);
         // For example, Direction "Outgoing" and Parties "Bob" give "Outgoing Bob". With neither
         // present the name is "Call".
-        if (type == ArtifactType.Call)
+        if (type == ArtifactType.CallLog)
             name = ((Get(list2, "Direction") ?? Get(list2, "Type") ?? "Call") + " " + (Get(list2, "Parties") ?? Get(list2, "From") ?? Get(list2, "To") ?? "")).Trim();
         yield return Record(model, type, kind, name, text, list2);
     }
@@ -256,13 +256,13 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
         return new RecoveredArtifact
         {
             Type = type,
-            Source = ArtifactSource.Export,
-            Method = RecoveryMethod.ImportedExport,
+            Source = ArtifactSource.CommandLine,
+            Method = RecoveryMethod.UserExport,
             Title = title,
             TextContent = text,
             SourceApp = app ?? Get(f, "Source"),
             ContentTimestampUtc = TimeOf(f),
-            Integrity = new IntegrityScore(IntegrityLevel.Confirmed, 0,
+            Integrity = new IntegrityScore(IntegrityLevel.Good, 0,
                 "as decoded by Cellebrite; not re-checked against the phone's database"),
             Metadata = meta,
         };
@@ -272,17 +272,17 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
     private static ArtifactType TypeOf(string kind) => kind switch
     {
         "Contact" => ArtifactType.Contact,
-        "Call" or "VoiceMail" => ArtifactType.Call,
+        "Call" or "VoiceMail" => ArtifactType.CallLog,
         "SMS" or "MMS" => ArtifactType.Message,
-        "InstantMessage" => ArtifactType.InstantMessage,
+        "InstantMessage" => ArtifactType.Message,
         "Email" => ArtifactType.Email,
         "Meeting" or "CalendarEntry" => ArtifactType.CalendarEvent,
         "Journey" or "CellTower" or "FixedLocation" or "Location" => ArtifactType.Location,
-        "VisitedPage" or "WebBookmark" or "SearchedItem" => ArtifactType.BrowserHistory,
+        "VisitedPage" or "WebBookmark" or "SearchedItem" => ArtifactType.Url,
         "Note" => ArtifactType.Note,
         "PoweringEvent" or "UserAccount" or "DeviceEvent" or "Notification" or "WirelessNetwork"
-            or "DeviceInfoEntry" or "DeviceConnectivity" or "InstalledApplication" or "ApplicationUsage" => ArtifactType.AppData,
-        _ => ArtifactType.ForensicNote,
+            or "DeviceInfoEntry" or "DeviceConnectivity" or "InstalledApplication" or "ApplicationUsage" => ArtifactType.ApplicationData,
+        _ => ArtifactType.Note,
     };
 
     /// <summary>field → its values, in order. Values are the trimmed text inside.

@@ -15,7 +15,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
 
     public string Name => "Companion bundle ingest";
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
-        [ArtifactType.ContactRecord, ArtifactType.CallLogEntry, ArtifactType.SmsMessage, ArtifactType.UnknownBinary,
+        [ArtifactType.Contact, ArtifactType.CallLog, ArtifactType.Message, ArtifactType.UnknownBinary,
          ArtifactType.CalendarEvent, ArtifactType.Photo, ArtifactType.Video, ArtifactType.Audio, ArtifactType.Document];
 
     /// <summary>
@@ -108,7 +108,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
         // numbers, emails or accounts to an earlier contact.
         foreach (var person in people.Values)
         {
-            yield return Record(origin, ArtifactType.ContactRecord, "Contacts", person.Name,
+            yield return Record(origin, ArtifactType.Contact, "Contacts", person.Name,
                 string.Join(" · ", new[] { person.Name }.Concat(person.Numbers).Concat(person.Emails).Append(person.Organization ?? "")
                     .Where(x => x.Length > 0)),
                 null, new Dictionary<string, string>
@@ -147,7 +147,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
             var verb = (direction.Length > 0 ? $"{direction} " : "") + (video ? "video call" : "call");
             var app = Str(line, "app");
             // The system telephony packages and an empty app are shown as "Phone".
-            yield return Record(origin, ArtifactType.CallLogEntry, app is { Length: > 0 } && app is not ("com.android.phone" or "com.android.server.telecom")
+            yield return Record(origin, ArtifactType.CallLog, app is { Length: > 0 } && app is not ("com.android.phone" or "com.android.server.telecom")
                 ? GalteNia.Core.Recovery.AppNames.Of(app) : "Phone",
                 $"Call · {party}",
                 $"{char.ToUpperInvariant(verb[0])}{verb[1..]} with {party}" + (duration > 0 ? $", {span}" : ""),
@@ -170,7 +170,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
             var sent = direction is "Sent" or "Sending" or "Failed to send" or "Queued" or "Draft";
             var conversation = address.Length > 0 ? address : "Unknown sender";
             var (app, sentBy) = MessagingApp(Str(line, "app"));
-            yield return Record(origin, ArtifactType.SmsMessage, app, $"{conversation}: {Snip(body)}", body,
+            yield return Record(origin, ArtifactType.Message, app, $"{conversation}: {Snip(body)}", body,
                 Epoch(line, "date"), new Dictionary<string, string>
                 {
                     ["Sent by app"] = sentBy, ["Conversation"] = conversation, ["Direction"] = direction,
@@ -258,7 +258,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                 ["Business message"] = richCards.Count > 0 ? "RCS rich card (text shown above)" : "",
                 ["Attachments not copied"] = lost > 0 ? lost.ToString(CultureInfo.InvariantCulture) : "",
             };
-            var message = Record(origin, ArtifactType.SmsMessage, mmsApp, $"{conversation}: {preview}", text, when, meta);
+            var message = Record(origin, ArtifactType.Message, mmsApp, $"{conversation}: {preview}", text, when, meta);
             // The first attachment also rides in the message row's own locator; every attachment gets its own row below.
             if (facts.Count > 0)
             {
@@ -278,7 +278,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                     Type = part.Type, Source = ArtifactSource.AppDatabase, Method = RecoveryMethod.UserExport,
                     SourceApp = mmsApp, Title = part.Name, OriginalPath = $"MMS attachments/{FileTypes.SafeFileName(conversation, "conversation")}/{part.Name}",
                     ContentTimestampUtc = when, Locator = OnPhone(part.Uri, part.Name, deviceId),
-                    Integrity = new IntegrityScore(IntegrityLevel.Medium, 0, "listed by the phone's Messages provider; read and checked when saved"),
+                    Integrity = new IntegrityScore(IntegrityLevel.Partial, 0, "listed by the phone's Messages provider; read and checked when saved"),
                     Metadata = new() { ["App"] = mmsApp, ["Conversation"] = conversation, ["Attached to"] = $"MMS {(sent ? "sent to " : "from ")}{conversation}", ["Listed on device"] = deviceId },
                 };
             }
@@ -305,7 +305,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                 var secs = Long(line, "duration");
                 var type = Long(line, "type");
                 var direction = type switch { 1 => "Incoming", 2 => "Outgoing", 3 => "Missed", 5 => "Rejected", 6 => "Blocked", _ => "" };
-                yield return Record(origin, ArtifactType.CallLogEntry, "Phone", $"Call · {number}",
+                yield return Record(origin, ArtifactType.CallLog, "Phone", $"Call · {number}",
                     $"{(direction.Length > 0 ? $"{direction} call" : "Call")} with {number}{(secs > 0 ? $", {TimeSpan.FromSeconds(secs).ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)}" : "")}",
                     when, new Dictionary<string, string>
                     {
@@ -318,7 +318,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
             var text = Str(line, "text");
             var incoming = Long(line, "type") == 1;
             // The trailing " …" marks text that history keeps only in part.
-            yield return Record(origin, ArtifactType.SmsMessage, "Samsung Messages", $"{number}: {Snip(text)}", text.Length > 0 ? $"{text} …" : "(no text kept)", when,
+            yield return Record(origin, ArtifactType.Message, "Samsung Messages", $"{number}: {Snip(text)}", text.Length > 0 ? $"{text} …" : "(no text kept)", when,
                 new Dictionary<string, string>
                 {
                     ["Conversation"] = number, ["Direction"] = incoming ? "Received" : "Sent", [incoming ? "From" : "To"] = number,
@@ -401,7 +401,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                 title += $" · {hit.Count} blocked call(s)" + (latest.Length > 0 ? $", last {latest}" : "") + $" · via {hit.App}";
             }
             meta["Note"] = "The phone keeps only the number on its block list — not who added it, when, or from which app.";
-            yield return Record(origin, ArtifactType.ContactRecord, "Blocked numbers", number, title, when, meta);
+            yield return Record(origin, ArtifactType.Contact, "Blocked numbers", number, title, when, meta);
         }
 
         // Deleted contacts.
@@ -409,7 +409,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
         {
             var deletedAt = Epoch(line, "deletedAt");
             var deletedShown = deletedAt is { } d ? d.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC" : "";
-            yield return Record(origin, ArtifactType.ContactRecord, "Contacts", "Deleted contact",
+            yield return Record(origin, ArtifactType.Contact, "Contacts", "Deleted contact",
                 deletedShown.Length > 0 ? $"A contact was deleted on {deletedShown}. Its name and numbers were already removed from the phone." : "A contact was deleted from the phone.",
                 deletedAt, new Dictionary<string, string>
                 {
@@ -510,12 +510,12 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
 
     static ContentLocator OnPhone(string uri, string name, string deviceId) => new()
     {
-        Kind = ContentLocatorKind.OnPhone, Path = uri, DeviceId = deviceId, Length = -1, FileName = name,
+        Kind = ContentLocatorKind.DeviceFile, Path = uri, DeviceId = deviceId, Length = -1, FileName = name,
     };
 
     static ContentLocator Local(string path, string name, long size) => new()
     {
-        Kind = ContentLocatorKind.LocalFile, Path = path, Offset = 0, Length = size, FileName = name,
+        Kind = ContentLocatorKind.HostFileRange, Path = path, Offset = 0, Length = size, FileName = name,
     };
 
     /// <summary>

@@ -22,14 +22,14 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
     [
-        ArtifactType.Image, ArtifactType.Video, ArtifactType.Audio,
-        ArtifactType.Document, ArtifactType.Archive, ArtifactType.Database,
+        ArtifactType.Photo, ArtifactType.Video, ArtifactType.Audio,
+        ArtifactType.Document, ArtifactType.Archive, ArtifactType.ApplicationData,
     ];
 
     public bool CanResumeMidStage => true;
 
     public bool CanHandle(ExtractionContext ctx)
-        => ctx.Request.Mode == ScanMode.DeletedFromDevice
+        => ctx.Request.Mode == ScanMode.Raw
            && ctx.Request.AcquireDeviceImage
            && ctx.Session is IRawBlockSource
            && ctx.Session.Device.Capabilities.IsRooted;
@@ -140,8 +140,8 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
             yield return new RecoveredArtifact
             {
                 Type = type,
-                Source = ArtifactSource.DeletedFromDevice,
-                Method = RecoveryMethod.FileCarving,
+                Source = ArtifactSource.CarvedFile,
+                Method = RecoveryMethod.CarvedContent,
                 Title = Path.GetFileName(file.OutputPath),
                 SizeBytes = file.SizeBytes,
                 Locator = SdCardCarveExtractor.HostRange(imagePath, file),

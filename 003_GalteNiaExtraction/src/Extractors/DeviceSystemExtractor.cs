@@ -17,11 +17,11 @@ public sealed class DeviceSystemExtractor : IArtifactExtractor
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
     [
-        ArtifactType.SystemRecord,
+        ArtifactType.DeviceSystemInfo,
     ];
 
     public bool CanHandle(ExtractionContext ctx)
-        => ctx.Session.Device.Platform is MobilePlatform.Android or MobilePlatform.Ios or MobilePlatform.Undetermined
+        => ctx.Session.Device.Platform is MobilePlatform.Android or MobilePlatform.Ios or MobilePlatform.Unknown
            && ctx.Session.Device.ConnectionState == ConnectionState.Connected;
 
     public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(
@@ -54,7 +54,7 @@ public sealed class DeviceSystemExtractor : IArtifactExtractor
 
         // The clock offset is queried directly rather than through Ask, so it reports no progress
         // and adds no warning. Package and usage parsing both receive it.
-        var offset = SystemRecordParsers.ParseOffset((await os.QueryAsync(SystemQuery.DeviceClockOffset, ct).ConfigureAwait(false)).Value);
+        var offset = SystemRecordParsers.ParseOffset((await os.QueryAsync(SystemQuery.UtcOffset, ct).ConfigureAwait(false)).Value);
         var records = new List<RecoveredArtifact>();
 
         if (await Ask(SystemQuery.SimCards, "SIM cards") is { } sims)
@@ -75,7 +75,7 @@ public sealed class DeviceSystemExtractor : IArtifactExtractor
         if (packages is not null)
             records.AddRange(SystemRecordParsers.InstalledApps(SystemRecordParsers.Packages(packages, offset)));
 
-        if (await Ask(SystemQuery.AppUsage, "App usage") is { } usage)
+        if (await Ask(SystemQuery.UsageStats, "App usage") is { } usage)
             records.AddRange(SystemRecordParsers.AppUsage(usage, offset));
 
         // Log may return null, and in that case no crash record is added.

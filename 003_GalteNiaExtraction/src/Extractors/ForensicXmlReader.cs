@@ -38,16 +38,16 @@ internal static partial class ForensicXmlReader
     [
         ("contact", ArtifactType.Contact), ("addressbook", ArtifactType.Contact), ("phonebook", ArtifactType.Contact),
         ("calllog", ArtifactType.CallLog), ("call", ArtifactType.CallLog), ("voicemail", ArtifactType.CallLog),
-        ("sms", ArtifactType.Message), ("mms", ArtifactType.Message), ("instantmessage", ArtifactType.InstantMessage), ("message", ArtifactType.Message), ("text", ArtifactType.Message),
-        ("chat", ArtifactType.InstantMessage), ("im", ArtifactType.InstantMessage),
-        ("conversation", ArtifactType.InstantMessage),
+        ("sms", ArtifactType.Message), ("mms", ArtifactType.Message), ("instantmessage", ArtifactType.Message), ("message", ArtifactType.Message), ("text", ArtifactType.Message),
+        ("chat", ArtifactType.Message), ("im", ArtifactType.Message),
+        ("conversation", ArtifactType.Message),
         ("email", ArtifactType.Email), ("mail", ArtifactType.Email),
-        ("calendar", ArtifactType.Calendar), ("appointment", ArtifactType.Calendar),
-        ("event", ArtifactType.Calendar), ("meeting", ArtifactType.Calendar), ("task", ArtifactType.Calendar),
+        ("calendar", ArtifactType.CalendarEvent), ("appointment", ArtifactType.CalendarEvent),
+        ("event", ArtifactType.CalendarEvent), ("meeting", ArtifactType.CalendarEvent), ("task", ArtifactType.CalendarEvent),
         ("note", ArtifactType.Note), ("memo", ArtifactType.Note),
         ("location", ArtifactType.Location), ("gps", ArtifactType.Location), ("geo", ArtifactType.Location), ("cell", ArtifactType.Location),
         ("web", ArtifactType.Url), ("url", ArtifactType.Url), ("bookmark", ArtifactType.Url), ("history", ArtifactType.Url), ("visited", ArtifactType.Url),
-        ("device", ArtifactType.DeviceInfo), ("account", ArtifactType.DeviceInfo), ("network", ArtifactType.DeviceInfo), ("wifi", ArtifactType.DeviceInfo),
+        ("device", ArtifactType.DeviceSystemInfo), ("account", ArtifactType.DeviceSystemInfo), ("network", ArtifactType.DeviceSystemInfo), ("wifi", ArtifactType.DeviceSystemInfo),
     ];
 
     /// <summary>Element names that are only generic scaffolding rather than a vendor property; a value
@@ -229,7 +229,7 @@ internal static partial class ForensicXmlReader
         if (Named(f, "source", "app", "application", "account") is { } appSource) { meta["App source"] = appSource; }
         if (stamp is { } t)
         {
-            meta[type switch { ArtifactType.Calendar => "Start", ArtifactType.CallLog => "Time", _ => "Date" }] = Stamp(t);
+            meta[type switch { ArtifactType.CalendarEvent => "Start", ArtifactType.CallLog => "Time", _ => "Date" }] = Stamp(t);
         }
         // A record counts as deleted if a "delet…" field holds a yes-like value, or if its tag or
         // kind attributes mention deletion at all.
@@ -272,7 +272,6 @@ internal static partial class ForensicXmlReader
             }
             case ArtifactType.Message:
             case ArtifactType.Email:
-            case ArtifactType.InstantMessage:
             {
                 string? from = Named(f, "from", "sender", "number", "party") ?? phones.FirstOrDefault() ?? emails.FirstOrDefault();
                 // When there is no body-like field, the longest value is taken as the text. The
@@ -286,7 +285,7 @@ internal static partial class ForensicXmlReader
                 title = $"{from ?? "Message"}: {Snip(text)}";
                 break;
             }
-            case ArtifactType.Calendar:
+            case ArtifactType.CalendarEvent:
             {
                 // The longest value stands in for a missing subject, the same guess used for
                 // message bodies.
@@ -319,13 +318,13 @@ internal static partial class ForensicXmlReader
         return new RecoveredArtifact
         {
             Type = type,
-            Source = ArtifactSource.ThirdPartyExport,
-            Method = RecoveryMethod.Parsed,
+            Source = ArtifactSource.CommandLine,
+            Method = RecoveryMethod.UserExport,
             Title = title,
             TextContent = text is { Length: > 0 } ? text : Join(f),
             SourceApp = source is not null ? $"{vendor} · {source}" : vendor,
             ContentTimestampUtc = stamp,
-            Integrity = new IntegrityScore(IntegrityLevel.Unverified, 0, $"as decoded by {vendor}; read from the export's fields and not re-checked"),
+            Integrity = new IntegrityScore(IntegrityLevel.Unknown, 0, $"as decoded by {vendor}; read from the export's fields and not re-checked"),
             Metadata = meta,
         };
     }

@@ -29,7 +29,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
 
     public IReadOnlyCollection<ArtifactType> Produces { get; }
 
-    public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.Google;
+    public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.GoogleTakeout;
 
     /// <summary>What the device root means: a Takeout archive is a ZIP file itself; a
     /// downloads folder holds one ZIP per export part. One part opens as written.</summary>
@@ -94,7 +94,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
                         yield return LegacyPhoneBackupExtractor.CalendarRecord(item, "Google Calendar", calendar, ArtifactSource.VendorBackup, f.RelativePath);
                 }
                 else if (section.StartsWith("Chrome/", StringComparison.OrdinalIgnoreCase)
-                    && request.Wants(ArtifactType.WebEntry) && f.Name is "History.json" or "BrowserHistory.json")
+                    && request.Wants(ArtifactType.Url) && f.Name is "History.json" or "BrowserHistory.json")
                 {
                     ++records;
                     await using var json = source.OpenRead(f);
@@ -108,12 +108,12 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
                         // non-integer value leaves the time empty.
                         var when = entry.TryGetProperty("time_usec", out var u) && u.TryGetInt64(out var usec) && usec > 0
                             ? (DateTimeOffset?)DateTimeOffset.FromUnixTimeMilliseconds(usec / 1000) : null;
-                        yield return Record(ArtifactType.WebEntry, "Chrome", title.Length > 0 ? title : url, $"{title}\n{url}".Trim(), when,
+                        yield return Record(ArtifactType.Url, "Chrome", title.Length > 0 ? title : url, $"{title}\n{url}".Trim(), when,
                             new Dictionary<string, string> { ["URL"] = url, ["Title"] = title, ["Kind"] = "History" }, f.RelativePath);
                     }
                 }
                 else if (section.StartsWith("Chrome/", StringComparison.OrdinalIgnoreCase)
-                    && f.Name.Equals("Bookmarks.html", StringComparison.OrdinalIgnoreCase) && request.Wants(ArtifactType.WebEntry))
+                    && f.Name.Equals("Bookmarks.html", StringComparison.OrdinalIgnoreCase) && request.Wants(ArtifactType.Url))
                 {
                     ++records;
                     // Chrome writes bookmarks as HTML even in a Takeout archive of them.
@@ -127,7 +127,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
                         var when = long.TryParse(m.Groups[2].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var added) && added > 0
                             ? (DateTimeOffset?)DateTimeOffset.FromUnixTimeSeconds(added) : null;
                         var url = System.Net.WebUtility.HtmlDecode(m.Groups[1].Value);
-                        yield return Record(ArtifactType.WebEntry, "Chrome", title.Length > 0 ? title : url, $"{title}\n{url}".Trim(), when,
+                        yield return Record(ArtifactType.Url, "Chrome", title.Length > 0 ? title : url, $"{title}\n{url}".Trim(), when,
                             new Dictionary<string, string> { ["URL"] = url, ["Title"] = title, ["Kind"] = "Bookmark" }, f.RelativePath);
                     }
                 }
@@ -205,7 +205,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
                 }
                 yield return new RecoveredArtifact
                 {
-                    Type = type, Source = ArtifactSource.VendorBackup, Method = RecoveryMethod.ArchiveListing,
+                    Type = type, Source = ArtifactSource.VendorBackup, Method = RecoveryMethod.FileIndex,
                     Title = f.Name, SourceApp = app, OriginalPath = f.RelativePath, SizeBytes = f.Size,
                     ContentTimestampUtc = coordinates.time ?? f.Modified,
                     Integrity = new IntegrityScore(IntegrityLevel.Unknown, 0,
@@ -402,7 +402,7 @@ public sealed partial class GoogleTakeoutExtractor : IArtifactExtractor
         Dictionary<string, string> meta, string file)
         => new()
         {
-            Type = type, Source = ArtifactSource.VendorBackup, Method = RecoveryMethod.Html, Title = title, TextContent = text,
+            Type = type, Source = ArtifactSource.VendorBackup, Method = RecoveryMethod.UserExport, Title = title, TextContent = text,
             SourceApp = app, ContentTimestampUtc = when,
             Integrity = IntegrityScore.Verified("read from the owner's Google Takeout export"),
             Metadata = new Dictionary<string, string>(meta.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)))

@@ -16,7 +16,7 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
     public string Name => "Feature-phone backup";
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
-        [ArtifactType.Contact, ArtifactType.Message, ArtifactType.Event];
+        [ArtifactType.Contact, ArtifactType.Message, ArtifactType.CalendarEvent];
 
     public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.LegacyPhoneBackup;
 
@@ -87,11 +87,11 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
                         if (PimParsers.Contact(vcard) is not { } contact) continue;
                         contacts++;
                         yield return ContactRecord(contact, "Phone contacts",
-                            ArtifactSource.LegacyPhoneBackup, member);
+                            ArtifactSource.CommandLine, member);
                     }
                 }
 
-                if (ctx.Request.Wants(ArtifactType.Event))
+                if (ctx.Request.Wants(ArtifactType.CalendarEvent))
                     foreach (var vcal in PimParsers.FindBlocks(raw, "VCALENDAR"))
                     {
                         if (!seen.Add(vcal)) continue;
@@ -99,7 +99,7 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
                         {
                             events++;
                             yield return CalendarRecord(item, "Phone calendar", null,
-                                ArtifactSource.LegacyPhoneBackup, member);
+                                ArtifactSource.CommandLine, member);
                         }
                     }
             }
@@ -194,7 +194,7 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
         string subject = m.Body.Length > 60 ? m.Body[..57].ReplaceLineEndings(" ") + "…"
             : m.Body.ReplaceLineEndings(" ");
         return Record(ArtifactType.Message, "SMS", $"{conversation ?? "SMS"} · {subject}",
-            m.Body, m.When, meta, ArtifactSource.LegacyPhoneBackup, file);
+            m.Body, m.When, meta, ArtifactSource.CommandLine, file);
     }
 
     public static RecoveredArtifact CalendarRecord(CalendarItem e, string app, string? calendar,
@@ -214,7 +214,7 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
         // Blank parts are left out, so the text holds no empty lines.
         string text = string.Join("\n", new[] { e.Summary, When(e.Start), e.Location, e.Description }
             .Where(s => !string.IsNullOrWhiteSpace(s)));
-        return Record(ArtifactType.Event, app, e.Summary, text, e.Start, meta, source, file);
+        return Record(ArtifactType.CalendarEvent, app, e.Summary, text, e.Start, meta, source, file);
     }
 
     /// <summary>One e-mail message as a recovered artifact.</summary>
@@ -234,7 +234,7 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
 
         // Trim removes the trailing blank lines left when the body is empty.
         var text = $"From: {m.From}\nTo: {m.To}\nSubject: {m.Subject}\n\n{m.Body}".Trim();
-        return Record(ArtifactType.Mail, app,
+        return Record(ArtifactType.Email, app,
             string.IsNullOrWhiteSpace(m.Subject) ? "(no subject)" : m.Subject, text, m.Date, meta,
             source, file);
     }
@@ -243,9 +243,9 @@ public sealed class LegacyPhoneBackupExtractor : IArtifactExtractor
         string text, DateTimeOffset? when, Dictionary<string, string> meta,
         ArtifactSource source, string file) => new()
     {
-        Type = type, Source = source, Method = RecoveryMethod.BackupParse,
+        Type = type, Source = source, Method = RecoveryMethod.UserExport,
         Title = title, TextContent = text, SourceApp = app, ContentTimestampUtc = when,
-        Integrity = IntegrityScore.Verified(source == ArtifactSource.ThirdPartyTransfer
+        Integrity = IntegrityScore.Verified(source == ArtifactSource.VendorBackup
             ? "read from the owner's export" : "read from the phone backup"),
         Metadata = new Dictionary<string, string>(meta.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)))
             { ["App"] = app, ["In backup"] = file },

@@ -14,8 +14,8 @@ public sealed class MobileditReportExtractor : IArtifactExtractor
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
     [
-        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallLog, ArtifactType.Event,
-        ArtifactType.Task, ArtifactType.Calculator, ArtifactType.Document, ArtifactType.Browser,
+        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallLog, ArtifactType.CalendarEvent,
+        ArtifactType.Note, ArtifactType.UnknownBinary, ArtifactType.Document, ArtifactType.Url,
     ];
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed class OxygenReportExtractor : IArtifactExtractor
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
     [
-        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallLog, ArtifactType.Event,
+        ArtifactType.Contact, ArtifactType.Message, ArtifactType.CallLog, ArtifactType.CalendarEvent,
     ];
 
     /// <summary>

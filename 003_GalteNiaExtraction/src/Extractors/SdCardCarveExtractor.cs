@@ -30,7 +30,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
         [ArtifactType.Photo, ArtifactType.Video, ArtifactType.Audio, ArtifactType.Document,
-         ArtifactType.Database, ArtifactType.Archive, ArtifactType.Contact];
+         ArtifactType.ApplicationData, ArtifactType.Archive, ArtifactType.Contact];
 
     public bool CanResumeMidStage => true;
 
@@ -39,7 +39,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         // An imported file that holds the card's media is always handled.
         if (ImportedImage(ctx) is not null) return true;
 
-        return ctx.Request.IncludeSdCard && ctx.Request.Mode is ScanMode.QuickScan or ScanMode.DeepScan
+        return ctx.Request.IncludeSdCard && ctx.Request.Mode is ScanMode.Quick or ScanMode.Deep
             && ResolveSource(ctx) is not null;
     }
 
@@ -48,8 +48,8 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
     {
         string? path = ctx.Session.Device.ImportedPath;
         if (path is null || !File.Exists(path)) return null;
-        return ctx.Session.Device.ImportedKind is ImportedSourceKind.Media
-                || (ctx.Session.Device.ImportedKind is ImportedSourceKind.LegacyBackup
+        return ctx.Session.Device.ImportedKind is ImportedSourceKind.DiskImage
+                || (ctx.Session.Device.ImportedKind is ImportedSourceKind.LegacyPhoneBackup
                     && LegacyPhoneBackupExtractor.HoldsMedia(path))
             ? path : null;
     }
@@ -156,7 +156,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             ValidateStructure = true,
             ComputeHash = ctx.Request.HashArtifacts,
             RepairTruncated = false,
-            TypeFilter = ctx.Request.Mode is ScanMode.DeepScan || ImportedImage(ctx) is not null
+            TypeFilter = ctx.Request.Mode is ScanMode.Deep || ImportedImage(ctx) is not null
                 ? null
                 : new HashSet<string> { "jpeg", "png", "mp4", "mov", "3gp", "heic", "avif", "pdf" },
             StartOffset = ctx.CarveOffsets.GetValueOrDefault(image),
@@ -176,7 +176,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             {
                 Type = MapType(c.Type),
                 Source = ArtifactSource.SdCardData,
-                Method = RecoveryMethod.FileSignatureCarving,
+                Method = RecoveryMethod.CarvedContent,
                 Title = $"{Path.GetFileName(c.OutputPath)} (@0x{c.Offset:X})",
                 SizeBytes = c.SizeBytes,
                 Sha256 = c.Sha256,
@@ -245,7 +245,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
 
         // What could still be recovered, and how trusted that content is.
         IntegrityScore integrity;
-        if (f.State == VolumeFileState.Allocated)
+        if (f.State == VolumeFileState.Intact)
         {
             // A present file counts as verified only when its extents add up to exactly its
             // recorded size. Otherwise the fraction is what the extents cover. Example: 3,000 of
@@ -255,9 +255,9 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                 : IntegrityScore.Partial((double)totalLength / Math.Max(1, f.SizeBytes), f.Note);
             return Finish();
         }
-        if (f.State is VolumeFileState.Overwritten or VolumeFileState.Lost)
+        if (f.State is VolumeFileState.Overwritten or VolumeFileState.OnlyNameLeft)
         {
-            integrity = IntegrityScore.Corrupt(f.State == VolumeFileState.Lost
+            integrity = IntegrityScore.Corrupt(f.State == VolumeFileState.OnlyNameLeft
                 ? "the entry no longer says where its content was"
                 : $"its content was overwritten by later files ({f.Note})");
             metadata["Content"] = "Not recoverable (overwritten)";
@@ -274,7 +274,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                 // reused. Any other level passes through unchanged.
                 integrity = maybeIntact.Level switch
                 {
-                    IntegrityLevel.Intact or IntegrityLevel.Verified => IntegrityScore.Verified(f.State == VolumeFileState.Free
+                    IntegrityLevel.Good or IntegrityLevel.Verified => IntegrityScore.Verified(f.State == VolumeFileState.Recoverable
                         ? "its exact clusters are still free and the file's own structure checks out"
                         : "read as consecutive free clusters; the file's own structure checks out"),
                     IntegrityLevel.Corrupt => IntegrityScore.Corrupt(
@@ -286,7 +286,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             {
                 // A freed file of a type with no structure check cannot be confirmed. It is listed
                 // as unverified with a fixed 0.3.
-                integrity = new IntegrityScore(IntegrityLevel.Unverified, 0.3,
+                integrity = new IntegrityScore(IntegrityLevel.Unknown, 0.3,
                     "its clusters are still free, but this kind of file has no structure check");
             }
             // Content that no longer belongs to this file gets no hash.
@@ -299,7 +299,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         }
         metadata["Content"] = integrity.Level == IntegrityLevel.Corrupt
             ? "Not recoverable (overwritten)"
-            : f.State == VolumeFileState.Free
+            : f.State == VolumeFileState.Recoverable
                 ? "In place (exact clusters known)"
                 : "In place (consecutive clusters)";
 
@@ -312,7 +312,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             if (integrity.Level != IntegrityLevel.Corrupt && totalLength > 0)
                 locator = new ContentLocator
                 {
-                    Kind = ContentLocatorKind.FileRange,
+                    Kind = ContentLocatorKind.HostFileRange,
                     Path = image,
                     Offset = f.Extents[0].Offset,
                     // Total length across all pieces, so a fragmented file is exported in full.
@@ -323,7 +323,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                     CarveType = checkType,
                 };
             // A file still in place is hashed here; freed files were hashed while being checked.
-            if (locator is not null && f.State == VolumeFileState.Allocated && ctx.Request.HashArtifacts)
+            if (locator is not null && f.State == VolumeFileState.Intact && ctx.Request.HashArtifacts)
             {
                 using var contents = new ExtentStream(content, f.Extents);
                 sha256 = Convert.ToHexStringLower(SHA256.HashData(contents));
@@ -333,7 +333,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             {
                 Type = FileTypes.Classify(f.Name),
                 Source = ArtifactSource.SdCardData,
-                Method = RecoveryMethod.FileSystemReconstruction,
+                Method = RecoveryMethod.FileSystemRecord,
                 Title = f.Name,
                 OriginalPath = f.Path,
                 SizeBytes = f.SizeBytes,
@@ -378,7 +378,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
 
     internal static ContentLocator HostRange(string image, CarvedFile c) => new()
     {
-        Kind = ContentLocatorKind.FileRange,
+        Kind = ContentLocatorKind.HostFileRange,
         Path = image,
         Offset = c.Offset,
         Length = c.SizeBytes,
@@ -443,10 +443,10 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         "mp4" or "mov" or "3gp"                             => ArtifactType.Video,
         "flac" or "mp3" or "m4a" or "wav" or "ogg" or "amr" => ArtifactType.Audio,
         "pdf"                                               => ArtifactType.Document,
-        "sqlite"                                            => ArtifactType.Database,
+        "sqlite"                                            => ArtifactType.ApplicationData,
         "gzip" or "zip" or "rar" or "7z"                    => ArtifactType.Archive,
         "vcf"                                               => ArtifactType.Contact,
-        "ics"                                               => ArtifactType.Calendar,
-        _                                                   => ArtifactType.Other,
+        "ics"                                               => ArtifactType.CalendarEvent,
+        _                                                   => ArtifactType.UnknownBinary,
     };
 }

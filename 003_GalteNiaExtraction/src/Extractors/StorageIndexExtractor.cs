@@ -56,18 +56,18 @@ public sealed class StorageIndexExtractor : IArtifactExtractor
 			yield return RecycleBin.Mark(new RecoveredArtifact
 			{
 				Type = type,
-				Source = ArtifactSource.DirectStorage,
-				Method = RecoveryMethod.StorageIndexQuery,
+				Source = ArtifactSource.LiveFilesystem,
+				Method = RecoveryMethod.FileIndex,
 				Title = name,
 				SourceApp = app,
 				OriginalPath = file.FullPath,
 				SizeBytes = file.SizeBytes,
 				ContentTimestampUtc = file.ModifiedUtc,
-				Integrity = new IntegrityScore(IntegrityLevel.Present,
+				Integrity = new IntegrityScore(IntegrityLevel.Unknown,
 					Explanation: "listed on the device; copied and verified when saved"),
 				Locator = new ContentLocator
 				{
-					Kind = ContentLocatorKind.StoragePath,
+					Kind = ContentLocatorKind.DeviceFile,
 					Path = file.FullPath,
 					DeviceId = ctx.Request.DeviceId,
 					Length = file.SizeBytes,

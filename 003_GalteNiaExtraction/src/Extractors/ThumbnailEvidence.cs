@@ -109,8 +109,8 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
                 string kind = contentBody is null ? "item" : Word(contentBody.Value);
                 _slots.Add((new RecoveredArtifact
                 {
-                    Type = ArtifactType.Image,
-                    Source = ArtifactSource.DeviceFilesystem,
+                    Type = ArtifactType.Photo,
+                    Source = ArtifactSource.LiveFilesystem,
                     Method = RecoveryMethod.CarvedContent,
                     Title = $"Thumbnail of {kind} {slot.Id}",
                     SourceApp = app ?? "Media library",
@@ -120,7 +120,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
                     Integrity = integrity,
                     Locator = new ContentLocator
                     {
-                        Kind = ContentLocatorKind.RawRange,
+                        Kind = ContentLocatorKind.HostFileRange,
                         Path = file.FullPath,
                         DeviceId = ctx.Request.DeviceId,
                         Offset = slot.ImageOffset,
@@ -171,8 +171,8 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
         var osSource = ctx.Session as ISystemRecordSource;
 
         // The answers arrive before the items, so nothing has to be held back while they do.
-        var photos = await IdsAsync(osSource, SystemQuery.PhotoIds, ct).ConfigureAwait(false);
-        var videos = await IdsAsync(osSource, SystemQuery.VideoIds, ct).ConfigureAwait(false);
+        var photos = await IdsAsync(osSource, SystemQuery.MediaPhotoIds, ct).ConfigureAwait(false);
+        var videos = await IdsAsync(osSource, SystemQuery.MediaVideoIds, ct).ConfigureAwait(false);
         Dictionary<string, (ThumbnailOf Of, long? Id)>? rows = null;
         // Legacy rows are asked for only on Android major versions below 10 and only when both id
         // lists came back. Otherwise rows stays null and every legacy thumbnail is returned
@@ -356,7 +356,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
         }
 
         var rows = new Dictionary<string, (ThumbnailOf, long?)>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (query, kind) in new[] { (SystemQuery.PhotoThumbnails, ThumbnailOf.Photo), (SystemQuery.VideoThumbnails, ThumbnailOf.Video) })
+        foreach (var (query, kind) in new[] { (SystemQuery.MediaPhotoThumbnails, ThumbnailOf.Photo), (SystemQuery.MediaVideoThumbnails, ThumbnailOf.Video) })
         {
             var listing = await os.QueryAsync(query, ct).ConfigureAwait(false);
             if (!listing.IsSuccess || ThumbnailCache.ParseThumbnailRows(listing.Value) is not { } parsed)

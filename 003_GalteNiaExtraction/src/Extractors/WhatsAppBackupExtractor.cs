@@ -19,9 +19,9 @@ public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 	public WhatsAppBackupExtractor(ISqliteRecovery? sqlite = null) => _sqlite = sqlite;
 
 	public string Name => "WhatsApp chat backup";
-	public IReadOnlyCollection<ArtifactType> Produces { get; } = new[] { ArtifactType.Conversation, ArtifactType.Message };
+	public IReadOnlyCollection<ArtifactType> Produces { get; } = new[] { ArtifactType.MessengerChat, ArtifactType.Message };
 
-	public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.WhatsApp;
+	public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.WhatsAppBackup;
 
 	public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(ExtractionContext ctx, [EnumeratorCancellation] CancellationToken ct = default)
 	{
@@ -36,7 +36,7 @@ public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 
 		// Files are listed before this check, but nothing is read unless conversations or messages
 		// are requested.
-		if (!ctx.Request.Wants(ArtifactType.Conversation) && !ctx.Request.Wants(ArtifactType.Message)) yield break;
+		if (!ctx.Request.Wants(ArtifactType.MessengerChat) && !ctx.Request.Wants(ArtifactType.Message)) yield break;
 
 		var keys = WhatsAppBackups.Keys(ctx, null);
 		if (keys.Count == 0)
@@ -64,7 +64,7 @@ public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 		{
 			var key = AndroidLiveMediaExtractor.WhatsAppMediaKey(waPath);
 			return key != null && media.TryGetValue(key, out var f)
-				? new ContentLocator { Kind = ContentLocatorKind.File, Path = f.FullName, Offset = 0, Length = f.Length, FileName = f.Name }
+				? new ContentLocator { Kind = ContentLocatorKind.HostFileRange, Path = f.FullName, Offset = 0, Length = f.Length, FileName = f.Name }
 				: null;
 		}
 

@@ -82,7 +82,7 @@ internal static partial class WhatsAppBackups
         IReadOnlyList<Source>? contactBackups = null)
     {
         var wantMessages = ctx.Request.Wants(ArtifactType.Message);
-        var wantCalls = ctx.Request.Wants(ArtifactType.Call);
+        var wantCalls = ctx.Request.Wants(ArtifactType.CallLog);
         // With no backups, or neither messages nor calls requested, nothing is decrypted at all.
         if (backups.Count == 0 || (!wantMessages && !wantCalls))
             yield break;
@@ -215,7 +215,7 @@ internal static partial class WhatsAppBackups
                                 yield return new RecoveredArtifact
                                 {
                                     Type = ArtifactType.Message,
-                                    Source = ArtifactSource.DeletedStorage,
+                                    Source = ArtifactSource.SqliteDeletedRow,
                                     Method = carvedRow.Method,
                                     Title = $"{app.Key} deleted record · {carvedRow.SourceTableGuess ?? "record"}",
                                     TextContent = text, SourceApp = app.Key, OriginalPath = backup.DisplayPath,

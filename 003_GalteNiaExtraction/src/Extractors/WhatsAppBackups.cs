@@ -155,7 +155,7 @@ internal static partial class WhatsAppBackups
         IReadOnlyList<Source>? contactBackups = null)
     {
         var wantMessages = ctx.Request.Wants(ArtifactType.Message);
-        var wantCalls = ctx.Request.Wants(ArtifactType.Call);
+        var wantCalls = ctx.Request.Wants(ArtifactType.CallLog);
         // With no backups, or neither messages nor calls wanted, nothing is decrypted.
         if (backups.Count == 0 || (!wantMessages && !wantCalls)) yield break;
 
@@ -303,7 +303,7 @@ internal static partial class WhatsAppBackups
                                 yield return new RecoveredArtifact
                                 {
                                     Type = ArtifactType.Message,
-                                    Source = ArtifactSource.Carved,
+                                    Source = ArtifactSource.SqliteDeletedRow,
                                     Method = carved.Method,
                                     Title = app.Key + " deleted record · " + (carved.SourceTableGuess ?? "record"),
                                     TextContent = preview,

@@ -30,7 +30,7 @@ public sealed class XryContainerExtractor : IArtifactExtractor
     public string Name => "XRY container (.xry)";
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
-        new[] { ArtifactType.ForensicReports };
+        new[] { ArtifactType.UnknownBinary };
 
     public bool CanHandle(ExtractionContext ctx) =>
         ctx.Session.Device.ImportedKind == ImportedSourceKind.XryContainer;
@@ -75,7 +75,7 @@ public sealed class XryContainerExtractor : IArtifactExtractor
 
         // The note above is recorded whether or not reports are requested; only the artifact
         // depends on the request.
-        if (!ctx.Request.Wants(ArtifactType.ForensicReports))
+        if (!ctx.Request.Wants(ArtifactType.UnknownBinary))
             yield break;
 
         var metadata = new Dictionary<string, string>
@@ -97,9 +97,9 @@ public sealed class XryContainerExtractor : IArtifactExtractor
 
         yield return new RecoveredArtifact
         {
-            Type = ArtifactType.ForensicReports,
-            Source = ArtifactSource.Derived,
-            Method = RecoveryMethod.Structured,
+            Type = ArtifactType.UnknownBinary,
+            Source = ArtifactSource.CommandLine,
+            Method = RecoveryMethod.UserExport,
             Title = info.CaseId is { } id ? $"XRY case {id}" : "XRY case",
             TextContent = note,
             SourceApp = "MSAB XRY",

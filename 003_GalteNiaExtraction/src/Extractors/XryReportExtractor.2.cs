@@ -21,7 +21,7 @@ public sealed class XryReportExtractor : IArtifactExtractor
     /// </summary>
     public IReadOnlyCollection<ArtifactType> Produces { get; } = ForensicXmlReader.Produces;
     public bool CanHandle(ExtractionContext ctx) =>
-        ctx.Session.Device.ImportedKind == ImportedSourceKind.XryReportXml;
+        ctx.Session.Device.ImportedKind == ImportedSourceKind.XryReport;
 
     public IAsyncEnumerable<RecoveredArtifact> ExtractAsync(ExtractionContext ctx, CancellationToken ct = default)
         => ForensicXmlReader.RunAsync(ctx, "XRY", ct);

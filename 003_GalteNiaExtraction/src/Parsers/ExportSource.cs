@@ -41,7 +41,7 @@ public sealed class ExportSource : IDisposable
                     yield return new ExportFile(entry.FullName, entry.Length, entry.LastWriteTime,
                         new ContentLocator
                         {
-                            Kind = ContentLocatorKind.ZipEntry, Path = _path, EntryPath = entry.FullName,
+                            Kind = ContentLocatorKind.ArchiveEntry, Path = _path, EntryPath = entry.FullName,
                             Length = entry.Length, FileName = entry.Name
                         });
                 }
@@ -59,7 +59,7 @@ public sealed class ExportSource : IDisposable
                 yield return new ExportFile(relative, info.Length, new DateTimeOffset(info.LastWriteTimeUtc),
                     new ContentLocator
                     {
-                        Kind = ContentLocatorKind.File, Path = info.FullName, Offset = 0,
+                        Kind = ContentLocatorKind.HostFileRange, Path = info.FullName, Offset = 0,
                         Length = info.Length, FileName = info.Name
                     });
             }

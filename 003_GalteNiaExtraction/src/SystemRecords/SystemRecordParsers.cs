@@ -34,12 +34,12 @@ public static partial class SystemRecordParsers
         string? text,
         DateTimeOffset? when,
         Dictionary<string, string> meta,
-        ArtifactSource source = ArtifactSource.Live,
+        ArtifactSource source = ArtifactSource.LiveFilesystem,
         string? integrityReason = null) => new()
         {
-            Type = ArtifactType.DeviceRecord,
+            Type = ArtifactType.DeviceSystemInfo,
             Source = source,
-            Method = source == ArtifactSource.CommandLine ? RecoveryMethod.ParsedContainer : RecoveryMethod.LiveQuery,
+            Method = source == ArtifactSource.CommandLine ? RecoveryMethod.UserExport : RecoveryMethod.DirectCopy,
             Title = title,
             TextContent = text,
             SourceApp = kind,

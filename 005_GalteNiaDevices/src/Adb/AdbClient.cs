@@ -129,7 +129,7 @@ public sealed partial class AdbClient
             device.FreeStorageBytes = free;
         }
         device.Capabilities.IsRooted = await DetectRootAsync(device.SerialNumber, ct).ConfigureAwait(false);
-        device.AccessLevel = device.Capabilities.IsRooted ? AccessLevel.RootedMaxAccess : AccessLevel.LogicalUnencrypted;
+        device.AccessLevel = device.Capabilities.IsRooted ? AccessLevel.AdbRoot : AccessLevel.Debug;
         device.Capabilities.EncryptedAtRest = true; // Android devices encrypt user data at rest
         if (!device.Capabilities.IsRooted)
             device.Capabilities.Notes.Add("Not rooted: the data apps keep privately on the phone is encrypted and cannot be read. Recovery covers the phone's shared storage (files, recycle bins, app caches and databases kept there), MRP-Agent exports and backups.");
@@ -508,9 +508,9 @@ public sealed partial class AdbClient
     private static ConnectionState MapState(string s) => s switch
     {
         "device" => ConnectionState.Connected,
-        "unauthorized" => ConnectionState.Trusting,
+        "unauthorized" => ConnectionState.NeedsAuthorization,
         "recovery" => ConnectionState.Recovery,
-        "bootloader" => ConnectionState.Dfu,
+        "bootloader" => ConnectionState.Bootloader,
         "offline" => ConnectionState.Disconnected,
         _ => ConnectionState.Disconnected,
     };

@@ -86,7 +86,7 @@ public sealed class AppleDeviceClient
                 _lastPairAttempt[udid] = DateTime.UtcNow;
                 _ = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "pair" }, T, ct).ConfigureAwait(false);
             }
-            device.ConnectionState = ConnectionState.Unauthorized;
+            device.ConnectionState = ConnectionState.NeedsAuthorization;
             device.Capabilities.Notes.Add("Device not trusted yet — tap 'Trust' on the iPhone and enter its passcode.");
             // A failed query is still a successful describe: the caller gets an Unauthorized
             // device rather than an error.
@@ -100,12 +100,12 @@ public sealed class AppleDeviceClient
         device.BuildNumber = dict.GetValueOrDefault("BuildVersion");
         device.Manufacturer = "Apple";
         device.Platform = device.ModelCode?.StartsWith("iPad") == true
-            ? MobilePlatform.Ipados
+            ? MobilePlatform.IPad
             : MobilePlatform.Ios;
-        device.ConnectionState = ConnectionState.TrustedAndUnlocked;
+        device.ConnectionState = ConnectionState.Connected;
         device.Capabilities.IsTrusted = true;
         device.Capabilities.SupportsMobileBackup = true;
-        device.AccessLevel = AccessLevel.Extraction;
+        device.AccessLevel = AccessLevel.Trusted;
 
         // Identity details for the info panel.
         device.Imei = dict.GetValueOrDefault("InternationalMobileEquipmentIdentity");

@@ -99,14 +99,14 @@ public static partial class UsbPhoneScanner
             if (parents.Contains(@"USB\COMPOSITE", StringComparer.OrdinalIgnoreCase) &&
                 !string.Equals(currentService, "usbccgp", StringComparison.OrdinalIgnoreCase) &&
                 DevString(n.Dev, DriverInfPathKey) is { } inf && inf.StartsWith("oem", StringComparison.OrdinalIgnoreCase))
-            { cause = UsbOnlyReason.CompetingDriver; badInf = inf; }
+            { cause = UsbOnlyReason.WrongDriver; badInf = inf; }
             else if (HasProblem(n.Dev))
                 cause = UsbOnlyReason.Driver;
             else if (new[] { n }.Concat(kids).FirstOrDefault(k => HasCompat(k.Dev, AdbInterface)) is not { } adb)
-                cause = UsbOnlyReason.Charging;
+                cause = UsbOnlyReason.DebuggingOff;
             else if (HasProblem(adb.Dev))
                 cause = UsbOnlyReason.Driver;
-            else cause = UsbOnlyReason.UsbMode;
+            else cause = UsbOnlyReason.NotAnswering;
 
             // Windows puts '&' in an instance id it generates itself from the port, when the phone
             // reports no serial. Such an id is not the phone's serial, so Serial is left empty.
@@ -234,7 +234,7 @@ public static partial class UsbPhoneScanner
 
     /// <param name="BadDriverInf">
     /// The oem.inf Windows bound to the composite parent in place of usbccgp.
-    /// Non-null only for <see cref="UsbOnlyReason.CompetingDriver"/>.
+    /// Non-null only for <see cref="UsbOnlyReason.WrongDriver"/>.
     /// </param>
     public sealed record UsbPhone(string InstanceId, string VendorId, string ProductId, string Serial, string Maker, string? Product, UsbOnlyReason Reason, string? BadDriverInf);
 }

@@ -1,14 +1,14 @@
 namespace GalteNia.Core.Abstractions;
 
 /// <summary>
-/// Chats is the zero value, so an unset category reads as Chats, not as none.
+/// Messages is the zero value, so an unset category reads as Messages, not as none.
 /// </summary>
 public enum ArchiveCategory
 {
-    Chats,
+    Messages,
     CallLogs,
     Contacts,
     Media,
-    Databases,
-    Files,
+    Database,
+    File,
 }

@@ -1,11 +1,11 @@
 namespace GalteNia.Core.Abstractions;
 
 /// <summary>
-/// Captured is the zero value, so an unset reach reads as captured.
+/// Recovered is the zero value, so an unset reach reads as recovered.
 /// </summary>
 public enum ArchiveReach
 {
-    Captured,
-    NeedsRootOrKey,
-    Unreadable,
+    Recovered,
+    Withheld,
+    OnDevice,
 }

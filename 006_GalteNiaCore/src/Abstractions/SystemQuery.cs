@@ -6,9 +6,9 @@ namespace GalteNia.Core.Abstractions;
 public enum SystemQuery
 {
     WifiNetworks,
-    SimProperties,
+    SimCards,
     Accounts,
-    Packages,
+    InstalledPackages,
     UsageStats,
     CrashLog,
     SystemLog,

@@ -77,7 +77,7 @@ public static partial class ImportedSourceDetector
             DeviceId = IdPrefix + hash.ToLowerInvariant(),
             SerialNumber = full,
             Platform = MobilePlatform.Imported,
-            ConnectionState = ConnectionState.Ready,
+            ConnectionState = ConnectionState.Connected,
             AccessLevel = AccessLevel.MediaTransfer,
             Manufacturer = Describe(kind),
             Model = Path.GetFileName(full),

@@ -22,4 +22,5 @@ public enum ImportedSourceKind
     MobileditReport,
     AxiomReport,
     BlackBerry10Backup,
+    Unknown,
 }

@@ -6,7 +6,7 @@ namespace GalteNia.Core.Forensic;
 public enum DecryptStatus
 {
     ReadableInPlace,
-    EncryptedNeedsUnlockedDevice,
+    LockedByEncryption,
     EncryptedNeedsDecryptedImage,
     NoUserData,
     Unknown,

@@ -1,13 +1,13 @@
 namespace GalteNia.Core.Forensic;
 
 /// <summary>
-/// None is the zero value, so an unset scheme reads as unencrypted, not Unknown.
+/// Plain is the zero value, so an unset scheme reads as unencrypted, not Unknown.
 /// </summary>
 public enum EncryptionScheme
 {
-    None,
+    Plain,
     FileBasedEncryption,
-    FullDiskEncryption,
+    DmCrypt,
     MetadataEncryption,
     Encrypted,
     NotApplicable,

@@ -4,7 +4,7 @@ namespace GalteNia.Core.Forensic;
 
 /// <summary>
 /// Classifies the encryption posture of an evidence image. Absence of findable crypto
-/// config is reported as <see cref="EncryptionScheme.Unknown"/>, never <see cref="EncryptionScheme.None"/>.
+/// config is reported as <see cref="EncryptionScheme.Unknown"/>, never <see cref="EncryptionScheme.Plain"/>.
 /// </summary>
 public interface IEncryptionAnalyzer
 {

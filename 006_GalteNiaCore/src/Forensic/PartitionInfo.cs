@@ -38,9 +38,9 @@ public sealed record PartitionInfo
     /// <summary>Short encryption readout for the tree.</summary>
     public string EncryptionText => Encryption switch
     {
-        EncryptionScheme.None => "In the clear",
+        EncryptionScheme.Plain => "In the clear",
         EncryptionScheme.FileBasedEncryption => "FBE (contents encrypted)",
-        EncryptionScheme.FullDiskEncryption => "FDE (encrypted)",
+        EncryptionScheme.DmCrypt => "FDE (encrypted)",
         EncryptionScheme.MetadataEncryption => "Metadata-encrypted",
         EncryptionScheme.Encrypted => "Encrypted / unknown",
         EncryptionScheme.NotApplicable => "—",

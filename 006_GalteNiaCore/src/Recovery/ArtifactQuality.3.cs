@@ -16,7 +16,7 @@ public enum ArtifactQuality
     Reconstructed,  // format-validated, high confidence
     Partial,        // subset of records recovered (e.g. only complete rows)
     Damaged,        // CRC/parse failure — flagged; bytes may be partial
-    Unchecked,      // extracted, not verified — flagged for manual review
+    Unverified,      // extracted, not verified — flagged for manual review
     NotCopied,      // shown from storage notes/index; not extracted yet
 }
 
@@ -41,7 +41,7 @@ public static class ArtifactQualityExtensions
             IntegrityLevel.Good => ArtifactQuality.Reconstructed,
             IntegrityLevel.Partial => ArtifactQuality.Partial,
             IntegrityLevel.Corrupt => ArtifactQuality.Damaged,
-            _ => ArtifactQuality.Unchecked,
+            _ => ArtifactQuality.Unverified,
         };
     }
 

@@ -10,7 +10,7 @@ public enum ContentLocatorKind
     /// DeviceFile is the zero value, so an unset kind reads as a whole device file, not a range.
     /// </summary>
     DeviceFile,       // the whole file at a device path
-    DeviceFileRange,  // a byte range out of one device file
+    DeviceContainedFile,  // a byte range out of one device file
     HostFileRange,    // a byte range out of a local file
     BackupEntry,      // a member within a backup
     ArchiveEntry,     // a member of an archive

@@ -11,20 +11,6 @@ using System.Text.Json.Serialization;
 namespace GalteNia.Core.Recovery;
 
 /// <summary>
-/// How certain we are that a recovered artifact is a faithful copy of the original.
-/// Surfaced in the UI as a trust bucket so an investigator knows at a glance what's
-/// airtight vs. what's "needs manual review".
-/// </summary>
-public enum IntegrityLevel
-{
-    Unknown = 0,    // not evaluated
-    Corrupt = 1,    // parse/checksum failure — don't use; maybe partial bytes only
-    Partial = 2,    // some records/sections recovered, some lost
-    Good = 3,       // structurally sound, passes validation
-    Verified = 4,   // byte-for-byte / cryptographically verified (e.g. hashed from a known-good file)
-}
-
-/// <summary>
 /// A trust score attached to every artifact. <see cref="Confidence"/> is a 0..1 value the
 /// UI can render as a bar; <see cref="Level"/> is the coarse bucket used for color coding.
 /// </summary>

@@ -90,7 +90,7 @@ public sealed record RecoveredArtifact
                 bool carvedMethod;
                 // The unsigned subtraction wraps values below 4 to large numbers, so this one test
                 // covers method values 4 to 7 inclusive, with the journal carve added separately.
-                if (!((uint)(method - 4) > 3u && method != RecoveryMethod.SqliteJournalCarve))
+                if (!((uint)(method - 4) > 3u && method != RecoveryMethod.JournalRecovery))
                 {
                     carvedMethod = true;
                 }

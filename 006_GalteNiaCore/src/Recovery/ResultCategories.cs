@@ -12,11 +12,11 @@ public static class ResultCategories
         ArtifactType.Video,
         ArtifactType.Audio,
         ArtifactType.Document,
-        ArtifactType.Chat,
+        ArtifactType.MessengerChat,
         ArtifactType.Contact,
         ArtifactType.CallLog,
         ArtifactType.Message,
-        ArtifactType.AppData
+        ArtifactType.ApplicationData
     });
 
     public static readonly global::System.Collections.Generic.IReadOnlyList<ArtifactType> RawScan = new global::System.Collections.ObjectModel.ReadOnlyCollection<ArtifactType>(new ArtifactType[4]
@@ -59,7 +59,7 @@ public static class ResultCategories
     public static global::System.Collections.Generic.IReadOnlyList<ArtifactType> For(ScanMode mode)
     {
         // Exhaustive mode shows only the raw-file categories; every other mode shows all of them.
-        if (mode != ScanMode.Exhaustive)
+        if (mode != ScanMode.Raw)
         {
             return All;
         }
@@ -69,7 +69,7 @@ public static class ResultCategories
 
     public static bool ShownIn(ScanMode mode, ArtifactType category)
     {
-        return mode != ScanMode.Exhaustive || global::System.Linq.Enumerable.Contains(RawScan, Of(category));
+        return mode != ScanMode.Raw || global::System.Linq.Enumerable.Contains(RawScan, Of(category));
     }
 
     public static ArtifactType Of(ArtifactType type)
@@ -77,9 +77,9 @@ public static class ResultCategories
         ArtifactType category;
         // Values 1 to 7 and Chat keep their own category; anything else, including 0 and unnamed
         // values, falls into AppData.
-        if ((uint)(type - 1) > 6u && type != ArtifactType.Chat)
+        if ((uint)(type - 1) > 6u && type != ArtifactType.MessengerChat)
         {
-            category = ArtifactType.AppData;
+            category = ArtifactType.ApplicationData;
         }
         else
         {
@@ -98,7 +98,7 @@ public static class ResultCategories
             return Of(artifact.Type);
         }
 
-        return ArtifactType.Chat;
+        return ArtifactType.MessengerChat;
     }
 
     public static string Name(ArtifactType category)
@@ -110,7 +110,7 @@ public static class ResultCategories
             case ArtifactType.Video: name = "Videos"; break;
             case ArtifactType.Audio: name = "Audio"; break;
             case ArtifactType.Document: name = "Documents"; break;
-            case ArtifactType.Chat: name = "Chats"; break;
+            case ArtifactType.MessengerChat: name = "Chats"; break;
             case ArtifactType.Contact: name = "Contacts"; break;
             case ArtifactType.CallLog: name = "Call Logs"; break;
             case ArtifactType.Message: name = "Messages"; break;

@@ -56,6 +56,6 @@ public sealed class ScanRequest
     {
         // An empty set means every category. Inside AppData a single raw type can be chosen
         // without selecting the whole bucket.
-        return this.Categories.Count == 0 || this.Categories.Contains(category) || category == ArtifactType.AppData && this.Categories.Contains(type);
+        return this.Categories.Count == 0 || this.Categories.Contains(category) || category == ArtifactType.ApplicationData && this.Categories.Contains(type);
     }
 }

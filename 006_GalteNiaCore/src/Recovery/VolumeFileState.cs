@@ -7,11 +7,11 @@ namespace GalteNia.Core.Recovery;
 public enum VolumeFileState
 {
     /// <summary>
-    /// Allocated is the zero value, so an unset state reads as a live file.
+    /// Intact is the zero value, so an unset state reads as a live file.
     /// </summary>
-    Allocated,
-    DeletedChainKept,
-    DeletedContiguous,
-    DeletedOverwritten,
-    DeletedNoContent,
+    Intact,
+    Recoverable,
+    ClusterRelationshipInvalid,
+    Overwritten,
+    OnlyNameLeft,
 }

@@ -25,10 +25,10 @@ public sealed class AppDetector
 
     public async Task<AppDetection> DetectAsync(MobileDevice d, CancellationToken ct = default)
     {
-        var ios = d.Platform is MobilePlatform.IosDeviceBacked or MobilePlatform.IosBackup;
+        var ios = d.Platform is MobilePlatform.Ios or MobilePlatform.IPad;
         // Only Android over the bridge and the two iPhone platforms are looked at. Anything else
         // gets no apps and a Problem saying why.
-        if (!ios && d.Platform != MobilePlatform.AndroidAdb)
+        if (!ios && d.Platform != MobilePlatform.Android)
             return new AppDetection(Array.Empty<DetectedApp>(), 0, "", Loc.T("App detection is available for Android phones and iPhones."));
 
         IReadOnlyCollection<string> ids;
@@ -38,7 +38,7 @@ public sealed class AppDetector
             // A phone with an MTP shell path, or whose connection is not Ready, cannot list
             // packages. Failure paths still run Registry.Match over no ids, with Source left
             // empty.
-            if (d.MtpShellPath is not null || d.ConnectionState != ConnectionState.Ready)
+            if (d.MtpShellPath is not null || d.ConnectionState != ConnectionState.Connected)
                 return new AppDetection(Registry.Match(false, Array.Empty<string>()), 0, "",
                     "Turn on USB debugging (see Setup Guide) to see which apps are installed.");
             var listed = await _adb.ListThirdPartyPackagesAsync(d.DeviceId, ct).ConfigureAwait(false);

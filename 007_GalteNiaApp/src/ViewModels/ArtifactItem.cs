@@ -107,9 +107,9 @@ public sealed partial class ArtifactItem : ObservableObject
         // For file-like kinds with a usable extension the label is the
         // extension itself; every other row is labelled by its type.
         Extension.Length > 1
-            && Model.Type is ArtifactType.Document or ArtifactType.Other
-                or ArtifactType.Image or ArtifactType.Audio or ArtifactType.Video
-                or ArtifactType.Archive or ArtifactType.Apk
+            && Model.Type is ArtifactType.Document or ArtifactType.UnknownBinary
+                or ArtifactType.Photo or ArtifactType.Audio or ArtifactType.Video
+                or ArtifactType.Archive
             ? Extension[1..].ToUpperInvariant()
             : ArtifactTypeToLabelConverter.Label(Model.Type);
 
@@ -131,29 +131,29 @@ public sealed partial class ArtifactItem : ObservableObject
     public string PathText => Model.OriginalPath ?? SourceText;
     public string SourceText => Model.Source switch
     {
-        ArtifactSource.Device => Loc.Label("Device storage"),
-        ArtifactSource.Backup => Loc.Label("Local backup"),
-        ArtifactSource.SdCard => Loc.Label("Removable card"),
-        ArtifactSource.AppData => Loc.Label("App database"),
-        ArtifactSource.DeletedData => Loc.Label("App data (deleted)"),
-        ArtifactSource.RawSearch => Loc.Label("Raw search"),
-        ArtifactSource.Cloud => Loc.Label("Cloud"),
-        ArtifactSource.Recycle => Loc.Label("Recycle bin"),
+        ArtifactSource.LiveFilesystem => Loc.Label("Device storage"),
+        ArtifactSource.CommandLine => Loc.Label("Local backup"),
+        ArtifactSource.SdCardData => Loc.Label("Removable card"),
+        ArtifactSource.AppDatabase => Loc.Label("App database"),
+        ArtifactSource.SqliteDeletedRow => Loc.Label("App data (deleted)"),
+        ArtifactSource.CarvedFile => Loc.Label("Raw search"),
+        ArtifactSource.VendorBackup => Loc.Label("Cloud"),
+        ArtifactSource.RecycleBin => Loc.Label("Recycle bin"),
         _ => Loc.Label("Unknown source")
     };
 
     public string MethodText => Model.Method switch
     {
-        RecoveryMethod.DeviceFile => Loc.Label("Direct copy"),
-        RecoveryMethod.BackupExtract => Loc.Label("Backup extraction"),
-        RecoveryMethod.SqliteExtract => Loc.Label("App data"),
-        RecoveryMethod.DeletedRecordCarve or RecoveryMethod.FreelistCarve
-            or RecoveryMethod.UndeleteCarve or RecoveryMethod.FragmentReassembly
+        RecoveryMethod.DirectCopy => Loc.Label("Direct copy"),
+        RecoveryMethod.UserExport => Loc.Label("Backup extraction"),
+        RecoveryMethod.RelationalParse => Loc.Label("App data"),
+        RecoveryMethod.SqliteUnallocatedCarve or RecoveryMethod.FreelistCarve
+            or RecoveryMethod.WalRecovery or RecoveryMethod.JournalRecovery
             => Loc.Label("Rebuilt from deleted app data"),
-        RecoveryMethod.FreeSpaceCarve => Loc.Label("Found by raw search"),
-        RecoveryMethod.FilesystemUndelete => Loc.Label("Found by the scan (copied when saved)"),
-        RecoveryMethod.PreviewCache => Loc.Label("Kept in an app's cache"),
-        RecoveryMethod.Tractus => Loc.Label("Named by the card's file system"),
+        RecoveryMethod.CarvedContent => Loc.Label("Found by raw search"),
+        RecoveryMethod.FileIndex => Loc.Label("Found by the scan (copied when saved)"),
+        RecoveryMethod.CacheRecord => Loc.Label("Kept in an app's cache"),
+        RecoveryMethod.FileSystemRecord => Loc.Label("Named by the card's file system"),
         _ => Loc.Label("Unknown")
     };
 

@@ -28,16 +28,16 @@ public static class CapabilityMatrix
     [
         ArtifactType.Photo, ArtifactType.Video, ArtifactType.Audio, ArtifactType.Document,
         ArtifactType.ApplicationData,
-        ArtifactType.TextMessage, ArtifactType.Contact, ArtifactType.CallHistory,
-        ArtifactType.Email, ArtifactType.Calendar, ArtifactType.Note, ArtifactType.LocationData,
-        ArtifactType.ChatMessage, ArtifactType.DeviceSystemInfo
+        ArtifactType.Message, ArtifactType.Contact, ArtifactType.CallLog,
+        ArtifactType.Email, ArtifactType.CalendarEvent, ArtifactType.Note, ArtifactType.Location,
+        ArtifactType.MessengerChat, ArtifactType.DeviceSystemInfo
     ];
 
     /// <summary>The parts of the Application Data section, in its order.</summary>
     private static readonly ArtifactType[] ApplicationDataParts =
     [
-        ArtifactType.AppDatabase, ArtifactType.WebData,
-        ArtifactType.ApplicationFile, ArtifactType.ApplePackage
+        ArtifactType.ApplicationData, ArtifactType.Url,
+        ArtifactType.UnknownBinary, ArtifactType.Archive
     ];
 
     /// <summary>
@@ -90,7 +90,7 @@ public static class CapabilityMatrix
     {
         // Only iOS and iPadOS count as locked. An Unknown platform is not locked, so it gets the
         // USB debugging message rather than the Trust message.
-        var locked = d.Platform is MobilePlatform.IOS or MobilePlatform.IPadOS;
+        var locked = d.Platform is MobilePlatform.Ios or MobilePlatform.IPad;
         // This check runs before the imported and storage-card branches. An imported backup or a
         // card that is not in the Connected state is therefore answered as Unavailable here, with
         // a phone-style message.
@@ -99,12 +99,12 @@ public static class CapabilityMatrix
                 locked ? Loc.T("Unlock the device and tap “Trust” to continue.") : Loc.T("Allow USB debugging on the device to continue."), RecoverHint.None);
 
         // An imported source gets its own, per-kind answer (ADR-010).
-        if (d.Platform == MobilePlatform.ImportedBackup)
+        if (d.Platform == MobilePlatform.Imported)
             return Imported(d.ImportedKind ?? ImportedSourceKind.Unknown, t);
 
         // Storage cards (ADR-010 amendment): files only, present or deleted from the card's
         // file system, or found by their content when only an image of the card is loaded.
-        if (d.Platform == MobilePlatform.StorageCard)
+        if (d.Platform == MobilePlatform.Storage)
             return Storage(t);
 
         // Device and system records (FR-305): with USB debugging on Android,
@@ -139,7 +139,7 @@ public static class CapabilityMatrix
         }
 
         // Location data (FR-307): Google Takeout's history on Android, device photos' GPS on iPhone.
-        if (t == ArtifactType.LocationData)
+        if (t == ArtifactType.Location)
         {
             // Rooting changes only the wording here, not the level; Android location data stays
             // Limited either way.
@@ -170,13 +170,13 @@ public static class CapabilityMatrix
         }
 
         // App data and web data (ADR-012) from shared storage on a device that is not rooted.
-        if (t is ArtifactType.ApplicationData or ArtifactType.WebData && !locked
+        if (t is ArtifactType.ApplicationData or ArtifactType.Url && !locked
             && !d.Capabilities.IsRooted)
         {
             if (d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess)
             {
                 // Web pages saved for offline reading (FR-315); browsing history is private.
-                if (t != ArtifactType.WebData)
+                if (t != ArtifactType.Url)
                     return new CategorySupport(t, SupportLevel.Limited,
                         Loc.T("App files in shared storage: app folders, databases (Deep Scan also rebuilds their deleted records from free space, the write-ahead log and the rollback journal), .apk and .obb packages and WhatsApp's encrypted chat backups. Each app's private data needs an owner-rooted device."), RecoverHint.None);
                 return new CategorySupport(t, SupportLevel.Limited,
@@ -187,7 +187,7 @@ public static class CapabilityMatrix
         }
 
         // Chat apps (FR-317).
-        if (t == ArtifactType.ChatMessage)
+        if (t == ArtifactType.MessengerChat)
         {
             if (!locked)
             {
@@ -211,7 +211,7 @@ public static class CapabilityMatrix
         }
 
         // Calendar events (FR-304): with the owner's permission on Android, from a backup on iPhone.
-        if (t == ArtifactType.Calendar)
+        if (t == ArtifactType.CalendarEvent)
         {
             // Android calendar answers point to the agent through RecoverHint.Agent; the Apple
             // answer points nowhere.
@@ -228,7 +228,7 @@ public static class CapabilityMatrix
         {
             // Call history is checked before the jailbreak test, so it stays Limited on a
             // jailbroken device.
-            if (t is ArtifactType.CallHistory)
+            if (t is ArtifactType.CallLog)
                 return new CategorySupport(t, SupportLevel.Limited,
                     Loc.T("WhatsApp and Viber calls from any device backup; phone call history only from an ENCRYPTED backup."), RecoverHint.None);
             if (d.Capabilities.IsJailbroken)
@@ -262,16 +262,16 @@ public static class CapabilityMatrix
 
             // The rooted case must come before the two below; they carry no rooted condition and
             // would otherwise answer Limited for a rooted device.
-            case ArtifactType.TextMessage or ArtifactType.Contact or ArtifactType.CallHistory when rooted:
+            case ArtifactType.Message or ArtifactType.Contact or ArtifactType.CallLog when rooted:
                 return new CategorySupport(t, SupportLevel.Supported,
                     Loc.T("Owner-rooted: app databases, including deleted records."), RecoverHint.None);
             // CallHistory is kept out of this case because its message and wording differ,
             // although the level and the Agent hint are the same.
-            case ArtifactType.TextMessage or ArtifactType.Contact:
+            case ArtifactType.Message or ArtifactType.Contact:
                 return new CategorySupport(t, SupportLevel.Limited,
                     Loc.T("SMS, contacts and calls via MRP-Agent with the owner's permission; app chats and deleted records need root."),
                     RecoverHint.Agent);
-            case ArtifactType.CallHistory:
+            case ArtifactType.CallLog:
                 return new CategorySupport(t, SupportLevel.Limited,
                     Loc.T("Phone calls via MRP-Agent with the owner's permission; WhatsApp calls from its encrypted backup when the owner gives its key."),
                     RecoverHint.Agent);
@@ -300,7 +300,7 @@ public static class CapabilityMatrix
                 Loc.T("Files on the card; deleted ones from an image of the card (Image this card), with their original names and folders where the card still records them."), RecoverHint.None);
         // Exported message, contact, calendar and mail files count only as Limited, since they are
         // listed as files rather than decoded records.
-        if (t is ArtifactType.TextMessage or ArtifactType.Contact or ArtifactType.Calendar or ArtifactType.Email)
+        if (t is ArtifactType.Message or ArtifactType.Contact or ArtifactType.CalendarEvent or ArtifactType.Email)
             return new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("Only exported files on the card (.vcf, .ics, .eml, .vmg); listed as files."), RecoverHint.None);
         return new CategorySupport(t, SupportLevel.Unavailable,
@@ -314,15 +314,15 @@ public static class CapabilityMatrix
         {
             ArtifactType.Email => new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("iPhone backups do not include the Mail app's messages."), RecoverHint.None),
-            ArtifactType.CallHistory => new CategorySupport(t, SupportLevel.Limited,
+            ArtifactType.CallLog => new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("WhatsApp and Viber calls from any backup; phone call history only from an ENCRYPTED backup."), RecoverHint.None),
-            ArtifactType.LocationData => new CategorySupport(t, SupportLevel.Limited,
+            ArtifactType.Location => new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("Where photos and videos were taken."), RecoverHint.None),
             _ => new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Read from the backup, including deleted database records it still holds."), RecoverHint.None)
         },
 
-        ImportedSourceKind.AndroidBackup => t is ArtifactType.Email or ArtifactType.LocationData
+        ImportedSourceKind.AndroidBackup => t is ArtifactType.Email or ArtifactType.Location
                                                 or ArtifactType.DeviceSystemInfo
             ? new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("Android backups do not hold this."), RecoverHint.None)
@@ -331,18 +331,18 @@ public static class CapabilityMatrix
 
         ImportedSourceKind.GoogleTakeout => t switch
         {
-            ArtifactType.TextMessage or ArtifactType.CallHistory => new CategorySupport(t, SupportLevel.Unavailable,
+            ArtifactType.Message or ArtifactType.CallLog => new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("Google Takeout does not export SMS or call history."), RecoverHint.None),
-            ArtifactType.ApplicationData or ArtifactType.DeviceSystemInfo or ArtifactType.ChatMessage =>
+            ArtifactType.ApplicationData or ArtifactType.DeviceSystemInfo or ArtifactType.MessengerChat =>
                 new CategorySupport(t, SupportLevel.Unavailable,
                     Loc.T("Not part of a Takeout export."), RecoverHint.None),
             _ => new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Read from the export, if it was selected when the export was made."), RecoverHint.None)
         },
 
-        ImportedSourceKind.FeaturePhoneBackup => t switch
+        ImportedSourceKind.LegacyPhoneBackup => t switch
         {
-            ArtifactType.Contact or ArtifactType.Calendar or ArtifactType.TextMessage =>
+            ArtifactType.Contact or ArtifactType.CalendarEvent or ArtifactType.Message =>
                 new CategorySupport(t, SupportLevel.Supported,
                     Loc.T("Read from the vCard / vMessage / vCalendar entries in the backup."), RecoverHint.None),
             _ when IsMedia(t) =>
@@ -352,16 +352,16 @@ public static class CapabilityMatrix
                 Loc.T("Feature-phone backups do not hold this."), RecoverHint.None)
         },
 
-        ImportedSourceKind.BlackBerry => IsMedia(t) || t is ArtifactType.LocationData or ArtifactType.DeviceSystemInfo
+        ImportedSourceKind.BlackBerryBackup => IsMedia(t) || t is ArtifactType.Location or ArtifactType.DeviceSystemInfo
             ? new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("BlackBerry Desktop backups hold databases, not files."), RecoverHint.None)
             : new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("Readable text of each record; fields are not fully decoded, so check results by hand."), RecoverHint.None),
 
         // A BlackBerry 10 backup (FR-328 - FR-330): its app archives and databases are read directly.
-        ImportedSourceKind.BlackBerry10 => t switch
+        ImportedSourceKind.BlackBerry10Backup => t switch
         {
-            ArtifactType.LocationData or ArtifactType.DeviceSystemInfo =>
+            ArtifactType.Location or ArtifactType.DeviceSystemInfo =>
                 new CategorySupport(t, SupportLevel.Unavailable,
                     Loc.T("Not read from a BlackBerry 10 backup."), RecoverHint.None),
             _ when IsMedia(t) =>
@@ -374,11 +374,11 @@ public static class CapabilityMatrix
 
         // A disk image (ADR-013): files with their names, folders and dates; app databases
         // only when the image holds an unencrypted Android file system.
-        ImportedSourceKind.AndroidDump => t switch
+        ImportedSourceKind.DiskImage => t switch
         {
             _ when IsMedia(t) => new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("FAT, exFAT or ext4 images (raw or E01): files with their original names, folders and dates, deleted ones included where the file system still records them; anything else is found by its content."), RecoverHint.None),
-            ArtifactType.LocationData or ArtifactType.DeviceSystemInfo => new CategorySupport(t, SupportLevel.Unavailable,
+            ArtifactType.Location or ArtifactType.DeviceSystemInfo => new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("Not read from disk images."), RecoverHint.None),
             _ =>
                 new CategorySupport(t, SupportLevel.Limited,
@@ -403,20 +403,20 @@ public static class CapabilityMatrix
                 Loc.T("Records as Cellebrite decoded them, including the ones it marked deleted; not re-checked against the phone's databases."), RecoverHint.None),
 
         // WhatsApp chats presented on their own (FR-355-FR-356), with the owner's key.
-        ImportedSourceKind.WhatsAppBackup => t is ArtifactType.ChatMessage or ArtifactType.CallHistory
+        ImportedSourceKind.WhatsAppBackup => t is ArtifactType.MessengerChat or ArtifactType.CallLog
             ? new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Read with the owner's key (entered in the scan options); messages found only in older backups are marked as probably deleted."), RecoverHint.None)
             : new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("A WhatsApp chat backup holds messages and calls only."), RecoverHint.None),
 
         // A folder of opened files (FR-358-FR-361).
-        _ => t is ArtifactType.ChatMessage or ArtifactType.CallHistory
+        _ => t is ArtifactType.MessengerChat or ArtifactType.CallLog
             ? new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("WhatsApp chats and calls from a copied WhatsApp folder's chat backups, with the owner's key."), RecoverHint.None)
             : IsMedia(t)
                 ? new CategorySupport(t, SupportLevel.Supported,
                     Loc.T("Every file in the folder."), RecoverHint.None)
-                : t is ArtifactType.Contact or ArtifactType.Calendar or ArtifactType.Email
+                : t is ArtifactType.Contact or ArtifactType.CalendarEvent or ArtifactType.Email
                     ? new CategorySupport(t, SupportLevel.Limited,
                         Loc.T("Exported files in the folder (.vcf, .ics, .eml), listed as files."), RecoverHint.None)
                     : new CategorySupport(t, SupportLevel.Unavailable,

@@ -158,12 +158,12 @@ public sealed class DeviceItem : ObservableObject
     /// </summary>
     public string AccessText => Model.AccessLevel switch
     {
-        AccessLevel.FileTransfer => IsImported
+        AccessLevel.MediaTransfer => IsImported
             ? Localization.Loc.Label("Read-only")
             : Localization.Loc.Label("File transfer only"),
         AccessLevel.Debug => Localization.Loc.Label("USB debugging allowed"),
         AccessLevel.Trusted => Localization.Loc.Label("Trusted — backup & media access"),
-        AccessLevel.RootShell => Localization.Loc.Label("Owner-rooted — full app data"),
+        AccessLevel.AdbRoot => Localization.Loc.Label("Owner-rooted — full app data"),
         AccessLevel.FileSystem => Localization.Loc.Label("Owner-jailbroken — full file system"),
         _ => Localization.Loc.Label("Identification only"),
     };

@@ -192,7 +192,7 @@ public sealed partial class DeviceStore : ObservableObject
     /// A row qualifies only if it is a ready Android phone with at least Standard access and is not
     /// an MTP row.
     /// </summary>
-    private static bool IsLive(DeviceItem d) => d != null && d.IsAndroid && d.IsReady && d.Model.AccessLevel >= AccessLevel.Standard && d.Model.MtpShellPath == null; // MTP rows come from WPD; nothing comes down their control line
+    private static bool IsLive(DeviceItem d) => d != null && d.IsAndroid && d.IsReady && d.Model.AccessLevel >= AccessLevel.Debug && d.Model.MtpShellPath == null; // MTP rows come from WPD; nothing comes down their control line
 
     /// <summary>
     /// Re-reads just this phone's live facts (battery, free space) and refreshes its row, so the

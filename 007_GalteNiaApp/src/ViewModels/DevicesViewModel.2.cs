@@ -323,7 +323,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     /// Windows backup image does.
     /// </summary>
     public bool CanBrowse => Selected is { } d
-        && (!d.IsImported || d.Model.ImportedKind == Core.Devices.ImportedSourceKind.WindowsBackupDump);
+        && (!d.IsImported || d.Model.ImportedKind == Core.Devices.ImportedSourceKind.DiskImage);
 
     [RelayCommand(CanExecute = nameof(CanBrowse))]
     private void BrowseStorage()

@@ -153,7 +153,7 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
         {
             new DiagnosticSection(Localization.Loc.F("{0} service mode", m.Vendor), new[]
             {
-                new DiagnosticItem(Localization.Loc.T("Mode"), m.Title, DiagnosticSeverity.Warn),
+                new DiagnosticItem(Localization.Loc.T("Mode"), m.Title, DiagnosticSeverity.Warning),
                 new DiagnosticItem(Localization.Loc.T("What it means"), m.WhatItMeans, DiagnosticSeverity.Info),
                 new DiagnosticItem(Localization.Loc.T("Readable here"), m.ReadableHere, DiagnosticSeverity.Info),
             }),

@@ -178,9 +178,9 @@ public sealed partial class ForensicsViewModel : ObservableObject
                 name: p.Name,
                 size: p.SizeText,
                 fileSystem: p.FileSystem ?? "—",
-                entropy: p.Encryption == EncryptionScheme.Muted ? "—" : p.ContentEntropy.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture),
+                entropy: p.Encryption == EncryptionScheme.NotApplicable ? "—" : p.ContentEntropy.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture),
                 encryption: p.EncryptionText,
-                dataVisible: p.StructureReadable ? Loc.T("Readable") : p.Encryption == EncryptionScheme.Muted ? "—" : Loc.T("Not readable"),
+                dataVisible: p.StructureReadable ? Loc.T("Readable") : p.Encryption == EncryptionScheme.NotApplicable ? "—" : Loc.T("Not readable"),
                 note: p.Note,
                 severity: SeverityOf(p.Encryption)));
 
@@ -195,10 +195,10 @@ public sealed partial class ForensicsViewModel : ObservableObject
 
         (VerdictTitle, VerdictSeverity) = r.Status switch
         {
-            DecryptStatus.VerifiedRecoverable => (Loc.T("Recoverable — userdata is readable in the clear"), InfoSeverity.Success),
-            DecryptStatus.KeyRequired => (Loc.T("Encrypted — contents need the original device"), InfoSeverity.Warning),
-            DecryptStatus.EncryptedProtected => (Loc.T("Encrypted — supply a decrypted image"), InfoSeverity.Warning),
-            DecryptStatus.NoUserdata => (Loc.T("No user-data partition found"), InfoSeverity.Info),
+            DecryptStatus.ReadableInPlace => (Loc.T("Recoverable — userdata is readable in the clear"), InfoSeverity.Success),
+            DecryptStatus.LockedByEncryption => (Loc.T("Encrypted — contents need the original device"), InfoSeverity.Warning),
+            DecryptStatus.EncryptedNeedsDecryptedImage => (Loc.T("Encrypted — supply a decrypted image"), InfoSeverity.Warning),
+            DecryptStatus.NoUserData => (Loc.T("No user-data partition found"), InfoSeverity.Info),
             _ => (Loc.T("Encryption state undetermined"), InfoSeverity.Info),
         };
         VerdictMessage = r.Verdict;
@@ -213,10 +213,10 @@ public sealed partial class ForensicsViewModel : ObservableObject
     /// </summary>
     private static string SeverityOf(EncryptionScheme s) => s switch
     {
-        EncryptionScheme.Encrypted or EncryptionScheme.Fde or EncryptionScheme.FbeAes or EncryptionScheme.FbeAdiantum
+        EncryptionScheme.Encrypted or EncryptionScheme.DmCrypt or EncryptionScheme.FileBasedEncryption
             => "Encrypted",
-        EncryptionScheme.Muted => "Muted",
-        EncryptionScheme.Plaintext => "Clear",
+        EncryptionScheme.NotApplicable => "Muted",
+        EncryptionScheme.Plain => "Clear",
         _ => "Unknown",
     };
 

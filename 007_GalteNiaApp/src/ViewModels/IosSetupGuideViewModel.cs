@@ -178,10 +178,10 @@ public sealed partial class IosSetupGuideViewModel : ObservableObject
 
         (IosReadyState state, string title, string message) = ready?.ConnectionState switch
         {
-            ConnectionState.Ready => (IosReadyState.Ready,
+            ConnectionState.Connected => (IosReadyState.Ready,
                 Loc.F("Ready: {0}", ready!.DisplayName),
                 Loc.F("{0} · This computer is trusted. You can start a scan now.", ready.OsText)),
-            ConnectionState.Trusted => (IosReadyState.WaitingForTrust,
+            ConnectionState.NeedsAuthorization => (IosReadyState.WaitingForTrust,
                 Loc.Label("Tap Trust on the device"),
                 Loc.T("Unlock the iPhone or iPad. When \"Trust This Computer?\" appears, tap Trust and enter the passcode. This updates by itself.")),
             not null => (IosReadyState.NotDetected, ready!.StatusText, ready.ConnectionText),

@@ -115,7 +115,7 @@ public sealed partial class LiveTreeViewModel : ObservableObject
         if (paths.Count == 0) return named;
         var first = platform switch
         {
-            MobilePlatform.MassStorage => Loc.Label("Memory card or USB drive"),
+            MobilePlatform.Storage => Loc.Label("Memory card or USB drive"),
             MobilePlatform.Ios or MobilePlatform.Camera => Loc.Label("Photos and videos"),
             MobilePlatform.Mtp => Loc.Label("Files"),
             _ => Loc.Label("Internal storage")
@@ -356,11 +356,11 @@ public sealed partial class LiveTreeViewModel : ObservableObject
         var total = files.Sum(f => Math.Max(0, f.SizeBytes));
         string Kind(FileSystemNode f) => FileTypes.Classify(f.Name) switch
         {
-            ArtifactType.Image => "Photos",
+            ArtifactType.Photo => "Photos",
             ArtifactType.Video => "Videos",
             ArtifactType.Audio => "Audio",
             ArtifactType.Document => "Documents",
-            ArtifactType.Executable or ArtifactType.PackageArchive => "Apps and archives",
+            ArtifactType.Archive => "Apps and archives",
             _ => "Other files"
         };
         OverviewTotal = Loc.F("{0} in {1:N0} files", BytesToTextConverter.Format(total), files.Count);

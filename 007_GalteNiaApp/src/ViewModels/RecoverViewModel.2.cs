@@ -224,7 +224,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 StateFilter.Reconstructed => ArtifactQuality.Reconstructed,
                 StateFilter.Partial       => ArtifactQuality.Partial,
                 StateFilter.Damaged       => ArtifactQuality.Damaged,
-                _                         => ArtifactQuality.Unknown,
+                _                         => ArtifactQuality.Unverified,
             };
             if (i.Quality != want) return false;
         }
@@ -385,7 +385,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     internal static string? AppKey(ArtifactItem item)
     {
         // AutoDetect entries never appear under Applications.
-        if (item.Model.Type == ArtifactType.AutoDetect) return null;
+        if (item.Model.Type == ArtifactType.Unknown) return null;
         var app = item.Model.SourceApp;
         // A file an app author produced carries no app: WhatsApp's media sits at
         // AppDomain-group.net.whatsapp.WhatsApp/Message/Media/... and did not

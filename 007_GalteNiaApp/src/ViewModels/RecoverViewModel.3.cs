@@ -52,20 +52,20 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     private void RecoverChatsWithKey()
     {
         if (_recoverDevice is null) return;
-        _state.StartGuidedScan(_recoverDevice, [ArtifactType.Chats], false, true);
+        _state.StartGuidedScan(_recoverDevice, [ArtifactType.MessengerChat], false, true);
     }
 
     /// <summary>Thumbnails only make sense for files, not for records.</summary>
     public bool CanThumbnails => !IsRecordCategory;
 
     /// <summary>The conversation layout is offered for message categories only.</summary>
-    public bool CanConversation => SelectedTab?.Type is ArtifactType.Messages or ArtifactType.Chats;
+    public bool CanConversation => SelectedTab?.Type is ArtifactType.Message or ArtifactType.MessengerChat;
 
     /// <summary>Whether a layout can show the given category.</summary>
     private static bool Allowed(ResultsLayout layout, ArtifactType? type) => layout switch
     {
-        ResultsLayout.Grid => type is not (ArtifactType.Messages or ArtifactType.Contacts or ArtifactType.CallLog or ArtifactType.Chats),
-        ResultsLayout.Conversation => type is ArtifactType.Messages or ArtifactType.Chats,
+        ResultsLayout.Grid => type is not (ArtifactType.Message or ArtifactType.Contact or ArtifactType.CallLog or ArtifactType.MessengerChat),
+        ResultsLayout.Conversation => type is ArtifactType.Message or ArtifactType.MessengerChat,
         _ => true,
     };
 

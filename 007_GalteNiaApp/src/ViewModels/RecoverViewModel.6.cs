@@ -74,7 +74,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 ReadableCopies.Add(new ReadableCopy(
                     Loc.Label("Conversations"),
                     Loc.F("{0:N0} chat pages", Directory.GetFiles(conversations, "*.html", SearchOption.AllDirectories).Length),
-                    ArtifactType.Chat, conversations));
+                    ArtifactType.MessengerChat, conversations));
             var xlsx = System.IO.Path.Combine(dest, "Records.xlsx");
             if (File.Exists(xlsx))
                 ReadableCopies.Add(new ReadableCopy(
@@ -82,7 +82,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                     ArtifactType.Photo, xlsx));
             foreach (var (name, kind) in new[] {
                          ("Call log", ArtifactType.CallLog), ("Contacts", ArtifactType.Contact),
-                         ("Messages", ArtifactType.Message), ("Chats", ArtifactType.Chat) })
+                         ("Messages", ArtifactType.Message), ("Chats", ArtifactType.MessengerChat) })
             {
                 var pdf = System.IO.Path.Combine(dest, name + ".pdf");
                 var html = System.IO.Path.Combine(dest, name + ".html");

@@ -124,7 +124,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // selected, the key falls back to (ArtifactType)(-1), the same key OnLayoutChanged writes
         // to.
         Layout = _layoutByCategory.TryGetValue(value?.Type ?? (ArtifactType)(-1), out var remembered) && Allowed(remembered, value?.Type)
-            ? remembered : value?.Type is ArtifactType.File or ArtifactType.Location ? ResultsLayout.Tiles : ResultsLayout.Thumbnails;
+            ? remembered : value?.Type is ArtifactType.Document or ArtifactType.Location ? ResultsLayout.Tiles : ResultsLayout.Thumbnails;
         // The flag must be cleared before returning, or every later user change of layout would go
         // unremembered.
         _restoringLayout = false;

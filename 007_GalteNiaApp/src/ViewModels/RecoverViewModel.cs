@@ -222,8 +222,8 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
 
     /// <summary>A database can be exported as a spreadsheet rather than copied — the label says so.</summary>
     public bool IsRecordCategory =>
-        SelectedTab?.Type is ArtifactType.Database or ArtifactType.SqliteDatabase
-            or ArtifactType.ConversationRecords or ArtifactType.IosBackup;
+        SelectedTab?.Type is ArtifactType.ApplicationData
+            or ArtifactType.MessengerChat;
 
     /// <summary>
     /// Has a private setter and raises no change notification of its own. SelectedSummary reads it

@@ -237,7 +237,7 @@ public sealed partial class ScanViewModel : ObservableObject
     public event EventHandler? BackupPasswordCleared;
 
     public bool ShowWhatsAppKey => Device is { IsApple: false } d
-        && d.Model.ImportedKind is null or ImportedSourceKind.AndroidBackup or ImportedSourceKind.AndroidFolder;
+        && d.Model.ImportedKind is null or ImportedSourceKind.AndroidBackup or ImportedSourceKind.Folder;
 
     [RelayCommand]
     private void BrowseWhatsAppKey()
@@ -664,21 +664,20 @@ public sealed partial class ScanViewModel : ObservableObject
     /// </summary>
     private static string Describe(ArtifactType type) => type switch
     {
-        ArtifactType.Image => Loc.Label("Camera, screenshots"),
+        ArtifactType.Photo => Loc.Label("Camera, screenshots"),
         ArtifactType.Video => Loc.Label("Camera, downloads"),
         ArtifactType.Audio => Loc.Label("Voice notes, recordings"),
         ArtifactType.Document => Loc.Label("PDF, Office files"),
-        ArtifactType.AppData => Loc.Label("WhatsApp, Telegram"),
-        ArtifactType.Sms => Loc.Label("SMS, MMS"),
+        ArtifactType.ApplicationData => Loc.Label("WhatsApp, Telegram"),
+        ArtifactType.Message => Loc.Label("SMS, MMS"),
         ArtifactType.Contact => Loc.Label("Numbers, e-mails"),
         ArtifactType.CallLog => Loc.Label("Call history"),
-        ArtifactType.Browser => Loc.Label("History and bookmarks"),
-        ArtifactType.Calendar => Loc.Label("Notes, calendar, browser"),
+        ArtifactType.Url => Loc.Label("History and bookmarks"),
+        ArtifactType.CalendarEvent => Loc.Label("Notes, calendar, browser"),
         ArtifactType.Note => Loc.Label("Notes and memos"),
-        ArtifactType.MailData => Loc.Label("Events and tasks"),
-        ArtifactType.MailFile => Loc.Label("Mail files and exported mailboxes"),
+        ArtifactType.Email => Loc.Label("Mail files and exported mailboxes"),
         ArtifactType.Location => Loc.Label("Photo locations and location history"),
-        ArtifactType.DeviceProperty => Loc.Label("Device info, SIM, Wi-Fi, accounts, apps, usage, logs"),
+        ArtifactType.DeviceSystemInfo => Loc.Label("Device info, SIM, Wi-Fi, accounts, apps, usage, logs"),
         _ => "",
     };
 
@@ -920,7 +919,7 @@ public sealed partial class ScanViewModel : ObservableObject
         }
         // Once the operator has accepted photos and videos only for this device, a scan still
         // limited to those two starts without asking again.
-        if (Categories.Where(c => c.IsSelected).All(c => c.Type is ArtifactType.Image or ArtifactType.Video)
+        if (Categories.Where(c => c.IsSelected).All(c => c.Type is ArtifactType.Photo or ArtifactType.Video)
             && _mtpMediaConfirmedFor == Device!.DeviceId)
         {
             return true;
@@ -936,7 +935,7 @@ public sealed partial class ScanViewModel : ObservableObject
         }
         foreach (var c in Categories)
         {
-            c.IsSelected = c.Type is ArtifactType.Image or ArtifactType.Video;
+            c.IsSelected = c.Type is ArtifactType.Photo or ArtifactType.Video;
         }
         _mtpMediaConfirmedFor = Device!.DeviceId;
         return true;

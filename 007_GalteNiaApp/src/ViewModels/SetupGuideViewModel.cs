@@ -451,8 +451,8 @@ public sealed partial class SetupGuideViewModel : ObservableObject
         {
             null => adbTarget?.ConnectionState switch
             {
-                ConnectionState.Unauthorized => ReadyState.WaitingForAllow,
-                ConnectionState.Ready => ReadyState.Ready,
+                ConnectionState.NeedsAuthorization => ReadyState.WaitingForAllow,
+                ConnectionState.Connected => ReadyState.Ready,
                 not null => ReadyState.Offline,
                 null => mtpOnly is not null ? ReadyState.FileTransferOnly : ReadyState.NotDetected,
             },

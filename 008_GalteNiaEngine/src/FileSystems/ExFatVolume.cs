@@ -214,10 +214,10 @@ internal sealed class ExFatVolume
         // A negative size or one needing more clusters than the volume holds cannot be real; only
         // a deleted entry is marked as unreadable for it.
         if (set.Size < 0 || want > _clusterCount)
-            return (null, deleted ? VolumeFileState.UnreadableMetadata : VolumeFileState.Intact);
+            return (null, deleted ? VolumeFileState.OnlyNameLeft : VolumeFileState.Intact);
         // A contiguous file must fit inside the volume from its first cluster to its last.
         if (!InRange(set.FirstCluster) || (!InRange((uint)Math.Min(set.FirstCluster + want - 1, uint.MaxValue)) && set.NoFatChain))
-            return (null, VolumeFileState.UnreadableMetadata);
+            return (null, VolumeFileState.OnlyNameLeft);
         if (!deleted)
             return (set.NoFatChain ? Run(set.FirstCluster, want) : Chain(set.FirstCluster, want), VolumeFileState.Intact);
         // A contiguous file with no FAT chain is recorded only in the bitmap; without the FAT to
@@ -226,7 +226,7 @@ internal sealed class ExFatVolume
         var contiguous = set.NoFatChain ? Run(set.FirstCluster, want) : Chain(set.FirstCluster, want);
         // For a deleted file, clusters the bitmap still marks free are taken as unreused.
         if (contiguous != null && contiguous.All(c => !Allocated(c)))
-            return (contiguous, VolumeFileState.FatFreelistMismatch);
+            return (contiguous, VolumeFileState.Recoverable);
         // When the FAT chain is broken or reused, consecutive clusters from the first one are
         // tried instead, accepted only if all are free.
         var heuristic = Run(set.FirstCluster, want);
@@ -244,7 +244,7 @@ internal sealed class ExFatVolume
         List<ByteRange> extents = clusters == null ? [] : ImageIo.Extents(clusters.Where(InRange), ClusterOffset, _clusterSize, set.Size);
         if (state == VolumeFileState.Overwritten)
             note = $"{clusters.Count(c => !InRange(c) || Allocated(c)):N0} of its {clusters.Count:N0} cluster(s) now belong to another file";
-        else if (state == VolumeFileState.UnreadableMetadata)
+        else if (state == VolumeFileState.OnlyNameLeft)
             note = "the entry no longer says where its content was";
         else if (state == VolumeFileState.ClusterRelationshipInvalid)
             note = "its cluster chain was gone; read as consecutive clusters from its first one";

@@ -759,7 +759,7 @@ internal sealed partial class Ext4Volume
             var ranges = InlineRanges(i, out var incomplete);
             // A live inline file is content whatever its size; a note is added only when part of
             // the inline data could not be found.
-            if (!deleted) return (ranges, VolumeFileState.Content, incomplete is null ? null : "its content is stored inside its file record, but " + incomplete);
+            if (!deleted) return (ranges, VolumeFileState.Intact, incomplete is null ? null : "its content is stored inside its file record, but " + incomplete);
             return i.Size == 0
                 ? ([], VolumeFileState.Overwritten, "its size was cleared when it was deleted")
                 : (ranges, VolumeFileState.Recoverable, "its content is still stored inside its (deleted) file record" + (incomplete is null ? "" : "; " + incomplete));
@@ -777,7 +777,7 @@ internal sealed partial class Ext4Volume
         if (reserved > 0)
             notes.Add($"{reserved:N0} byte(s) are reserved but not written yet (they read as zeros) and are not in the listed content");
         var note = notes.Count == 0 ? null : string.Join("; ", notes);
-        if (!deleted) return (ranges, VolumeFileState.Content, note);
+        if (!deleted) return (ranges, VolumeFileState.Intact, note);
 
         // A block that is in use again holds another file's data now; reserved (never written) ones are not counted.
         var written = map.Runs.Where(r => !r.Unwritten).Sum(r => r.Count) + map.MetaBlocks.Count;
@@ -790,7 +790,7 @@ internal sealed partial class Ext4Volume
         // given, with the overwritten blocks counted in the note.
         var gone = map.Runs.Where(r => !r.Unwritten).Sum(r => CountInUse(r.Physical, r.Count)) + map.MetaBlocks.Count(BlockInUse);
         return gone > 0
-            ? (ranges, VolumeFileState.Partial, $"{gone:N0} of its {written:N0} block(s) now belong to another file")
+            ? (ranges, VolumeFileState.Overwritten, $"{gone:N0} of its {written:N0} block(s) now belong to another file")
             : (ranges, VolumeFileState.Recoverable, "its block list was kept and every block is still free" + (note is null ? "" : "; " + note));
     }
 

@@ -818,7 +818,7 @@ internal sealed class F2fsVolume
         // overwritten once one block is claimed by a live file.
         if (shared)
         {
-            return (ranges, VolumeFileState.OverwrittenInPlace,
+            return (ranges, VolumeFileState.Overwritten,
                 ranges.Count == 0
                     ? "every data block it used now belongs to another file, so its content is gone"
                     : "some of its data blocks now belong to another file, so that part of the content is gone; the rest is offered"

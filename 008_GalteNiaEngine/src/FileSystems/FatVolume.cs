@@ -237,7 +237,7 @@ internal sealed class FatVolume
             if (e.FirstCluster < 2 || e.FirstCluster + fileClusters - 1 > _maxCluster)
             {
                 // A deleted entry's cluster fields may hold junk that points outside the volume.
-                state = VolumeFileState.Vanished;
+                state = VolumeFileState.OnlyNameLeft;
                 extents = new List<ByteRange>();
                 note = Join(note, "the entry no longer says where its content was");
             }
@@ -249,7 +249,7 @@ internal sealed class FatVolume
                 // Any cluster in that run that is no longer free may hold another file's data.
                 int reused = clusters.Count(c => !IsFree(c));
                 extents = ImageIo.Extents(clusters, ClusterOffset, _clusterSize, e.Size);
-                state = reused == 0 ? VolumeFileState.Intact : VolumeFileState.Partial;
+                state = reused == 0 ? VolumeFileState.ClusterRelationshipInvalid : VolumeFileState.Overwritten;
                 if (reused > 0) note = Join(note, $"{reused:N0} of its {fileClusters:N0} cluster(s) now belong to another file");
             }
         }
@@ -257,7 +257,7 @@ internal sealed class FatVolume
         {
             var chain = Chain(e.FirstCluster, out bool chainBroken);
             extents = ImageIo.Extents(chain, ClusterOffset, _clusterSize, e.Size);
-            state = VolumeFileState.Live;
+            state = VolumeFileState.Intact;
             long covered = extents.Sum(x => x.Length);
             // A chain that ends early leaves part of the file unread.
             if (covered < e.Size || (chainBroken && e.FirstCluster >= 2 && chain.Count * _clusterSize < e.Size))

@@ -79,7 +79,7 @@ public sealed class AndroidEncryptionAnalyzer : IEncryptionAnalyzer
                     // The first vbmeta partition decides: "AVB0" magic means AVB metadata is present.
                     if (name.StartsWith("vbmeta", StringComparison.OrdinalIgnoreCase) && verifiedBoot == VerifiedBootState.Unknown)
                         verifiedBoot = ImageIo.Read(image, offset, 4).AsSpan().SequenceEqual("AVB0"u8)
-                            ? VerifiedBootState.Present : VerifiedBootState.Unrecognized;
+                            ? VerifiedBootState.Present : VerifiedBootState.Unknown;
                     // seccfg is MediaTek's security-configuration partition; its header
                     // fields are reported as raw observations.
                     if (name.Equals("seccfg", StringComparison.OrdinalIgnoreCase))
@@ -205,7 +205,7 @@ public sealed class AndroidEncryptionAnalyzer : IEncryptionAnalyzer
                 note = "No readable file system and the whole partition is ciphertext — metadata encryption (dm-default-key) or FDE.";
             }
             else
-                scheme = EncryptionScheme.Ciphertext;
+                scheme = EncryptionScheme.Encrypted;
         }
         else
             scheme = Firmware.Contains(name) ? EncryptionScheme.NotApplicable : EncryptionScheme.Unknown;
@@ -252,7 +252,7 @@ public sealed class AndroidEncryptionAnalyzer : IEncryptionAnalyzer
             case EncryptionScheme.Plain when data.FileSystem is not null:
                 // Readable content is the one case the recovery engine can act on
                 // offline: hand the caller the evidence formats that route here.
-                return (DecryptStatus.AlreadyDecrypted,
+                return (DecryptStatus.ReadableInPlace,
                     $"userdata is a readable, in-the-clear {data.FileSystem} file system. Open it in Devices › Open Forensic Image to browse, extract and carve its contents." + keyNote,
                     new[] { "Devices › Open Forensic Image → scan and recover this image directly." });
             case EncryptionScheme.FileBasedEncryption:
@@ -262,13 +262,13 @@ public sealed class AndroidEncryptionAnalyzer : IEncryptionAnalyzer
                     $"userdata is a {data.FileSystem} file system whose structure is readable, but its file contents and names are File-Based-Encryption (FBE) ciphertext (the ext4 'encrypt' feature is set and the data area is full-entropy). GalteNia cannot recover the contents from this image offline." + keyNote,
                     supported);
             case EncryptionScheme.DmCrypt:
-            case EncryptionScheme.Ciphertext:
-            case EncryptionScheme.FirmwareKeyed:
+            case EncryptionScheme.Encrypted:
+            case EncryptionScheme.MetadataEncryption:
                 return (DecryptStatus.LockedByEncryption,
                     "userdata has no readable file system — the whole partition is ciphertext (metadata/full-disk encryption). GalteNia cannot recover its contents from this image offline." + keyNote,
                     supported);
             default:
-                return (DecryptStatus.Undetermined,
+                return (DecryptStatus.Unknown,
                     "The state of the userdata partition could not be determined from this image." + keyNote,
                     supported);
         }

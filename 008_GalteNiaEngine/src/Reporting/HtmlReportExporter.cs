@@ -141,7 +141,7 @@ public sealed class HtmlReportExporter : IReportExporter
             int hashed = artifacts.Count(a => !string.IsNullOrEmpty(a.Sha256));
             // Any Damaged or IncompleteCopy item turns the verdict to PARTIAL. Unverified items do
             // not.
-            int damaged = artifacts.Count(a => a.Quality() is ArtifactQuality.Damaged or ArtifactQuality.IncompleteCopy);
+            int damaged = artifacts.Count(a => a.Quality() is ArtifactQuality.Damaged or ArtifactQuality.Partial);
             // Only items that were written out count toward the size, and a negative size counts
             // as zero. FormatBytes shows one decimal from a megabyte up and none below it: 1,536
             // bytes shows as 2 KB, and 1,572,864 as 1.5 MB.
@@ -247,9 +247,9 @@ public sealed class HtmlReportExporter : IReportExporter
                 int gDel = group.Count(a => a.WasDeleted);
                 // The Verified column counts Full-quality items in the category, not
                 // result.VerifiedCount.
-                int gFull = group.Count(a => a.Quality() == ArtifactQuality.Full);
+                int gFull = group.Count(a => a.Quality() == ArtifactQuality.Verified);
                 // One damaged or incomplete item marks its whole category PARTIAL.
-                bool gPartial = group.Any(a => a.Quality() is ArtifactQuality.Damaged or ArtifactQuality.IncompleteCopy);
+                bool gPartial = group.Any(a => a.Quality() is ArtifactQuality.Damaged or ArtifactQuality.Partial);
                 sb.Append($"<tr><td><b>{Enc(ResultCategories.Name(group.Key))}</b></td><td class=\"n\">{gn:N0}</td><td class=\"n\">{gDel:N0}</td><td class=\"n\">{gFull:N0}</td>")
                   .Append($"<td>{Pill(gPartial ? "PARTIAL" : "RECOVERED", gPartial ? "warn" : "ok")}</td></tr>");
             }
@@ -340,7 +340,7 @@ public sealed class HtmlReportExporter : IReportExporter
                       .Append($"<td><b>{Enc(a.Title)}</b>{(a.WasDeleted ? " <span class=\"del\">Deleted</span>" : "")}{(a.OriginalPath is { Length: > 0 } path ? $"<div class=\"path\">{Enc(path)}</div>" : "")}</td>")
                       .Append($"<td>{Enc(Words(a.Source.ToString()))}</td>")
                       .Append($"<td class=\"n\">{Enc(a.SizeBytes > 0 ? FormatBytes(a.SizeBytes) : "—")}</td>")
-                      .Append($"<td>{Pill(quality.Label().ToUpperInvariant(), quality is ArtifactQuality.Full or ArtifactQuality.Unverified ? "ok" : "warn")}</td>")
+                      .Append($"<td>{Pill(quality.Label().ToUpperInvariant(), quality is ArtifactQuality.Verified or ArtifactQuality.Unverified ? "ok" : "warn")}</td>")
                       .Append($"<td class=\"mono\">{Enc(a.Sha256 is { Length: >= 16 } h ? h[..16].ToLowerInvariant() + "…" : "—")}</td>")
                       .Append("</tr>");
                 }

@@ -15,7 +15,7 @@ internal static class ReadableExports
         if(events.Count>0) await File.WriteAllTextAsync(Path.Combine(outputDirectory,"Calendar.ics"),ICalendar(events),Utf8,ct).ConfigureAwait(false);
         // Grouping goes by ResultCategories.Of, not Type, so every artifact it classes as a
         // message or call is included.
-        var messages=rows.Where(r=>ResultCategories.Of(r.Item1) is ArtifactType.Message or ArtifactType.Call).ToList();
+        var messages=rows.Where(r=>ResultCategories.Of(r.Item1) is ArtifactType.Message or ArtifactType.CallLog).ToList();
         if(messages.Count==0) return;
         // Names in use are kept per run only, so files from an earlier run in the same folder are
         // overwritten, not renamed.

@@ -156,7 +156,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
         {
             ct.ThrowIfCancellationRequested();
             var baseOff = (pageNo - 1) * pageSize;
-            foreach (var rec in CarvePage(db, pages, main, baseOff, pageNo == 1, RecoveryMethod.SqliteCarve,
+            foreach (var rec in CarvePage(db, pages, main, baseOff, pageNo == 1, RecoveryMethod.SqliteUnallocatedCarve,
                          MainDbConfidence, MainDbReason))
             {
                 // HashSet.Add returns false for a key already reported by any earlier page or
