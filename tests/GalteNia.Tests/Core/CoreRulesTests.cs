@@ -48,13 +48,13 @@ public class CoreRulesTests
         Assert.False(picked.Wants(ArtifactType.Email));     // the rest of Application Data
         Assert.False(picked.Wants(ArtifactType.Contact));
 
-        var chats = Request(ScanMode.Quick, ArtifactType.Chat);
+        var chats = Request(ScanMode.Quick, ArtifactType.MessengerChat);
         Assert.True(chats.Accepts(new RecoveredArtifact { Title = "m", Type = ArtifactType.Message, SourceApp = "com.whatsapp" }));
         Assert.False(chats.Accepts(new RecoveredArtifact { Title = "m", Type = ArtifactType.Message, SourceApp = "com.android.mms" }));
 
-        var raw = Request(ScanMode.Exhaustive);
+        var raw = Request(ScanMode.Raw);
         Assert.True(raw.Wants(ArtifactType.Video));
         Assert.False(raw.Wants(ArtifactType.Message));
-        Assert.Equal(ArtifactType.AppData, ResultCategories.Of(ArtifactType.SystemRecord));
+        Assert.Equal(ArtifactType.ApplicationData, ResultCategories.Of(ArtifactType.DeviceSystemInfo));
     }
 }
