@@ -45,7 +45,7 @@ public sealed class DeviceSessionFactory : IDeviceSessionFactory
         // Only entries without an MTP path get here; the choice rests on the platform alone.
         return device.Platform switch
         {
-            MobilePlatform.Android or MobilePlatform.BlackBerry => Result.Ok<IDeviceSession>(new AndroidDeviceSession(device, _adb, _runner, _tools.AdbPath ?? "adb")),
+            MobilePlatform.Android or MobilePlatform.BlackBerry10 => Result.Ok<IDeviceSession>(new AndroidDeviceSession(device, _adb, _runner, _tools.AdbPath ?? "adb")),
             MobilePlatform.Ios => Result.Ok<IDeviceSession>(new IosDeviceSession(device, _ios)),
             _ => Result.Fail<IDeviceSession>("Recovery is wired for Android and Apple handsets: " +
                                              device.Platform + " is not supported in this build.")
