@@ -146,7 +146,7 @@ public sealed class RecoveryEngine : IRecoveryEngine
 
         // An extractor runs only if it produces at least one requested type and accepts this
         // context. Order follows the injected sequence.
-        var extractors = _extractors.Where(e => request.RequestedTypes.Any(e.Produces.Contains))
+        var extractors = _extractors.Where(e => e.Produces.Any(request.Wants))
             .Where(e => e.CanHandle(context)).ToList();
         var countsByType = new Dictionary<ArtifactType, int>();
         // Seed with what the restored scan already recovered, so a resumed scan's counts

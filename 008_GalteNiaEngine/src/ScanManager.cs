@@ -1,4 +1,5 @@
 using GalteNia.Core;
+using GalteNia.Core.Common;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
 using Microsoft.Extensions.Logging;

@@ -66,6 +66,8 @@ public sealed class DeviceScanState
     /// <summary>0..1 progress within this device.</summary>
     public double Fraction { get; set; }
     public int ArtifactsFound { get; set; }
+    /// <summary>Artifacts found so far by type, as the engine last reported them.</summary>
+    public IReadOnlyDictionary<ArtifactType, int>? CountsByType { get; set; }
     public bool IsComplete { get; set; }
     public bool Failed { get; set; }
     public string? Error { get; set; }

@@ -34,6 +34,12 @@ public sealed class RecoveryResult
 
     public System.Collections.Generic.List<string> Warnings { get; } = new System.Collections.Generic.List<string>();
 
+    /// <summary>What is known of the device, as label and value, in the order the report lists them.</summary>
+    public System.Collections.Generic.List<(string Label, string Value)> DeviceFacts { get; } = new System.Collections.Generic.List<(string Label, string Value)>();
+
+    /// <summary>Whether records were read on the phone by the companion agent.</summary>
+    public bool AgentCollected { get; set; }
+
     public System.TimeSpan Duration
     {
         get

@@ -105,7 +105,7 @@ public sealed class AndroidAbParser : IBackupParser
     // decrypt setup) per file.
     public async Task<IReadOnlyList<Core.Common.Result>> ExtractManyAsync(
         string backupPath,
-        IReadOnlyList<(BackupEntry entry, string localPath)> items,
+        IReadOnlyList<(BackupEntry Entry, string LocalPath)> items,
         string? password = null,
         CancellationToken ct = default)
     {
@@ -119,9 +119,9 @@ public sealed class AndroidAbParser : IBackupParser
         {
             // Keyed on LogicalPath, which for this parser equals the tar name that EnumerateAsync
             // stored.
-            if (!wanted.TryGetValue(items[i].entry.LogicalPath, out var slots))
+            if (!wanted.TryGetValue(items[i].Entry.LogicalPath, out var slots))
             {
-                wanted[items[i].entry.LogicalPath] = slots = new List<int>();
+                wanted[items[i].Entry.LogicalPath] = slots = new List<int>();
             }
 
             slots.Add(i);
@@ -154,7 +154,7 @@ public sealed class AndroidAbParser : IBackupParser
                 remaining--;
                 // The first destination receives the streamed bytes; the others are file copies of
                 // it, since the tar stream cannot be rewound.
-                var first = items[indices[0]].localPath;
+                var first = items[indices[0]].LocalPath;
                 try
                 {
                     // The null-forgiving operator assumes localPath has a directory part; a bare
@@ -167,8 +167,8 @@ public sealed class AndroidAbParser : IBackupParser
 
                     foreach (var i in indices.Skip(1))
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(items[i].localPath)!);
-                        File.Copy(first, items[i].localPath, overwrite: true);
+                        Directory.CreateDirectory(Path.GetDirectoryName(items[i].LocalPath)!);
+                        File.Copy(first, items[i].LocalPath, overwrite: true);
                     }
 
                     foreach (var i in indices)
@@ -197,7 +197,7 @@ public sealed class AndroidAbParser : IBackupParser
 
         for (var i = 0; i < results.Length; i++)
         {
-            results[i] ??= Core.Common.Result.Fail("entry not found in backup: " + items[i].entry.LogicalPath);
+            results[i] ??= Core.Common.Result.Fail("entry not found in backup: " + items[i].Entry.LogicalPath);
         }
 
         return results.Select(r => r!.Value).ToList();

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using GalteNia.Core.Common;
+using GalteNia.Engine.Images;
 
 namespace GalteNia.Engine.Dumps;
 
@@ -15,7 +16,7 @@ public sealed record DumpFile(string Path, long SizeBytes, DateTimeOffset? Modif
 /// numbered set of TAR parts. Each presents the same operations, so a consumer decodes a dump
 /// without ever knowing how it is wrapped.
 /// </summary>
-public abstract class DumpContainer : IDisposable
+public abstract partial class DumpContainer : IDisposable
 {
     public required string SourcePath { get; init; }
 
@@ -188,7 +189,7 @@ internal sealed class FolderContainer : DumpContainer
         var full = Path.GetFullPath(Path.Combine(SourcePath, key));
         // Requiring the resolved path to start with the root plus a separator keeps keys such as
         // "..\x" from reaching outside the dump folder.
-        var root = Path.GetFullPath(SourcePath).TrimEnd('\\') + '\\';
+        var root = Path.GetFullPath(SourcePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && File.Exists(full)
             ? new DumpFile(key, size, null, key)
             : null;
@@ -259,7 +260,7 @@ internal sealed class TarContainer : DumpContainer
 
     public override IEnumerable<DumpFile> List(CancellationToken ct)
     {
-        using var stream = ConcatStream.Open(_parts);
+        using var stream = new SplitRawStream(_parts);
         foreach (var header in TarHeaders.Read(stream, ct))
         {
             if (header.IsFile)
@@ -312,7 +313,7 @@ internal sealed class TarContainer : DumpContainer
         var size = long.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
         // Each open builds its own stream over all the parts, so several files can be open at the
         // same time.
-        var stream = ConcatStream.Open(_parts);
+        var stream = new SplitRawStream(_parts);
         // A part that shrank or vanished after listing would make the range run past the end, so
         // it fails here rather than part-way through the copy.
         if (offset + size > stream.Length)

@@ -756,13 +756,13 @@ internal sealed partial class Ext4Volume
     {
         if ((i.Flags & FlagInlineData) != 0)
         {
-            var ranges = InlineRanges(i, out var incomplete);
+            var inline = InlineRanges(i, out var incomplete);
             // A live inline file is content whatever its size; a note is added only when part of
             // the inline data could not be found.
-            if (!deleted) return (ranges, VolumeFileState.Content, incomplete is null ? null : "its content is stored inside its file record, but " + incomplete);
+            if (!deleted) return (inline, VolumeFileState.Content, incomplete is null ? null : "its content is stored inside its file record, but " + incomplete);
             return i.Size == 0
                 ? ([], VolumeFileState.Overwritten, "its size was cleared when it was deleted")
-                : (ranges, VolumeFileState.Recoverable, "its content is still stored inside its (deleted) file record" + (incomplete is null ? "" : "; " + incomplete));
+                : (inline, VolumeFileState.Recoverable, "its content is still stored inside its (deleted) file record" + (incomplete is null ? "" : "; " + incomplete));
         }
         // A deleted file with size 0 has no usable layout, since Layout would give no ranges.
         if (deleted && i.Size == 0)

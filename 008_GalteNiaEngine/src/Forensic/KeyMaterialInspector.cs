@@ -50,9 +50,9 @@ public static class KeyMaterialInspector
                     // Each property becomes an entry even if its key is empty, so the class name
                     // still appears in the record.
                     entries.Add(new KeyMaterialEntry(
-                        Field: "FBE/metadata class key (crypto_engine)",
-                        Name: property.Name,
-                        SizeBytes: hex.Length / 2,
+                        Kind: "FBE/metadata class key (crypto_engine)",
+                        Id: property.Name,
+                        LengthBytes: hex.Length / 2,
                         Fingerprint: Fingerprint(hex),
                         Note: "Extracted, TEE/hardware-bound key material. Catalogued only; GalteNia does not apply it."));
                 }

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Common;
 using GalteNia.Core.Recovery;
-using GalteNia.Core.Texts;
 
 namespace GalteNia.Engine.Reporting;
 

@@ -310,7 +310,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
             // is enough.
             if (c.PayloadLength <= db.MaxLocal)
             {
-                if (SqliteRecordDecoder.TryDecode(searchSpan, c.RecordStart, out var rec, absentAsNull: true)
+                if (SqliteRecordDecoder.TryDecode(searchSpan, c.RecordStart, out var rec, strict: true)
                     && rec.ColumnCount >= 1 && rec.Values.Any(v => v is not null))
                 {
                     hit = new CarvedSqliteRecord
@@ -414,7 +414,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
         {
             // Offsets inside a live cell are skipped, so a live row is never reported as carved.
             if (InAnyRange(bounds, off)) continue;
-            if (SqliteRecordDecoder.TryDecode(page, off, out var rec, absentAsNull: true))
+            if (SqliteRecordDecoder.TryDecode(page, off, out var rec, strict: true))
             {
                 // A carve must be a real row, not a decoder artifact: real rows have ≥2 columns
                 // and meaningful content.
@@ -493,7 +493,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
         page.Slice(off, local).CopyTo(payload);
         var chain = ReadOverflowChain(db, pages, next, payload, local);
         if (chain.Ok && SqliteRecordDecoder.TryDecode(payload, 0, out var full,
-                absentAsNull: true, MaxReassembledBytes) && full.ColumnCount >= 2 && LooksMeaningful(full))
+                strict: true, MaxReassembledBytes) && full.ColumnCount >= 2 && LooksMeaningful(full))
         {
             // Verified: the chain and the decoded record agree with the declared size.
             hit = new CarvedSqliteRecord
