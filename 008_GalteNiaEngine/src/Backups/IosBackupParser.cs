@@ -56,7 +56,7 @@ public sealed class IosBackupParser : IBackupParser
 
             var db = Path.Combine(backupPath, "Manifest.db");
             if (!File.Exists(db))
-                return Result.Ok(Mbdb(await File.ReadAllBytesAsync(Path.Combine(backupPath, "Manifest.mbdb"), ct).ConfigureAwait(false),
+                return Result.Ok<IReadOnlyList<BackupEntry>>(Mbdb(await File.ReadAllBytesAsync(Path.Combine(backupPath, "Manifest.mbdb"), ct).ConfigureAwait(false),
                     encrypted, classKeys, ct));
 
             // From iOS 10.2 Manifest.db is itself encrypted under ManifestKey.
@@ -69,7 +69,7 @@ public sealed class IosBackupParser : IBackupParser
                 await DecryptAsync(db, decryptedDb, key, 0, ct).ConfigureAwait(false);
                 db = decryptedDb;
             }
-            return Result.Ok(await ManifestDbAsync(db, encrypted, classKeys, ct).ConfigureAwait(false));
+            return Result.Ok<IReadOnlyList<BackupEntry>>(await ManifestDbAsync(db, encrypted, classKeys, ct).ConfigureAwait(false));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
