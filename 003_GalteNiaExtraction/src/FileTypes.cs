@@ -15,13 +15,13 @@ public static class FileTypes
         (ArtifactType.Audio, [".mp3", ".aac", ".m4a", ".ogg", ".opus", ".wav", ".amr", ".flac", ".3ga", ".caf"]),
         (ArtifactType.Document, [".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".rtf", ".odt", ".ods", ".odp", ".csv", ".pages", ".numbers", ".key", ".epub"]),
         (ArtifactType.Archive, [".apk", ".apks", ".xapk", ".zip", ".rar", ".7z", ".tar", ".gz"]),
-        (ArtifactType.AppData, [".db", ".sqlite", ".sqlitedb", ".sqlite3"]));
+        (ArtifactType.ApplicationData, [".db", ".sqlite", ".sqlitedb", ".sqlite3"]));
 
     /// <summary>Extensions that say nothing of the content (and no extension at all): these are sniffed.</summary>
     public static IReadOnlyCollection<string> OpaqueExtensions { get; } = [".bin", ".tmp", ".dat", ".cache", ".0", ".1", ".exo", ".enc"];
 
     public static ArtifactType Classify(string name) =>
-        ByExtension.GetValueOrDefault(Path.GetExtension(name).ToLowerInvariant(), ArtifactType.Other);
+        ByExtension.GetValueOrDefault(Path.GetExtension(name).ToLowerInvariant(), ArtifactType.UnknownBinary);
 
     /// <summary>A listed file: the type its content showed wins over the type its name gives.</summary>
     public static ArtifactType Classify(FileSystemNode file) =>

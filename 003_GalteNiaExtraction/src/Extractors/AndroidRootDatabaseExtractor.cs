@@ -17,7 +17,7 @@ public sealed class AndroidRootDatabaseExtractor(ISqliteRecovery sqlite) : IArti
     public string Name => "Android rooted app-database recovery";
 
     public IReadOnlyCollection<ArtifactType> Produces { get; } =
-        AppDataCatalog.Stores.Select(s => s.PrimaryType).Append(ArtifactType.AppData).Distinct().ToArray();
+        AppDataCatalog.Stores.Select(s => s.PrimaryType).Append(ArtifactType.ApplicationData).Distinct().ToArray();
 
     public bool CanHandle(ExtractionContext ctx) =>
         ctx.Session.Device.Platform == MobilePlatform.Android
@@ -54,7 +54,7 @@ public sealed class AndroidRootDatabaseExtractor(ISqliteRecovery sqlite) : IArti
             {
                 yield return new RecoveredArtifact
                 {
-                    Type = ArtifactType.AppData,
+                    Type = ArtifactType.ApplicationData,
                     Source = ArtifactSource.LiveFilesystem,
                     Method = RecoveryMethod.DirectCopy,
                     Title = $"{store.AppName} database",
@@ -82,8 +82,8 @@ public sealed class AndroidRootDatabaseExtractor(ISqliteRecovery sqlite) : IArti
                     yield return new RecoveredArtifact
                     {
                         Type = store.PrimaryType,
-                        Source = ArtifactSource.SqliteLiveRow,
-                        Method = RecoveryMethod.SqliteActiveQuery,
+                        Source = ArtifactSource.AppDatabase,
+                        Method = RecoveryMethod.RelationalParse,
                         Title = $"{store.AppName}: {(text.Length <= 80 ? text : text[..77] + "…")}",
                         TextContent = text,
                         SourceApp = store.AppName,

@@ -99,8 +99,8 @@ public sealed partial class BackupDatabaseExtractor
                     yield return new RecoveredArtifact
                     {
                         Type = media,
-                        Source = ArtifactSource.LocalBackup,
-                        Method = RecoveryMethod.BackupExtraction,
+                        Source = ArtifactSource.CommandLine,
+                        Method = RecoveryMethod.UserExport,
                         Title = Path.GetFileName(logical),
                         SourceApp = AppOfPath(logical),
                         OriginalPath = logical,

@@ -67,7 +67,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         if (image is null) yield break;
 
         // Check that the media opens before anything else: a failure is reported and ends the scan.
-        var open = EvidenceImage.OpenMedia(image);
+        var open = EvidenceImage.Open(image);
         if (open.IsFailure) { ctx.Warnings.Add(open.Error); yield break; }
         // The media is only opened as a probe. Each pass opens its own reader later through Media,
         // which throws IOException if a later open fails.
@@ -403,7 +403,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
     }
 
     private static Stream Media(string path)
-    { var r = EvidenceImage.OpenMedia(path); if (!r.IsSuccess) throw new IOException("'" + path + "' could not be opened again."); return r.Value; }
+    { var r = EvidenceImage.Open(path); if (!r.IsSuccess) throw new IOException("'" + path + "' could not be opened again."); return r.Value; }
 
     // What the image is made of and what the examiner recorded about it — shown with the scan so
     // the case details (case number, evidence number, examiner, the stored MD5) go with every
@@ -413,7 +413,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         EvidenceImageFormat kind = EvidenceImage.Identify(path);
         // Only split raw and E01 images carry segment and case details. Any other format, or a
         // description that fails, adds nothing.
-        if (kind is not (EvidenceImageFormat.SplitRaw or EvidenceImageFormat.E01)) yield break;
+        if (kind is not (EvidenceImageFormat.SplitRaw or EvidenceImageFormat.Ewf)) yield break;
         var description = EvidenceImage.Describe(path);
         if (description.IsFailure) yield break;
         var d = description.Value;
@@ -426,7 +426,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         if (d.AcquisitionSoftware is not null) parts.Add($"by {d.AcquisitionSoftware}");
         if (d.StoredMd5 is not null) parts.Add($"stored MD5 {d.StoredMd5} (not re-verified by this scan)");
 
-        yield return (d.Format == EvidenceImageFormat.E01 ? "E01 evidence image: " : "Split raw image: ")
+        yield return (d.Format == EvidenceImageFormat.Ewf ? "E01 evidence image: " : "Split raw image: ")
             + string.Join(", ", parts) + ".";
     }
 

@@ -64,7 +64,7 @@ public sealed class StorageIndexExtractor : IArtifactExtractor
 				SizeBytes = file.SizeBytes,
 				ContentTimestampUtc = file.ModifiedUtc,
 				Integrity = new IntegrityScore(IntegrityLevel.Unknown,
-					Explanation: "listed on the device; copied and verified when saved"),
+					0, Reason: "listed on the device; copied and verified when saved"),
 				Locator = new ContentLocator
 				{
 					Kind = ContentLocatorKind.DeviceFile,

@@ -1,6 +1,7 @@
 using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
+using GalteNia.Data;
 using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
@@ -19,6 +20,7 @@ public sealed class ImportedSourceScanTests : IDisposable
     {
         _services = new ServiceCollection()
             .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
+            .AddGalteNiaData()
             .AddGalteNiaDevices(Path.Combine(_dir, "tools"))
             .AddGalteNiaEngine()
             .AddGalteNiaExtractors()
@@ -78,7 +80,8 @@ public sealed class ImportedSourceScanTests : IDisposable
     [Fact]
     public async Task Google_takeout_folder_yields_contacts_calendar_history_and_photo()
     {
-        var root = Path.Combine(_dir, "Takeout");
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "Takeout")).FullName;
+        File.WriteAllText(Path.Combine(root, "archive_browser.html"), "<html></html>");
         Directory.CreateDirectory(Path.Combine(root, "Contacts", "All Contacts"));
         File.WriteAllText(Path.Combine(root, "Contacts", "All Contacts", "All Contacts.vcf"),
             "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Ann Lee\r\nTEL:+15551234567\r\nEND:VCARD\r\n");
