@@ -5,6 +5,9 @@ using GalteNia.Data;
 using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
+using System.IO.Compression;
+using System.Text;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -33,7 +36,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private async Task<RecoveryResult> ScanAsync(string path)
+    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
@@ -42,6 +45,7 @@ public sealed class ImportedSourceScanTests : IDisposable
             DeviceId = added.Value.DeviceId,
             Mode = ScanMode.Deep,
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
+            WhatsAppKeys = whatsAppKeys ?? [],
         };
         var scanned = await _services.GetRequiredService<IRecoveryEngine>().ScanAsync(request);
         Assert.True(scanned.IsSuccess, scanned.Error);
@@ -100,6 +104,130 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CalendarEvent);
         Assert.Contains(result.Artifacts, a => a.TextContent?.Contains("example.com") == true || a.Title.Contains("Example"));
         Assert.Contains(result.Artifacts, a => a.Title == "IMG_1.jpg");
+    }
+
+    [Fact]
+    public async Task Cellebrite_ufdr_yields_its_records_and_its_files()
+    {
+        var ufdr = Path.Combine(_dir, "phone.ufdr");
+        using (var zip = ZipFile.Open(ufdr, ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("report.xml").Open()))
+                w.Write("""
+                    <project><taggedFiles><file id="f1" path="/sdcard/DCIM/a.jpg" deleted="Deleted"><metadata>
+                      <item name="Local Path">files/Image/a.jpg</item></metadata></file></taggedFiles>
+                    <decodedData><modelType type="Contact"><model type="Contact">
+                      <field name="Name"><value>Ann Lee</value></field></model></modelType></decodedData></project>
+                    """);
+            using var img = zip.CreateEntry("files/Image/a.jpg").Open();
+            img.Write([0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, 0xFF, 0xD9]);
+        }
+        var result = await ScanAsync(ufdr);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
+        var photo = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Photo);
+        Assert.Equal("a.jpg", photo.Title);
+        Assert.Equal(ContentLocatorKind.ArchiveEntry, photo.Locator?.Kind);
+    }
+
+    [Fact]
+    public async Task Xry_container_is_listed_as_one_encrypted_case()
+    {
+        var file = Path.Combine(_dir, "case.xry");
+        var id = Guid.NewGuid();
+        var bytes = new List<byte>("XRY\0"u8.ToArray());
+        bytes.AddRange(new byte[10]);
+        bytes.AddRange(id.ToByteArray());
+        bytes.AddRange("SEG\0SEC\0"u8.ToArray());
+        var noise = new byte[16384];
+        new Random(5).NextBytes(noise);
+        bytes.AddRange(noise);
+        File.WriteAllBytes(file, bytes.ToArray());
+        var result = await ScanAsync(file);
+        var item = Assert.Single(result.Artifacts);
+        Assert.Equal($"XRY case {id}", item.Title);
+        Assert.Contains(result.Warnings, w => w.Contains("encrypted"));
+    }
+
+    [Fact]
+    public async Task Legacy_phone_backup_yields_contact_message_and_event()
+    {
+        var file = Path.Combine(_dir, "backup.vmg");
+        File.WriteAllText(file, "BEGIN:VMSG\r\nVERSION:1.1\r\nX-IRMC-BOX:INBOX\r\nBEGIN:VCARD\r\nVERSION:2.1\r\nTEL:+15557654321\r\nEND:VCARD\r\n" +
+            "BEGIN:VENV\r\nBEGIN:VBODY\r\nDate:01.05.2023 10:00:00\r\nSee you at noon\r\nEND:VBODY\r\nEND:VENV\r\nEND:VMSG\r\n" +
+            "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Lee;Ann\r\nFN:Ann Lee\r\nTEL:+15551234567\r\nEND:VCARD\r\n" +
+            "BEGIN:VCALENDAR\r\nVERSION:1.0\r\nBEGIN:VEVENT\r\nSUMMARY:Dentist\r\nDTSTART:20230501T090000Z\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", new UTF8Encoding(false));
+        var result = await ScanAsync(file);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title.Contains("Ann"));
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Message && a.TextContent?.Contains("See you at noon") == true);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CalendarEvent && a.Title.Contains("Dentist"));
+    }
+
+    [Fact]
+    public async Task Blackberry_ipd_yields_its_address_book_and_messages()
+    {
+        var d = new MemoryStream();
+        d.Write("Inter@ctive Pager Backup/Restore File\n"u8);
+        d.Write([2, 0, 2, 0]);
+        foreach (var name in new[] { "Address Book", "SMS Messages" })
+        {
+            var n = Encoding.UTF8.GetBytes(name + "\0");
+            d.Write(BitConverter.GetBytes((ushort)n.Length));
+            d.Write(n);
+        }
+        void Record(ushort db, uint id, params string[] fields)
+        {
+            var body = new MemoryStream();
+            body.Write([0, 0, 0]);
+            body.Write(BitConverter.GetBytes(id));
+            foreach (var f in fields)
+            {
+                var b = Encoding.UTF8.GetBytes(f);
+                body.Write(BitConverter.GetBytes((ushort)b.Length));
+                body.WriteByte(1);
+                body.Write(b);
+            }
+            d.Write(BitConverter.GetBytes(db));
+            d.Write(BitConverter.GetBytes((uint)body.Length));
+            d.Write(body.ToArray());
+        }
+        Record(0, 7, "Ann Lee", "+15551234567");
+        Record(1, 8, "+15557654321", "See you at noon");
+        var file = Path.Combine(_dir, "bb.ipd");
+        File.WriteAllBytes(file, d.ToArray());
+        var result = await ScanAsync(file);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Message && a.TextContent == "See you at noon");
+    }
+
+    [Fact]
+    public async Task Whatsapp_backup_with_its_key_yields_chats_and_messages()
+    {
+        var db = Path.Combine(_dir, "plain.db");
+        using (var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
+                "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
+            cmd.ExecuteNonQuery();
+        }
+        var key = new byte[32];
+        new Random(7).NextBytes(key);
+        var iv = new byte[16];
+        new Random(8).NextBytes(iv);
+        var gcm = new Org.BouncyCastle.Crypto.Modes.GcmBlockCipher(new Org.BouncyCastle.Crypto.Engines.AesEngine());
+        gcm.Init(true, new Org.BouncyCastle.Crypto.Parameters.AeadParameters(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), 128, iv));
+        var plain = File.ReadAllBytes(db);
+        var sealedBytes = new byte[gcm.GetOutputSize(plain.Length)];
+        var n = gcm.ProcessBytes(plain, 0, plain.Length, sealedBytes, 0);
+        gcm.DoFinal(sealedBytes, n);
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "WhatsApp", "Databases")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "msgstore.db.crypt12"), [.. new byte[51], .. iv, .. sealedBytes]);
+
+        var result = await ScanAsync(folder, [Convert.ToHexString(key)]);
+        var message = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Message);
+        Assert.Equal("See you at noon", message.TextContent);
+        Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
     }
 
     [Fact]
