@@ -365,7 +365,7 @@ public sealed class EwfStream: Stream
             {
                 throw new InvalidDataException($"The image is damaged: {where} fails its checksum.");
             }
-            if (got != count)
+            if (media.Length != count)
             {
                 Array.Resize(ref media, count);
             }
