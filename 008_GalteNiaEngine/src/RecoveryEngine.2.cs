@@ -299,7 +299,7 @@ public sealed class RecoveryEngine : IRecoveryEngine
     /// its media, so a deep or raw scan against it is refused up front with what to do.</summary>
     public static string? NeedsUsbDebugging(MobileDevice device, ScanMode mode) =>
         mode != ScanMode.Quick && device.Platform == MobilePlatform.Android
-        && device.MtpShellPath is not null && device.AccessLevel < DeviceAccessLevel.ConfirmedAuthority
+        && device.MtpShellPath is not null && device.AccessLevel < AccessLevel.Debug
             ? "Deep Scan and Raw Scan need USB debugging on this phone: it is connected for file transfer only. Turn on USB debugging and tap Allow on the phone (Setup Guide), or run Quick Scan to list its photos, videos and files."
             : null;
 

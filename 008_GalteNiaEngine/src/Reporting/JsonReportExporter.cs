@@ -89,7 +89,7 @@ public sealed class JsonReportExporter : IReportExporter
     internal sealed record SummaryInfo(int Total, int Deleted, Dictionary<string, int> ByType);
 
     internal sealed record IntegrityInfo(
-        Core.Recovery.IntegrityLevel Level,
+        IntegrityLevel Level,
         double Confidence,
         string Reason,
         ArtifactQuality Quality);
