@@ -141,8 +141,9 @@ public sealed class IosBackupParser : IBackupParser
     /// <summary>The stored file of an entry: by its id, else by the SHA-1 of "domain-path" every version names it by.</summary>
     private static string? ContentPath(string backupPath, BackupEntry entry)
     {
-        var id = entry.FileId ?? FileId(entry.Domain ?? entry.LogicalPath.Split('/', 2)[0],
-            entry.Domain is null ? entry.LogicalPath.Split('/', 2).ElementAtOrDefault(1) ?? "" : entry.LogicalPath[(entry.Domain.Length + 1)..]);
+        // The logical path is "domain/relative path"; no domain holds a '/'.
+        var parts = entry.LogicalPath.Split('/', 2);
+        var id = entry.FileId ?? FileId(parts[0], parts.ElementAtOrDefault(1) ?? "");
         if (id.Length < 2) return null;
         return new[] { Path.Combine(backupPath, id[..2], id), Path.Combine(backupPath, id) }.FirstOrDefault(File.Exists);
     }
