@@ -27,7 +27,8 @@ public sealed class FileCarver : IFileCarver
     [
         new("jpeg", [0xFF, 0xD8, 0xFF], 0, FooterStrategy.Segments),
         new("png", [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A], 0, FooterStrategy.Chunks),
-        new("gif", "GIF8"u8.ToArray(), 0, FooterStrategy.Footer, [0x00, 0x3B]),
+        // A GIF's 00 3B trailer also turns up inside its image data, so its blocks are walked instead.
+        new("gif", "GIF8"u8.ToArray(), 0, FooterStrategy.Segments),
         new("pdf", "%PDF-"u8.ToArray(), 0, FooterStrategy.Footer, "%%EOF"u8.ToArray()),
         new("zip", "PK\x03\x04"u8.ToArray(), 0, FooterStrategy.Footer, "PK\x05\x06"u8.ToArray()),
         new("vcf", "BEGIN:VCARD"u8.ToArray(), 0, FooterStrategy.Footer, "END:VCARD"u8.ToArray()),
@@ -198,7 +199,7 @@ public sealed class FileCarver : IFileCarver
         switch (strategy)
         {
             case FooterStrategy.Segments:
-                return JpegEnd(view, out scanStarted);
+                return type == "gif" ? GifEnd(view) : JpegEnd(view, out scanStarted);
             case FooterStrategy.Chunks:
                 var png = IntegrityValidator.PngWalk(view, available);
                 return png.SawIend ? png.LastGoodEnd : null;
@@ -207,7 +208,13 @@ public sealed class FileCarver : IFileCarver
                 long? at = Find(view, sig.Magic.Length, sig.Footer!);
                 if (at is null) return null;
                 long end = at.Value + sig.Footer!.Length;
-                if (type != "zip") return end;
+                if (type != "zip")
+                {
+                    // The line break that ends the footer line belongs to the file.
+                    view.Position = end;
+                    int eol = view.ReadByte();
+                    return eol == '\r' && view.ReadByte() == '\n' ? end + 2 : eol is '\r' or '\n' ? end + 1 : end;
+                }
                 // The end-of-central-directory record: 18 more bytes, the last two the comment's length.
                 Span<byte> eocd = stackalloc byte[18];
                 view.Position = end;
@@ -280,6 +287,38 @@ public sealed class FileCarver : IFileCarver
             }
             if (b < 0) return null;
             s.Position -= 2;
+        }
+    }
+
+    /// <summary>Walks a GIF's blocks (extensions and images, each ending in a run of sub-blocks) to its trailer.</summary>
+    private static long? GifEnd(Stream view)
+    {
+        var s = new BufferedStream(view, 1 << 16);
+        s.Position = 10;
+        int flags = s.ReadByte();
+        // The logical screen descriptor, then the global colour table when its flag is set.
+        s.Position = 13 + ((flags & 0x80) != 0 ? 3 << ((flags & 7) + 1) : 0);
+        while (true)
+        {
+            switch (s.ReadByte())
+            {
+                case 0x3B:
+                    return s.Position;
+                case 0x21:
+                    s.ReadByte(); // extension label
+                    break;
+                case 0x2C:
+                    // Image descriptor, its local colour table when flagged, then the LZW code size.
+                    s.Position += 8;
+                    int local = s.ReadByte();
+                    s.Position += ((local & 0x80) != 0 ? 3 << ((local & 7) + 1) : 0) + 1;
+                    break;
+                default:
+                    return null;
+            }
+            int n;
+            while ((n = s.ReadByte()) > 0) s.Position += n;
+            if (n < 0) return null;
         }
     }
 
