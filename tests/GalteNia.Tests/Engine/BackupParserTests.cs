@@ -86,6 +86,7 @@ public class BackupParserTests
     [InlineData("zip")]
     [InlineData("tar")]
     [InlineData("tar.gz")]
+    [InlineData("img")]
     [InlineData("folder")]
     public async Task APhoneDumpIsListedInItsAndroidLayoutAndExtracted(string kind)
     {
@@ -100,6 +101,7 @@ public class BackupParserTests
                 using (var gz = new GZipStream(fs, CompressionLevel.Fastest))
                     gz.Write(Tar(root));
                 break;
+            case "img": EngineServices.Run("mkfs.ext4", "-q", "-F", "-d", root, dump, "8M"); break;
             default: dump = root; break;
         }
 
