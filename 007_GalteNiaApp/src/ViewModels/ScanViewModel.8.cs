@@ -1057,7 +1057,7 @@ public sealed partial class ScanViewModel : ObservableObject
         };
         var stopped = _dialogs.ShowAsync(prompt);
         using var cts = new CancellationTokenSource();
-        var backup = Task.Run(() => _apple.BackupAsync(d.DeviceId, dir, cancellationToken: cts.Token));
+        var backup = Task.Run(() => _apple.BackupAsync(d.DeviceId, dir, ct: cts.Token));
         // Whichever finishes first decides: closing the window cancels the backup and waits for it
         // to wind down before going on.
         if (await Task.WhenAny(stopped, backup) == stopped)

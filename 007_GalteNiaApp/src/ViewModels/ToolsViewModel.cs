@@ -510,7 +510,7 @@ public sealed partial class ToolsViewModel : ObservableObject, IPageBack
                 var result = Device.IsApple
                     ? await apple.BackupAsync(Device.DeviceId, dir, ct: ct)
                     : await adb.BackupAsync(Device.DeviceId, Path.Combine(dir, $"backup-{DateTime.Now:yyyyMMdd-HHmmss}.ab"),
-                        apk: false, shared: true, ct);
+                        includeApks: false, includeShared: true, ct);
                 if (result.IsFailure) { AddLog("Backup failed", LogKind.Error, result.Error); return; }
                 // This holds the backup folder, not the .ab file, so OpenBackupFolder always opens
                 // a directory.
