@@ -52,8 +52,9 @@ public class DeviceJobsTests
         // An empty tools folder and nothing on PATH: no adb and no iPhone tools.
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", "");
+        using var bare = phones.Services(phones.Root);
         ToolLocator tools;
-        try { tools = phones.Services(phones.Root).GetRequiredService<ToolLocator>(); }
+        try { tools = bare.GetRequiredService<ToolLocator>(); }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
         Assert.False(tools.AdbAvailable);
         Assert.False(tools.IosToolsAvailable);
