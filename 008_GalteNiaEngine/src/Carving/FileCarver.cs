@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Text;
+using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
 using GalteNia.Engine.Dumps;
