@@ -1,5 +1,4 @@
 using GalteNia.Core.Abstractions;
-using GalteNia.Engine;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.Tests.Engine;
@@ -7,7 +6,7 @@ namespace GalteNia.Tests.Engine;
 public class FileCarverTests
 {
     private static IFileCarver Carver() =>
-        new ServiceCollection().AddLogging().AddGalteNiaEngine().BuildServiceProvider().GetRequiredService<IFileCarver>();
+        EngineServices.Build().GetRequiredService<IFileCarver>();
 
     private static readonly byte[] Jpeg =
     [
@@ -36,7 +35,7 @@ public class FileCarverTests
 
     private static async Task<List<CarvedFile>> CarveAsync(byte[] blob, CarveOptions options)
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = EngineServices.TempDir();
         var found = new List<CarvedFile>();
         await foreach (var f in Carver().CarveAsync(new MemoryStream(blob), dir, options)) found.Add(f);
         return found;

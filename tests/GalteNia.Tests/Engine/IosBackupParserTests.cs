@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using GalteNia.Core.Abstractions;
-using GalteNia.Engine;
 using GalteNia.Engine.Backups;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,7 @@ namespace GalteNia.Tests.Engine;
 public class IosBackupParserTests
 {
     private static IBackupParser Parser(string backup) =>
-        new ServiceCollection().AddLogging().AddGalteNiaEngine().BuildServiceProvider()
+        EngineServices.Build()
             .GetRequiredService<IEnumerable<IBackupParser>>().First(p => p.CanParse(backup));
 
     private const string Plist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\">{0}</plist>";
@@ -25,7 +24,7 @@ public class IosBackupParserTests
     /// </summary>
     private static string MakeBackup(string? password, params (string Domain, string Path, byte[] Content)[] files)
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        var dir = EngineServices.TempDir();
         File.WriteAllText(Path.Combine(dir, "Info.plist"), string.Format(Plist, "<dict><key>Product Type</key><string>iPhone14,2</string></dict>"));
         byte[] classKey = RandomNumberGenerator.GetBytes(32);
         // Protection class 3, little-endian, then the key wrapped with the class key.
@@ -37,7 +36,7 @@ public class IosBackupParserTests
             return aes.EncryptCbc(plain, new byte[16]);
         }
 
-        var dbPath = Path.Combine(password is null ? dir : Directory.CreateTempSubdirectory().FullName, "Manifest.db");
+        var dbPath = Path.Combine(password is null ? dir : EngineServices.TempDir(), "Manifest.db");
         using (var db = new SqliteConnection($"Data Source={dbPath};Pooling=False"))
         {
             db.Open();
@@ -117,7 +116,7 @@ public class IosBackupParserTests
         Assert.False(entry.IsEncrypted);
         Assert.Equal(2, listed.Value!.Count);
 
-        var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out", "sms.db");
+        var local = Path.Combine(EngineServices.TempDir(), "out", "sms.db");
         var extracted = await parser.ExtractEntryAsync(backup, entry, local);
 
         Assert.True(extracted.IsSuccess, extracted.Error);
@@ -139,7 +138,7 @@ public class IosBackupParserTests
         var entry = Assert.Single(listed.Value!);
         Assert.True(entry.IsEncrypted);
         Assert.NotNull(entry.DecryptionKey);
-        var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "notes.sqlite");
+        var local = Path.Combine(EngineServices.TempDir(), "notes.sqlite");
         var extracted = await parser.ExtractEntryAsync(backup, entry, local);
         Assert.True(extracted.IsSuccess, extracted.Error);
         Assert.Equal(notes, File.ReadAllBytes(local));

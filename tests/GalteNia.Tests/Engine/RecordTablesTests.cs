@@ -2,7 +2,6 @@ using System.IO.Compression;
 using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
-using GalteNia.Engine;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.Tests.Engine;
@@ -12,9 +11,9 @@ public class RecordTablesTests
     [Fact]
     public async Task Export_writes_the_case_folder_with_manifest_records_workbook_and_reports()
     {
-        var exporter = new ServiceCollection().AddLogging().AddGalteNiaEngine().BuildServiceProvider()
+        var exporter = EngineServices.Build()
             .GetRequiredService<IArtifactExportService>();
-        var staged = Path.Combine(Directory.CreateTempSubdirectory().FullName, "IMG_0001.jpg");
+        var staged = Path.Combine(EngineServices.TempDir(), "IMG_0001.jpg");
         File.WriteAllBytes(staged, [0xFF, 0xD8, 0xFF, 0xD9]);
         var result = new RecoveryResult { DeviceId = "device-1", DeviceName = "Test phone" };
         result.Artifacts.Add(new RecoveredArtifact { Type = ArtifactType.Photo, Title = "IMG_0001.jpg", OutputPath = staged, SizeBytes = 4 });
@@ -26,7 +25,7 @@ public class RecordTablesTests
             ContentTimestampUtc = new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.Zero),
             Metadata = new Dictionary<string, string> { ["Conversation"] = "Ann", ["Direction"] = "Incoming" },
         });
-        var folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "case");
+        var folder = Path.Combine(EngineServices.TempDir(), "case");
 
         var exported = await exporter.ExportAsync(result, folder, new ArtifactExportOptions { WriteJsonReport = true });
 
