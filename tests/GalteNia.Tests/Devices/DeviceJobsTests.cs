@@ -4,6 +4,7 @@ using GalteNia.Devices;
 using GalteNia.Devices.Adb;
 using GalteNia.Devices.Agent;
 using GalteNia.Devices.Ios;
+using GalteNia.Devices.Storage;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -94,6 +95,56 @@ public class DeviceJobsTests
 
         var accounts = await ((ISystemRecordSource)session).QueryAsync(SystemQuery.Accounts);
         Assert.Contains("ana@example.com", accounts.Value);
+    }
+
+    [Fact]
+    public async Task SessionReadsHeadersOfTheChosenKindsOnly()
+    {
+        var phones = new PhoneFolders();
+        phones.Android("R58M12345", files: new Dictionary<string, string>
+        {
+            ["sdcard/DCIM/IMG_0001.JPG"] = "JFIFxxxxphoto bytes",
+            ["sdcard/Download/blob"] = "abc",
+            ["sdcard/Download/notes.txt"] = "call Ana",
+            ["sdcard/Download/empty.jpg"] = "",
+        });
+        using var sp = phones.Services();
+        var device = (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single();
+        await using var session = (await sp.GetRequiredService<IDeviceSessionFactory>().CreateAsync(device)).Value;
+
+        var heads = await ((IFileHeaderProbe)session).ReadHeadersAsync("/sdcard", [".jpg"], 8);
+
+        Assert.Equal(["/sdcard/DCIM/IMG_0001.JPG=JFIFxxxx", "/sdcard/Download/blob=abc"],
+            heads.Value.Select(h => h.Key + "=" + System.Text.Encoding.ASCII.GetString(h.Value)).Order());
+    }
+
+    [Fact]
+    public async Task RootedPhoneDataPartitionIsCopiedAndTheImageChecks()
+    {
+        var phones = new PhoneFolders();
+        var phone = phones.Android("R58M12345", files: new Dictionary<string, string>
+        {
+            ["proc/mounts"] = "/dev/root / ext4 ro 0 0\n/dev/block/dm-7 /data f2fs rw,lazytime 0 0\n",
+            ["dev/block/dm-7"] = string.Concat(Enumerable.Repeat("userdata sector ", 256)),
+        });
+        PhoneFolders.Write(phone, "rooted", "");
+        using var sp = phones.Services();
+        var device = (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single();
+        await using var session = (await sp.GetRequiredService<IDeviceSessionFactory>().CreateAsync(device)).Value;
+        Assert.True((await session.InitializeAsync()).IsSuccess);
+        var raw = (IRawBlockSource)session;
+
+        var data = await raw.DataBlockDeviceAsync();
+        Assert.Equal(("/dev/block/dm-7", 4096L), data.Value);
+        var image = Path.Combine(Directory.CreateTempSubdirectory("gn-raw-").FullName, "data.img");
+        Assert.True((await raw.CopyBlockDeviceAsync(data.Value.Device, image)).IsSuccess);
+
+        // The check of a drive image reads it again against its .sha256 line.
+        var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(phone, "fs/dev/block/dm-7"))));
+        File.WriteAllText(image + ".sha256", sha.ToLowerInvariant() + "  data.img\n");
+        Assert.True(await RawImager.VerifyAsync(image, null, default));
+        using (var f = File.OpenWrite(image)) f.WriteByte((byte)'U');
+        Assert.False(await RawImager.VerifyAsync(image, null, default));
     }
 
     [Fact]
