@@ -230,6 +230,34 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
     }
 
+    private static readonly byte[] Jpeg =
+    [
+        0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0,
+        0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0x01, 0x00, 0x01, 0x01, 0x01, 0x11, 0x00,
+        0xFF, 0xDA, 0x00, 0x08, 0x01, 0x01, 0x00, 0x00, 0x3F, 0x00,
+        0x12, 0xFF, 0x00, 0x34, 0xFF, 0xD0, 0x56, 0xFF, 0xD9,
+    ];
+
+    [Fact]
+    public async Task Sd_card_image_lists_a_deleted_photo_and_carves_a_lost_one()
+    {
+        var card = Path.Combine(_dir, "card.img");
+        using (var f = File.Create(card)) f.SetLength(8 << 20);
+        Engine.EngineServices.Run("mkfs.vfat", card);
+        var photo = Path.Combine(_dir, "gone.jpg");
+        File.WriteAllBytes(photo, Jpeg);
+        Engine.EngineServices.Run("mcopy", "-i", card, photo, "::gone.jpg");
+        Engine.EngineServices.Run("mdel", "-i", card, "::gone.jpg");
+        using (var f = new FileStream(card, FileMode.Open)) { f.Position = 6 << 20; f.Write(Jpeg); }
+
+        var result = await ScanAsync(card);
+        var deleted = Assert.Single(result.Artifacts, a => a.WasDeleted && a.Metadata.ContainsKey("Path on card"));
+        Assert.Equal(ArtifactType.Photo, deleted.Type);
+        var carved = Assert.Single(result.Artifacts, a => a.Method == RecoveryMethod.CarvedContent);
+        Assert.Equal(ArtifactType.Photo, carved.Type);
+        Assert.Equal(6L << 20, carved.Locator?.Offset);
+    }
+
     [Fact]
     public void A_file_no_extractor_reads_is_refused_with_the_reason_the_App_shows()
     {
