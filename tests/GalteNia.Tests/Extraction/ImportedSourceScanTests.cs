@@ -5,7 +5,9 @@ using GalteNia.Data;
 using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
+using System.Formats.Tar;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,7 +38,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null)
+    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
@@ -46,6 +48,7 @@ public sealed class ImportedSourceScanTests : IDisposable
             Mode = ScanMode.Deep,
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
             WhatsAppKeys = whatsAppKeys ?? [],
+            CompanionBundleDirectory = companionBundle,
         };
         var scanned = await _services.GetRequiredService<IRecoveryEngine>().ScanAsync(request);
         Assert.True(scanned.IsSuccess, scanned.Error);
@@ -202,15 +205,7 @@ public sealed class ImportedSourceScanTests : IDisposable
     [Fact]
     public async Task Whatsapp_backup_with_its_key_yields_chats_and_messages()
     {
-        var db = Path.Combine(_dir, "plain.db");
-        using (var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
-        {
-            cn.Open();
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
-                "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
-            cmd.ExecuteNonQuery();
-        }
+        var db = Database("plain.db", Msgstore);
         var key = new byte[32];
         new Random(7).NextBytes(key);
         var iv = new byte[16];
@@ -256,6 +251,93 @@ public sealed class ImportedSourceScanTests : IDisposable
         var carved = Assert.Single(result.Artifacts, a => a.Method == RecoveryMethod.CarvedContent);
         Assert.Equal(ArtifactType.Photo, carved.Type);
         Assert.Equal(6L << 20, carved.Locator?.Offset);
+    }
+
+    private const string Msgstore =
+        "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
+        "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
+
+    /// <summary>An SQLite database made by the given statements.</summary>
+    private string Database(string name, string sql)
+    {
+        var db = Path.Combine(_dir, Guid.NewGuid().ToString("N") + "-" + name);
+        using var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False");
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+        return db;
+    }
+
+    [Fact]
+    public async Task Android_backup_yields_the_messages_of_the_app_databases_it_holds()
+    {
+        var tar = new MemoryStream();
+        using (var w = new TarWriter(tar, TarEntryFormat.Ustar, leaveOpen: true))
+            w.WriteEntry(Database("msgstore.db", Msgstore), "apps/com.whatsapp/db/msgstore.db");
+        var ab = Path.Combine(_dir, "phone.ab");
+        File.WriteAllBytes(ab, [.. "ANDROID BACKUP\n5\n0\nnone\n"u8, .. tar.ToArray()]);
+        var result = await ScanAsync(ab);
+        Assert.Contains(result.Artifacts, a => a.OriginalPath == "apps/com.whatsapp/db/msgstore.db" && a.TextContent?.Contains("See you at noon") == true);
+    }
+
+    [Fact]
+    public async Task File_system_dump_yields_the_messages_of_its_app_databases()
+    {
+        var root = Path.Combine(_dir, "dump");
+        var dbDir = Directory.CreateDirectory(Path.Combine(root, "data", "data", "com.whatsapp", "databases")).FullName;
+        Directory.CreateDirectory(Path.Combine(root, "data", "app"));
+        File.Copy(Database("msgstore.db", Msgstore), Path.Combine(dbDir, "msgstore.db"));
+        var result = await ScanAsync(root);
+        var message = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Message);
+        Assert.Equal("See you at noon", message.TextContent);
+    }
+
+    [Fact]
+    public async Task Ios_backup_folder_yields_the_contacts_of_its_address_book()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(_dir, "00008030-001A")).FullName;
+        const string plist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\">{0}</plist>";
+        File.WriteAllText(Path.Combine(dir, "Info.plist"), string.Format(plist, "<dict><key>Product Type</key><string>iPhone14,2</string></dict>"));
+        File.WriteAllText(Path.Combine(dir, "Manifest.plist"), string.Format(plist, "<dict><key>IsEncrypted</key><false/></dict>"));
+        var book = File.ReadAllBytes(Database("AddressBook.sqlitedb",
+            "CREATE TABLE ABPerson(ROWID INTEGER PRIMARY KEY, First TEXT, Middle TEXT, Last TEXT, Organization TEXT, Nickname TEXT, ModificationDate REAL);" +
+            "CREATE TABLE ABMultiValue(UID INTEGER PRIMARY KEY, record_id INTEGER, property INTEGER, value TEXT);" +
+            "INSERT INTO ABPerson VALUES (1, 'Ann', NULL, 'Lee', NULL, NULL, 700000000);" +
+            "INSERT INTO ABMultiValue VALUES (1, 1, 3, '+15551234567');"));
+        const string domain = "HomeDomain", relative = "Library/AddressBook/AddressBook.sqlitedb";
+        var id = Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(domain + "-" + relative)));
+        Directory.CreateDirectory(Path.Combine(dir, id[..2]));
+        File.WriteAllBytes(Path.Combine(dir, id[..2], id), book);
+        using (var cn = new SqliteConnection($"Data Source={Path.Combine(dir, "Manifest.db")};Pooling=False"))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "CREATE TABLE Files (fileID TEXT PRIMARY KEY, domain TEXT, relativePath TEXT, flags INTEGER, file BLOB);" +
+                "INSERT INTO Files VALUES ($id, $domain, $path, 1, $file)";
+            cmd.Parameters.AddWithValue("$id", id);
+            cmd.Parameters.AddWithValue("$domain", domain);
+            cmd.Parameters.AddWithValue("$path", relative);
+            cmd.Parameters.AddWithValue("$file", Encoding.UTF8.GetBytes(string.Format(plist,
+                "<dict><key>$archiver</key><string>NSKeyedArchiver</string><key>$top</key><dict><key>root</key><dict><key>CF$UID</key><integer>1</integer></dict></dict>" +
+                $"<key>$objects</key><array><string>$null</string><dict><key>Size</key><integer>{book.Length}</integer></dict></array></dict>")));
+            cmd.ExecuteNonQuery();
+        }
+        var result = await ScanAsync(dir);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title.Contains("Ann") && a.TextContent?.Contains("+15551234567") == true);
+    }
+
+    [Fact]
+    public async Task Companion_bundle_folder_yields_its_contacts_messages_and_calls()
+    {
+        var bundle = Directory.CreateDirectory(Path.Combine(_dir, "companion-bundle")).FullName;
+        File.WriteAllText(Path.Combine(bundle, "contacts.json"), """[{"name":"Ann Lee","numbers":[{"number":"+15551234567","type":"mobile"}]}]""");
+        File.WriteAllText(Path.Combine(bundle, "sms.json"), """[{"address":"+15557654321","body":"See you at noon","date":1682935200000,"type":1}]""");
+        File.WriteAllText(Path.Combine(bundle, "calllog.json"), """[{"number":"+15557654321","date":1682935200000,"duration":65,"type":2}]""");
+        var result = await ScanAsync(bundle, companionBundle: bundle);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Message && a.TextContent?.Contains("See you at noon") == true);
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CallLog);
     }
 
     [Fact]
