@@ -112,7 +112,16 @@ public sealed class ImportedSourceScanTests : IDisposable
     [Fact]
     public async Task Cellebrite_ufdr_yields_its_records_and_its_files()
     {
-        var ufdr = Path.Combine(_dir, "phone.ufdr");
+        var result = await ScanAsync(Ufdr());
+        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
+        var photo = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Photo);
+        Assert.Equal("a.jpg", photo.Title);
+        Assert.Equal(ContentLocatorKind.ArchiveEntry, photo.Locator?.Kind);
+    }
+
+    private string Ufdr()
+    {
+        var ufdr = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".ufdr");
         using (var zip = ZipFile.Open(ufdr, ZipArchiveMode.Create))
         {
             using (var w = new StreamWriter(zip.CreateEntry("report.xml").Open()))
@@ -123,13 +132,38 @@ public sealed class ImportedSourceScanTests : IDisposable
                       <field name="Name"><value>Ann Lee</value></field></model></modelType></decodedData></project>
                     """);
             using var img = zip.CreateEntry("files/Image/a.jpg").Open();
-            img.Write([0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, 0xFF, 0xD9]);
+            img.Write(Jpeg);
         }
-        var result = await ScanAsync(ufdr);
-        Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
+        return ufdr;
+    }
+
+    [Fact]
+    public async Task Fetcher_copies_an_item_out_of_a_zip_with_its_sha256()
+    {
+        var result = await ScanAsync(Ufdr());
         var photo = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Photo);
-        Assert.Equal("a.jpg", photo.Title);
-        Assert.Equal(ContentLocatorKind.ArchiveEntry, photo.Locator?.Kind);
+        var fetched = await _services.GetRequiredService<IArtifactFetcher>()
+            .FetchAsync(result.DeviceId, [photo], Path.Combine(_dir, "staged"));
+        Assert.True(fetched.IsSuccess, fetched.Error);
+        var copy = Assert.Single(fetched.Value);
+        Assert.Equal(Jpeg, File.ReadAllBytes(copy.OutputPath!));
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(Jpeg)), copy.Sha256, ignoreCase: true);
+    }
+
+    [Fact]
+    public async Task Scan_manager_scans_two_sources_at_once()
+    {
+        var host = _services.GetRequiredService<IImportedSourceHost>();
+        var requests = new[] { Ufdr(), Ufdr() }.Select(path => new ScanRequest
+        {
+            DeviceId = host.AddImportedSource(path).Value.DeviceId,
+            Mode = ScanMode.Deep,
+            OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
+        }).ToList();
+        var results = await _services.GetRequiredService<IScanManager>().ScanAllAsync(requests);
+        Assert.Equal(2, results.Count);
+        Assert.All(results, r => Assert.Contains(r.Value.Artifacts, a => a.Title == "Ann Lee"));
+        Assert.Equal(requests.Select(r => r.DeviceId), results.Select(r => r.Value.DeviceId));
     }
 
     [Fact]
