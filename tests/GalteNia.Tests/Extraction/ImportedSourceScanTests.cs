@@ -374,6 +374,33 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CallLog);
     }
 
+    private sealed class CancelOnFirstStage(CancellationTokenSource cts) : IProgress<ScanProgress>
+    {
+        public void Report(ScanProgress value) => cts.Cancel();
+    }
+
+    [Fact]
+    public async Task Paused_scan_resumes_from_its_checkpoint()
+    {
+        var device = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(Ufdr()).Value;
+        var request = new ScanRequest { DeviceId = device.DeviceId, Mode = ScanMode.Deep, OutputDirectory = Path.Combine(_dir, "out") };
+        var engine = _services.GetRequiredService<IRecoveryEngine>();
+        using var cts = new CancellationTokenSource();
+        var paused = (await engine.ScanAsync(request, new CancelOnFirstStage(cts), cts.Token)).Value;
+        Assert.True(paused.Cancelled);
+        Assert.NotNull(paused.CheckpointId);
+
+        var resumed = await engine.ScanAsync(new ScanRequest
+        {
+            DeviceId = device.DeviceId, Mode = ScanMode.Deep, OutputDirectory = request.OutputDirectory,
+            ResumeCheckpointId = paused.CheckpointId,
+        });
+        Assert.True(resumed.IsSuccess, resumed.Error);
+        Assert.Equal(paused.CheckpointId, resumed.Value.ResumedFromCheckpointId);
+        Assert.True(resumed.Value.Completed);
+        Assert.Contains(resumed.Value.Artifacts, a => a.Title == "Ann Lee");
+    }
+
     [Fact]
     public void A_file_no_extractor_reads_is_refused_with_the_reason_the_App_shows()
     {
