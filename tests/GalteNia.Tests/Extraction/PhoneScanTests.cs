@@ -1,0 +1,80 @@
+using System.IO.Compression;
+using GalteNia.Core;
+using GalteNia.Core.Abstractions;
+using GalteNia.Core.Devices;
+using GalteNia.Core.Recovery;
+using GalteNia.Data;
+using GalteNia.Devices;
+using GalteNia.Engine;
+using GalteNia.Extraction;
+using GalteNia.Tests.Devices;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace GalteNia.Tests.Extraction;
+
+/// <summary>Scans, fetches and archives of a stand-in Android phone served by stubs/adb.</summary>
+[Collection("phones")]
+public sealed class PhoneScanTests
+{
+    private const string Serial = "R58M12345";
+    private static readonly byte[] Photo = [0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 0xFF, 0xD9];
+
+    private readonly PhoneFolders _phones = new();
+
+    private ServiceProvider Services() => new ServiceCollection()
+        .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
+        .AddGalteNiaData()
+        .AddGalteNiaDevices(PhoneFolders.Stubs)
+        .AddGalteNiaEngine()
+        .AddGalteNiaExtractors()
+        .BuildServiceProvider();
+
+    private async Task<MobileDevice> PhoneAsync(ServiceProvider sp)
+    {
+        var folder = _phones.Android(Serial, files: new Dictionary<string, string>
+        {
+            ["sdcard/Download/notes.txt"] = "call Ana at five",
+            ["sdcard/DCIM/.trashed-1700000000-IMG_0002.jpg"] = "old photo",
+        });
+        Directory.CreateDirectory(Path.Combine(folder, "fs/sdcard/DCIM/Camera"));
+        File.WriteAllBytes(Path.Combine(folder, "fs/sdcard/DCIM/Camera/IMG_0001.jpg"), Photo);
+        return (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single(d => d.DeviceId == Serial);
+    }
+
+    [Fact]
+    public async Task Deep_scan_of_the_phone_lists_its_media_storage_and_recycle_bin()
+    {
+        using var sp = Services();
+        var device = await PhoneAsync(sp);
+        var scanned = await sp.GetRequiredService<IRecoveryEngine>().ScanAsync(new ScanRequest
+        {
+            DeviceId = device.DeviceId, Mode = ScanMode.Deep,
+            OutputDirectory = Path.Combine(_phones.Root, "out"),
+        });
+        Assert.True(scanned.IsSuccess, scanned.Error);
+        var all = scanned.Value.Artifacts;
+        Assert.Contains(all, a => a.Type == ArtifactType.DeviceSystemInfo && a.Title == "Google Pixel 7");
+        var binned = Assert.Single(all, a => a.Source == ArtifactSource.RecycleBin);
+        Assert.Equal("/sdcard/DCIM/IMG_0002.jpg", binned.OriginalPath);
+        var photo = Assert.Single(all, a => a.OriginalPath == "/sdcard/DCIM/Camera/IMG_0001.jpg");
+
+        var fetched = await sp.GetRequiredService<IArtifactFetcher>().FetchAsync(device.DeviceId, [photo], Path.Combine(_phones.Root, "staged"));
+        Assert.True(fetched.IsSuccess, fetched.Error);
+        var copy = Assert.Single(fetched.Value);
+        Assert.Equal(Photo, File.ReadAllBytes(copy.OutputPath!));
+    }
+
+    [Fact]
+    public async Task Archiver_writes_the_phone_into_a_zip()
+    {
+        using var sp = Services();
+        var device = await PhoneAsync(sp);
+        var zipPath = Path.Combine(_phones.Root, "phone.zip");
+        var made = await sp.GetRequiredService<IDeviceArchiver>().CreateAsync(new ArchiveRequest(device.DeviceId, zipPath));
+        Assert.True(made.IsSuccess, made.Error);
+        using var zip = ZipFile.OpenRead(zipPath);
+        Assert.Contains(zip.Entries, e => e.FullName == "MANIFEST.json");
+        Assert.Contains(zip.Entries, e => e.FullName.EndsWith("DCIM/Camera/IMG_0001.jpg", StringComparison.Ordinal));
+    }
+}
