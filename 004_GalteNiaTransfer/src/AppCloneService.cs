@@ -32,11 +32,11 @@ public sealed partial class AppCloneService : IAppCloneService
         CancellationToken ct = default)
     {
         var dev = _monitor.CurrentDevices.FirstOrDefault(d => d.DeviceId == sourceDeviceId);
-        if (dev?.Platform != Core.Devices.DevicePlatform.Android)
+        if (dev?.Platform != Core.MobilePlatform.Android)
             return Result.Fail<AppCloneResult>("App Clone requires an Android source device in adb mode.");
 
         var dest = _monitor.CurrentDevices.FirstOrDefault(d => d.DeviceId == destinationDeviceId);
-        if (dest?.Platform != Core.Devices.DevicePlatform.Android)
+        if (dest?.Platform != Core.MobilePlatform.Android)
             return Result.Fail<AppCloneResult>("App Clone requires an Android destination device in adb mode.");
 
         var packagesRes = await _adb.ListThirdPartyPackagesAsync(sourceDeviceId, ct).ConfigureAwait(false);
@@ -56,8 +56,7 @@ public sealed partial class AppCloneService : IAppCloneService
         int total = targetList.Count();
         progress?.Report($"Cloning {total} app(s)…");
 
-        int succeeded = 0, failed = 0, skipped = 0;
-        var perPackage = new List<string>();
+        var result = new AppCloneResult();
         int index = 0;
 
         foreach (var pkg in targetList)
@@ -69,8 +68,7 @@ public sealed partial class AppCloneService : IAppCloneService
             // with total.
             if (!PackageNameRegex().IsMatch(pkg))
             {
-                skipped++;
-                perPackage.Add($"{pkg}: invalid package name — skipped.");
+                result.Skipped.Add($"{pkg}: invalid package name — skipped.");
                 continue;
             }
 
@@ -83,28 +81,24 @@ public sealed partial class AppCloneService : IAppCloneService
                 // A reported success with no file on disk is still treated as a failed extraction.
                 if (apkRes.IsFailure || !File.Exists(tempApk))
                 {
-                    failed++;
-                    perPackage.Add($"{pkg}: APK extraction failed — {apkRes.Error ?? "missing file"}");
+                    result.Skipped.Add($"{pkg}: APK extraction failed — {apkRes.Error ?? "missing file"}");
                     continue;
                 }
 
                 var installRes = await _adb.InstallApkAsync(destinationDeviceId, tempApk, ct).ConfigureAwait(false);
                 if (installRes.IsFailure)
                 {
-                    failed++;
-                    perPackage.Add($"{pkg}: Install failed — {installRes.Error}");
+                    result.Skipped.Add($"{pkg}: Install failed — {installRes.Error}");
                     continue;
                 }
 
-                succeeded++;
-                perPackage.Add($"{pkg}: cloned successfully.");
+                result.AppsInstalled.Add(pkg);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_log, ex, "AppClone failed for {pkg}", (object?)pkg);
-                failed++;
-                perPackage.Add($"{pkg}: {ex.Message}");
+                result.Skipped.Add($"{pkg}: {ex.Message}");
             }
             finally
             {
@@ -114,8 +108,7 @@ public sealed partial class AppCloneService : IAppCloneService
             }
         }
 
-        // total counts the filtered list, so succeeded + failed + skipped always equals total when
-        // the loop finishes.
-        return Result.Ok(new AppCloneResult(total, succeeded, failed, skipped, perPackage));
+        // Every package of the filtered list ends in AppsInstalled or, with its reason, in Skipped.
+        return Result.Ok(result);
     }
 }

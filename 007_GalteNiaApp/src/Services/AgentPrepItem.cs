@@ -7,7 +7,6 @@ using GalteNia.Core.Constants;
 using GalteNia.Core.Enums;
 using GalteNia.Data.Database;
 using GalteNia.Devices.Adb;
-using GalteNia.Transfer.Agent;
 
 namespace GalteNia.App.Services;
 

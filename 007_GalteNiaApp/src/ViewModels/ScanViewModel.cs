@@ -23,7 +23,6 @@ using GalteNia.Devices.Android;
 using GalteNia.Devices.Ios;
 using GalteNia.Engine;
 using GalteNia.Engine.Connectors;
-using GalteNia.Transfer.Export;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.App.ViewModels;
