@@ -3,12 +3,6 @@ using GalteNia.Devices.Adb;
 
 namespace GalteNia.App.Services;
 
-/// <summary>
-/// Where a phone stands on being readable. Derived, never toggled: Ready on a
-/// stock phone is a green check with no button to press.
-/// </summary>
-public enum AgentPrepState { Checking, NeedsInstall, Installing, NeedsSetup, WaitingForOwner, Blocked, Broken, Ready }
-
 /// <summary>One phone's readiness.</summary>
 public sealed partial class AgentPrepItem : ObservableObject
 {

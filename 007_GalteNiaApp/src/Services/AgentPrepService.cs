@@ -16,7 +16,7 @@ namespace GalteNia.App.Services;
 /// steps and no guesses: every item here is verified by running a command or
 /// reading a file, and shows the exact next step when something blocks.
 /// </summary>
-public sealed class AgentPrepService : ObservableObject
+public sealed partial class AgentPrepService : ObservableObject
 {
     public ObservableCollection<AgentPrepItem> Items { get; } = [];
 

@@ -10,8 +10,6 @@ public enum DeviceFilter { All, Android, Apple }
 /// </summary>
 public enum SortOption { ScanOrder, Newest, Oldest, Name, Largest, Smallest, BestQuality }
 
-public enum StageState { Next, Current, Done }
-
 public enum StateFilter
 {
     All,

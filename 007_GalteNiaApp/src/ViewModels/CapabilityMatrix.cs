@@ -5,17 +5,6 @@ using GalteNia.Core.Recovery;
 
 namespace GalteNia.App.ViewModels;
 
-/// <summary>What the tool can do with the selected device, per category (FR-80; seed data, ADR-008).</summary>
-public enum SupportLevel { Supported, Limited, Unavailable }
-
-/// <summary>One row: what this device allows for a category, and where to go when the answer is Limited or Unavailable.</summary>
-public sealed record CategorySupport(ArtifactType Type, SupportLevel Level, string Detail, RecoverHint Hint)
-{
-    public bool IsLimited => Level == SupportLevel.Limited;
-    public bool IsUnavailable => Level == SupportLevel.Unavailable;
-    public bool IsSupported => Level == SupportLevel.Supported;
-}
-
 /// <summary>
 /// The capability matrix as data (FR-80): which categories each device allows here,
 /// in one place, derived from the device card. "Application Data" is a section of

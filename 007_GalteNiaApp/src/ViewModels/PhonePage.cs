@@ -5,13 +5,6 @@ using GalteNia.Data;
 
 namespace GalteNia.App.ViewModels;
 
-/// <summary>Which empty state the page shows. The page never refuses to open — it explains what the
-/// phone is waiting for.</summary>
-public enum PhonePhase
-{
-    Scanning, UsbDebuggingOff, TapAllow, Trust, AgentNeedsOwner, Offline, Ready,
-}
-
 /// <summary>
 /// A connected phone can't usefully "open" until it is ready. What the user needs is to know what's
 /// wrong and what to do, and the step that is missing has to be taken on the phone itself. So the page

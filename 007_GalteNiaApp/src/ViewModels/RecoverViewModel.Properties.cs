@@ -21,99 +21,6 @@ namespace GalteNia.App.ViewModels;
 /// </summary>
 public sealed partial class RecoverViewModel : ObservableObject
 {
-    /// <summary>The order the shown artifacts are sorted in.</summary>
-    [ObservableProperty]
-    private SortOption _sort;
-
-    /// <summary>Whether the recovery writes a detailed report.</summary>
-    [ObservableProperty]
-    private bool _detailedReport;
-
-    /// <summary>The categories this read could not recover.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AgentRecoverable))]
-    [NotifyPropertyChangedFor(nameof(HasAgentRecoverable))]
-    [NotifyPropertyChangedFor(nameof(AgentRecoverableText))]
-    [NotifyPropertyChangedFor(nameof(ChatsNeedKey))]
-    [NotifyPropertyChangedFor(nameof(OnlyUnavailable))]
-    private IReadOnlyList<CategorySupport> _unavailable;
-
-    /// <summary>Whether repeated artifacts are hidden from the view.</summary>
-    [ObservableProperty]
-    private bool _hideDuplicates;
-
-    /// <summary>The grid's column count when the layout is Tiles.</summary>
-    [ObservableProperty]
-    private int _tileColumns;
-
-    /// <summary>The wide tile's width.</summary>
-    [ObservableProperty]
-    private double _tileWideWidth;
-
-    /// <summary>The conversation chosen in the chats layout's list.</summary>
-    [ObservableProperty]
-    private ConversationThread? _selectedConversation;
-
-    /// <summary>What kind of preview is showing.</summary>
-    [ObservableProperty]
-    private PreviewKind _previewKind;
-
-    /// <summary>The image the preview shows, when the artifact is an image.</summary>
-    [ObservableProperty]
-    private ImageSource? _previewImage;
-
-    /// <summary>The media the preview plays, when the artifact is audio or video.</summary>
-    [ObservableProperty]
-    private Uri? _previewMedia;
-
-    /// <summary>Whether the previewed media is a video.</summary>
-    [ObservableProperty]
-    private bool _previewIsVideo;
-
-    /// <summary>The preview body: why a surface is empty, or the chats layout's stage note.</summary>
-    [ObservableProperty]
-    private string _previewMessage;
-
-    /// <summary>Whether the Prepare-preview button can be pressed now.</summary>
-    [ObservableProperty]
-    private bool _canFetchPreview;
-
-    /// <summary>The Prepare-preview button's text.</summary>
-    [ObservableProperty]
-    private string _fetchPreviewText;
-
-    /// <summary>The destination volume's total size, formatted; empty while it is unknown.</summary>
-    [ObservableProperty]
-    private string _driveTotalText;
-
-    /// <summary>The destination volume's used size, formatted; empty while it is unknown.</summary>
-    [ObservableProperty]
-    private string _driveUsedText;
-
-    /// <summary>The planned save, formatted; empty while the estimate is unknown.</summary>
-    [ObservableProperty]
-    private string _saveSizeText;
-
-    /// <summary>What the volume holds after the save, formatted, for the disk gauge's caption; empty while unknown.</summary>
-    [ObservableProperty]
-    private string _freeAfterText;
-
-    /// <summary>The share of the destination volume already used.</summary>
-    [ObservableProperty]
-    private double _driveUsedFraction;
-
-    /// <summary>The share of the destination volume the save takes.</summary>
-    [ObservableProperty]
-    private double _saveFraction;
-
-    /// <summary>Whether it is copying the chosen files out now.</summary>
-    [ObservableProperty]
-    private bool _isCopyingSelected;
-
-    /// <summary>How many items failed.</summary>
-    [ObservableProperty]
-    private int _failedCount;
-
     partial void OnSelectedTabChanged(CategoryTab? value)
     {
         // The flag marks this as a restore, so OnLayoutChanged rebuilds the grid without recording
@@ -202,7 +109,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     }
 
     /// <summary>Re-asks whether the last recovery can be resumed whenever the outcome changes.</summary>
-    partial void OnOutcomeChanged(RecoverOutcome? value)
+    partial void OnOutcomeChanged(RecoverOutcome value)
     {
         // A new outcome can change whether resume is possible, so the command's enabled state is
         // queried again.

@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
+using LicenseManager = GalteNia.App.Services.LicenseManager;
 using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;

@@ -7,7 +7,7 @@ namespace GalteNia.App.ViewModels;
 /// Whether a step of the Phase 2 stage list has not started, is running,
 /// or is finished.
 /// </summary>
-public enum StageState { Pending, Running, Done }
+public enum StageState { Pending, Current, Done }
 
 /// <summary>
 /// One row of the Phase 2 stage list: whether a step has not started, is
