@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.App.ViewModels;
 using GalteNia.Core.Abstractions;
-using GalteNia.Devices.Abstractions;
 using GalteNia.Devices.Adb;
 using GalteNia.Devices.Agent;
 using Serilog;

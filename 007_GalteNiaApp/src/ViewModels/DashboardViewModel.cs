@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Services;
-using GalteNia.App.Services.Localization;
 using GalteNia.Devices;
 
 namespace GalteNia.App.ViewModels;

@@ -1,16 +1,12 @@
 using System.Collections;
-using GalteNia.App.Infrastructure;
 using GalteNia.App.Localization;
 using GalteNia.Core;
 using GalteNia.Core.Common;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
 using GalteNia.Engine;
-using GalteNia.Engine.Libraries;
 using GalteNia.Extraction;
 using GalteNia.Licensing;
-using GalteNia.Recovery;
-using GalteNia.Transcode;
 using GalteNia.Transfer;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalteNia.App.Models;
 using GalteNia.Core;
 using GalteNia.Data;
 using GalteNia.Devices;

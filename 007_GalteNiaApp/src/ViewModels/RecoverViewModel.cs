@@ -15,7 +15,6 @@ using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
-using GalteNia.Core.Utils;
 using GalteNia.Data;
 
 namespace GalteNia.App.ViewModels;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using GalteNia.Core.Services;
 
 namespace GalteNia.App.Views;
 
