@@ -293,6 +293,19 @@ public sealed partial class ShellPreviewHost : HwndHost
         void Initialize(IShellItem psi, uint grfMode);
     }
 
+    /// <summary>The shell item handed to an item-initialised preview handler; only passed on, never called here.</summary>
+    [ComImport]
+    [Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IShellItem
+    {
+        void BindToHandler(nint pbc, ref Guid bhid, ref Guid riid, out nint ppv);
+        void GetParent(out IShellItem ppsi);
+        void GetDisplayName(uint sigdnName, out nint ppszName);
+        void GetAttributes(uint sfgaoMask, out uint psfgaoAttribs);
+        void Compare(IShellItem psi, uint hint, out int piOrder);
+    }
+
     [ComImport]
     [Guid("b824b49d-22ac-4161-ac8a-9916e8fa3f7f")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
