@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.Controls;
 

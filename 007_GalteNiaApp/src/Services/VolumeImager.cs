@@ -113,18 +113,37 @@ public static class VolumeImager
     /// Relaunches elevated in PhysicalDrive mode (<c>--image-drive</c>) for the drive with the given
     /// index and waits for the image.
     /// </summary>
-    public static Task<Result<string>> ImageDriveAsync(int index, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
+    public static Task<Result<string>> ImageDriveAsync(int index, string outPath, long expectedBytes, IProgress<ImagingProgress>? progress, CancellationToken ct)
     {
         return RunImagerAsync($"{DriveSwitch} {index} \"{outPath}\"", outPath, expectedBytes, progress, ct);
+    }
+
+    /// <summary>Where the list of unreadable ranges of an image is kept: beside the image.</summary>
+    public static string UnreadableFile(string imagePath) => imagePath + ".unreadable.txt";
+
+    /// <summary>A one-line count of the unreadable ranges listed beside the image; null when there are none.</summary>
+    public static string? UnreadableSummary(string imagePath)
+    {
+        try
+        {
+            var path = UnreadableFile(imagePath);
+            if (!File.Exists(path)) return null;
+            var n = File.ReadLines(path).Count(l => l.Trim().Length > 0);
+            return n == 0 ? null : Localization.Loc.F("{0:N0} unreadable ranges.", n);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Relaunches elevated in volume mode (<c>--image-volume</c>) for the given drive letter and waits for the image.</summary>
     public static Task<Result<string>> ImageAsync(string letter, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
     {
-        return RunImagerAsync($"{Switch} {letter} \"{outPath}\"", outPath, expectedBytes, progress, ct);
+        return RunImagerAsync($"{Switch} {letter} \"{outPath}\"", outPath, expectedBytes, progress is null ? null : new FractionOnly(progress), ct);
     }
 
-    private static async Task<Result<string>> RunImagerAsync(string args, string outPath, long expectedBytes, IProgress<double>? progress, CancellationToken ct)
+    private static async Task<Result<string>> RunImagerAsync(string args, string outPath, long expectedBytes, IProgress<ImagingProgress>? progress, CancellationToken ct)
     {
         // The parent creates the output folder, because the elevated child opens the file with
         // CreateNew and never creates directories.
@@ -152,6 +171,7 @@ public static class VolumeImager
         }
         using (p)
         {
+            var started = DateTime.UtcNow;
             while (!p.HasExited)
             {
                 // Cancelling throws from this delay and stops the waiting only; the elevated child
@@ -161,7 +181,10 @@ public static class VolumeImager
                 {
                     // Progress comes from the output file's size and is capped at 1.0; for
                     // example, 3 GiB written of an expected 4 GiB reports 0.75.
-                    progress?.Report(Math.Min(1.0, new FileInfo(outPath).Length / (double)expectedBytes));
+                    var written = new FileInfo(outPath).Length;
+                    var perSecond = written / Math.Max(0.001, (DateTime.UtcNow - started).TotalSeconds);
+                    progress?.Report(new ImagingProgress(Math.Min(1.0, written / (double)expectedBytes), perSecond,
+                        perSecond > 0 ? TimeSpan.FromSeconds(Math.Max(0, expectedBytes - written) / perSecond) : null));
                 }
             }
 
@@ -177,4 +200,13 @@ public static class VolumeImager
             };
         }
     }
+
+    /// <summary>Passes on only the fraction, for callers that show a percentage.</summary>
+    private sealed class FractionOnly(IProgress<double> inner) : IProgress<ImagingProgress>
+    {
+        public void Report(ImagingProgress value) => inner.Report(value.Fraction);
+    }
 }
+
+/// <summary>How far an image has got: 0 to 1, the write speed, and the time left when it can be told.</summary>
+public readonly record struct ImagingProgress(double Fraction, double BytesPerSecond, TimeSpan? Left);

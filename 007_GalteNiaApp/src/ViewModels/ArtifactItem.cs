@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.Core;
 using GalteNia.Core.Recovery;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

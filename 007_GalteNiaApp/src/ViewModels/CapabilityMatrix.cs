@@ -2,6 +2,7 @@ using GalteNia.App.Localization;
 using GalteNia.Core;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.Core;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

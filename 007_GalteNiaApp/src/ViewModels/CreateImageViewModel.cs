@@ -5,6 +5,7 @@ using GalteNia.App.Localization;
 using GalteNia.App.Services;
 using GalteNia.Core.Abstractions;
 using GalteNia.Devices.Storage;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -6,6 +6,7 @@ using GalteNia.Engine;
 using GalteNia.App.Controls;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

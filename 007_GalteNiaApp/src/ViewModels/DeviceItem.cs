@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Controls;
 using GalteNia.Core;
 using GalteNia.Core.Devices;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

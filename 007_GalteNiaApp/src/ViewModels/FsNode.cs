@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.Core.Devices;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -13,6 +13,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Data;
 using System.Windows.Threading;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

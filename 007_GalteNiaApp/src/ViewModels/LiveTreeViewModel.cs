@@ -7,6 +7,7 @@ using GalteNia.Core.Devices;
 using GalteNia.Extraction;
 using GalteNia.App.Services;
 using GalteNia.App.Localization;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
 using GalteNia.Core.Abstractions;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

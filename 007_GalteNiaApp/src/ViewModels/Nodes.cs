@@ -3,6 +3,7 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.Core;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -8,6 +8,7 @@ using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
 using GalteNia.Extraction.Archive;
 using GalteNia.Licensing;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

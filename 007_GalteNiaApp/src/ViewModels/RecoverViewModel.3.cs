@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.Core;
 using GalteNia.Core.Recovery;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -14,6 +14,7 @@ using AppShell = GalteNia.App.Services.Shell;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Common;
 using GalteNia.Core.Recovery;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -10,6 +10,7 @@ using GalteNia.Core.Common;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
 using Serilog;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

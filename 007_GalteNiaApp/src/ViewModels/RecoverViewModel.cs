@@ -16,6 +16,7 @@ using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
 using GalteNia.Data;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -9,6 +9,7 @@ using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
 using Serilog;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

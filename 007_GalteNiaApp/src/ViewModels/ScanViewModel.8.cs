@@ -15,6 +15,7 @@ using GalteNia.Devices.Adb;
 using GalteNia.Devices.Ios;
 using GalteNia.Engine;
 using AdbClient = GalteNia.Devices.Adb.AdbClient;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -8,6 +8,7 @@ using GalteNia.App.Services;
 using GalteNia.Core.Abstractions;
 using GalteNia.Devices.Adb;
 using GalteNia.Devices.Ios;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 

@@ -4,6 +4,7 @@ using GalteNia.App.Localization;
 using GalteNia.Core;
 using GalteNia.Extraction;
 using GalteNia.Transfer;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
