@@ -290,7 +290,11 @@ public sealed partial class LicenseManager : ObservableObject
     }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanSave))]
     private LicenseState _state;
+
+    /// <summary>Saving needs an active licence; the trial scans and previews only.</summary>
+    public bool CanSave => State == LicenseState.Licensed;
 
     [ObservableProperty]
     private LicenseInfo? _info;

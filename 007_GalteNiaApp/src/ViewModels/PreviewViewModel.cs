@@ -1,8 +1,8 @@
 namespace GalteNia.App.ViewModels;
 
 /// <summary>
-/// None is zero in both enums, the value when unset.
+/// None and Other are zero, the value when unset.
 /// </summary>
 public enum PreviewKind { None, Loading, Image, Text, Media, Message, Document }
 
-public enum FileKind { None, Image, Text, Video, Audio, Document }
+public enum FileKind { Other, Image, Text, Video, Audio, Document }

@@ -504,15 +504,15 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // A tab with no type stands for all items and is checked against the overall count.
         foreach (var tab in CategoryTabs)
             tab.CheckState = tab.Type is { } t
-                ? CheckStateOf(byType.GetValueOrDefault(t))
-                : CheckStateOf((allOn, _all.Count));
+                ? SelectionState(byType.GetValueOrDefault(t))
+                : SelectionState((allOn, _all.Count));
 
         void Walk(IEnumerable<FolderNode> nodes)
         {
             foreach (var n in nodes)
             {
                 // The "all" node is measured against every item, not against a group key.
-                n.CheckState = n.Key == AllKey ? CheckStateOf((allOn, _all.Count)) : CheckStateOf(sel.GetValueOrDefault(n.Key));
+                n.CheckState = n.Key == AllKey ? SelectionState((allOn, _all.Count)) : SelectionState(sel.GetValueOrDefault(n.Key));
                 Walk(n.Children);
             }
         }

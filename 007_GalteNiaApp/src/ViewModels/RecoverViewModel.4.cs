@@ -352,6 +352,22 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             : Path.Combine(root.Root, "GalteNia", StampedFolder());
     }
 
+    /// <summary>Fills Drives with the ready fixed, removable and network drives; HasRoom says whether the queue fits.</summary>
+    private void LoadDrives()
+    {
+        var needed = _queue.Sum(q => Math.Max(0, q.SizeBytes));
+        Drives.Clear();
+        foreach (var d in DriveInfo.GetDrives())
+        {
+            try
+            {
+                if (!d.IsReady || d.DriveType is not (DriveType.Fixed or DriveType.Removable or DriveType.Network)) continue;
+                Drives.Add(new DriveOption(d.Name, d.VolumeLabel, d.AvailableFreeSpace, d.TotalSize, d.DriveFormat, d.DriveType, d.AvailableFreeSpace >= needed));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
     /// <summary>Ready drive names and their free space in megabytes, to notice a drive coming, going or filling up.</summary>
     private static string DriveSignature()
     {
