@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         vm.JobFinished += () => { if (!IsActive) System.Media.SystemSounds.Asterisk.Play(); };
         Closing += OnClosing;
         // F1 shows the tour again, as its last step says.
-        InputBindings.Add(new KeyBinding(new RelayKey(StartTour), Key.F1, ModifierKeys.None));
+        InputBindings.Add(new KeyBinding(new CommunityToolkit.Mvvm.Input.RelayCommand(StartTour), Key.F1, ModifierKeys.None));
     }
 
     /// <summary>Opens the tour at its first step.</summary>
@@ -46,12 +46,5 @@ public partial class MainWindow : Window
             return;
         }
         if (_vm.Scan.PauseCommand.CanExecute(null)) _vm.Scan.PauseCommand.Execute(null);
-    }
-
-    private sealed class RelayKey(Action run) : ICommand
-    {
-        public event EventHandler? CanExecuteChanged { add { } remove { } }
-        public bool CanExecute(object? parameter) => true;
-        public void Execute(object? parameter) => run();
     }
 }

@@ -27,7 +27,7 @@ public sealed partial class AgentPrepItem : ObservableObject
     /// <summary>
     /// NeedsSetup and WaitingForOwner count as busy too, not only Installing.
     /// </summary>
-    public bool IsBusy => State is AgentPrepState.Installing or AgentPrepState.NeedsSetup or AgentPrepState.WaitingForOwner;
+    public bool IsBusy => State is AgentPrepState.Installing or AgentPrepState.Opening or AgentPrepState.WaitingForOwner;
     public bool IsReady => State == AgentPrepState.Ready;
     /// <summary>
     /// Blocked also waits on the phone's owner, so it is grouped with WaitingForOwner.

@@ -1,6 +1,6 @@
 namespace GalteNia.App.ViewModels;
 
 /// <summary>
-/// Waiting is zero, the value of an unset phase.
+/// AskingForAllow is zero, the value of an unset phase.
 /// </summary>
-public enum AgentWaitPhase { Waiting, Copying, Done, Declined }
+public enum AgentWaitPhase { AskingForAllow, Copying, Done, Declined }

@@ -61,7 +61,7 @@ public sealed partial class AgentWaitViewModel : ObservableObject
         // Copying.
         Phase = s.State switch
         {
-            "waiting" => AgentWaitPhase.Waiting,
+            "waiting" => AgentWaitPhase.AskingForAllow,
             "declined" => AgentWaitPhase.Declined,
             "complete" or "failed" => AgentWaitPhase.Done,
             _ => AgentWaitPhase.Copying,

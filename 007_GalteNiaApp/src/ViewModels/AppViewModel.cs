@@ -25,7 +25,7 @@ public enum StateFilter
 /// <summary>
 /// Pending is zero, the value of an unchecked item.
 /// </summary>
-public enum CheckState { Pending, Pass, Warn, Fail }
+public enum CheckState { Pending, Pass, Warn, Fail, Needed }
 
 /// <summary>Where a device scan is in its guided flow.</summary>
 public enum ScanStep
@@ -51,7 +51,7 @@ public enum RecoverStep { Empty, Browse, Destination, Recovering, Completed }
 /// <summary>
 /// Success is zero, so an unset outcome reads as Success.
 /// </summary>
-public enum RecoverOutcome { Success, CompletedWithWarnings, Cancelled, Failed }
+public enum RecoverOutcome { Success, CompletedWithWarnings, Cancelled, Failed, DeviceLeft }
 
 public enum RecoverStatus { Waiting, Recovering, Completed, Failed }
 

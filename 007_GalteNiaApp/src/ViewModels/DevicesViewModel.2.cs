@@ -32,7 +32,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     /// </summary>
     public AgentPrepItem? SelectedAgent => AgentPrep?.For(Selected?.DeviceId) is { Title.Length: > 0 } item ? item : null;
 
-    public bool CanRetryAgent => SelectedAgent?.State is AgentPrepState.WaitingForOwner or AgentPrepState.Failed or AgentPrepState.Unavailable;
+    public bool CanRetryAgent => SelectedAgent?.State is AgentPrepState.WaitingForOwner or AgentPrepState.Failed or AgentPrepState.Blocked;
 
     [RelayCommand]
     private void RetryAgent()

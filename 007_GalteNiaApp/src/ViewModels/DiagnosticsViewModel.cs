@@ -213,9 +213,9 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
         {
             VerdictTitle = top.Title;
             VerdictMessage = top.Explanation;
-            // Danger when any reading is critical or the top fault reaches 70%, e.g. 70% gives
-            // Danger and 69% with no critical reading gives Warn.
-            VerdictSeverity = r.WorstSeverity == DiagnosticSeverity.Critical || top.ConfidencePercent >= 70 ? InfoSeverity.Danger : InfoSeverity.Warn;
+            // Error when any reading is critical or the top fault reaches 70%, e.g. 70% gives
+            // Error and 69% with no critical reading gives Warning.
+            VerdictSeverity = r.WorstSeverity == DiagnosticSeverity.Critical || top.ConfidencePercent >= 70 ? InfoSeverity.Error : InfoSeverity.Warning;
         }
         else
         {
@@ -228,7 +228,7 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
             VerdictMessage = r.LikelyFaults.FirstOrDefault()?.Explanation
                              ?? r.Limits.FirstOrDefault()
                              ?? "";
-            VerdictSeverity = healthy ? InfoSeverity.Ok : InfoSeverity.Neutral;
+            VerdictSeverity = healthy ? InfoSeverity.Success : InfoSeverity.Info;
         }
 
         HasReport = true;

@@ -260,10 +260,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         get => State.ActivePage switch
         {
-            Page.Scan when Scan.Step <= ScanStep.Detail => ShellMode.Start,
+            Page.Scan when Scan.Step <= ScanStep.Categories => ShellMode.Start,
             Page.Scan => ShellMode.Wizard,
 
-            Page.Recover when Recover.Step is RecoverStep.Preview or RecoverStep.Recovering => ShellMode.Wizard,
+            Page.Recover when Recover.Step is RecoverStep.Destination or RecoverStep.Recovering => ShellMode.Wizard,
 
             Page.Tools when Tools.Active == ToolKind.PhoneTransfer => ShellMode.Transfer,
 

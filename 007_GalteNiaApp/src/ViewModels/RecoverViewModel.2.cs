@@ -125,13 +125,13 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // the last one connected.
         var from = r?.DeviceId == null ? null : _store.Find(r.DeviceId)?.Model;
         _recoverDevice = from;
-        // Note this is level:None only — a REAL extractor that found one entry and
+        // Note this is level:Unavailable only — a REAL extractor that found one entry and
         // rejected the rest (HeicUnsupported: 10 000 candidates, one usable) must NOT
         // offer "Recover these as well" for them, because the whole point of the
         // diagnostic is that those ten thousand are NOT recoverable.
         Unavailable = from is null ? [] : CapabilityMatrix.For(from)
             .Where(c => ResultCategories.ShownIn(r!.Mode, c.Type)
-                        && c.Level == SupportLevel.None
+                        && c.Level == SupportLevel.Unavailable
                         && !_all.Any(a => a.Category == c.Type))
             // What the whole-device agent unlocked cannot be recovered again — asking
             // is circular: tapping Recover opens the same "Backup Needed" screen
@@ -146,7 +146,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                         || _all.Any(a => MentionsWhatsApp(a.Model.Title) || MentionsWhatsApp(a.Model.OriginalPath)))
             .ToList();
         // No result, or a result with nothing in it, sends the user back to Scan.
-        Step = r is null || _all.Count == 0 ? RecoverStep.Scan : RecoverStep.Review;
+        Step = r is null || _all.Count == 0 ? RecoverStep.Empty : RecoverStep.Browse;
         RefreshView();
         UpdateSelection();
         OnPropertyChanged(nameof(HasResult));
@@ -162,7 +162,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // Leaving Destination or Completed goes back to Review, or to Scan when there is nothing
         // to review.
         if (Step is RecoverStep.Destination or RecoverStep.Completed)
-            Step = _all.Count > 0 ? RecoverStep.Review : RecoverStep.Scan;
+            Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Empty;
         SelectNode(FolderRoots.FirstOrDefault(n => n.Category == req.Focus)
             ?? FolderRoots.FirstOrDefault());
         // "Recover these as well" asks for one KIND regardless of where it was stored.

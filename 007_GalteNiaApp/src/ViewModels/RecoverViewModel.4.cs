@@ -416,7 +416,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     }
 
     [RelayCommand]
-    private void BackToBrowse() => Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Nothing;
+    private void BackToBrowse() => Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Empty;
 
     /// <summary>Whether <see cref="StepBack"/> currently has somewhere to go.</summary>
     public bool CanStepBack => Step is RecoverStep.Destination or RecoverStep.Completed;
@@ -697,7 +697,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         ImagePath = null;
         // The image is only made after a save that completed. Failing to make it adds a problem
         // but leaves the outcome as it is.
-        if (SaveAs != SaveKind.Files && Outcome is RecoverOutcome.Complete or RecoverOutcome.CompleteWithProblems)
+        if (SaveAs != SaveKind.Files && Outcome is RecoverOutcome.Success or RecoverOutcome.CompletedWithWarnings)
         {
             AddLog(Loc.T("Making the image file"), LogKind.Running);
             var image = await Task.Run(() => RecoveryImage.Create(destination, SaveAs == SaveKind.Image));

@@ -330,7 +330,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // stopped, and Failed otherwise.
         bool cancelled = _cts?.IsCancellationRequested == true;
         foreach (ArtifactItem it in _queue.Where(q => q.Status == RecoverStatus.Recovering))
-            it.Status = cancelled ? RecoverStatus.NotRecovered : RecoverStatus.Failed;
+            it.Status = cancelled ? RecoverStatus.Waiting : RecoverStatus.Failed;
         // Must run before SettleStaged, which uses RecoveredPath to repoint staged files.
         MapRecoveredPaths(dest);
         SettleStaged();

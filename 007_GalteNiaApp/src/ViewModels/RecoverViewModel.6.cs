@@ -147,7 +147,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         foreach (var q in _queue) q.Status = RecoverStatus.Waiting;
         DestinationPath = "";
         // Go back to the selection if a scan already found items, otherwise rescan.
-        Step = _all.Count > 0 ? RecoverStep.Select : RecoverStep.Scan;
+        Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Empty;
     }
 
     private void AddLog(string text, LogKind kind, string? detail = null)

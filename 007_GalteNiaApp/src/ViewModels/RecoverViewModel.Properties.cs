@@ -26,11 +26,11 @@ public sealed partial class RecoverViewModel : ObservableObject
         // the automatic choice as the user's pick for this category.
         _restoringLayout = true;
         // A remembered layout is reused only if the new category still allows it. Otherwise files
-        // and locations open as Tiles and every other category as Thumbnails. With no tab
+        // and locations open as Tiles and every other category as Grid. With no tab
         // selected, the key falls back to (ArtifactType)(-1), the same key OnLayoutChanged writes
         // to.
         Layout = _layoutByCategory.TryGetValue(value?.Type ?? (ArtifactType)(-1), out var remembered) && Allowed(remembered, value?.Type)
-            ? remembered : value?.Type is ArtifactType.Document or ArtifactType.Location ? ResultsLayout.Tiles : ResultsLayout.Thumbnails;
+            ? remembered : value?.Type is ArtifactType.Document or ArtifactType.Location ? ResultsLayout.Tiles : ResultsLayout.Grid;
         // The flag must be cleared before returning, or every later user change of layout would go
         // unremembered.
         _restoringLayout = false;
@@ -120,7 +120,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     partial void OnSortChanged(SortOption value)
     {
-        ((ListCollectionView)ItemsView).CustomSort = value == SortOption.None ? null : new ItemComparer(value);
+        ((ListCollectionView)ItemsView).CustomSort = value == SortOption.ScanOrder ? null : new ItemComparer(value);
         RefreshView();
         // The grid is rebuilt after the refresh so its rows follow the new order.
         RebuildGrid();

@@ -5,6 +5,6 @@ namespace GalteNia.App.ViewModels;
 /// </summary>
 public enum LicenseMethod { Key, File, Trial }
 
-public enum LicenseStep { Activate, Success, Failed, Offline }
+public enum LicenseStep { Activate, Success, Failed, Offline, Plans }
 
 public enum PairStage { Waiting, Pairing, Connecting, Connected, Failed }

@@ -191,7 +191,7 @@ public sealed partial class SetupGuideViewModel : ObservableObject
         2 => (Guide.Simulate?.DeveloperOptions ?? []).Select(s => ToFrame(s, 2)).ToList(),
         3 => [.. (Guide.Simulate?.UsbDebugging ?? []).Select(s => ToFrame(s, 3)),
               .. Blockers.SelectMany(b => b.Screens ?? []).Select(s => ToFrame(s, 3))],
-        4 => [new SimFrame(SimKind.Dialog, Loc.T("Allow USB debugging?"), [], null, 1, null, false, false,
+        4 => [new SimFrame(SimKind.AllowDialog, Loc.T("Allow USB debugging?"), [], null, 1, null, false, false,
             Loc.T("Allow"), 4, Loc.T("Always allow from this computer"))],
         _ => Readiness != ReadyState.Ready
             ? [new SimFrame(SimKind.Notice, Loc.Label("Not Ready Yet"), [], null, 1, null, false, false, null, 5, null)]
