@@ -13,7 +13,7 @@ using GalteNia.Data;
 namespace GalteNia.App.ViewModels;
 
 /// <summary>Home: every connected phone, and the tools that apply to it.</summary>
-public sealed partial class DevicesViewModel : ObservableObject
+public sealed partial class DevicesViewModel : ObservableObject, IPageBack
 {
     private readonly ICaseRepository _cases;
     private readonly AppState _state;
@@ -280,6 +280,10 @@ public sealed partial class DevicesViewModel : ObservableObject
 
     [RelayCommand]
     private void CloseDetails() => ShowDetails = false;
+
+    /// <summary>Back closes the device details first.</summary>
+    public bool CanStepBack => ShowDetails;
+    public void StepBack() => CloseDetails();
 
     [RelayCommand]
     private void PhaseAction(HomeDeviceCard? card)

@@ -16,7 +16,7 @@ namespace GalteNia.App.ViewModels;
 /// plans) plus the already-licensed status and the 30-day trial figures.
 /// Activation and trial start go through the real <see cref="LicenseManager"/>.
 /// </summary>
-public sealed partial class LicenseViewModel : ObservableObject
+public sealed partial class LicenseViewModel : ObservableObject, IPageBack
 {
     public LicenseViewModel(LicenseManager manager, AppState state)
     {
@@ -604,6 +604,10 @@ public sealed partial class LicenseViewModel : ObservableObject
 
     [RelayCommand]
     private void ShowActivation() => this.Step = LicenseStep.Activate;
+
+    /// <summary>Back returns from the plans, offline and failure screens to activation.</summary>
+    public bool CanStepBack => Step is LicenseStep.Plans or LicenseStep.Offline or LicenseStep.Failed;
+    public void StepBack() => ShowActivation();
 
     /// <summary>Purchase page (Figma 00:1445 LEFT SIDE PANEL): website link, e-mail, Buy license.</summary>
     [RelayCommand]

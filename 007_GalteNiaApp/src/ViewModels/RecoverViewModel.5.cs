@@ -72,7 +72,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             }
             catch (OperationCanceledException) { return "cancelled"; }
             if (r.IsSuccess) break;
-            Log.Warning("Copy from {Device} failed (attempt {Attempt}): {Error}", result.DeviceId, attempt, r.Error);
+            Serilog.Log.Warning("Copy from {Device} failed (attempt {Attempt}): {Error}", result.DeviceId, attempt, r.Error);
             if (attempt == 1) { try { await Task.Delay(3_000, ct); } catch (OperationCanceledException) { return "cancelled"; } }
         }
         if (r.IsFailure) { AddLog(r.Error!, LogKind.Error); return r.Error; }
@@ -86,7 +86,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         if (again.Count > 0)
         {
             foreach (ArtifactItem f in again)
-                Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
+                Serilog.Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
             try { await Task.Delay(2_000, ct); } catch (OperationCanceledException) { return "cancelled"; }
             Result<IReadOnlyList<RecoveredArtifact>> again2;
             try { again2 = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, hashAfterCopy: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
@@ -237,7 +237,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 // QueueThumb starts the loop again.
                 if (r.IsFailure)
                 {
-                    Log.Information("Tile pictures paused: {Error}", r.Error);
+                    Serilog.Log.Information("Tile pictures paused: {Error}", r.Error);
                     foreach (ArtifactItem it in batch.Concat(_thumbWanted)) it.ThumbFailed();
                     _thumbWanted.Clear();
                     return;
@@ -355,7 +355,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         {
             Outcome = RecoverOutcome.Failed;
             OutcomeTitle = Loc.Label("Recovery Failed");
-            Log.Warning("Recovery failed: {Reason}", outcome.Error ?? "unknown");
+            Serilog.Log.Warning("Recovery failed: {Reason}", outcome.Error ?? "unknown");
             string noneCopied = Loc.T("None of the selected items could be copied.");
             // This compares against the translated text, so it only matches when the producer used
             // the same Loc.T string.
@@ -369,7 +369,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             Outcome = RecoverOutcome.CompletedWithWarnings;
             OutcomeTitle = Loc.Label("Recovery Completed with Warnings");
             OutcomeMessage = Loc.T("All selected items were recovered, but part of the report could not be written.");
-            Log.Warning("Report not written: {Reason}", outcome.Error ?? "unknown");
+            Serilog.Log.Warning("Report not written: {Reason}", outcome.Error ?? "unknown");
         }
         else
         {

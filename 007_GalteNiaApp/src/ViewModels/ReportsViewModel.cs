@@ -388,5 +388,49 @@ public sealed partial class ReportsViewModel : ObservableObject
             .ToList();
     }
 
+    /// <summary>
+    /// The scan and summary at the head of a JSON report (JsonReportExporter writes them before the
+    /// artifacts), read from the file's first 64 KB so a large report is not loaded; null when the
+    /// file cannot be read or has neither.
+    /// </summary>
+    private static Meta? ReadJsonHeader(string path)
+    {
+        try
+        {
+            var buf = new byte[64 * 1024];
+            int n;
+            using (var f = File.OpenRead(path)) n = f.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
+            var r = new Utf8JsonReader(buf.AsSpan(0, n), isFinalBlock: false, default);
+            string? section = null, device = null;
+            ScanMode? mode = null;
+            int? total = null, deleted = null;
+            var byType = new Dictionary<string, int>();
+            while (r.Read())
+            {
+                if (r.TokenType != JsonTokenType.PropertyName) continue;
+                var depth = r.CurrentDepth;
+                var name = r.GetString() ?? "";
+                if (depth == 1)
+                {
+                    if (name == "artifacts") break;
+                    section = name;
+                    continue;
+                }
+                if (!r.Read()) break;
+                var number = r.TokenType == JsonTokenType.Number && r.TryGetInt32(out var v) ? v : (int?)null;
+                if (section == "scan" && depth == 2 && name == "deviceId" && r.TokenType == JsonTokenType.String) device = r.GetString();
+                else if (section == "scan" && depth == 2 && name == "mode" && r.TokenType == JsonTokenType.String && Enum.TryParse<ScanMode>(r.GetString(), out var m)) mode = m;
+                else if (section == "summary" && depth == 2 && name == "total") total = number;
+                else if (section == "summary" && depth == 2 && name == "deleted") deleted = number;
+                else if (section == "summary" && depth == 3 && number is { } c) byType[name] = c;
+            }
+            return device is null && total is null ? null : new Meta(device ?? "", mode, total, deleted, byType);
+        }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     private sealed record Meta(string DeviceId, ScanMode? Mode, int? Total, int? Deleted, IReadOnlyDictionary<string, int> ByType);
 }

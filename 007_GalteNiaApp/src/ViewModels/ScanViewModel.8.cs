@@ -20,7 +20,7 @@ using GalteNia.App.Converters;
 namespace GalteNia.App.ViewModels;
 
 /// <summary>Page one — recover data — as one plain flow: choose data, look, watch, read.</summary>
-public sealed partial class ScanViewModel : ObservableObject
+public sealed partial class ScanViewModel : ObservableObject, IPageBack
 {
     private readonly IRecoveryEngine _engine;
     private readonly IScanManager _scanManager;
@@ -686,6 +686,16 @@ public sealed partial class ScanViewModel : ObservableObject
     [RelayCommand] private void ChangeDevice() => _state.Navigate(Page.Devices);
 
     [RelayCommand] private void GoMode() => Step = ScanStep.Mode;
+
+    /// <summary>Back is offered from the mode and readiness steps, never while busy.</summary>
+    public bool CanStepBack => Step is ScanStep.Mode or ScanStep.Prepare && !IsBusy;
+
+    /// <summary>Readiness returns to Mode, and Mode to Source (or NoDevice when no device is set).</summary>
+    public void StepBack()
+    {
+        if (Step == ScanStep.Prepare) GoMode();
+        else if (Step == ScanStep.Mode) GoSource();
+    }
     [RelayCommand] private void GoCategories() => Step = ScanStep.Mode;
     [RelayCommand(CanExecute = nameof(CanGoPrepare))] private async Task StartFromChooseAsync()
     {
