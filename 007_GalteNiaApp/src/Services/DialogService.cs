@@ -35,8 +35,8 @@ public sealed partial class DialogService : ObservableObject
     }
 
     /// <summary>A two-button confirmation; the primary button's result reads <c>true</c>.</summary>
-    public Task<bool> ConfirmAsync(string title, string message, string primary, string secondary = "Cancel", bool danger = false)
-        => ShowAsync(new ConfirmDialogViewModel(this) { Title = title, Message = message, PrimaryText = primary, SecondaryText = secondary, IsDanger = danger });
+    public Task<bool> ConfirmAsync(string title, string message, string primary, string secondary = "Cancel", bool destructive = false)
+        => ShowAsync(new ConfirmDialogViewModel(this) { Title = title, Message = message, PrimaryText = primary, SecondaryText = secondary, IsDanger = destructive });
 
     /// <summary>A single-button notice.</summary>
     public Task<bool> AlertAsync(string title, string message, bool isError = false)

@@ -115,7 +115,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
         // Imaging the system disk is allowed, but it needs an explicit yes.
         if (drive.IsSystem && !await _dialogs.ConfirmAsync(Loc.T("Image the Windows system disk?"),
                 Loc.F("Disk {0} is the disk Windows runs from. Imaging it is allowed (read-only) but it is large and slow, and is usually not the device you want. Continue only if you are sure.", drive.Index),
-                Loc.T("Image It Anyway"), "Cancel", danger: true)) return;
+                Loc.T("Image It Anyway"), "Cancel", destructive: true)) return;
 
         // The default file name is made from the cleaned model, the disk index and the local time
         // down to the second.
@@ -152,7 +152,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
                 // After Stop, the error text goes in the status line and no dialog is shown.
                 if (_cts.IsCancellationRequested) { Status = Loc.T(result.Error); return; }
                 Status = "";
-                await _dialogs.AlertAsync(Loc.T("Could not create the image"), Loc.T(result.Error), danger: true);
+                await _dialogs.AlertAsync(Loc.T("Could not create the image"), Loc.T(result.Error), isError: true);
                 return;
             }
 
@@ -191,7 +191,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
         if (DiskDrives.DiskIndexOf(dest) == drive.Index)
         {
             await _dialogs.AlertAsync(Loc.T("Choose another drive for the image"),
-                Loc.T("The image cannot be saved on the drive that is being imaged. Pick a folder on another drive."), danger: true);
+                Loc.T("The image cannot be saved on the drive that is being imaged. Pick a folder on another drive."), isError: true);
             return true;
         }
         try
@@ -208,7 +208,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
                 {
                     await _dialogs.AlertAsync(Loc.T("Not enough free space"),
                         Loc.F("The image needs {0}, but {1} has {2} free. Pick a folder on a drive with more space.",
-                            BytesToTextConverter.Format(drive.SizeBytes), root.TrimEnd('\\'), BytesToTextConverter.Format(free)), danger: true);
+                            BytesToTextConverter.Format(drive.SizeBytes), root.TrimEnd('\\'), BytesToTextConverter.Format(free)), isError: true);
                     return true;
                 }
             }
@@ -275,7 +275,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
             // caught below.
             var h = await Task.Run(() => RawImager.VerifyAsync(path, progress, ct), ct).ConfigureAwait(true);
             // Null means no checksum could be read, which is a different result from a mismatch.
-            if (h is null) { Status = ""; await _dialogs.AlertAsync(Loc.T("Not checked"), Loc.T("The checksum could not be read."), danger: true); return; }
+            if (h is null) { Status = ""; await _dialogs.AlertAsync(Loc.T("Not checked"), Loc.T("The checksum could not be read."), isError: true); return; }
             HashMatches = h.Value;
             Progress = 1;
             Status = h.Value
@@ -293,7 +293,7 @@ public sealed partial class CreateImageViewModel : ObservableObject
     {
         if (CreatedPath == null) return;
         var r = _imports.AddImportedSource(CreatedPath);
-        if (r.IsFailure) { await _dialogs.AlertAsync(Loc.T("Could not open the image"), r.Error, danger: true); return; }
+        if (r.IsFailure) { await _dialogs.AlertAsync(Loc.T("Could not open the image"), r.Error, isError: true); return; }
         _state.SelectedDevice = r.Value;
         _state.Navigate(Page.Scan);
         // The dialog closes only after the image is registered and the scan page is selected.

@@ -550,7 +550,7 @@ public sealed partial class LiveTreeViewModel : ObservableObject
             {
                 await _dialogs.AlertAsync("Not enough free space",
                     Loc.F("The files need {0}, but only {1} is free on {2}. Choose another drive or free up space.",
-                          BytesToTextConverter.Format(total), BytesToTextConverter.Format(free), Path.GetPathRoot(chosen)), danger: true);
+                          BytesToTextConverter.Format(total), BytesToTextConverter.Format(free), Path.GetPathRoot(chosen)), isError: true);
                 return;
             }
         }

@@ -312,7 +312,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The theme service's ThemeChanged handler writes IsDark back to match it. This guard
         // stops that echo from re-applying and re-remembering the same theme, and keeps it from
         // looping.
-        if (value != _theme.IsDark) _theme.Apply(value ? AppTheme.Dark : AppTheme.Light, remember: true);
+        if (value != _theme.IsDark) _theme.Apply(value ? AppTheme.Dark : AppTheme.Light, persist: true);
     }
 
     [ObservableProperty] private bool _isQuickToolsOpen;

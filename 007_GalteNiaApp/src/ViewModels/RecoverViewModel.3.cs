@@ -142,7 +142,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                     if (!force) await Task.Delay(PreviewSettle, ct);
 
                     // Foreground: the preview is max priority and waits ahead of background backup reads.
-                    var outcome = await CopyFromSourceAsync([item], PreviewFolder.Value, ct, foreground: true);
+                    var outcome = await CopyFromSourceAsync([item], PreviewFolder.Value, ct, quiet: true);
                     // If the selection moved on during the copy, stop here so this item never
                     // overwrites the newer preview.
                     ct.ThrowIfCancellationRequested();

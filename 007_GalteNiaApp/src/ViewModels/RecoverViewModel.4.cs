@@ -328,7 +328,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     {
         var go = await _dialogs.ConfirmAsync(Loc.Label("Activate to save"),
             Loc.T("The free trial scans and previews everything on the phone, but saving recovered data needs an active license. Activate GalteNia Pro to save your files."),
-            Loc.Label("Activate"), Loc.Label("Not Now"), dangerous: false);
+            Loc.Label("Activate"), Loc.Label("Not Now"), destructive: false);
         if (go) _state.Navigate(Page.License);
     }
 
@@ -552,7 +552,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             var suggested = NextFreeFolder(DestinationPath);
             var go = await _dialogs.ConfirmAsync(Loc.Label("This folder already has a saved recovery"),
                 Loc.F("Saving here would replace that save's report and lists (report, manifest.csv, contacts and calendar files). Its recovered files are kept either way. Save into {0} instead?", suggested),
-                Loc.Label("Save to New Folder"), Loc.Label("Go Back"), dangerous: false);
+                Loc.Label("Save to New Folder"), Loc.Label("Go Back"), destructive: false);
             if (!go) return;
             // The suggestion is a sibling of the old folder, so it sits on the same drive the
             // space check used.
@@ -610,7 +610,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         {
             // A non-null error means staging failed as a whole, and the run ends here. Individual
             // files that fail are handled below.
-            var stageError = await CopyFromSourceAsync(_queue, _staging, _cts.Token, maySkip: false);
+            var stageError = await CopyFromSourceAsync(_queue, _staging, _cts.Token, quiet: false);
             if (stageError is not null)
             {
                 _timer.Stop();

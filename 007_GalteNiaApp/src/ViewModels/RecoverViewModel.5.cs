@@ -25,7 +25,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // preview does not leave the button stuck.
         if (it == null || !it.IsNotCopied) return;
         IsCopyingSelected = true;
-        try { await ShowPreviewAsync(it, quiet: true); }
+        try { await ShowPreviewAsync(it, force: true); }
         finally { IsCopyingSelected = false; }
     }
 
@@ -261,7 +261,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         try
         {
             if (!File.Exists(full)) return null;
-            BitmapSource? src = DecodeImage(full, pixelWidth: 320);
+            BitmapSource? src = DecodeImage(full, maxWidth: 320);
             if (src == null) return null;
             JpegBitmapEncoder enc = new() { QualityLevel = 85 };
             enc.Frames.Add(BitmapFrame.Create(src));

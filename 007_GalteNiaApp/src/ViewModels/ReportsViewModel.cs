@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
