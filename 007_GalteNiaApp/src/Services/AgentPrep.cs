@@ -3,12 +3,6 @@ using GalteNia.Devices.Adb;
 
 namespace GalteNia.App.Services;
 
-/// <summary>
-/// Where a phone stands on being readable. Derived, never toggled: Ready on a
-/// stock phone is a green check with no button to press.
-/// </summary>
-public enum AgentPrepState { Checking, NeedsInstall, Installing, NeedsSetup, WaitingForOwner, Blocked, Broken, Ready }
-
 /// <summary>One phone's readiness.</summary>
 public sealed partial class AgentPrepItem : ObservableObject
 {
@@ -33,7 +27,7 @@ public sealed partial class AgentPrepItem : ObservableObject
     /// <summary>
     /// NeedsSetup and WaitingForOwner count as busy too, not only Installing.
     /// </summary>
-    public bool IsBusy => State is AgentPrepState.Installing or AgentPrepState.NeedsSetup or AgentPrepState.WaitingForOwner;
+    public bool IsBusy => State is AgentPrepState.Installing or AgentPrepState.Opening or AgentPrepState.WaitingForOwner;
     public bool IsReady => State == AgentPrepState.Ready;
     /// <summary>
     /// Blocked also waits on the phone's owner, so it is grouped with WaitingForOwner.

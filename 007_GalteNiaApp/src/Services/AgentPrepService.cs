@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GalteNia.App.Localization;
 using GalteNia.App.ViewModels;
 using GalteNia.Core.Abstractions;
-using GalteNia.Devices.Abstractions;
 using GalteNia.Devices.Adb;
 using GalteNia.Devices.Agent;
 using Serilog;
@@ -16,7 +15,7 @@ namespace GalteNia.App.Services;
 /// steps and no guesses: every item here is verified by running a command or
 /// reading a file, and shows the exact next step when something blocks.
 /// </summary>
-public sealed class AgentPrepService : ObservableObject
+public sealed partial class AgentPrepService : ObservableObject
 {
     public ObservableCollection<AgentPrepItem> Items { get; } = [];
 

@@ -13,7 +13,7 @@ using GalteNia.Data;
 namespace GalteNia.App.ViewModels;
 
 /// <summary>Home: every connected phone, and the tools that apply to it.</summary>
-public sealed partial class DevicesViewModel : ObservableObject
+public sealed partial class DevicesViewModel : ObservableObject, IPageBack
 {
     private readonly ICaseRepository _cases;
     private readonly AppState _state;
@@ -32,7 +32,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     /// </summary>
     public AgentPrepItem? SelectedAgent => AgentPrep?.For(Selected?.DeviceId) is { Title.Length: > 0 } item ? item : null;
 
-    public bool CanRetryAgent => SelectedAgent?.State is AgentPrepState.WaitingForOwner or AgentPrepState.Failed or AgentPrepState.Unavailable;
+    public bool CanRetryAgent => SelectedAgent?.State is AgentPrepState.WaitingForOwner or AgentPrepState.Failed or AgentPrepState.Blocked;
 
     [RelayCommand]
     private void RetryAgent()
@@ -281,6 +281,10 @@ public sealed partial class DevicesViewModel : ObservableObject
     [RelayCommand]
     private void CloseDetails() => ShowDetails = false;
 
+    /// <summary>Back closes the device details first.</summary>
+    public bool CanStepBack => ShowDetails;
+    public void StepBack() => CloseDetails();
+
     [RelayCommand]
     private void PhaseAction(HomeDeviceCard? card)
     {
@@ -309,7 +313,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     private void ScanMediaOnly(HomeDeviceCard? card)
     {
         if (card is null) return;
-        _state.StartGuidedScan(card.Device.Model, [Core.ArtifactType.Photos, Core.ArtifactType.Videos]);
+        _state.StartGuidedScan(card.Device.Model, [Core.ArtifactType.Photo, Core.ArtifactType.Video]);
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]

@@ -7,6 +7,7 @@ using GalteNia.Core.Devices;
 using GalteNia.Extraction;
 using GalteNia.App.Services;
 using GalteNia.App.Localization;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
@@ -549,7 +550,7 @@ public sealed partial class LiveTreeViewModel : ObservableObject
             {
                 await _dialogs.AlertAsync("Not enough free space",
                     Loc.F("The files need {0}, but only {1} is free on {2}. Choose another drive or free up space.",
-                          BytesToTextConverter.Format(total), BytesToTextConverter.Format(free), Path.GetPathRoot(chosen)), danger: true);
+                          BytesToTextConverter.Format(total), BytesToTextConverter.Format(free), Path.GetPathRoot(chosen)), isError: true);
                 return;
             }
         }

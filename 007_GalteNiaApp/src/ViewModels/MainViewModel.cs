@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
 using GalteNia.Core.Abstractions;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
@@ -259,10 +260,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         get => State.ActivePage switch
         {
-            Page.Scan when Scan.Step <= ScanStep.Detail => ShellMode.Start,
+            Page.Scan when Scan.Step <= ScanStep.Categories => ShellMode.Start,
             Page.Scan => ShellMode.Wizard,
 
-            Page.Recover when Recover.Step is RecoverStep.Preview or RecoverStep.Recovering => ShellMode.Wizard,
+            Page.Recover when Recover.Step is RecoverStep.Destination or RecoverStep.Recovering => ShellMode.Wizard,
 
             Page.Tools when Tools.Active == ToolKind.PhoneTransfer => ShellMode.Transfer,
 
@@ -311,7 +312,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The theme service's ThemeChanged handler writes IsDark back to match it. This guard
         // stops that echo from re-applying and re-remembering the same theme, and keeps it from
         // looping.
-        if (value != _theme.IsDark) _theme.Apply(value ? AppTheme.Dark : AppTheme.Light, remember: true);
+        if (value != _theme.IsDark) _theme.Apply(value ? AppTheme.Dark : AppTheme.Light, persist: true);
     }
 
     [ObservableProperty] private bool _isQuickToolsOpen;

@@ -14,6 +14,7 @@ using AppShell = GalteNia.App.Services.Shell;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Common;
 using GalteNia.Core.Recovery;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
@@ -327,7 +328,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     {
         var go = await _dialogs.ConfirmAsync(Loc.Label("Activate to save"),
             Loc.T("The free trial scans and previews everything on the phone, but saving recovered data needs an active license. Activate GalteNia Pro to save your files."),
-            Loc.Label("Activate"), Loc.Label("Not Now"), dangerous: false);
+            Loc.Label("Activate"), Loc.Label("Not Now"), destructive: false);
         if (go) _state.Navigate(Page.License);
     }
 
@@ -349,6 +350,22 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             ?.Equals(root.Root, StringComparison.OrdinalIgnoreCase) == true
             ? dflt
             : Path.Combine(root.Root, "GalteNia", StampedFolder());
+    }
+
+    /// <summary>Fills Drives with the ready fixed, removable and network drives; HasRoom says whether the queue fits.</summary>
+    private void LoadDrives()
+    {
+        var needed = _queue.Sum(q => Math.Max(0, q.SizeBytes));
+        Drives.Clear();
+        foreach (var d in DriveInfo.GetDrives())
+        {
+            try
+            {
+                if (!d.IsReady || d.DriveType is not (DriveType.Fixed or DriveType.Removable or DriveType.Network)) continue;
+                Drives.Add(new DriveOption(d.Name, d.VolumeLabel, d.AvailableFreeSpace, d.TotalSize, d.DriveFormat, d.DriveType, d.AvailableFreeSpace >= needed));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
     }
 
     /// <summary>Ready drive names and their free space in megabytes, to notice a drive coming, going or filling up.</summary>
@@ -399,7 +416,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     }
 
     [RelayCommand]
-    private void BackToBrowse() => Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Nothing;
+    private void BackToBrowse() => Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Empty;
 
     /// <summary>Whether <see cref="StepBack"/> currently has somewhere to go.</summary>
     public bool CanStepBack => Step is RecoverStep.Destination or RecoverStep.Completed;
@@ -535,7 +552,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             var suggested = NextFreeFolder(DestinationPath);
             var go = await _dialogs.ConfirmAsync(Loc.Label("This folder already has a saved recovery"),
                 Loc.F("Saving here would replace that save's report and lists (report, manifest.csv, contacts and calendar files). Its recovered files are kept either way. Save into {0} instead?", suggested),
-                Loc.Label("Save to New Folder"), Loc.Label("Go Back"), dangerous: false);
+                Loc.Label("Save to New Folder"), Loc.Label("Go Back"), destructive: false);
             if (!go) return;
             // The suggestion is a sibling of the old folder, so it sits on the same drive the
             // space check used.
@@ -593,7 +610,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         {
             // A non-null error means staging failed as a whole, and the run ends here. Individual
             // files that fail are handled below.
-            var stageError = await CopyFromSourceAsync(_queue, _staging, _cts.Token, maySkip: false);
+            var stageError = await CopyFromSourceAsync(_queue, _staging, _cts.Token, quiet: false);
             if (stageError is not null)
             {
                 _timer.Stop();
@@ -680,7 +697,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         ImagePath = null;
         // The image is only made after a save that completed. Failing to make it adds a problem
         // but leaves the outcome as it is.
-        if (SaveAs != SaveKind.Files && Outcome is RecoverOutcome.Complete or RecoverOutcome.CompleteWithProblems)
+        if (SaveAs != SaveKind.Files && Outcome is RecoverOutcome.Success or RecoverOutcome.CompletedWithWarnings)
         {
             AddLog(Loc.T("Making the image file"), LogKind.Running);
             var image = await Task.Run(() => RecoveryImage.Create(destination, SaveAs == SaveKind.Image));

@@ -10,6 +10,7 @@ using GalteNia.Core.Common;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Recovery;
 using Serilog;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
@@ -24,7 +25,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // preview does not leave the button stuck.
         if (it == null || !it.IsNotCopied) return;
         IsCopyingSelected = true;
-        try { await ShowPreviewAsync(it, quiet: true); }
+        try { await ShowPreviewAsync(it, force: true); }
         finally { IsCopyingSelected = false; }
     }
 
@@ -71,7 +72,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             }
             catch (OperationCanceledException) { return "cancelled"; }
             if (r.IsSuccess) break;
-            Log.Warning("Copy from {Device} failed (attempt {Attempt}): {Error}", result.DeviceId, attempt, r.Error);
+            Serilog.Log.Warning("Copy from {Device} failed (attempt {Attempt}): {Error}", result.DeviceId, attempt, r.Error);
             if (attempt == 1) { try { await Task.Delay(3_000, ct); } catch (OperationCanceledException) { return "cancelled"; } }
         }
         if (r.IsFailure) { AddLog(r.Error!, LogKind.Error); return r.Error; }
@@ -85,7 +86,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         if (again.Count > 0)
         {
             foreach (ArtifactItem f in again)
-                Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
+                Serilog.Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
             try { await Task.Delay(2_000, ct); } catch (OperationCanceledException) { return "cancelled"; }
             Result<IReadOnlyList<RecoveredArtifact>> again2;
             try { again2 = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, hashAfterCopy: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
@@ -236,7 +237,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 // QueueThumb starts the loop again.
                 if (r.IsFailure)
                 {
-                    Log.Information("Tile pictures paused: {Error}", r.Error);
+                    Serilog.Log.Information("Tile pictures paused: {Error}", r.Error);
                     foreach (ArtifactItem it in batch.Concat(_thumbWanted)) it.ThumbFailed();
                     _thumbWanted.Clear();
                     return;
@@ -260,7 +261,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         try
         {
             if (!File.Exists(full)) return null;
-            BitmapSource? src = DecodeImage(full, pixelWidth: 320);
+            BitmapSource? src = DecodeImage(full, maxWidth: 320);
             if (src == null) return null;
             JpegBitmapEncoder enc = new() { QualityLevel = 85 };
             enc.Frames.Add(BitmapFrame.Create(src));
@@ -329,7 +330,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // stopped, and Failed otherwise.
         bool cancelled = _cts?.IsCancellationRequested == true;
         foreach (ArtifactItem it in _queue.Where(q => q.Status == RecoverStatus.Recovering))
-            it.Status = cancelled ? RecoverStatus.NotRecovered : RecoverStatus.Failed;
+            it.Status = cancelled ? RecoverStatus.Waiting : RecoverStatus.Failed;
         // Must run before SettleStaged, which uses RecoveredPath to repoint staged files.
         MapRecoveredPaths(dest);
         SettleStaged();
@@ -354,7 +355,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         {
             Outcome = RecoverOutcome.Failed;
             OutcomeTitle = Loc.Label("Recovery Failed");
-            Log.Warning("Recovery failed: {Reason}", outcome.Error ?? "unknown");
+            Serilog.Log.Warning("Recovery failed: {Reason}", outcome.Error ?? "unknown");
             string noneCopied = Loc.T("None of the selected items could be copied.");
             // This compares against the translated text, so it only matches when the producer used
             // the same Loc.T string.
@@ -368,7 +369,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             Outcome = RecoverOutcome.CompletedWithWarnings;
             OutcomeTitle = Loc.Label("Recovery Completed with Warnings");
             OutcomeMessage = Loc.T("All selected items were recovered, but part of the report could not be written.");
-            Log.Warning("Report not written: {Reason}", outcome.Error ?? "unknown");
+            Serilog.Log.Warning("Report not written: {Reason}", outcome.Error ?? "unknown");
         }
         else
         {

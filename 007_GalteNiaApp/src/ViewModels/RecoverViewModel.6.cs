@@ -3,11 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
-using GalteNia.Core.Backup;
 using GalteNia.Core.Recovery;
 using GalteNia.Core;
 using GalteNia.Data;
-using GalteNia.Data.Contacts;
 using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
@@ -149,7 +147,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         foreach (var q in _queue) q.Status = RecoverStatus.Waiting;
         DestinationPath = "";
         // Go back to the selection if a scan already found items, otherwise rescan.
-        Step = _all.Count > 0 ? RecoverStep.Select : RecoverStep.Scan;
+        Step = _all.Count > 0 ? RecoverStep.Browse : RecoverStep.Empty;
     }
 
     private void AddLog(string text, LogKind kind, string? detail = null)

@@ -10,12 +10,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
+using LicenseManager = GalteNia.App.Services.LicenseManager;
 using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
-using GalteNia.Core.Utils;
 using GalteNia.Data;
+using GalteNia.App.Converters;
 
 namespace GalteNia.App.ViewModels;
 
