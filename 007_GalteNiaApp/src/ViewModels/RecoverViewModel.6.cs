@@ -3,11 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalteNia.App.Localization;
 using GalteNia.App.Services;
-using GalteNia.Core.Backup;
 using GalteNia.Core.Recovery;
 using GalteNia.Core;
 using GalteNia.Data;
-using GalteNia.Data.Contacts;
 using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
@@ -74,7 +72,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 ReadableCopies.Add(new ReadableCopy(
                     Loc.Label("Conversations"),
                     Loc.F("{0:N0} chat pages", Directory.GetFiles(conversations, "*.html", SearchOption.AllDirectories).Length),
-                    ArtifactType.Chat, conversations));
+                    ArtifactType.MessengerChat, conversations));
             var xlsx = System.IO.Path.Combine(dest, "Records.xlsx");
             if (File.Exists(xlsx))
                 ReadableCopies.Add(new ReadableCopy(
@@ -82,7 +80,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                     ArtifactType.Photo, xlsx));
             foreach (var (name, kind) in new[] {
                          ("Call log", ArtifactType.CallLog), ("Contacts", ArtifactType.Contact),
-                         ("Messages", ArtifactType.Message), ("Chats", ArtifactType.Chat) })
+                         ("Messages", ArtifactType.Message), ("Chats", ArtifactType.MessengerChat) })
             {
                 var pdf = System.IO.Path.Combine(dest, name + ".pdf");
                 var html = System.IO.Path.Combine(dest, name + ".html");
