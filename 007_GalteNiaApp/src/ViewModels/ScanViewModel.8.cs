@@ -1905,6 +1905,9 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
     /// </summary>
     internal static string SafeName(string s) => new(s.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch).ToArray());
 
+    /// <summary>One labelled fact about a phone; a sensitive value is one the page may mask.</summary>
+    public sealed record PhoneFact(string Label, string Value, bool Sensitive = false);
+
     // ───────────────────────────── property hooks ─────────────────────────────
 
     partial void OnStepChanged(ScanStep value) => RefreshModeSummary();
