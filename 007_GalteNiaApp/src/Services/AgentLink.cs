@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
+using GalteNia.Core.Abstractions;
 using GalteNia.Devices;
 using GalteNia.Devices.Adb;
 
@@ -96,8 +97,8 @@ public sealed class AgentLink
         {
             // Only a confirmed install counts: an unknown answer is treated
             // like "not installed".
-            if (await _adb.PackagePresentAsync(deviceId, Companion.Package, default).ConfigureAwait(false) != true) return;
-            await _adb.StartActivityAsync(deviceId, $"{Companion.Package}/.MainActivity", new Dictionary<string, string>
+            if (await _adb.PackagePresentAsync(deviceId, MrpAgent.Package, default).ConfigureAwait(false) != true) return;
+            await _adb.StartActivityAsync(deviceId, $"{MrpAgent.Package}/.MainActivity", new Dictionary<string, string>
             {
                 ["pc_state"] = state, ["pc_pct"] = "0",
             }, default).ConfigureAwait(false);
@@ -120,7 +121,7 @@ public sealed class AgentLink
                     && cur.Pct == want.Pct && cur.Stage == want.Stage
                     && want.At - cur.At < TimeSpan.FromSeconds(6)) continue;
                 var r = await _adb.ShellAsync(deviceId, ["am", "broadcast", "-a", Action,
-                    "-p", Companion.Package, "--es", "pc_state", want.State, "--es", "pc_pct", want.Pct.ToString(CultureInfo.InvariantCulture),
+                    "-p", MrpAgent.Package, "--es", "pc_state", want.State, "--es", "pc_pct", want.Pct.ToString(CultureInfo.InvariantCulture),
                     "--es", "pc_stage", want.Stage]).ConfigureAwait(false);
                 // The status taken from _want is dropped on failure. Only a later Report sends
                 // anything again.

@@ -228,7 +228,7 @@ public sealed partial class AgentPrepService : ObservableObject
     /// </summary>
     private static bool CanTakeAgent(DeviceItem d) =>
         d is { IsAndroid: true, IsReady: true }
-        && d.Model.AccessLevel >= DeviceAccessLevel.FreePhotos
+        && d.Model.AccessLevel >= GalteNia.Core.AccessLevel.MediaTransfer
         && d.Model.MtpShellPath is null;
 
     public void Sync()
@@ -620,17 +620,17 @@ public sealed partial class AgentPrepService : ObservableObject
             case AgentPrepPhase.WaitingForOwner:
                 Set(item, AgentPrepState.WaitingForOwner,
                     Loc.Label("Waiting For The Phone"),
-                    u.Block == AgentBlock.EverythingOffered ? Loc.Label("Tap Install Anyway On The Phone") : Loc.Label("Tap Install On The Phone"));
+                    u.Block == AgentBlock.VerifierPrompt ? Loc.Label("Tap Install Anyway On The Phone") : Loc.Label("Tap Install On The Phone"));
                 break;
             case AgentPrepPhase.Blocked:
                 var (why, fix) = u.Block switch
                 {
-                    AgentBlock.DeveloperOptionsOff => (Loc.Label("Turn On Install Via USB"), Loc.Label("In Developer Options")),
+                    AgentBlock.InstallViaUsbOff => (Loc.Label("Turn On Install Via USB"), Loc.Label("In Developer Options")),
                     AgentBlock.AutoBlocker => (Loc.Label("Turn Off Auto Blocker"), Loc.Label("In Security And Privacy")),
-                    AgentBlock.OutOfSpace => (Loc.Label("Free Up Space On The Phone"), null),
-                    AgentBlock.TooOldAndroid => (Loc.Label("Android Version Too Old"), null),
-                    AgentBlock.NotAnAndroid => (Loc.Label("Phone Not Supported"), null),
-                    AgentBlock.InstallForbidden => (Loc.Label("Installs Are Locked On This Phone"), null),
+                    AgentBlock.NoSpace => (Loc.Label("Free Up Space On The Phone"), null),
+                    AgentBlock.AndroidTooOld => (Loc.Label("Android Version Too Old"), null),
+                    AgentBlock.UnsupportedCpu => (Loc.Label("Phone Not Supported"), null),
+                    AgentBlock.PolicyRestricted => (Loc.Label("Installs Are Locked On This Phone"), null),
                     _ => (Loc.Label("Allow The Install On The Phone"), null),
                 };
                 // Arguments are passed in order, so Hint gets the second text of each pair (where
@@ -640,7 +640,7 @@ public sealed partial class AgentPrepService : ObservableObject
                 break;
             default:
                 Set(item, AgentPrepState.Failed, Loc.Label("MRP-Agent Not Installed"),
-                    u.Block == AgentBlock.Disconnected ? Loc.Label("Reconnect The Cable") : null);
+                    u.Block == AgentBlock.Offline ? Loc.Label("Reconnect The Cable") : null);
                 break;
         }
     }

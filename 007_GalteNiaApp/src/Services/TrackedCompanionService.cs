@@ -28,7 +28,7 @@ public sealed class TrackedCompanionService : ICompanionService
         var had = await _inner.IsInstalledAsync(deviceId, ct).ConfigureAwait(false);
         var outcome = await _inner.DeployAsync(deviceId, apkPath, ct, categories).ConfigureAwait(false);
         if (outcome.IsSuccess)
-            _prep().NoteDeployed(deviceId, installed: !had, categories);
+            _prep().NoteDeployed(deviceId, installedNow: !had, categories);
         else
             _prep().Note(deviceId, Loc.T("MRP-Agent could not be opened"), ViewModels.LogKind.Error, outcome.Error);
         return outcome;

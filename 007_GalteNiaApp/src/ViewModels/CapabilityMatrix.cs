@@ -106,7 +106,7 @@ public static class CapabilityMatrix
                 // Supported needs both the permitted access level and no MtpShellPath. A device
                 // that is reached through an MTP shell path falls to the Unavailable answer even
                 // at the permitted access level.
-                if (d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess && d.MtpShellPath is null)
+                if (d.AccessLevel >= AccessLevel.Debug && d.MtpShellPath is null)
                     return new CategorySupport(t, SupportLevel.Supported,
                         Loc.T("Device information, SIM slots, saved Wi-Fi names (Android 11+), accounts, installed apps, app usage and system logs. Wi-Fi passwords and the phone number are not readable."), RecoverHint.None);
                 return new CategorySupport(t, SupportLevel.Unavailable,
@@ -149,7 +149,7 @@ public static class CapabilityMatrix
             {
                 // The Unavailable answer below applies only to Android below the permitted access
                 // level; iOS and iPadOS always get Limited.
-                if (d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess)
+                if (d.AccessLevel >= AccessLevel.Debug)
                     return new CategorySupport(t, SupportLevel.Limited,
                         Loc.T("Note files saved or exported to shared storage (Samsung Notes, S Note, Memo, Evernote, OneNote). Note apps keep their own notes privately; Google Keep notes can be read from a Google Takeout export."), RecoverHint.None);
                 return new CategorySupport(t, SupportLevel.Unavailable,
@@ -163,7 +163,7 @@ public static class CapabilityMatrix
         if (t is ArtifactType.ApplicationData or ArtifactType.Url && !locked
             && !d.Capabilities.IsRooted)
         {
-            if (d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess)
+            if (d.AccessLevel >= AccessLevel.Debug)
             {
                 // Web pages saved for offline reading (FR-315); browsing history is private.
                 if (t != ArtifactType.Url)
@@ -187,7 +187,7 @@ public static class CapabilityMatrix
                 if (!d.Capabilities.IsRooted)
                 {
                     // WhatsApp's chat backup, when the owner has its 64-digit key (FR-319).
-                    if (d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess && d.MtpShellPath is null)
+                    if (d.AccessLevel >= AccessLevel.Debug && d.MtpShellPath is null)
                         return new CategorySupport(t, SupportLevel.Limited,
                             Loc.T("WhatsApp chats from its encrypted backup on the phone, when the owner enters the backup's 64-digit key in the scan options (Deep Scan); older backups show messages deleted since. Other chat apps keep their messages private; files sent in chats are found under their own categories."), RecoverHint.WhatsAppKey);
                     return new CategorySupport(t, SupportLevel.Unavailable,
@@ -239,7 +239,7 @@ public static class CapabilityMatrix
             // The media case at the permitted level must come before the next case, which would
             // otherwise catch the same types.
             case ArtifactType.Photo or ArtifactType.Video or ArtifactType.Audio or ArtifactType.Document
-                when d.AccessLevel >= DeviceAccessLevel.PermittedDataAccess:
+                when d.AccessLevel >= AccessLevel.Debug:
                 // Copied from shared storage; deleted files from the recycle bin and a card image.
                 return new CategorySupport(t, SupportLevel.Supported,
                     Loc.T("Copied from shared storage (incl. WhatsApp media, recordings, Documents, Download); deleted files from the phone's recycle bin (Samsung, Android 11+) and from a card image; previews and thumbnails of deleted photos and videos from the Gallery's cache and the phone's media library."), RecoverHint.None);

@@ -278,6 +278,9 @@ public sealed class DeviceItem : ObservableObject
     /// </summary>
     public string BatteryText => BatteryPercent is { } percent ? $"{percent} %" : NotReported;
 
+    /// <summary>True when a battery level has been reported.</summary>
+    public bool HasBattery => BatteryPercent is not null;
+
     /// <summary>Charge as a 0–1 fraction for the bar.</summary>
     public double BatteryFraction => (BatteryPercent ?? 0) / 100.0;
 

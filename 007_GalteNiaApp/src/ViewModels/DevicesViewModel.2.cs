@@ -313,7 +313,7 @@ public sealed partial class DevicesViewModel : ObservableObject, IPageBack
     private void ScanMediaOnly(HomeDeviceCard? card)
     {
         if (card is null) return;
-        _state.StartGuidedScan(card.Device.Model, [Core.ArtifactType.Photo, Core.ArtifactType.Video]);
+        _state.StartGuidedScan(card.Device.Model, [Core.ArtifactType.Photo, Core.ArtifactType.Video], useAgent: false);
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]

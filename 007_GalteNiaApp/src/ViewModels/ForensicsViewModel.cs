@@ -175,14 +175,14 @@ public sealed partial class ForensicsViewModel : ObservableObject
         Partitions.Clear();
         foreach (var p in r.Partitions)
             Partitions.Add(new PartitionRow(
-                name: p.Name,
-                size: p.SizeText,
-                fileSystem: p.FileSystem ?? "—",
-                entropy: p.Encryption == EncryptionScheme.NotApplicable ? "—" : p.ContentEntropy.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture),
-                encryption: p.EncryptionText,
-                dataVisible: p.StructureReadable ? Loc.T("Readable") : p.Encryption == EncryptionScheme.NotApplicable ? "—" : Loc.T("Not readable"),
-                note: p.Note,
-                severity: SeverityOf(p.Encryption)));
+                Name: p.Name,
+                Size: p.SizeText,
+                FileSystem: p.FileSystem ?? "—",
+                Entropy: p.Encryption == EncryptionScheme.NotApplicable ? "—" : p.ContentEntropy.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture),
+                Encryption: p.EncryptionText,
+                State: p.StructureReadable ? Loc.T("Readable") : p.Encryption == EncryptionScheme.NotApplicable ? "—" : Loc.T("Not readable"),
+                Note: p.Note,
+                Severity: SeverityOf(p.Encryption)));
 
         Keys.Clear();
         // Key material is optional; with no key file the list is simply emptied.

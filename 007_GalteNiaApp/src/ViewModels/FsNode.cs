@@ -73,7 +73,7 @@ public sealed partial class FsNode : ObservableObject
     public string BytesText => !IsCheckable ? ""
         : Bytes < 0 ? "…"
         : Model.IsDirectory && Bytes == 0 && FileCount == 0 ? "—" : BytesToTextConverter.Format(Bytes);
-    private int FileCount => _owner.Totals(Model.FullPath) is { } t ? t.Files : -1;
+    private int FileCount => _owner.Totals(Model.FullPath) is { } t ? t.Items : -1;
     /// The file count of a folder, or "Empty"; blank for files and while
     /// the count isn't known yet.
     public string CountText => IsCheckable && Model.IsDirectory

@@ -460,7 +460,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _state.StartGuidedScan(
             card.Device.Model,
             new[] { ArtifactType.Photo, ArtifactType.Video },
-            includeDeleted: false, thirdParty: false);
+            useAgent: false, focusWhatsAppKey: false);
     }
 
     [RelayCommand]

@@ -575,7 +575,7 @@ public sealed partial class LiveTreeViewModel : ObservableObject
                 await _io.WaitAsync(ct);
                 try
                 {
-                    var result = await session.PullFileAsync(node.FullPath, local, progress: null, ct: ct);
+                    var result = await session.PullFileAsync(node.FullPath, local, bytes: null, ct: ct);
                     // A copy counts as saved only when the pull succeeds and the file is actually
                     // on disk.
                     if (result.IsSuccess && File.Exists(local)) ok++; else failed++;

@@ -68,7 +68,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             {
                 r = await Task.Run(
                     () => _fetcher.FetchAsync(result.DeviceId, need.Select(i => i.Model).ToList(), staging, progress, ct,
-                                             hashAfterCopy: _settings.HashArtifacts, backupPasswords: _backupPasswords));
+                                             computeHash: _settings.HashArtifacts, backupPasswords: _backupPasswords));
             }
             catch (OperationCanceledException) { return "cancelled"; }
             if (r.IsSuccess) break;
@@ -89,7 +89,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 Serilog.Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
             try { await Task.Delay(2_000, ct); } catch (OperationCanceledException) { return "cancelled"; }
             Result<IReadOnlyList<RecoveredArtifact>> again2;
-            try { again2 = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, hashAfterCopy: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
+            try { again2 = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, computeHash: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
             catch (OperationCanceledException) { return "cancelled"; }
             // If the retry fails as a whole, the models from the first pass stay in place, still
             // marked as pending.
@@ -232,7 +232,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
                 }
                 if (batch.Count == 0) continue;
                 List<RecoveredArtifact> src = batch.Select(i => i.Model).ToList();
-                var r = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, src, ThumbFolder.Value, null, ct, hashAfterCopy: false, backupPasswords: null), ct);
+                var r = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, src, ThumbFolder.Value, null, ct, computeHash: false, backupPasswords: null), ct);
                 // One failed fetch abandons the whole backlog and marks it failed. A later
                 // QueueThumb starts the loop again.
                 if (r.IsFailure)

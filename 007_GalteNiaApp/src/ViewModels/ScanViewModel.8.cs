@@ -877,9 +877,9 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
         {
             // Stay Awake keeps the screen on while the phone is connected.
             var dev = await DeveloperOptionsProbe.ReadAsync(_adb, d.DeviceId);
-            // A Developer Options setting that reads On for NeverKeepAwake is shown as the Stay
+            // A Developer Options setting that reads Recommended (off) for StayAwake is shown as the Stay
             // Awake tip; a failed read adds no tip.
-            if (dev.IsSuccess && dev.Value.Any(c => c is not null && c.Setting == DevSetting.NeverKeepAwake && c.State == DevSettingState.On))
+            if (dev.IsSuccess && dev.Value.Any(c => c is not null && c.Setting == DevSetting.StayAwake && c.State == DevSettingState.Recommended))
             {
                 PrepTips.Add("Turn on Stay Awake in Developer Options so the screen stays on.");
             }

@@ -548,13 +548,13 @@ public sealed partial class SetupGuideViewModel : ObservableObject
             // The same stale-phone guard applies here. A failed read leaves the previous Stay
             // Awake value in place.
             if (ReadyDevice?.DeviceId != d.DeviceId || rows.IsFailure) return;
-            var kept = rows.Value.FirstOrDefault(c => c.Setting == DevSetting.ScreenOff)?.State;
-            // Applied means the screen is kept awake. Default means it is not. Anything else,
+            var kept = rows.Value.FirstOrDefault(c => c.Setting == DevSetting.StayAwake)?.State;
+            // Ok means the screen is kept awake. Recommended means it is not. Anything else,
             // including a missing row, is shown as unknown.
             _stayAwake = kept switch
             {
-                DevSettingState.Applied => true,
-                DevSettingState.Default => false,
+                DevSettingState.Ok => true,
+                DevSettingState.Recommended => false,
                 _ => null,
             };
             RefreshStatusRows();

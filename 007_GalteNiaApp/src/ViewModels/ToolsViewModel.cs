@@ -364,8 +364,7 @@ public sealed partial class ToolsViewModel : ObservableObject, IPageBack
         if (Device is null) return;
         // Any failure or a not-installed answer becomes false, so after a check the value is never
         // null. CancellationToken.None keeps the check out of reach of the Cancel command.
-        CompanionInstalled = await companion.GetStatusAsync(Device.DeviceId, CancellationToken.None)
-            is { IsFailure: false, Value.Installed: true };
+        CompanionInstalled = await companion.IsInstalledAsync(Device.DeviceId, CancellationToken.None);
     }
 
     /// <summary>Install (or update) MRP-Agent, open it and wait for the export.</summary>
@@ -558,7 +557,7 @@ public sealed partial class ToolsViewModel : ObservableObject, IPageBack
                     : Loc.F("{0} — {1} ({2:N0} of {3:N0} files)", p.Stage, p.CurrentApp, p.FilesDone, p.FilesTotal);
             });
             var result = await _archiver.CreateAsync(
-                new ArchiveRequest(Device.DeviceId, zip, IncludeData: true), progress, ct);
+                new ArchiveRequest(Device.DeviceId, zip, IncludeDataPartition: true), progress, ct);
             if (result.IsFailure) { AddLog("Archive failed", LogKind.Error, result.Error); return; }
 
             LastArchivePath = result.Value.ZipPath;
