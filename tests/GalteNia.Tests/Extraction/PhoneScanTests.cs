@@ -57,12 +57,21 @@ public sealed class PhoneScanTests
         Assert.Contains(all, a => a.Type == ArtifactType.DeviceSystemInfo && a.Title == "Google Pixel 7");
         var binned = Assert.Single(all, a => a.Source == ArtifactSource.RecycleBin);
         Assert.Equal("/sdcard/DCIM/IMG_0002.jpg", binned.OriginalPath);
-        var photo = Assert.Single(all, a => a.OriginalPath == "/sdcard/DCIM/Camera/IMG_0001.jpg");
+        Assert.Single(all, a => a.OriginalPath == "/sdcard/DCIM/Camera/IMG_0001.jpg");
 
+        // A Quick scan only lists the photo; the fetcher copies it off the phone and hashes it.
+        var listed = await sp.GetRequiredService<IRecoveryEngine>().ScanAsync(new ScanRequest
+        {
+            DeviceId = device.DeviceId, Mode = ScanMode.Quick,
+            OutputDirectory = Path.Combine(_phones.Root, "quick"),
+        });
+        Assert.True(listed.IsSuccess, listed.Error);
+        var photo = Assert.Single(listed.Value.Artifacts, a => a.OriginalPath == "/sdcard/DCIM/Camera/IMG_0001.jpg");
         var fetched = await sp.GetRequiredService<IArtifactFetcher>().FetchAsync(device.DeviceId, [photo], Path.Combine(_phones.Root, "staged"));
         Assert.True(fetched.IsSuccess, fetched.Error);
         var copy = Assert.Single(fetched.Value);
         Assert.Equal(Photo, File.ReadAllBytes(copy.OutputPath!));
+        Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Photo)), copy.Sha256);
     }
 
     [Fact]
