@@ -8,6 +8,7 @@ using GalteNia.Devices;
 using GalteNia.Engine;
 using GalteNia.Extraction;
 using GalteNia.Tests.Devices;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -39,11 +40,29 @@ public sealed class PhoneScanTests
         });
         Directory.CreateDirectory(Path.Combine(folder, "fs/sdcard/DCIM/Camera"));
         File.WriteAllBytes(Path.Combine(folder, "fs/sdcard/DCIM/Camera/IMG_0001.jpg"), Photo);
+        Db(folder, "contacts2.db", "contacts", "CREATE TABLE view_data(contact_id, display_name, data1, account_type);" +
+            "INSERT INTO view_data VALUES (1, 'Ana', '+15550100', 'com.google')");
+        Db(folder, "calllog.db", "contacts", "CREATE TABLE calls(number, type, date, duration, name);" +
+            "INSERT INTO calls VALUES ('+15550100', 1, 1700000000000, 65, 'Ana')");
+        Db(folder, "mmssms.db", "telephony", "CREATE TABLE sms(address, body, type, date, read); CREATE TABLE pdu(_id, msg_box, date, sub);" +
+            "INSERT INTO sms VALUES ('+15550100', 'see you at five', 1, 1700000100000, 1)");
         return (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single(d => d.DeviceId == Serial);
     }
 
+    /// <summary>One of the phone's provider databases, as the stand-in's content query reads it.</summary>
+    private static void Db(string phone, string name, string provider, string sql)
+    {
+        var dir = Path.Combine(phone, $"fs/data/data/com.android.providers.{provider}/databases");
+        Directory.CreateDirectory(dir);
+        using var db = new SqliteConnection($"Data Source={Path.Combine(dir, name)};Pooling=False");
+        db.Open();
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
     [Fact]
-    public async Task Deep_scan_of_the_phone_lists_its_media_storage_and_recycle_bin()
+    public async Task Deep_scan_of_the_phone_lists_its_records_media_storage_and_recycle_bin()
     {
         using var sp = Services();
         var device = await PhoneAsync(sp);
@@ -55,6 +74,9 @@ public sealed class PhoneScanTests
         Assert.True(scanned.IsSuccess, scanned.Error);
         var all = scanned.Value.Artifacts;
         Assert.Contains(all, a => a.Type == ArtifactType.DeviceSystemInfo && a.Title == "Google Pixel 7");
+        Assert.Contains(all, a => a.Type == ArtifactType.Contact && a.Title == "Ana");
+        Assert.Contains(all, a => a.Type == ArtifactType.CallLog && a.Title == "Call · Ana (+15550100)");
+        Assert.Contains(all, a => a.Type == ArtifactType.Message && a.Title == "+15550100: see you at five");
         var binned = Assert.Single(all, a => a.Source == ArtifactSource.RecycleBin);
         Assert.Equal("/sdcard/DCIM/IMG_0002.jpg", binned.OriginalPath);
         Assert.Single(all, a => a.OriginalPath == "/sdcard/DCIM/Camera/IMG_0001.jpg");
