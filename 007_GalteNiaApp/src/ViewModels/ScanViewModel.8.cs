@@ -182,7 +182,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
     public DeviceStore Store { get; }
     public ObservableCollection<string> PrepTips { get; } = [];
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(StepIndex), nameof(IsBusy))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StepIndex), nameof(IsBusy), nameof(CanStepBack))]
     private ScanStep _step;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ImageCardCommand)), NotifyPropertyChangedFor(nameof(CanUseCompanion), nameof(ShowAgentHint), nameof(RawReach), nameof(CanImageDevice), nameof(ShowWhatsAppKey))]
@@ -197,7 +197,8 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
     private readonly ICompanionService _companion;
 
     /// <summary>The categories only the agent on the phone can supply.</summary>
-    private static readonly ArtifactType[] AgentCategories;
+    private static readonly ArtifactType[] AgentCategories =
+        [ArtifactType.Message, ArtifactType.Contact, ArtifactType.CallLog, ArtifactType.CalendarEvent];
 
     [ObservableProperty] private bool _useRawImage;
     [ObservableProperty] private string? _rawImagePath;
@@ -953,7 +954,8 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
     }
 
     /// <summary>The categories only an iPhone backup carries.</summary>
-    private static readonly ArtifactType[] BackupCategories;
+    private static readonly ArtifactType[] BackupCategories =
+        [ArtifactType.Message, ArtifactType.MessengerChat, ArtifactType.Contact, ArtifactType.CallLog, ArtifactType.ApplicationData];
 
     /// <summary>
     /// Before the scan, if any category needs the MRP-Agent, one choice for the whole scan: use it
