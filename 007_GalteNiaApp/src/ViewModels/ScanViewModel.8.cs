@@ -1836,7 +1836,8 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
 
     private async Task<string> EnsureCaseAsync()
     {
-        var caseId = _state.CurrentCaseId ?? await _cases.CreateCaseAsync($"{Device?.DisplayName ?? "Scan"} · {DateTime.Now:yyyy-MM-dd HH:mm}", Environment.UserName);
+        // A resumed scan stays in its checkpoint's case: the engine refuses a checkpoint of another case.
+        var caseId = _resumeFrom?.CaseId ?? _state.CurrentCaseId ?? await _cases.CreateCaseAsync($"{Device?.DisplayName ?? "Scan"} · {DateTime.Now:yyyy-MM-dd HH:mm}", Environment.UserName);
         _state.CurrentCaseId = caseId;
         return caseId;
     }
