@@ -26,7 +26,7 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
     private DiagnosticReport? _report;
 
     [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private bool _hasReport;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ExportCommand))] private bool _hasReport;
     [ObservableProperty] private string _deviceLabel = "";
     [ObservableProperty] private string _modeText = "";
     [ObservableProperty] private string _ranAt = "";
