@@ -51,7 +51,7 @@ public enum RecoverStep { Empty, Browse, Destination, Recovering, Completed }
 /// <summary>
 /// Success is zero, so an unset outcome reads as Success.
 /// </summary>
-public enum RecoverOutcome { Success, CompletedWithWarnings, Cancelled, Failed, DeviceLeft }
+public enum RecoverOutcome { Success, CompletedWithWarnings, Cancelled, Failed }
 
 public enum RecoverStatus { Waiting, Recovering, Completed, Failed }
 

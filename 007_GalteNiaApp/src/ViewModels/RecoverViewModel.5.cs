@@ -326,8 +326,8 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     /// <summary>Finishes the run and works out which screen to show.</summary>
     private void Complete(Result<string> outcome, string dest)
     {
-        // A stop takes precedence over any outcome. Items caught mid-copy become NotRecovered if
-        // stopped, and Failed otherwise.
+        // A stop takes precedence over any outcome. Items caught mid-copy go back to Waiting if
+        // stopped, and become Failed otherwise.
         bool cancelled = _cts?.IsCancellationRequested == true;
         foreach (ArtifactItem it in _queue.Where(q => q.Status == RecoverStatus.Recovering))
             it.Status = cancelled ? RecoverStatus.Waiting : RecoverStatus.Failed;

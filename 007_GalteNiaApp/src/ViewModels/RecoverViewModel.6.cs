@@ -127,9 +127,9 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     [RelayCommand] private void OpenReport() => Shell.OpenFile(ReportPath);
 
     /// <summary>
-    /// Resume only after the device left or the pass failed, and only while items are still queued.
+    /// Resume only after the pass failed (the device left mid-copy), and only while items are still queued.
     /// </summary>
-    private bool CanResume => Outcome is RecoverOutcome.DeviceLeft or RecoverOutcome.Failed && _queue.Count > 0;
+    private bool CanResume => Outcome is RecoverOutcome.Failed && _queue.Count > 0;
 
     [RelayCommand(CanExecute = nameof(CanResume))]
     private async Task ResumeRecoveryAsync()

@@ -44,6 +44,19 @@ public sealed partial class RecoverViewModel : ObservableObject
         RefreshView();
     }
 
+    /// <summary>Shows the chosen phone: its chip lights, the tabs and tree are rebuilt for it, and
+    /// the view starts again from "All items".</summary>
+    partial void OnDeviceFilterChanged(string? value)
+    {
+        foreach (var chip in DeviceChips) chip.IsSelected = chip.Device == value;
+        RebuildCategoriesAndTree();
+        // The old folder and tab belong to the replaced tree and tabs; SelectNode refreshes the view.
+        SelectNode(FolderRoots.FirstOrDefault());
+        OnPropertyChanged(nameof(ViewingDeviceText));
+        OnPropertyChanged(nameof(ResultDeviceName));
+        OnPropertyChanged(nameof(ResultsHeading));
+    }
+
     partial void OnStateFilterChanged(StateFilter value) => RefreshView();
 
     partial void OnSearchTextChanged(string value) => RefreshView();
