@@ -10,8 +10,8 @@ namespace GalteNia.App.Converters;
 /// <summary>An artifact type's category name, as the results page titles it.</summary>
 public sealed class ArtifactTypeToLabelConverter : IValueConverter
 {
-    /// <summary>The category name of the type (ResultCategories.Name); no type reads "Files".</summary>
-    public static string Label(ArtifactType? type) => type is { } t ? Loc.Label(ResultCategories.Name(t)) : Loc.Label("Files");
+    /// <summary>The category name of the type (ResultCategories.Name); no type is the "All items" tab.</summary>
+    public static string Label(ArtifactType? type) => type is { } t ? Loc.Label(ResultCategories.Name(t)) : Loc.Label("All items");
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => Label(value as ArtifactType?);
 
