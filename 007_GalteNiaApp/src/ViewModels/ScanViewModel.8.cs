@@ -390,6 +390,14 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
             {
                 if (r.IsSuccess)
                 {
+                    // Each finding says which phone it came from; a "Listed on device" the engine set stays.
+                    var who = r.Value.DeviceId;
+                    var model = devices.FirstOrDefault(d => d.DeviceId == who)?.DisplayName ?? (string.IsNullOrWhiteSpace(r.Value.DeviceName) ? who : r.Value.DeviceName!);
+                    foreach (var a in r.Value.Artifacts)
+                    {
+                        a.Metadata["Source device"] = model;
+                        a.Metadata.TryAdd("Listed on device", who);
+                    }
                     combined.Artifacts.AddRange(r.Value.Artifacts);
                     combined.Warnings.AddRange(r.Value.Warnings);
                     // A failed save is turned into a warning, so one device's database error does
