@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 
 using GalteNia.Core.Common;
+using GalteNia.Devices.Storage;
 
 namespace GalteNia.App.Services;
 
@@ -18,6 +19,7 @@ public static class VolumeImager
     public const string Switch = "--image-volume";
     public const string DriveSwitch = "--image-drive";
     private const int Chunk = 4 * 1024 * 1024;
+    private const int SectorSize = 512;
 
     /// <summary>Elevated child — volume mode (<c>--image-volume E "outfile"</c>).</summary>
     public static int RunElevated(string letter, string outPath)
@@ -65,32 +67,13 @@ public static class VolumeImager
             // CreateNew fails with IOException when the file already exists, which surfaces as
             // exit code 5 rather than overwriting an earlier image.
             using var dst = new FileStream(outPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, Chunk);
-            using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
-            // A pinned 4 MiB buffer is reused for every read; uninitialised contents are harmless
-            // because only the first n bytes are written and hashed.
-            var buf = GC.AllocateUninitializedArray<byte>(Chunk, pinned: true);
-            long offset = 0;
-            while (true)
-            {
-                int n;
-                // An IOException on the very first read is not caught here, so a device that
-                // cannot be read at all ends as code 5, not code 4.
-                try { n = RandomAccess.Read(handle, buf.AsSpan(), offset); }
-                catch (IOException) when (offset > 0)
-                {
-                    break; // an error after data has been read is taken as the end of the device
-                }
-                // A zero-byte read means the end of the device and ends the loop.
-                if (n <= 0)
-                {
-                    break;
-                }
-                dst.Write(buf, 0, n);
-                sha.AppendData(buf, 0, n);
-                // The hash covers exactly the bytes written, so the checksum matches the image
-                // file even when the read stopped early on an error.
-                offset += n;
-            }
+            // The copy reads on past bad sectors (zero-filled and listed beside the image) when the
+            // device tells its size; without it, an error after data has been read is taken as
+            // the end of the device, and one on the very first read ends as code 5.
+            long length;
+            try { length = RandomAccess.GetLength(handle); }
+            catch (IOException) { length = 0; }
+            var r = RawImager.Copy((at, buffer) => RandomAccess.Read(handle, buffer.Span, at), length, SectorSize, dst, () => false);
 
             // Flushing to disk before writing the checksum means a successful exit code implies
             // the image is on the disk.
@@ -98,10 +81,11 @@ public static class VolumeImager
 
             // Hex digest, two spaces and the file name match the sha256sum line format, so the
             // image can be checked with standard tools.
-            File.WriteAllText(outPath + ".sha256", Convert.ToHexString(sha.GetHashAndReset()) + "  " + Path.GetFileName(outPath) + "\n");
-            // A device that yields no bytes still leaves an empty image and checksum, but reports
-            // code 4.
-            return offset > 0 ? 0 : 4;
+            File.WriteAllText(outPath + ".sha256", r.Sha256Hex + "  " + Path.GetFileName(outPath) + "\n");
+            if (r.Unreadable.Count > 0) File.WriteAllText(UnreadableFile(outPath), RawImager.UnreadableNote(r, SectorSize));
+            // A device that yields no bytes, or only unreadable ones, still leaves an image and
+            // checksum, but reports code 4.
+            return r.BytesWritten > r.UnreadableBytes ? 0 : 4;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -128,7 +112,8 @@ public static class VolumeImager
         {
             var path = UnreadableFile(imagePath);
             if (!File.Exists(path)) return null;
-            var n = File.ReadLines(path).Count(l => l.Trim().Length > 0);
+            // RawImager.UnreadableNote writes one "offset<TAB>length" line per range under its heading.
+            var n = File.ReadLines(path).Count(l => l.Contains('\t'));
             return n == 0 ? null : Localization.Loc.F("{0:N0} unreadable ranges.", n);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
