@@ -373,6 +373,8 @@ public sealed partial class DevicesViewModel : ObservableObject, IPageBack
     private async Task OpenSourceAsync(string? path)
     {
         if (path is null) return;
+        // An image with a SHA-256 file beside it is checked first; the check dialog opens it.
+        if (File.Exists(path + ".sha256")) { await _dialogs.ShowAsync(CreateImageViewModel.ForCheck(_dialogs, _imports, _state, path)); return; }
         var added = _imports.AddImportedSource(path);
         if (added.IsFailure) { await _dialogs.AlertAsync(Loc.T("Cannot open this source"), added.Error); return; }
         // If the store has not yet listed the new source, the current selection is kept; AppState
