@@ -129,7 +129,7 @@ public sealed partial class HomeViewModel : ObservableObject
                 HomeTab = HomeTabDevices;
         };
 
-        _cards = new DeviceCardSet(store, scan, settings, devices.AgentPrep);
+        _cards = devices.Cards;
         _cards.ScanningChanged += (_, _) => { ArrangeDevices(); ArrangeCards(); };
 
         ArrangeDevices();
