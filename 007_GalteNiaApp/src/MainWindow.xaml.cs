@@ -26,6 +26,13 @@ public partial class MainWindow : Window
         // The job card's end: a sound once, when the window is not the one being looked at.
         vm.JobFinished += () => { if (!IsActive) System.Media.SystemSounds.Asterisk.Play(); };
         Closing += OnClosing;
+        // A page change shows the skeleton until the new page has rendered.
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(MainViewModel.CurrentView) || !PageSkeletons) return;
+            Skeleton.Show();
+            Dispatcher.InvokeAsync(Skeleton.Hide, System.Windows.Threading.DispatcherPriority.ContextIdle);
+        };
         // F1 shows the tour again, as its last step says.
         InputBindings.Add(new KeyBinding(new CommunityToolkit.Mvvm.Input.RelayCommand(StartTour), Key.F1, ModifierKeys.None));
     }

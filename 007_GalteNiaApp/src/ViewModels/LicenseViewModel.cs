@@ -419,7 +419,7 @@ public sealed partial class LicenseViewModel : ObservableObject, IPageBack
         this.ActivateOnlineCommand.NotifyCanExecuteChanged();
     }
 
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanStepBack))]
     private LicenseStep _step;
 
     [ObservableProperty]

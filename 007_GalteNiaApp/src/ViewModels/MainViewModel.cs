@@ -464,13 +464,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Share of the licence period still left, from 0 to 1. For example, a 365-day licence with 73
-    /// days left shows 0.2. A trial counts against 7 days, so 3 days left shows about 0.43 and
-    /// anything past 7 shows full. The Math.Max(1, …) keeps a zero or negative issue-to-expiry span
-    /// from dividing by zero.
+    /// days left shows 0.2. A trial counts against its 30 days, so 3 days left shows 0.1. The
+    /// Math.Max(1, …) keeps a zero or negative issue-to-expiry span from dividing by zero.
     /// </summary>
     public double LicenseCardProgress => License.State switch
     {
-        LicenseState.Trial => Math.Clamp(License.TrialDaysLeft / 7.0, 0, 1),
+        LicenseState.Trial => Math.Clamp(License.TrialDaysLeft / (double)Services.LicenseManager.TrialDays, 0, 1),
         LicenseState.Licensed when License.Info is LicenseInfo info && info.ExpiresUtc is { } exp =>
             Math.Clamp((exp - DateTimeOffset.UtcNow).TotalDays / Math.Max(1, (exp - info.IssuedUtc).TotalDays), 0, 1),
         _ => 0
