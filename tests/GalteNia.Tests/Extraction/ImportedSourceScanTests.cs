@@ -259,7 +259,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
     }
 
-    private static readonly byte[] Jpeg =
+    internal static readonly byte[] Jpeg =
     [
         0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0,
         0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0x01, 0x00, 0x01, 0x01, 0x01, 0x11, 0x00,
@@ -287,7 +287,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal(6L << 20, carved.Locator?.Offset);
     }
 
-    private const string Msgstore =
+    internal const string Msgstore =
         "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
 

@@ -31,7 +31,7 @@ public sealed class PhoneScanTests
         .AddGalteNiaExtractors()
         .BuildServiceProvider();
 
-    private async Task<MobileDevice> PhoneAsync(ServiceProvider sp)
+    private async Task<MobileDevice> PhoneAsync(ServiceProvider sp, bool rooted = false)
     {
         var folder = _phones.Android(Serial, files: new Dictionary<string, string>
         {
@@ -40,19 +40,28 @@ public sealed class PhoneScanTests
         });
         Directory.CreateDirectory(Path.Combine(folder, "fs/sdcard/DCIM/Camera"));
         File.WriteAllBytes(Path.Combine(folder, "fs/sdcard/DCIM/Camera/IMG_0001.jpg"), Photo);
-        Db(folder, "contacts2.db", "contacts", "CREATE TABLE view_data(contact_id, display_name, data1, account_type);" +
+        Db(folder, "contacts2.db", "com.android.providers.contacts", "CREATE TABLE view_data(contact_id, display_name, data1, account_type);" +
             "INSERT INTO view_data VALUES (1, 'Ana', '+15550100', 'com.google')");
-        Db(folder, "calllog.db", "contacts", "CREATE TABLE calls(number, type, date, duration, name);" +
+        Db(folder, "calllog.db", "com.android.providers.contacts", "CREATE TABLE calls(number, type, date, duration, name);" +
             "INSERT INTO calls VALUES ('+15550100', 1, 1700000000000, 65, 'Ana')");
-        Db(folder, "mmssms.db", "telephony", "CREATE TABLE sms(address, body, type, date, read); CREATE TABLE pdu(_id, msg_box, date, sub);" +
+        Db(folder, "mmssms.db", "com.android.providers.telephony", "CREATE TABLE sms(address, body, type, date, read); CREATE TABLE pdu(_id, msg_box, date, sub);" +
             "INSERT INTO sms VALUES ('+15550100', 'see you at five', 1, 1700000100000, 1)");
+        if (rooted)
+        {
+            // su works, and /data is mounted from a block device holding a lost photo.
+            PhoneFolders.Write(folder, "rooted", "");
+            PhoneFolders.Write(folder, "fs/proc/mounts", "/dev/block/dm-0 /data f2fs rw 0 0\n");
+            Directory.CreateDirectory(Path.Combine(folder, "fs/dev/block"));
+            File.WriteAllBytes(Path.Combine(folder, "fs/dev/block/dm-0"), [.. new byte[8192], .. ImportedSourceScanTests.Jpeg, .. new byte[4096]]);
+            Db(folder, "msgstore.db", "com.whatsapp", ImportedSourceScanTests.Msgstore);
+        }
         return (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single(d => d.DeviceId == Serial);
     }
 
-    /// <summary>One of the phone's provider databases, as the stand-in's content query reads it.</summary>
-    private static void Db(string phone, string name, string provider, string sql)
+    /// <summary>An app's database on the phone (the providers' ones are what the stand-in's content query reads).</summary>
+    private static void Db(string phone, string name, string package, string sql)
     {
-        var dir = Path.Combine(phone, $"fs/data/data/com.android.providers.{provider}/databases");
+        var dir = Path.Combine(phone, $"fs/data/data/{package}/databases");
         Directory.CreateDirectory(dir);
         using var db = new SqliteConnection($"Data Source={Path.Combine(dir, name)};Pooling=False");
         db.Open();
@@ -107,5 +116,27 @@ public sealed class PhoneScanTests
         using var zip = ZipFile.OpenRead(zipPath);
         Assert.Contains(zip.Entries, e => e.FullName == "MANIFEST.json");
         Assert.Contains(zip.Entries, e => e.FullName.EndsWith("DCIM/Camera/IMG_0001.jpg", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task Rooted_phone_gives_its_app_databases_in_a_deep_scan_and_its_userdata_image_in_a_raw_one()
+    {
+        using var sp = Services();
+        var device = await PhoneAsync(sp, rooted: true);
+        var engine = sp.GetRequiredService<IRecoveryEngine>();
+        var deep = await engine.ScanAsync(new ScanRequest { DeviceId = device.DeviceId, Mode = ScanMode.Deep, OutputDirectory = Path.Combine(_phones.Root, "deep") });
+        Assert.True(deep.IsSuccess, deep.Error);
+        var chat = Assert.Single(deep.Value.Artifacts, a => a.SourceApp == "WhatsApp" && a.Source == ArtifactSource.AppDatabase);
+        Assert.Equal("See you at noon", chat.TextContent);
+
+        var raw = await engine.ScanAsync(new ScanRequest
+        {
+            DeviceId = device.DeviceId, Mode = ScanMode.Raw, AcquireDeviceImage = true,
+            OutputDirectory = Path.Combine(_phones.Root, "raw"),
+        });
+        Assert.True(raw.IsSuccess, raw.Error);
+        var carved = Assert.Single(raw.Value.Artifacts, a => a.Method == RecoveryMethod.CarvedContent);
+        Assert.Equal(ArtifactType.Photo, carved.Type);
+        Assert.Equal(8192L, carved.Locator?.Offset);
     }
 }
