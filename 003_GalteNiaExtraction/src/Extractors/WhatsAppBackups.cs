@@ -154,7 +154,7 @@ internal static partial class WhatsAppBackups
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct,
         IReadOnlyList<Source>? contactBackups = null)
     {
-        var wantMessages = ctx.Request.Wants(ArtifactType.Message);
+        var wantMessages = ctx.Request.Wants(ArtifactType.Message) || ctx.Request.Wants(ArtifactType.MessengerChat);
         var wantCalls = ctx.Request.Wants(ArtifactType.CallLog);
         // With no backups, or neither messages nor calls wanted, nothing is decrypted.
         if (backups.Count == 0 || (!wantMessages && !wantCalls)) yield break;

@@ -38,7 +38,8 @@ public sealed class ImportedSourceScanTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null)
+    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null,
+        HashSet<ArtifactType>? categories = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
@@ -49,6 +50,7 @@ public sealed class ImportedSourceScanTests : IDisposable
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
             WhatsAppKeys = whatsAppKeys ?? [],
             CompanionBundleDirectory = companionBundle,
+            Categories = categories ?? [],
         };
         var scanned = await _services.GetRequiredService<IRecoveryEngine>().ScanAsync(request);
         Assert.True(scanned.IsSuccess, scanned.Error);
@@ -253,9 +255,12 @@ public sealed class ImportedSourceScanTests : IDisposable
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "WhatsApp", "Databases")).FullName;
         File.WriteAllBytes(Path.Combine(folder, "msgstore.db.crypt12"), [.. new byte[51], .. iv, .. sealedBytes]);
 
-        var result = await ScanAsync(folder, [Convert.ToHexString(key)]);
+        // As the App's "recover chats with key" scans: Chats only; a chat app's messages are its chats.
+        var result = await ScanAsync(folder, [Convert.ToHexString(key)], categories: [ArtifactType.MessengerChat]);
         var message = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Message);
+        Assert.Equal(ArtifactType.MessengerChat, ResultCategories.Of(message));
         Assert.Equal("See you at noon", message.TextContent);
+        Assert.Equal("+15557654321", message.Metadata["Conversation"]);
         Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
     }
 
