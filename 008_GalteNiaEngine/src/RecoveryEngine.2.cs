@@ -347,7 +347,7 @@ public sealed class RecoveryEngine : IRecoveryEngine
     private void DiscoverBackups(ExtractionContext ctx, MobileDevice device, RecoveryResult result)
     {
         // A backup file or folder chosen by the user is scanned as-is.
-        if (device.ImportedKind is ImportedSourceKind.IosBackup or ImportedSourceKind.AndroidBackup or ImportedSourceKind.FileSystemDump
+        if (device.ImportedKind is ImportedSourceKind.IosBackup or ImportedSourceKind.AndroidBackup or ImportedSourceKind.BlackBerry10Backup or ImportedSourceKind.FileSystemDump
             && device.ImportedPath is { } imported)
             ctx.DiscoveredBackups.Add(imported);
 

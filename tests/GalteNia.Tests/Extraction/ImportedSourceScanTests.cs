@@ -321,6 +321,23 @@ public sealed class ImportedSourceScanTests : IDisposable
     }
 
     [Fact]
+    public async Task BlackBerry_10_backup_yields_the_messages_of_the_app_databases_in_its_inner_tars()
+    {
+        string Tar(string path, string name)
+        {
+            var tar = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".tar");
+            using var w = new TarWriter(File.Create(tar), TarEntryFormat.Ustar);
+            w.WriteEntry(path, name);
+            return tar;
+        }
+        var sms = Database("mmssms.db", "CREATE TABLE sms(body TEXT, date INTEGER); INSERT INTO sms VALUES ('See you at noon', 1682935200000);");
+        var bbb = Path.Combine(_dir, "q10.bbb");
+        File.Move(Tar(Tar(sms, "mmssms.db"), "Databases.tar"), bbb); // an app archive inside the backup's tar
+        var result = await ScanAsync(bbb);
+        Assert.Contains(result.Artifacts, a => a.OriginalPath == "Databases/mmssms.db" && a.TextContent?.Contains("See you at noon") == true);
+    }
+
+    [Fact]
     public async Task File_system_dump_yields_the_messages_of_its_app_databases()
     {
         var root = Path.Combine(_dir, "dump");
