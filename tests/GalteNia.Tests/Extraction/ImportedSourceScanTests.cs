@@ -38,7 +38,8 @@ public sealed class ImportedSourceScanTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null)
+    private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null,
+        HashSet<ArtifactType>? categories = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
@@ -49,6 +50,7 @@ public sealed class ImportedSourceScanTests : IDisposable
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
             WhatsAppKeys = whatsAppKeys ?? [],
             CompanionBundleDirectory = companionBundle,
+            Categories = categories ?? [],
         };
         var scanned = await _services.GetRequiredService<IRecoveryEngine>().ScanAsync(request);
         Assert.True(scanned.IsSuccess, scanned.Error);
@@ -253,13 +255,16 @@ public sealed class ImportedSourceScanTests : IDisposable
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "WhatsApp", "Databases")).FullName;
         File.WriteAllBytes(Path.Combine(folder, "msgstore.db.crypt12"), [.. new byte[51], .. iv, .. sealedBytes]);
 
-        var result = await ScanAsync(folder, [Convert.ToHexString(key)]);
+        // As the App's "recover chats with key" scans: Chats only; a chat app's messages are its chats.
+        var result = await ScanAsync(folder, [Convert.ToHexString(key)], categories: [ArtifactType.MessengerChat]);
         var message = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Message);
+        Assert.Equal(ArtifactType.MessengerChat, ResultCategories.Of(message));
         Assert.Equal("See you at noon", message.TextContent);
+        Assert.Equal("+15557654321", message.Metadata["Conversation"]);
         Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
     }
 
-    private static readonly byte[] Jpeg =
+    internal static readonly byte[] Jpeg =
     [
         0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0,
         0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0x01, 0x00, 0x01, 0x01, 0x01, 0x11, 0x00,
@@ -287,7 +292,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal(6L << 20, carved.Locator?.Offset);
     }
 
-    private const string Msgstore =
+    internal const string Msgstore =
         "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
 
@@ -313,6 +318,23 @@ public sealed class ImportedSourceScanTests : IDisposable
         File.WriteAllBytes(ab, [.. "ANDROID BACKUP\n5\n0\nnone\n"u8, .. tar.ToArray()]);
         var result = await ScanAsync(ab);
         Assert.Contains(result.Artifacts, a => a.OriginalPath == "apps/com.whatsapp/db/msgstore.db" && a.TextContent?.Contains("See you at noon") == true);
+    }
+
+    [Fact]
+    public async Task BlackBerry_10_backup_yields_the_messages_of_the_app_databases_in_its_inner_tars()
+    {
+        string Tar(string path, string name)
+        {
+            var tar = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".tar");
+            using var w = new TarWriter(File.Create(tar), TarEntryFormat.Ustar);
+            w.WriteEntry(path, name);
+            return tar;
+        }
+        var sms = Database("mmssms.db", "CREATE TABLE sms(body TEXT, date INTEGER); INSERT INTO sms VALUES ('See you at noon', 1682935200000);");
+        var bbb = Path.Combine(_dir, "q10.bbb");
+        File.Move(Tar(Tar(sms, "mmssms.db"), "Databases.tar"), bbb); // an app archive inside the backup's tar
+        var result = await ScanAsync(bbb);
+        Assert.Contains(result.Artifacts, a => a.OriginalPath == "Databases/mmssms.db" && a.TextContent?.Contains("See you at noon") == true);
     }
 
     [Fact]
