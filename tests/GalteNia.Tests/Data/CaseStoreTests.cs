@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.Tests.Data;
 
+[Collection("environment")]
 public class CaseStoreTests
 {
     // The store lives in LocalApplicationData/GalteNiaPro, which .NET takes from XDG_DATA_HOME on

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.Tests.Engine;
 
+[Collection("environment")]
 public class CheckpointStoreTests
 {
     // The index lives in LocalApplicationData/GalteNiaPro/checkpoints, which .NET takes from XDG_DATA_HOME on
