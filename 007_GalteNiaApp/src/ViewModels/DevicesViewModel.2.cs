@@ -224,7 +224,7 @@ public sealed partial class DevicesViewModel : ObservableObject, IPageBack
         _ = DetectAppsAsync();
     }
 
-    [ObservableProperty] private bool _showDetails;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanStepBack))] private bool _showDetails;
 
     [ObservableProperty] private string? _appsSource;
     [ObservableProperty] private string? _appsProblem;
