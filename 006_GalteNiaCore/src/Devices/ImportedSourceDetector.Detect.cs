@@ -30,12 +30,8 @@ public static partial class ImportedSourceDetector
             var span = head.AsSpan(0, got);
 
             if (HasMagic(path, "ANDROID BACKUP\n"u8)) return Result.Ok(ImportedSourceKind.AndroidBackup);
-            if (HasMagic(path, "XRY\0"u8) || ext is ".xry" or ".xrycase")
-            {
-                return HasMagic(path, "XRY\0"u8)
-                    ? Result.Ok(ImportedSourceKind.XryContainer)
-                    : Result.Fail<ImportedSourceKind>(XryHint);
-            }
+            if (HasMagic(path, "XRY\0"u8)) return Result.Ok(ImportedSourceKind.XryContainer);
+            if (ext is ".xry" or ".xrycase") return Result.Fail<ImportedSourceKind>(XryHint);
             if (HasMagic(path, "Inter@ctive Pager Backup/Restore File"u8)) return Result.Ok(ImportedSourceKind.BlackBerryBackup);
             if (ext == ".bbb" && IsTarHeader(span)) return Result.Ok(ImportedSourceKind.BlackBerry10Backup);
             if (name.Contains(".crypt", StringComparison.OrdinalIgnoreCase)) return Result.Ok(ImportedSourceKind.WhatsAppBackup);
