@@ -533,7 +533,7 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
         return output with { Metadata = meta };
     }
 
-    private static string Unique(string path, HashSet<string> used)
+    internal static string Unique(string path, HashSet<string> used)
     {
         string candidate = path;
         // Adds " (2)", " (3)" and so on before the extension until the name is neither taken in

@@ -104,10 +104,7 @@ public sealed class AndroidLiveMediaExtractor : IArtifactExtractor
             .Select(p => FileTypes.SafeFileName(p, "_")).ToArray();
         var path = parts.Length == 0 ? Path.Combine(root, "_") : Path.Combine([root, .. parts]);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var candidate = path;
-        for (int n = 2; !used.Add(candidate) || File.Exists(candidate); n++)
-            candidate = Path.Combine(Path.GetDirectoryName(path)!, $"{Path.GetFileNameWithoutExtension(path)} ({n}){Path.GetExtension(path)}");
-        return candidate;
+        return DeviceArtifactFetcher.Unique(path, used);
     }
 
     /// <summary>The app a path on the phone belongs to, or null when no rule places it.</summary>
