@@ -120,7 +120,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
                     Integrity = integrity,
                     Locator = new ContentLocator
                     {
-                        Kind = ContentLocatorKind.HostFileRange,
+                        Kind = ContentLocatorKind.DeviceContainedFile,
                         Path = file.FullPath,
                         DeviceId = ctx.Request.DeviceId,
                         Offset = slot.ImageOffset,
