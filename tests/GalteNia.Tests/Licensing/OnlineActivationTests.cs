@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using GalteNia.Licensing;
+using GalteNia.Tests.Devices;
 
 namespace GalteNia.Tests.Licensing;
 
@@ -21,10 +22,8 @@ public class OnlineActivationTests
     [Fact]
     public async Task StandInServerRefusesActivation()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "GalteNia.slnx"))) root = Path.GetDirectoryName(root)!;
         var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(root, "stubs", "license-server.py"), port.ToString()])
+        using var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(PhoneFolders.Stubs, "license-server.py"), port.ToString()])
             { RedirectStandardOutput = true })!;
         try
         {
