@@ -1,5 +1,6 @@
 using GalteNia.Core.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using static GalteNia.Tests.Extraction.ImportedSourceScanTests;
 
 namespace GalteNia.Tests.Engine;
 
@@ -7,14 +8,6 @@ public class FileCarverTests
 {
     private static IFileCarver Carver() =>
         EngineServices.Build().GetRequiredService<IFileCarver>();
-
-    private static readonly byte[] Jpeg =
-    [
-        0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0,
-        0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0x01, 0x00, 0x01, 0x01, 0x01, 0x11, 0x00,
-        0xFF, 0xDA, 0x00, 0x08, 0x01, 0x01, 0x00, 0x00, 0x3F, 0x00,
-        0x12, 0xFF, 0x00, 0x34, 0xFF, 0xD0, 0x56, 0xFF, 0xD9,
-    ];
 
     private static byte[] Chunk(string type, byte[] data)
     {
