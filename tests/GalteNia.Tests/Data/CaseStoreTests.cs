@@ -9,15 +9,8 @@ namespace GalteNia.Tests.Data;
 [Collection("environment")]
 public class CaseStoreTests
 {
-    // The store lives in LocalApplicationData/GalteNiaPro, which .NET takes from XDG_DATA_HOME on
-    // Linux; it is pointed at a temp folder only while the store is built.
-    private static ICaseRepository StoreIn(string dataHome)
-    {
-        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        try { return DataServices.Build().GetRequiredService<ICaseRepository>(); }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
-    }
+    // The store lives in LocalApplicationData/GalteNiaPro; it is pointed at a temp folder only while the store is built.
+    private static ICaseRepository StoreIn(string dataHome) => DataHome.In(dataHome, () => DataServices.Build().GetRequiredService<ICaseRepository>());
 
     [Fact]
     public async Task SavedResultsLandInCasesListedNewestFirst()

@@ -7,15 +7,8 @@ namespace GalteNia.Tests.Engine;
 [Collection("environment")]
 public class CheckpointStoreTests
 {
-    // The index lives in LocalApplicationData/GalteNiaPro/checkpoints, which .NET takes from XDG_DATA_HOME on
-    // Linux; it is pointed at a temp folder only while the store is built.
-    private static ICheckpointStore StoreIn(string dataHome)
-    {
-        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        try { return EngineServices.Build().GetRequiredService<ICheckpointStore>(); }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
-    }
+    // The index lives in LocalApplicationData/GalteNiaPro/checkpoints; it is pointed at a temp folder only while the store is built.
+    private static ICheckpointStore StoreIn(string dataHome) => DataHome.In(dataHome, () => EngineServices.Build().GetRequiredService<ICheckpointStore>());
 
     [Fact]
     public async Task CheckpointsAreSavedListedLoadedAndDeleted()
