@@ -21,16 +21,16 @@ public sealed class ImportedSourceScanTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("galtenia-import-").FullName;
     private readonly ServiceProvider _services;
 
-    public ImportedSourceScanTests()
-    {
-        _services = new ServiceCollection()
-            .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
-            .AddGalteNiaData()
-            .AddGalteNiaDevices(Path.Combine(_dir, "tools"))
-            .AddGalteNiaEngine()
-            .AddGalteNiaExtractors()
-            .BuildServiceProvider();
-    }
+    public ImportedSourceScanTests() => _services = Services(Path.Combine(_dir, "tools"));
+
+    /// <summary>The services as App.xaml.cs fills them for a scan, plus logging, with the given third-party tools folder.</summary>
+    internal static ServiceProvider Services(string toolsDir) => new ServiceCollection()
+        .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
+        .AddGalteNiaData()
+        .AddGalteNiaDevices(toolsDir)
+        .AddGalteNiaEngine()
+        .AddGalteNiaExtractors()
+        .BuildServiceProvider();
 
     public void Dispose()
     {

@@ -3,14 +3,9 @@ using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
-using GalteNia.Data;
-using GalteNia.Devices;
-using GalteNia.Engine;
-using GalteNia.Extraction;
 using GalteNia.Tests.Devices;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace GalteNia.Tests.Extraction;
 
@@ -23,13 +18,7 @@ public sealed class PhoneScanTests
 
     private readonly PhoneFolders _phones = new();
 
-    private ServiceProvider Services() => new ServiceCollection()
-        .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
-        .AddGalteNiaData()
-        .AddGalteNiaDevices(PhoneFolders.Stubs)
-        .AddGalteNiaEngine()
-        .AddGalteNiaExtractors()
-        .BuildServiceProvider();
+    private static ServiceProvider Services() => ImportedSourceScanTests.Services(PhoneFolders.Stubs);
 
     private async Task<MobileDevice> PhoneAsync(ServiceProvider sp, bool rooted = false)
     {
