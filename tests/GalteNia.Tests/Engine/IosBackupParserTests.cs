@@ -22,7 +22,7 @@ public class IosBackupParserTests
     /// With a password, the files and Manifest.db are encrypted as from iOS 10.2: a keybag whose class 3 key is
     /// wrapped with the password's key, which in turn wraps each file's key.
     /// </summary>
-    private static string MakeBackup(string? password, params (string Domain, string Path, byte[] Content)[] files)
+    internal static string MakeBackup(string? password, params (string Domain, string Path, byte[] Content)[] files)
     {
         var dir = EngineServices.TempDir();
         File.WriteAllText(Path.Combine(dir, "Info.plist"), string.Format(Plist, "<dict><key>Product Type</key><string>iPhone14,2</string></dict>"));

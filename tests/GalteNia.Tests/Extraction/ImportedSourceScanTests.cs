@@ -352,33 +352,12 @@ public sealed class ImportedSourceScanTests : IDisposable
     [Fact]
     public async Task Ios_backup_folder_yields_the_contacts_of_its_address_book()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(_dir, "00008030-001A")).FullName;
-        const string plist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\">{0}</plist>";
-        File.WriteAllText(Path.Combine(dir, "Info.plist"), string.Format(plist, "<dict><key>Product Type</key><string>iPhone14,2</string></dict>"));
-        File.WriteAllText(Path.Combine(dir, "Manifest.plist"), string.Format(plist, "<dict><key>IsEncrypted</key><false/></dict>"));
         var book = File.ReadAllBytes(Database("AddressBook.sqlitedb",
             "CREATE TABLE ABPerson(ROWID INTEGER PRIMARY KEY, First TEXT, Middle TEXT, Last TEXT, Organization TEXT, Nickname TEXT, ModificationDate REAL);" +
             "CREATE TABLE ABMultiValue(UID INTEGER PRIMARY KEY, record_id INTEGER, property INTEGER, value TEXT);" +
             "INSERT INTO ABPerson VALUES (1, 'Ann', NULL, 'Lee', NULL, NULL, 700000000);" +
             "INSERT INTO ABMultiValue VALUES (1, 1, 3, '+15551234567');"));
-        const string domain = "HomeDomain", relative = "Library/AddressBook/AddressBook.sqlitedb";
-        var id = Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(domain + "-" + relative)));
-        Directory.CreateDirectory(Path.Combine(dir, id[..2]));
-        File.WriteAllBytes(Path.Combine(dir, id[..2], id), book);
-        using (var cn = new SqliteConnection($"Data Source={Path.Combine(dir, "Manifest.db")};Pooling=False"))
-        {
-            cn.Open();
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = "CREATE TABLE Files (fileID TEXT PRIMARY KEY, domain TEXT, relativePath TEXT, flags INTEGER, file BLOB);" +
-                "INSERT INTO Files VALUES ($id, $domain, $path, 1, $file)";
-            cmd.Parameters.AddWithValue("$id", id);
-            cmd.Parameters.AddWithValue("$domain", domain);
-            cmd.Parameters.AddWithValue("$path", relative);
-            cmd.Parameters.AddWithValue("$file", Encoding.UTF8.GetBytes(string.Format(plist,
-                "<dict><key>$archiver</key><string>NSKeyedArchiver</string><key>$top</key><dict><key>root</key><dict><key>CF$UID</key><integer>1</integer></dict></dict>" +
-                $"<key>$objects</key><array><string>$null</string><dict><key>Size</key><integer>{book.Length}</integer></dict></array></dict>")));
-            cmd.ExecuteNonQuery();
-        }
+        var dir = Engine.IosBackupParserTests.MakeBackup(null, ("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", book));
         var result = await ScanAsync(dir);
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title.Contains("Ann") && a.TextContent?.Contains("+15551234567") == true);
     }
