@@ -297,9 +297,11 @@ public sealed class ImportedSourceScanTests : IDisposable
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
 
     /// <summary>An SQLite database made by the given statements.</summary>
-    private string Database(string name, string sql)
+    private string Database(string name, string sql) => MakeDatabase(Path.Combine(_dir, Guid.NewGuid().ToString("N") + "-" + name), sql);
+
+    /// <summary>Makes the SQLite database at <paramref name="db"/> by the given statements.</summary>
+    internal static string MakeDatabase(string db, string sql)
     {
-        var db = Path.Combine(_dir, Guid.NewGuid().ToString("N") + "-" + name);
         using var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False");
         cn.Open();
         using var cmd = cn.CreateCommand();

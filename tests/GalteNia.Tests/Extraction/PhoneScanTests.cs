@@ -4,7 +4,6 @@ using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
 using GalteNia.Tests.Devices;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteNia.Tests.Extraction;
@@ -52,11 +51,7 @@ public sealed class PhoneScanTests
     {
         var dir = Path.Combine(phone, $"fs/data/data/{package}/databases");
         Directory.CreateDirectory(dir);
-        using var db = new SqliteConnection($"Data Source={Path.Combine(dir, name)};Pooling=False");
-        db.Open();
-        using var cmd = db.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        ImportedSourceScanTests.MakeDatabase(Path.Combine(dir, name), sql);
     }
 
     [Fact]
