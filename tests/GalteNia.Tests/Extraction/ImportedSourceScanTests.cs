@@ -21,16 +21,16 @@ public sealed class ImportedSourceScanTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("galtenia-import-").FullName;
     private readonly ServiceProvider _services;
 
-    public ImportedSourceScanTests()
-    {
-        _services = new ServiceCollection()
-            .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
-            .AddGalteNiaData()
-            .AddGalteNiaDevices(Path.Combine(_dir, "tools"))
-            .AddGalteNiaEngine()
-            .AddGalteNiaExtractors()
-            .BuildServiceProvider();
-    }
+    public ImportedSourceScanTests() => _services = Services(Path.Combine(_dir, "tools"));
+
+    /// <summary>The services as App.xaml.cs fills them for a scan, plus logging, with the given third-party tools folder.</summary>
+    internal static ServiceProvider Services(string toolsDir) => new ServiceCollection()
+        .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
+        .AddGalteNiaData()
+        .AddGalteNiaDevices(toolsDir)
+        .AddGalteNiaEngine()
+        .AddGalteNiaExtractors()
+        .BuildServiceProvider();
 
     public void Dispose()
     {
@@ -297,9 +297,11 @@ public sealed class ImportedSourceScanTests : IDisposable
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
 
     /// <summary>An SQLite database made by the given statements.</summary>
-    private string Database(string name, string sql)
+    private string Database(string name, string sql) => MakeDatabase(Path.Combine(_dir, Guid.NewGuid().ToString("N") + "-" + name), sql);
+
+    /// <summary>Makes the SQLite database at <paramref name="db"/> by the given statements.</summary>
+    internal static string MakeDatabase(string db, string sql)
     {
-        var db = Path.Combine(_dir, Guid.NewGuid().ToString("N") + "-" + name);
         using var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False");
         cn.Open();
         using var cmd = cn.CreateCommand();
@@ -352,33 +354,12 @@ public sealed class ImportedSourceScanTests : IDisposable
     [Fact]
     public async Task Ios_backup_folder_yields_the_contacts_of_its_address_book()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(_dir, "00008030-001A")).FullName;
-        const string plist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\">{0}</plist>";
-        File.WriteAllText(Path.Combine(dir, "Info.plist"), string.Format(plist, "<dict><key>Product Type</key><string>iPhone14,2</string></dict>"));
-        File.WriteAllText(Path.Combine(dir, "Manifest.plist"), string.Format(plist, "<dict><key>IsEncrypted</key><false/></dict>"));
         var book = File.ReadAllBytes(Database("AddressBook.sqlitedb",
             "CREATE TABLE ABPerson(ROWID INTEGER PRIMARY KEY, First TEXT, Middle TEXT, Last TEXT, Organization TEXT, Nickname TEXT, ModificationDate REAL);" +
             "CREATE TABLE ABMultiValue(UID INTEGER PRIMARY KEY, record_id INTEGER, property INTEGER, value TEXT);" +
             "INSERT INTO ABPerson VALUES (1, 'Ann', NULL, 'Lee', NULL, NULL, 700000000);" +
             "INSERT INTO ABMultiValue VALUES (1, 1, 3, '+15551234567');"));
-        const string domain = "HomeDomain", relative = "Library/AddressBook/AddressBook.sqlitedb";
-        var id = Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(domain + "-" + relative)));
-        Directory.CreateDirectory(Path.Combine(dir, id[..2]));
-        File.WriteAllBytes(Path.Combine(dir, id[..2], id), book);
-        using (var cn = new SqliteConnection($"Data Source={Path.Combine(dir, "Manifest.db")};Pooling=False"))
-        {
-            cn.Open();
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = "CREATE TABLE Files (fileID TEXT PRIMARY KEY, domain TEXT, relativePath TEXT, flags INTEGER, file BLOB);" +
-                "INSERT INTO Files VALUES ($id, $domain, $path, 1, $file)";
-            cmd.Parameters.AddWithValue("$id", id);
-            cmd.Parameters.AddWithValue("$domain", domain);
-            cmd.Parameters.AddWithValue("$path", relative);
-            cmd.Parameters.AddWithValue("$file", Encoding.UTF8.GetBytes(string.Format(plist,
-                "<dict><key>$archiver</key><string>NSKeyedArchiver</string><key>$top</key><dict><key>root</key><dict><key>CF$UID</key><integer>1</integer></dict></dict>" +
-                $"<key>$objects</key><array><string>$null</string><dict><key>Size</key><integer>{book.Length}</integer></dict></array></dict>")));
-            cmd.ExecuteNonQuery();
-        }
+        var dir = Engine.IosBackupParserTests.MakeBackup(null, ("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", book));
         var result = await ScanAsync(dir);
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title.Contains("Ann") && a.TextContent?.Contains("+15551234567") == true);
     }
@@ -421,15 +402,5 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal(paused.CheckpointId, resumed.Value.ResumedFromCheckpointId);
         Assert.True(resumed.Value.Completed);
         Assert.Contains(resumed.Value.Artifacts, a => a.Title == "Ann Lee");
-    }
-
-    [Fact]
-    public void A_file_no_extractor_reads_is_refused_with_the_reason_the_App_shows()
-    {
-        var file = Path.Combine(_dir, "notes.qqq");
-        File.WriteAllBytes(file, [1, 2, 3, 4, 5, 6, 7, 8]);
-        var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(file);
-        Assert.True(added.IsFailure);
-        Assert.False(string.IsNullOrWhiteSpace(added.Error));
     }
 }

@@ -3,14 +3,8 @@ using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Core.Recovery;
-using GalteNia.Data;
-using GalteNia.Devices;
-using GalteNia.Engine;
-using GalteNia.Extraction;
 using GalteNia.Tests.Devices;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace GalteNia.Tests.Extraction;
 
@@ -23,13 +17,7 @@ public sealed class PhoneScanTests
 
     private readonly PhoneFolders _phones = new();
 
-    private ServiceProvider Services() => new ServiceCollection()
-        .AddLogging(b => b.SetMinimumLevel(LogLevel.Warning))
-        .AddGalteNiaData()
-        .AddGalteNiaDevices(PhoneFolders.Stubs)
-        .AddGalteNiaEngine()
-        .AddGalteNiaExtractors()
-        .BuildServiceProvider();
+    private static ServiceProvider Services() => ImportedSourceScanTests.Services(PhoneFolders.Stubs);
 
     private async Task<MobileDevice> PhoneAsync(ServiceProvider sp, bool rooted = false)
     {
@@ -63,11 +51,7 @@ public sealed class PhoneScanTests
     {
         var dir = Path.Combine(phone, $"fs/data/data/{package}/databases");
         Directory.CreateDirectory(dir);
-        using var db = new SqliteConnection($"Data Source={Path.Combine(dir, name)};Pooling=False");
-        db.Open();
-        using var cmd = db.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        ImportedSourceScanTests.MakeDatabase(Path.Combine(dir, name), sql);
     }
 
     [Fact]
