@@ -403,4 +403,14 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.True(resumed.Value.Completed);
         Assert.Contains(resumed.Value.Artifacts, a => a.Title == "Ann Lee");
     }
+
+    [Fact]
+    public void A_file_no_extractor_reads_is_refused_with_the_reason_the_App_shows()
+    {
+        var file = Path.Combine(_dir, "notes.qqq");
+        File.WriteAllBytes(file, [1, 2, 3, 4, 5, 6, 7, 8]);
+        var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(file);
+        Assert.True(added.IsFailure);
+        Assert.False(string.IsNullOrWhiteSpace(added.Error));
+    }
 }
