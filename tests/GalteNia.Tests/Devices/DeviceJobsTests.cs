@@ -169,6 +169,7 @@ public class DeviceJobsTests
         var report = (await DiagnosticsProbe.ReadAsync(adb, "R58M12345")).Value;
         Assert.Contains(report.LikelyFaults, f => f.Title == "Storage (flash) is worn out or failing");
         Assert.Contains(report.LikelyFaults, f => f.Title == "/data file-system corruption");
+        Assert.Contains(report.Sections.SelectMany(x => x.Items), i => i is { Label: "/data free", Value: "95G" });
 
         var ab = Path.Combine(Directory.CreateTempSubdirectory("gn-ab-").FullName, "phone.ab");
         Assert.True((await adb.BackupAsync("R58M12345", ab, includeApks: false, includeShared: true)).IsSuccess);
@@ -180,7 +181,7 @@ public class DeviceJobsTests
     {
         var phones = new PhoneFolders();
         var p = phones.Android("R58M12345");
-        PhoneFolders.Write(p, "wireless", "name=adb-R58M12345\npair=192.168.1.20:37099\ncode=482913\nconnect=192.168.1.20:41235\n");
+        PhoneFolders.Write(p, "wireless", "name=adb-R58M12345\npair=127.0.0.1:37099\ncode=482913\nconnect=127.0.0.1:41235\nusb=no\n");
         using var sp = phones.Services();
         var adb = sp.GetRequiredService<AdbClient>();
 
@@ -189,9 +190,13 @@ public class DeviceJobsTests
         var connect = services.Single(s => s.Type == AdbClient.ConnectService).Endpoint;
 
         Assert.True((await adb.PairAsync(pairing, "000000")).IsFailure);
+        Assert.True((await adb.ConnectAsync(connect)).IsFailure);
         Assert.True((await adb.PairAsync(pairing, "482913")).IsSuccess);
         Assert.True((await adb.ConnectAsync(connect)).IsSuccess);
-        Assert.True((await adb.ConnectAsync("192.168.1.99:5555")).IsFailure);
+        Assert.True((await adb.ConnectAsync("127.0.0.1:5555")).IsFailure);
+
+        var wifi = Assert.Single(await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync(), d => d.DeviceId == connect);
+        Assert.Equal(("Pixel 7", true), (wifi.Model, DeviceMonitor.IsNetworkSerial(wifi.DeviceId)));
     }
 
     [Fact]
