@@ -1201,6 +1201,38 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
         }
 
         var r = outcome.Value;
+        // Where the scan reported no device facts, what the phone said about itself is listed
+        // instead; a fact with no value is left out.
+        var model = Device?.Model;
+        void Fact(string label, string? value)
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                r.DeviceFacts.Add((label, value));
+            }
+        }
+        if (model is not null && r.DeviceFacts.Count == 0)
+        {
+            Fact("Device Model", string.IsNullOrWhiteSpace(model.ModelCode)
+                ? model.Model : $"{model.Model} ({model.ModelCode})");
+            Fact("Manufacturer", model.Manufacturer);
+            Fact(model.Platform is MobilePlatform.Ios or MobilePlatform.IPad ? "iOS" : "Android",
+                model.OsVersion);
+            // An id containing a colon is never used as the serial.
+            Fact("Serial No.", model.SerialNumber
+                ?? (model.DeviceId.Contains(':') ? null : model.DeviceId));
+            Fact("IMEI", model.Imei);
+            Fact("Storage", model.TotalStorageBytes is > 0
+                ? BytesToTextConverter.Format(model.TotalStorageBytes.Value) : null);
+            Fact("Encryption", model.Capabilities.EncryptedAtRest ? "On (Phone Encrypted)" : "Off");
+            Fact("Root Access", model.Capabilities.IsRooted ? "Rooted" : "Not Rooted");
+            Fact("Connection", GalteNia.Devices.DeviceMonitor.IsNetworkSerial(model.DeviceId) ? "Wi-Fi (Wireless Debugging)" : "USB Cable");
+        }
+        if (_agentBundle is not null)
+        {
+            r.AgentCollected = true;
+            r.Warnings.Add("Contacts, call history and messages were read on the phone by MRP-Agent with the owner's permission.");
+        }
         _resumeFrom = null;
         OnPropertyChanged(nameof(IsResuming));
         // Warnings already listed are skipped so a resumed run does not show the same warning
