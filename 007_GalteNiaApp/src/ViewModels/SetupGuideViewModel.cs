@@ -267,8 +267,9 @@ public sealed partial class SetupGuideViewModel : ObservableObject
         // The script is replaced only when its frames differ. Reassigning an equal list on every
         // 800 ms tick would restart the simulator's animation.
         if (!frames.SequenceEqual(Script)) Script = frames;
-        ShowLive = Readiness == ReadyState.Ready && ReadyDevice is not null
-            && (!_manual || CurrentStep == 5) && frames.Count == 0;
+        // The phone shows the step's screens whenever it has some, and the ready phone itself otherwise.
+        ShowLive = frames.Count > 0 || (Readiness == ReadyState.Ready && ReadyDevice is not null
+            && (!_manual || CurrentStep == 5));
         IsBrowsing = _manual;
         RefreshStepText();
     }
