@@ -342,7 +342,7 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
         string local = Unique(Path.Combine(folder, Sanitize(j.Where.FileName ?? $"recovered-{j.Where.Offset:X}")), used);
         try
         {
-            Result<Stream> open = EvidenceImage.Open(source);
+            Result<Stream> open = EvidenceImage.OpenMedia(source);
             if (open.IsFailure) { j.Error = open.Error; return; }
             await using (Stream src = open.Value)
             await using (var dst = new FileStream(local, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024))

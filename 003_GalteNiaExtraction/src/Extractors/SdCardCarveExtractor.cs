@@ -67,7 +67,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         if (image is null) yield break;
 
         // Check that the media opens before anything else: a failure is reported and ends the scan.
-        var open = EvidenceImage.Open(image);
+        var open = EvidenceImage.OpenMedia(image);
         if (open.IsFailure) { ctx.Warnings.Add(open.Error); yield break; }
         // The media is only opened as a probe. Each pass opens its own reader later through Media,
         // which throws IOException if a later open fails.
@@ -403,7 +403,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
     }
 
     private static Stream Media(string path)
-    { var r = EvidenceImage.Open(path); if (!r.IsSuccess) throw new IOException("'" + path + "' could not be opened again."); return r.Value; }
+    { var r = EvidenceImage.OpenMedia(path); if (!r.IsSuccess) throw new IOException("'" + path + "' could not be opened again."); return r.Value; }
 
     // What the image is made of and what the examiner recorded about it — shown with the scan so
     // the case details (case number, evidence number, examiner, the stored MD5) go with every

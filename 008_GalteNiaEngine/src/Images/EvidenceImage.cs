@@ -137,6 +137,22 @@ public static class EvidenceImage
     }
 
 
+    /// <summary>Open a file's media: the device's bytes for a recognized image format, or the file's own bytes for a file of no image format (a card dump under another name, a backup that holds media). The caller disposes it.</summary>
+
+    public static Result<Stream> OpenMedia(string path)
+    {
+        if (Identify(path) != EvidenceImageFormat.Unknown) return Open(path);
+        try
+        {
+            return Result.Ok<Stream>(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
+                                                    bufferSize: 64 * 1024, FileOptions.RandomAccess));
+        }
+        catch (Exception ex) when (IsImageError(ex))
+        {
+            return Result.Fail<Stream>(Plain(path, ex));
+        }
+    }
+
     /// <summary>Parse an evidence image's container metadata and the examiner-entered header values from a supported format without reading the media payload. Malformed or unsupported containers return a deterministic user-facing failure.</summary>
 
     public static Result<EvidenceImageInfo> Describe(string path)

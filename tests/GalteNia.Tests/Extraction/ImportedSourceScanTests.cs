@@ -272,15 +272,22 @@ public sealed class ImportedSourceScanTests : IDisposable
         0x12, 0xFF, 0x00, 0x34, 0xFF, 0xD0, 0x56, 0xFF, 0xD9,
     ];
 
-    [Fact]
-    public async Task Sd_card_image_lists_a_deleted_photo_and_carves_a_lost_one()
+    /// <summary>An 8 MiB FAT card image of the given name holding <c>gone.jpg</c>.</summary>
+    private string Card(string name)
     {
-        var card = Path.Combine(_dir, "card.img");
+        var card = Path.Combine(_dir, name);
         using (var f = File.Create(card)) f.SetLength(8 << 20);
         Engine.EngineServices.Run("mkfs.vfat", card);
         var photo = Path.Combine(_dir, "gone.jpg");
         File.WriteAllBytes(photo, Jpeg);
         Engine.EngineServices.Run("mcopy", "-i", card, photo, "::gone.jpg");
+        return card;
+    }
+
+    [Fact]
+    public async Task Sd_card_image_lists_a_deleted_photo_and_carves_a_lost_one()
+    {
+        var card = Card("card.img");
         Engine.EngineServices.Run("mdel", "-i", card, "::gone.jpg");
         using (var f = new FileStream(card, FileMode.Open)) { f.Position = 6 << 20; f.Write(Jpeg); }
 
@@ -290,6 +297,13 @@ public sealed class ImportedSourceScanTests : IDisposable
         var carved = Assert.Single(result.Artifacts, a => a.Method == RecoveryMethod.CarvedContent);
         Assert.Equal(ArtifactType.Photo, carved.Type);
         Assert.Equal(6L << 20, carved.Locator?.Offset);
+    }
+
+    [Fact]
+    public async Task Card_image_named_as_a_card_dump_lists_its_files()
+    {
+        var result = await ScanAsync(Card("card.mmc"));
+        Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
     }
 
     internal const string Msgstore =
