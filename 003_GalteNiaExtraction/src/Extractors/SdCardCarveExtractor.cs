@@ -45,7 +45,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         // An imported file that holds the card's media is always handled.
         if (ImportedImage(ctx) is not null) return true;
 
-        return ctx.Request.IncludeSdCard && ctx.Request.Mode is ScanMode.Quick or ScanMode.Deep
+        return ctx.Request.IncludeSdCard && ctx.Request.Mode is ScanMode.Quick or ScanMode.Deep or ScanMode.Raw
             && ResolveSource(ctx) is not null;
     }
 
@@ -162,7 +162,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
             ValidateStructure = true,
             ComputeHash = ctx.Request.HashArtifacts,
             RepairTruncated = false,
-            TypeFilter = ctx.Request.Mode is ScanMode.Deep || ImportedImage(ctx) is not null
+            TypeFilter = ctx.Request.Mode is ScanMode.Deep or ScanMode.Raw || ImportedImage(ctx) is not null
                 ? null
                 : new HashSet<string> { "jpeg", "png", "mp4", "mov", "3gp", "heic", "avif", "pdf" },
             StartOffset = ctx.CarveOffsets.GetValueOrDefault(image),

@@ -39,14 +39,15 @@ public sealed class ImportedSourceScanTests : IDisposable
     }
 
     private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null,
-        HashSet<ArtifactType>? categories = null)
+        HashSet<ArtifactType>? categories = null, ScanMode mode = ScanMode.Deep, string? rawImage = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
         var request = new ScanRequest
         {
             DeviceId = added.Value.DeviceId,
-            Mode = ScanMode.Deep,
+            Mode = mode,
+            RawImagePath = rawImage,
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
             WhatsAppKeys = whatsAppKeys ?? [],
             CompanionBundleDirectory = companionBundle,
@@ -303,6 +304,15 @@ public sealed class ImportedSourceScanTests : IDisposable
     public async Task Card_image_named_as_a_card_dump_lists_its_files()
     {
         var result = await ScanAsync(Card("card.mmc"));
+        Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
+    }
+
+    [Fact]
+    public async Task Card_image_is_searched_in_raw_mode()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "opened")).FullName;
+        File.WriteAllText(Path.Combine(folder, "readme.txt"), "card copies");
+        var result = await ScanAsync(folder, mode: ScanMode.Raw, rawImage: Card("card.img"));
         Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
     }
 
