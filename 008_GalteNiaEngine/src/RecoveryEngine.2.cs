@@ -348,6 +348,7 @@ public sealed class RecoveryEngine : IRecoveryEngine
     {
         // A backup file or folder chosen by the user is scanned as-is.
         if (device.ImportedKind is ImportedSourceKind.IosBackup or ImportedSourceKind.AndroidBackup or ImportedSourceKind.BlackBerry10Backup or ImportedSourceKind.FileSystemDump
+                or ImportedSourceKind.Folder
             && device.ImportedPath is { } imported)
             ctx.DiscoveredBackups.Add(imported);
 

@@ -316,6 +316,17 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
     }
 
+    [Fact]
+    public async Task Plain_folder_yields_its_files()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "holiday")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "a.jpg"), Jpeg);
+        File.WriteAllBytes(Path.Combine(folder, "b.jpg"), Jpeg);
+        File.WriteAllText(Path.Combine(folder, "ticket.pdf"), "%PDF-1.4\n%%EOF\n");
+        var result = await ScanAsync(folder);
+        Assert.Equal(["a.jpg", "b.jpg", "ticket.pdf"], result.Artifacts.Select(a => a.Title).Order());
+    }
+
     internal const string Msgstore =
         "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
