@@ -239,7 +239,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
     public event EventHandler? BackupPasswordCleared;
 
     public bool ShowWhatsAppKey => Device is { IsApple: false } d
-        && d.Model.ImportedKind is null or ImportedSourceKind.AndroidBackup or ImportedSourceKind.Folder;
+        && d.Model.ImportedKind is null or ImportedSourceKind.AndroidBackup or ImportedSourceKind.Folder or ImportedSourceKind.WhatsAppBackup;
 
     [RelayCommand]
     private void BrowseWhatsAppKey()
