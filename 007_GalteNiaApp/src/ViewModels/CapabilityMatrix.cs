@@ -392,6 +392,18 @@ public static class CapabilityMatrix
             : new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Records as Cellebrite decoded them, including the ones it marked deleted; not re-checked against the phone's databases."), RecoverHint.None),
 
+        // Another tool's report (XRY, Oxygen, MOBILedit, AXIOM): records as that tool decoded them.
+        ImportedSourceKind.XryReport or ImportedSourceKind.OxygenReport or ImportedSourceKind.MobileditReport or ImportedSourceKind.AxiomReport =>
+            new CategorySupport(t, SupportLevel.Supported,
+                Loc.T("Records as the tool that made the report decoded them; not re-checked against the phone's databases."), RecoverHint.None),
+
+        // An XRY container: its data is encrypted, so the case is listed with how to read it.
+        ImportedSourceKind.XryContainer => ResultCategories.Of(t) == ArtifactType.ApplicationData
+            ? new CategorySupport(t, SupportLevel.Limited,
+                Loc.T("The case the container holds and how to read it: its data is encrypted by XRY; export it from XRY as a report and open that."), RecoverHint.None)
+            : new CategorySupport(t, SupportLevel.Unavailable,
+                Loc.T("An XRY container's data is encrypted by XRY; export it from XRY as a report and open that."), RecoverHint.None),
+
         // WhatsApp chats presented on their own (FR-355-FR-356), with the owner's key.
         ImportedSourceKind.WhatsAppBackup => t is ArtifactType.MessengerChat or ArtifactType.CallLog
             ? new CategorySupport(t, SupportLevel.Supported,
