@@ -140,10 +140,10 @@ public abstract partial class DumpContainer : IDisposable
         try
         {
             // The checksum field is octal text padded with NULs or spaces; anything that does not
-            // parse as octal is not a header.
+            // parse as octal (a sign too, which throws ArgumentException) is not a header.
             stored = Convert.ToInt32(field, 8);
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
             return false;
         }

@@ -327,6 +327,19 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal(["a.jpg", "b.jpg", "ticket.pdf"], result.Artifacts.Select(a => a.Title).Order());
     }
 
+    [Fact]
+    public async Task Disk_image_whose_boot_code_looks_like_a_signed_tar_checksum_is_scanned()
+    {
+        // An MBR whose boot code holds a minus sign where a tar header keeps its octal checksum.
+        var image = new byte[1 << 20];
+        image[0] = 0xEB; image[1] = 0x63; image[2] = 0x90;
+        image[148] = (byte)'-'; image[149] = (byte)'1';
+        image[510] = 0x55; image[511] = 0xAA;
+        var file = Path.Combine(_dir, "disk.img");
+        File.WriteAllBytes(file, image);
+        await ScanAsync(file);
+    }
+
     internal const string Msgstore =
         "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
