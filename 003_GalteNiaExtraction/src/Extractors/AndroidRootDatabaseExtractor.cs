@@ -43,8 +43,9 @@ public sealed class AndroidRootDatabaseExtractor(ISqliteRecovery sqlite) : IArti
             ctx.Work.Advance(1, 0);
             // An app that is not installed has no database: nothing to say about it.
             if (pulled.IsFailure || !File.Exists(local)) continue;
-            // The write-ahead log holds the newest rows; it is read with the database when there is one.
+            // The write-ahead log holds the newest rows and the journal older page images; each is read with the database when there is one.
             await ctx.Session.PullFileAsync(remote + "-wal", local + "-wal", null, ct).ConfigureAwait(false);
+            await ctx.Session.PullFileAsync(remote + "-journal", local + "-journal", null, ct).ConfigureAwait(false);
 
             var listed = await sqlite.ListTablesAsync(local, ct).ConfigureAwait(false);
             var tables = listed.IsSuccess ? listed.Value : null;

@@ -62,6 +62,10 @@ public sealed partial class BackupDatabaseExtractor
                 {
                     var local = await StageAsync(logical).ConfigureAwait(false);
                     if (local is null) { ctx.Warnings.Add($"{logical} in '{backup}' could not be copied out of the backup."); continue; }
+                    // The recovery reads a database's journal and WAL from beside it, so those held by the backup go beside the copy.
+                    foreach (var side in new[] { "-wal", "-journal" })
+                        if (byPath.TryGetValue(logical + side, out var sideEntry))
+                            await parser.ExtractEntryAsync(backup, sideEntry, local + side, ctx.Request.BackupPassword, ct).ConfigureAwait(false);
                     var notes = new List<string>();
                     List<RecoveredArtifact> parsed;
                     try

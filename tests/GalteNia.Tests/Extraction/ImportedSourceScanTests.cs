@@ -340,6 +340,28 @@ public sealed class ImportedSourceScanTests : IDisposable
         await ScanAsync(file);
     }
 
+    [Fact]
+    public async Task File_system_dump_yields_a_row_deleted_in_its_databases_wal()
+    {
+        var dbDir = Directory.CreateDirectory(Path.Combine(_dir, "dump", "data", "data", "com.whatsapp", "databases")).FullName;
+        Directory.CreateDirectory(Path.Combine(_dir, "dump", "data", "app"));
+        var db = Path.Combine(_dir, "msgstore.db");
+        using (var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "PRAGMA journal_mode=WAL;" + Msgstore +
+                "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 1, 'A2', 'Burn after reading', 1682935300000);" +
+                "DELETE FROM messages WHERE key_id = 'A2';";
+            cmd.ExecuteNonQuery();
+            // Copied while open, so the rows are still only in the WAL.
+            File.Copy(db, Path.Combine(dbDir, "msgstore.db"));
+            File.Copy(db + "-wal", Path.Combine(dbDir, "msgstore.db-wal"));
+        }
+        var result = await ScanAsync(Path.Combine(_dir, "dump"));
+        Assert.Contains(result.Artifacts, a => a.TextContent?.Contains("Burn after reading") == true);
+    }
+
     internal const string Msgstore =
         "CREATE TABLE messages(_id INTEGER PRIMARY KEY, key_remote_jid TEXT, key_from_me INTEGER, key_id TEXT, data TEXT, timestamp INTEGER);" +
         "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 0, 'A1', 'See you at noon', 1682935200000);";
