@@ -53,6 +53,14 @@ public sealed partial class BackupDatabaseExtractor
                 return staged[logical] = local;
             }
 
+            // An attachment the resolver copied out lies in the scan's working folder, which goes when the scan ends:
+            // the item keeps its backup entry instead, copied out when the item is saved.
+            RecoveredArtifact Attached(RecoveredArtifact a)
+            {
+                if (!a.Metadata.Remove(RecoveredArtifact.AttachmentFileKey, out var file)) return a;
+                return a with { AttachmentLocator = Locate(backup, byPath[staged.First(s => s.Value == file).Key]) };
+            }
+
             foreach (var entry in entries)
             {
                 ct.ThrowIfCancellationRequested();
@@ -91,7 +99,7 @@ public sealed partial class BackupDatabaseExtractor
                         continue;
                     }
                     foreach (var note in notes) ctx.Warnings.Add(note);
-                    foreach (var a in parsed) yield return a;
+                    foreach (var a in parsed) yield return Attached(a);
                     // A database no parser of its own read is read by the catalog, and a read one
                     // is still searched for deleted records.
                     await foreach (var a in FromDatabaseAsync(local, Locate(backup, entry), ios, ct, carveOnly: parsed.Count > 0).ConfigureAwait(false))
