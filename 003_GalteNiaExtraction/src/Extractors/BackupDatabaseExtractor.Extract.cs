@@ -53,6 +53,14 @@ public sealed partial class BackupDatabaseExtractor
                 return staged[logical] = local;
             }
 
+            // An attachment the resolver copied out lies in the scan's working folder, which goes when the scan ends:
+            // the item keeps its backup entry instead, copied out when the item is saved.
+            RecoveredArtifact Attached(RecoveredArtifact a)
+            {
+                if (!a.Metadata.Remove(RecoveredArtifact.AttachmentFileKey, out var file)) return a;
+                return a with { AttachmentLocator = Locate(backup, byPath[staged.First(s => s.Value == file).Key]) };
+            }
+
             foreach (var entry in entries)
             {
                 ct.ThrowIfCancellationRequested();
@@ -62,6 +70,10 @@ public sealed partial class BackupDatabaseExtractor
                 {
                     var local = await StageAsync(logical).ConfigureAwait(false);
                     if (local is null) { ctx.Warnings.Add($"{logical} in '{backup}' could not be copied out of the backup."); continue; }
+                    // The recovery reads a database's journal and WAL from beside it, so those held by the backup go beside the copy.
+                    foreach (var side in new[] { "-wal", "-journal" })
+                        if (byPath.TryGetValue(logical + side, out var sideEntry))
+                            await parser.ExtractEntryAsync(backup, sideEntry, local + side, ctx.Request.BackupPassword, ct).ConfigureAwait(false);
                     var notes = new List<string>();
                     List<RecoveredArtifact> parsed;
                     try
@@ -87,7 +99,7 @@ public sealed partial class BackupDatabaseExtractor
                         continue;
                     }
                     foreach (var note in notes) ctx.Warnings.Add(note);
-                    foreach (var a in parsed) yield return a;
+                    foreach (var a in parsed) yield return Attached(a);
                     // A database no parser of its own read is read by the catalog, and a read one
                     // is still searched for deleted records.
                     await foreach (var a in FromDatabaseAsync(local, Locate(backup, entry), ios, ct, carveOnly: parsed.Count > 0).ConfigureAwait(false))

@@ -39,14 +39,15 @@ public sealed class ImportedSourceScanTests : IDisposable
     }
 
     private async Task<RecoveryResult> ScanAsync(string path, IList<string>? whatsAppKeys = null, string? companionBundle = null,
-        HashSet<ArtifactType>? categories = null)
+        HashSet<ArtifactType>? categories = null, ScanMode mode = ScanMode.Deep, string? rawImage = null)
     {
         var added = _services.GetRequiredService<IImportedSourceHost>().AddImportedSource(path);
         Assert.True(added.IsSuccess, added.Error);
         var request = new ScanRequest
         {
             DeviceId = added.Value.DeviceId,
-            Mode = ScanMode.Deep,
+            Mode = mode,
+            RawImagePath = rawImage,
             OutputDirectory = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N")),
             WhatsAppKeys = whatsAppKeys ?? [],
             CompanionBundleDirectory = companionBundle,
@@ -272,15 +273,22 @@ public sealed class ImportedSourceScanTests : IDisposable
         0x12, 0xFF, 0x00, 0x34, 0xFF, 0xD0, 0x56, 0xFF, 0xD9,
     ];
 
-    [Fact]
-    public async Task Sd_card_image_lists_a_deleted_photo_and_carves_a_lost_one()
+    /// <summary>An 8 MiB FAT card image of the given name holding <c>gone.jpg</c>.</summary>
+    private string Card(string name)
     {
-        var card = Path.Combine(_dir, "card.img");
+        var card = Path.Combine(_dir, name);
         using (var f = File.Create(card)) f.SetLength(8 << 20);
         Engine.EngineServices.Run("mkfs.vfat", card);
         var photo = Path.Combine(_dir, "gone.jpg");
         File.WriteAllBytes(photo, Jpeg);
         Engine.EngineServices.Run("mcopy", "-i", card, photo, "::gone.jpg");
+        return card;
+    }
+
+    [Fact]
+    public async Task Sd_card_image_lists_a_deleted_photo_and_carves_a_lost_one()
+    {
+        var card = Card("card.img");
         Engine.EngineServices.Run("mdel", "-i", card, "::gone.jpg");
         using (var f = new FileStream(card, FileMode.Open)) { f.Position = 6 << 20; f.Write(Jpeg); }
 
@@ -290,6 +298,68 @@ public sealed class ImportedSourceScanTests : IDisposable
         var carved = Assert.Single(result.Artifacts, a => a.Method == RecoveryMethod.CarvedContent);
         Assert.Equal(ArtifactType.Photo, carved.Type);
         Assert.Equal(6L << 20, carved.Locator?.Offset);
+    }
+
+    [Fact]
+    public async Task Card_image_named_as_a_card_dump_lists_its_files()
+    {
+        var result = await ScanAsync(Card("card.mmc"));
+        Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
+    }
+
+    [Fact]
+    public async Task Card_image_is_searched_in_raw_mode()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "opened")).FullName;
+        File.WriteAllText(Path.Combine(folder, "readme.txt"), "card copies");
+        var result = await ScanAsync(folder, mode: ScanMode.Raw, rawImage: Card("card.img"));
+        Assert.Contains(result.Artifacts, a => a.Title == "gone.jpg" && a.Metadata.ContainsKey("Path on card"));
+    }
+
+    [Fact]
+    public async Task Plain_folder_yields_its_files()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "holiday")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "a.jpg"), Jpeg);
+        File.WriteAllBytes(Path.Combine(folder, "b.jpg"), Jpeg);
+        File.WriteAllText(Path.Combine(folder, "ticket.pdf"), "%PDF-1.4\n%%EOF\n");
+        var result = await ScanAsync(folder);
+        Assert.Equal(["a.jpg", "b.jpg", "ticket.pdf"], result.Artifacts.Select(a => a.Title).Order());
+    }
+
+    [Fact]
+    public async Task Disk_image_whose_boot_code_looks_like_a_signed_tar_checksum_is_scanned()
+    {
+        // An MBR whose boot code holds a minus sign where a tar header keeps its octal checksum.
+        var image = new byte[1 << 20];
+        image[0] = 0xEB; image[1] = 0x63; image[2] = 0x90;
+        image[148] = (byte)'-'; image[149] = (byte)'1';
+        image[510] = 0x55; image[511] = 0xAA;
+        var file = Path.Combine(_dir, "disk.img");
+        File.WriteAllBytes(file, image);
+        await ScanAsync(file);
+    }
+
+    [Fact]
+    public async Task File_system_dump_yields_a_row_deleted_in_its_databases_wal()
+    {
+        var dbDir = Directory.CreateDirectory(Path.Combine(_dir, "dump", "data", "data", "com.whatsapp", "databases")).FullName;
+        Directory.CreateDirectory(Path.Combine(_dir, "dump", "data", "app"));
+        var db = Path.Combine(_dir, "msgstore.db");
+        using (var cn = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "PRAGMA journal_mode=WAL;" + Msgstore +
+                "INSERT INTO messages(key_remote_jid, key_from_me, key_id, data, timestamp) VALUES ('15557654321@s.whatsapp.net', 1, 'A2', 'Burn after reading', 1682935300000);" +
+                "DELETE FROM messages WHERE key_id = 'A2';";
+            cmd.ExecuteNonQuery();
+            // Copied while open, so the rows are still only in the WAL.
+            File.Copy(db, Path.Combine(dbDir, "msgstore.db"));
+            File.Copy(db + "-wal", Path.Combine(dbDir, "msgstore.db-wal"));
+        }
+        var result = await ScanAsync(Path.Combine(_dir, "dump"));
+        Assert.Contains(result.Artifacts, a => a.TextContent?.Contains("Burn after reading") == true);
     }
 
     internal const string Msgstore =
