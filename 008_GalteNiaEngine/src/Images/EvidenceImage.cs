@@ -114,11 +114,12 @@ public static class EvidenceImage
 
     /// <summary>Open a recognized image format as a plain read-only stream of the device's bytes. The caller disposes it.</summary>
 
-    public static Result<Stream> Open(string path)
+    public static Result<Stream> Open(string path) => Open(path, Identify(path));
+
+    // Open trusts Identify alone; FindParts is called again here, so a part set that changed
+    // since identification can throw and is caught below.
+    private static Result<Stream> Open(string path, EvidenceImageFormat format)
     {
-        // Open trusts Identify alone; FindParts is called again here, so a part set that changed
-        // since identification can throw and is caught below.
-        var format = Identify(path);
         try
         {
             return format switch
@@ -141,16 +142,8 @@ public static class EvidenceImage
 
     public static Result<Stream> OpenMedia(string path)
     {
-        if (Identify(path) != EvidenceImageFormat.Unknown) return Open(path);
-        try
-        {
-            return Result.Ok<Stream>(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
-                                                    bufferSize: 64 * 1024, FileOptions.RandomAccess));
-        }
-        catch (Exception ex) when (IsImageError(ex))
-        {
-            return Result.Fail<Stream>(Plain(path, ex));
-        }
+        var format = Identify(path);
+        return Open(path, format == EvidenceImageFormat.Unknown ? EvidenceImageFormat.Raw : format);
     }
 
     /// <summary>Parse an evidence image's container metadata and the examiner-entered header values from a supported format without reading the media payload. Malformed or unsupported containers return a deterministic user-facing failure.</summary>
