@@ -220,6 +220,12 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
             case ".pages":
             case ".numbers":
                 return ArtifactType.Document;
+            case ".vcf":
+                return ArtifactType.Contact;
+            case ".ics":
+                return ArtifactType.CalendarEvent;
+            case ".eml":
+                return ArtifactType.Email;
             default:
                 return null;
         }
@@ -275,16 +281,17 @@ public sealed partial class BackupDatabaseExtractor(IEnumerable<IBackupParser> p
         return null;
     }
 
-    /// <summary>The catalog store whose database file name or package the path contains.</summary>
+    /// <summary>The catalog store whose database file name the path contains, else the one whose package it contains.</summary>
     private static AppDataStore? GuessStore(string logicalPath)
     {
         var p = logicalPath.ToLowerInvariant();
-        // This takes the first catalog store whose database file name or package occurs anywhere
-        // in the path, so catalog order decides between stores that overlap.
+        // A store whose own database file name occurs in the path wins over one that only shares
+        // its package (calllog.db of the contacts provider is the Call Log); catalog order decides
+        // among stores matched the same way.
         return AppDataCatalog.Stores.FirstOrDefault(s =>
             (s.AndroidDbPath is not null && p.Contains(Path.GetFileName(s.AndroidDbPath).ToLowerInvariant())) ||
-            (s.IosBackupRelativePath is not null && p.Contains(Path.GetFileName(s.IosBackupRelativePath).ToLowerInvariant())) ||
-            p.Contains(s.Package.ToLowerInvariant()));
+            (s.IosBackupRelativePath is not null && p.Contains(Path.GetFileName(s.IosBackupRelativePath).ToLowerInvariant())))
+            ?? AppDataCatalog.Stores.FirstOrDefault(s => p.Contains(s.Package.ToLowerInvariant()));
     }
 
     /// <summary>Flattens a logical path into a file name, keeping at most its last 150 characters.</summary>

@@ -10,7 +10,8 @@ namespace GalteNia.Extraction.Extractors;
 /// Reads a WhatsApp chat-backup set: the msgstore crypt files at an imported path, plus any
 /// wa.db crypt files beside them or under a sibling <c>Backups</c> folder.
 /// With no key but chat backups present this warns with the manual-key instruction and returns nothing.
-/// Available only on a device imported as a WhatsApp source.
+/// Available on a device imported as a WhatsApp source, and on a copied WhatsApp folder whose
+/// <c>Databases</c> subfolder holds the chat backups.
 /// </summary>
 public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 {
@@ -21,14 +22,24 @@ public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 	public string Name => "WhatsApp chat backup";
 	public IReadOnlyCollection<ArtifactType> Produces { get; } = new[] { ArtifactType.MessengerChat, ArtifactType.Message };
 
-	public bool CanHandle(ExtractionContext ctx) => ctx.Session.Device.ImportedKind == ImportedSourceKind.WhatsAppBackup;
+	public bool CanHandle(ExtractionContext ctx) =>
+		ctx.Session.Device.ImportedKind == ImportedSourceKind.WhatsAppBackup || CopiedFolderBackups(ctx) is not null;
+
+	/// <summary>A copied WhatsApp folder's <c>Databases</c> subfolder when it holds chat backups; null otherwise.</summary>
+	private static string? CopiedFolderBackups(ExtractionContext ctx)
+	{
+		var device = ctx.Session.Device;
+		if (device.ImportedKind != ImportedSourceKind.Folder || device.ImportedPath is null) return null;
+		var databases = Path.Combine(device.ImportedPath, "Databases");
+		return Directory.Exists(databases) && Directory.EnumerateFiles(databases, "msgstore*.db.crypt*").Any() ? databases : null;
+	}
 
 	public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(ExtractionContext ctx, [EnumeratorCancellation] CancellationToken ct = default)
 	{
 		var root = ctx.Session.Device.ImportedPath;
 		// The imported path may be a folder or a single backup file; for a file, its folder is
-		// searched.
-		var dir = Directory.Exists(root) ? root : Path.GetDirectoryName(root)!;
+		// searched, and for a copied WhatsApp folder its Databases subfolder.
+		var dir = CopiedFolderBackups(ctx) ?? (Directory.Exists(root) ? root : Path.GetDirectoryName(root)!);
 		var files = Directory.EnumerateFiles(dir, "msgstore*.db.crypt*").ToList();
 		// The imported path may name a single backup file whose name misses the msgstore pattern;
 		// it is added once, compared case-insensitively so it is not read twice.

@@ -21,7 +21,7 @@ public sealed class AgentPreparer
     private readonly int _bundledVersion;
 
     public AgentPreparer(IAgentDevice device, AgentPrepTiming? timing = null,
-        int bundledVersion = 7)
+        int bundledVersion = MrpAgent.BundledVersionCode)
     {
         _device = device;
         _timing = timing ?? new AgentPrepTiming();

@@ -660,9 +660,9 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         var options = new ArtifactExportOptions
         {
             WriteManifest = true,
-            WriteHtmlReport = false,
-            WriteJsonReport = true,
-            WritePdfReport = true,
+            WriteHtmlReport = WriteHtml,
+            WriteJsonReport = WriteJson,
+            WritePdfReport = WritePdf,
             PreserveFolderStructure = false,
             IncludeAttachments = true,
             DetailedReport = DetailedReport,

@@ -252,14 +252,20 @@ public class DeviceJobsTests
     public async Task AgentHandshakeEndsReadyOrFailsWithoutAPackage()
     {
         var phones = new PhoneFolders();
-        phones.Android("R58M12345");
+        var phone = phones.Android("R58M12345");
         using var sp = phones.Services();
         var preparer = new AgentPreparer(new AdbAgentDevice(sp.GetRequiredService<AdbClient>()), AgentPrepTiming.Immediate);
 
         var missing = await preparer.PrepareAsync("R58M12345", "", "Google");
         Assert.Equal((AgentPrepPhase.Failed, AgentBlock.BadPackage), (missing.Phase, missing.Block));
 
-        var ready = await preparer.PrepareAsync("R58M12345", phones.Apk(Agent, 7), "Google");
+        var apk = phones.Apk(Agent, 19);
+        var ready = await preparer.PrepareAsync("R58M12345", apk, "Google");
         Assert.Equal((AgentPrepPhase.Ready, true), (ready.Phase, ready.InstalledNow));
+
+        // An older agent on the phone is updated with the bundled package.
+        PhoneFolders.Write(phone, "packages", Agent + " 12\n");
+        var updated = await preparer.PrepareAsync("R58M12345", apk, "Google");
+        Assert.Equal((AgentPrepPhase.Ready, true), (updated.Phase, updated.InstalledNow));
     }
 }

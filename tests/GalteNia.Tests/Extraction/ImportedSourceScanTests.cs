@@ -263,6 +263,10 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Equal("See you at noon", message.TextContent);
         Assert.Equal("+15557654321", message.Metadata["Conversation"]);
         Assert.Equal("15557654321@s.whatsapp.net", message.Metadata["Chat ID"]);
+
+        // The copied WhatsApp folder around it opens as a plain folder, and its chat backups are read too.
+        var copied = await ScanAsync(Path.GetDirectoryName(folder)!, [Convert.ToHexString(key)], categories: [ArtifactType.MessengerChat]);
+        Assert.Equal("See you at noon", Assert.Single(copied.Artifacts, a => a.Type == ArtifactType.Message).TextContent);
     }
 
     internal static readonly byte[] Jpeg =
@@ -323,8 +327,10 @@ public sealed class ImportedSourceScanTests : IDisposable
         File.WriteAllBytes(Path.Combine(folder, "a.jpg"), Jpeg);
         File.WriteAllBytes(Path.Combine(folder, "b.jpg"), Jpeg);
         File.WriteAllText(Path.Combine(folder, "ticket.pdf"), "%PDF-1.4\n%%EOF\n");
+        File.WriteAllText(Path.Combine(folder, "contacts.vcf"), "BEGIN:VCARD\r\nFN:Ann Lee\r\nEND:VCARD\r\n");
         var result = await ScanAsync(folder);
-        Assert.Equal(["a.jpg", "b.jpg", "ticket.pdf"], result.Artifacts.Select(a => a.Title).Order());
+        Assert.Equal(["a.jpg", "b.jpg", "contacts.vcf", "ticket.pdf"], result.Artifacts.Select(a => a.Title).Order());
+        Assert.Equal(ArtifactType.Contact, result.Artifacts.Single(a => a.Title == "contacts.vcf").Type);
     }
 
     [Fact]
@@ -416,9 +422,14 @@ public sealed class ImportedSourceScanTests : IDisposable
         var dbDir = Directory.CreateDirectory(Path.Combine(root, "data", "data", "com.whatsapp", "databases")).FullName;
         Directory.CreateDirectory(Path.Combine(root, "data", "app"));
         File.Copy(Database("msgstore.db", Msgstore), Path.Combine(dbDir, "msgstore.db"));
+        var contactsDir = Directory.CreateDirectory(Path.Combine(root, "data", "data", "com.android.providers.contacts", "databases")).FullName;
+        File.Copy(Database("calllog.db", "CREATE TABLE calls(_id INTEGER PRIMARY KEY, number TEXT, date INTEGER, duration INTEGER, type INTEGER);" +
+            "INSERT INTO calls(number, date, duration, type) VALUES ('+15557654321', 1682935200000, 65, 1), ('+15551234567', 1682935300000, 0, 3);"),
+            Path.Combine(contactsDir, "calllog.db"));
         var result = await ScanAsync(root);
         var message = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Message);
         Assert.Equal("See you at noon", message.TextContent);
+        Assert.Equal(2, result.Artifacts.Count(a => a.Type == ArtifactType.CallLog));
     }
 
     [Fact]
