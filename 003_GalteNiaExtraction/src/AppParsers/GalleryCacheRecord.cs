@@ -12,7 +12,7 @@ public sealed record GalleryCacheRecord(
     long RecordOffset, string Key, long ImageOffset, long ImageLength, string ImageType)
 {
     /// <summary>The item's on-device path, without the +size+mtime+type suffix.</summary>
-    public string ItemPath => Key.Split('+')[0];
+    public string ItemPath => Key.Split('+') is var p && p.Length > 3 ? string.Join('+', p[..^3]) : p[0];
 
     /// <summary>video or image, from the key's own path segment; null when neither.</summary>
     public string? MediaKind => ItemPath.Contains("/video/", StringComparison.OrdinalIgnoreCase) ? "video"
