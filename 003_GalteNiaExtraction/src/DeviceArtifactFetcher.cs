@@ -389,8 +389,8 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
         catch (IOException x) { j.Error = x.Message; }
         // A carve the scan recorded without a hash is read back against its own format before it
         // is kept.
-        if (j.Error is null && j.Item.Sha256 is null && j.Where.CarveType is { } carved && !j.Attachment && j.Item.Integrity.Level != IntegrityLevel.Verified
-            && IntegrityValidator.Validate(local, carved).Level == IntegrityLevel.Verified)
+        if (j.Error is null && j.Item.Sha256 is null && j.Where.CarveType is { } carved && !j.Attachment && j.Item.Integrity.Level == IntegrityLevel.Verified
+            && IntegrityValidator.Validate(local, carved).Level != IntegrityLevel.Verified)
             j.Error = "the bytes no longer form the file the scan found (the source changed since the scan)";
         // A failed cut leaves no partial file behind in staging.
         if (j.Error is null) j.Local = local;
