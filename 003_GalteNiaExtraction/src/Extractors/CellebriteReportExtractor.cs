@@ -224,14 +224,15 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
         var artifact = Record(model, type, (string?)model.Attribute("type") ?? "Message", name, body.Length > 0 ? body : Text(fieldList),
             fieldList, app ?? Get(fieldList, "Source"), meta, chatDeleted);
         // An attachment points at its extracted file by <targetid>, the message itself by its
-        // <jumptargets>; the first id that names a file in the report is the attachment.
+        // <jumptargets>; for a message with attachments, the first id that names a file in the
+        // report is the attachment.
         var match = attachmentModels.SelectMany(a => a.Descendants().Where(d => d.Name.LocalName == "targetid"))
             .Select(t => t.Value.Trim())
             .Concat(model.Elements().Where(e => e.Name.LocalName == "jumptargets").SelectMany(j => j.Elements())
                 .Select(t => t.Value.Trim()))
             .FirstOrDefault(files.ContainsKey);
         // The match always comes from files, so the indexer here cannot miss.
-        return match is null ? artifact : artifact with { AttachmentLocator = files[match].Locator };
+        return match is null || attachmentModels.Count == 0 ? artifact : artifact with { AttachmentLocator = files[match].Locator };
     }
 
     private static RecoveredArtifact Record(XElement model, ArtifactType type, string kind, string title, string text,
