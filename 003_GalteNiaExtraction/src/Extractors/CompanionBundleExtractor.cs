@@ -364,7 +364,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
         var blockedCalls = new Dictionary<string, (int Count, long Latest, string App)>(StringComparer.Ordinal);
         // This map must be filled before blocked.json is read below, since each blocked number
         // looks up its calls here. Only type 6 entries count.
-        await foreach (var check in ReadArrayAsync(Path.Combine(dir, "calls.json"), ct))
+        await foreach (var check in ReadArrayAsync(Path.Combine(dir, "calllog.json"), ct))
         {
             if (Long(check, "type") != 6 || Str(check, "number") is not { Length: > 0 } phone) continue;
             var key = NumberKey(phone);
