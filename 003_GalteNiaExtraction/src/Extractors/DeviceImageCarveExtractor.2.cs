@@ -67,6 +67,7 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
                     $"Internal storage image not made: it needs {expectedBytes:N0} bytes plus 1 GB headroom, {free:N0} bytes are free on {root}.");
                 yield break;
             }
+            ctx.CarveOffsets.Remove(imagePath);
             var copy = await source.CopyBlockDeviceAsync(partition, imagePath, null, ct).ConfigureAwait(false);
             // A failed copy can still leave a partial file, so its length decides what gets
             // searched, and a missing file counts as 0 bytes.
@@ -85,9 +86,9 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
                     $"Internal storage image is incomplete: {copied:N0} of {expectedBytes:N0} bytes were read from {partition}; only that part is searched.");
         }
 
-        // An empty offset map means a fresh carve; on a resumed run the image is not hashed again,
+        // No saved offset for this image means a fresh carve; on a resumed run the image is not hashed again,
         // so the hash is reported only once per completed search.
-        if (ctx.CarveOffsets.Count == 0)
+        if (!ctx.CarveOffsets.ContainsKey(imagePath))
         {
             // The hash is for the report; it is made when the carve starts afresh,
             // whether the copy is reused or fresh, and not when a carve resumes.
