@@ -110,7 +110,8 @@ public static class JsonArrayStream
 
                     // The element is parsed from a copy and cloned, so it stays valid after the
                     // buffer is reused.
-                    using var doc = JsonDocument.Parse(data.Slice((int)start, (int)(reader.BytesConsumed - start)).ToArray());
+                    using var doc = JsonDocument.Parse(data.Slice((int)start, (int)(reader.BytesConsumed - start)).ToArray(),
+                        new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
                     found.Add(doc.RootElement.Clone());
                 }
                 else if (reader.TokenType == JsonTokenType.EndArray && reader.CurrentDepth == 1)
