@@ -491,7 +491,7 @@ public sealed partial class AndroidDeviceSession : IDeviceSession, IWritableDevi
             int boundary = ahead.IndexOf(nextFile);
             // The /dev/null title marks the end of the last real file in a batch. Whichever title
             // comes first wins.
-            int discardAt = ahead.IndexOf("\n==> /dev/null <==\n"u8);
+            int discardAt = ahead.IndexOf("==> /dev/null <==\n"u8);
             if (discardAt >= 0 && (boundary < 0 || discardAt < boundary))
             {
                 boundary = discardAt;
