@@ -34,6 +34,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
     private readonly UsbChangeWatcher _usb = new();
     private readonly ConcurrentDictionary<string, MobileDevice> _devices = new();
     private readonly System.Threading.SemaphoreSlim _refreshGate = new(1, 1);
+    private int _refreshPending;
     private readonly HashSet<string> _identified = [];
     private readonly Dictionary<string, string> _hardwareSerial = [];
     private IReadOnlyList<MtpClient.MtpDevice> _mtpCache = [];
@@ -105,11 +106,14 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
     public async Task<IReadOnlyList<MobileDevice>> RefreshAsync(CancellationToken ct = default)
     {
         // Tries the gate without waiting. A pass that finds another one running returns the
-        // current list at once rather than queuing behind it. The plain HashSet and Dictionary
-        // fields are only touched inside this gate.
+        // current list at once rather than queuing behind it, and the running pass starts one
+        // more pass when it ends. The plain HashSet and Dictionary fields are only touched
+        // inside this gate.
+        System.Threading.Interlocked.Exchange(ref _refreshPending, 1);
         if (!await _refreshGate.WaitAsync(0, ct).ConfigureAwait(false)) return CurrentDevices; // a pass is already running
         try
         {
+        System.Threading.Interlocked.Exchange(ref _refreshPending, 0);
         var seen = new HashSet<string>();
         var adbRes = await _adb.ListDevicesAsync(ct).ConfigureAwait(false);
         var android = new List<(MobileDevice Device, bool Identified)>();
@@ -273,7 +277,11 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
 
         return CurrentDevices;
         }
-        finally { _refreshGate.Release(); }
+        finally
+        {
+            _refreshGate.Release();
+            if (System.Threading.Interlocked.Exchange(ref _refreshPending, 0) == 1) _ = SafeRefreshAsync();
+        }
     }
 
     /// <summary>
