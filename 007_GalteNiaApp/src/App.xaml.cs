@@ -132,8 +132,9 @@ public partial class App : System.Windows.Application
         app._instanceMutex?.Dispose();
         app._instanceMutex = null;
         app._windowSlot?.Dispose();
-        // No arguments are passed, so the restarted process comes up as a normal first window.
-        Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false });
+        // The new-window switch is passed, so the restarted process comes up as a normal first
+        // window when no other window is open, or claims a numbered window otherwise.
+        Process.Start(new ProcessStartInfo(exe, NewWindowSwitch) { UseShellExecute = false });
         app.Shutdown();
     }
 
@@ -494,7 +495,7 @@ public partial class App : System.Windows.Application
             true);
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         if (_host != null)
         {
@@ -510,20 +511,20 @@ public partial class App : System.Windows.Application
 
             try
             {
-                await Services.GetRequiredService<IDeviceMonitor>().StopAsync();
+                Task.Run(() => Services.GetRequiredService<IDeviceMonitor>().StopAsync()).GetAwaiter().GetResult();
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException)
             {
                 Log.Warning(ex, "device monitor stop");
             }
 
-            await _host.StopAsync();
+            Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
 
         Core.Common.SecureTemp.DeleteSession();
         // Flushed after the host has stopped, so shutdown warnings above still reach the file.
-        await Log.CloseAndFlushAsync();
+        Log.CloseAndFlush();
         _instanceMutex?.Dispose();
         _windowSlot?.Dispose();
 
