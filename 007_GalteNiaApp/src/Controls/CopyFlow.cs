@@ -406,7 +406,8 @@ public sealed class CopyFlow : FrameworkElement
             }
             catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException
                                             or UnauthorizedAccessException or ArgumentException
-                                            or InvalidOperationException)
+                                            or InvalidOperationException or FormatException
+                                            or OverflowException or System.Runtime.InteropServices.COMException)
             {
                 // A thumbnail is purely cosmetic: an unreadable or unsupported file just
                 // means the draw falls back to the type glyph for good, rather than
