@@ -45,6 +45,9 @@ public sealed partial class AgentPrepService : ObservableObject
     // Phones collected from: their `_handled` entry survives a disconnect (see Sync below).
     private readonly HashSet<string> _collected = new(StringComparer.Ordinal);
 
+    // Phones whose agent was removed: their `_handled` entry survives a loss of eligibility.
+    private readonly HashSet<string> _removed = new(StringComparer.Ordinal);
+
     public ObservableCollection<AgentPrepItem> Items { get; } = new();
 
     /// <summary>Design-time only.</summary>
@@ -105,6 +108,7 @@ public sealed partial class AgentPrepService : ObservableObject
             Items.Remove(gone);
             // A collected phone keeps its _handled entry, so plugging it back in does not start
             // another automatic install.
+            _removed.Remove(gone.DeviceId);
             if (!_collected.Contains(gone.DeviceId))
                 _handled.Remove(gone.DeviceId);   // else a re-plugged phone goes unprepared
         }
@@ -131,8 +135,9 @@ public sealed partial class AgentPrepService : ObservableObject
                 if (item.State != AgentPrepState.Idle || item.Title.Length == 0)
                     Set(item, AgentPrepState.Idle, Loc.Label("Waiting For USB Debugging"));
                 // Once the phone becomes eligible again, automatic preparation may run again for
-                // it.
-                _handled.Remove(model.DeviceId);
+                // it, unless it was collected from or had the agent removed.
+                if (!_collected.Contains(model.DeviceId) && !_removed.Contains(model.DeviceId))
+                    _handled.Remove(model.DeviceId);
                 continue;
             }
 
@@ -204,6 +209,7 @@ public sealed partial class AgentPrepService : ObservableObject
 
         // A new preparation: the phone no longer counts as collected.
         _collected.Remove(deviceId);
+        _removed.Remove(deviceId);
         var task = Start(deviceId, item, model.Model.Manufacturer);
 
         // The caller giving up cancels the preparation.
@@ -247,6 +253,7 @@ public sealed partial class AgentPrepService : ObservableObject
         }
 
         _handled.Add(deviceId);   // do not prepare the agent again on a later sync
+        _removed.Add(deviceId);
         item.InstalledByUs = false;
         Set(item, AgentPrepState.Idle, Loc.Label("MRP-Agent Removed"));
     }
@@ -285,6 +292,7 @@ public sealed partial class AgentPrepService : ObservableObject
             // Cancel after marking handled, so a sync triggered by the cancellation does not start
             // a new run.
             _handled.Add(deviceId);    // do not prepare/install on a later sync
+            _removed.Add(deviceId);
             if (_running.TryGetValue(deviceId, out var run))
                 run.Cts.Cancel();
             var item = For(deviceId);
