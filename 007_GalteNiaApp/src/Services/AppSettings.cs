@@ -46,7 +46,7 @@ public sealed class AppSettings
     public bool RemoveAgentAfterCollect { get; set; } = true;
 
     /// <summary>Set once the one-time default for removing the agent after a collection has been applied. <c>null</c> reads as not applied yet.</summary>
-    public bool? AgentRemovedWhenDone { get; set; } = true;
+    public bool? AgentRemovedWhenDone { get; set; }
 
     /// <summary>Put the MRP-Agent on the phone when it's plugged in, anticipating it being needed — the agent reads the phone
     /// through the app itself, which gets many more files back than an open drive does.</summary>
@@ -118,7 +118,7 @@ public sealed class AppSettings
                 if (loaded.AgentAutoTurnedOn != true) { loaded.AutoPrepareAgent = true; loaded.AgentAutoTurnedOn = true; migrated = true; }
                 // Order matters here. When this default and the next are both unapplied in one
                 // load, the next one runs last and RemoveAgentAfterCollect ends true.
-                if (loaded.AgentStaysTurnedOn != true) { loaded.RemoveAgentAfterCollect = false; loaded.AgentStaysTurnedOn = true; migrated = true; }
+                if (loaded.AgentStaysTurnedOn != true) { if (loaded.AgentRemovedWhenDone != true) loaded.RemoveAgentAfterCollect = false; loaded.AgentStaysTurnedOn = true; migrated = true; }
                 if (loaded.AgentRemovedWhenDone != true) { loaded.RemoveAgentAfterCollect = true; loaded.AgentRemovedWhenDone = true; migrated = true; }
                 if (loaded.HashTurnedOn != true) { loaded.HashArtifacts = true; loaded.HashTurnedOn = true; migrated = true; }
                 // Settings still pointing at the old default folder move to the new default.
@@ -134,7 +134,7 @@ public sealed class AppSettings
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
         // A missing, unreadable or malformed file gives plain defaults. Nothing is written, and a
         // bad file stays in place until the next Save.
-        return new AppSettings();
+        return new AppSettings { AgentAutoTurnedOn = true, AgentStaysTurnedOn = true, AgentRemovedWhenDone = true, HashTurnedOn = true };
     }
 
     public bool Save()
