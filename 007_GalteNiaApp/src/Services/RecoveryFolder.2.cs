@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using GalteNia.App.Localization;
 
 namespace GalteNia.App.Services;
@@ -56,11 +57,12 @@ public static class RecoveryFolder
         }
 
         var root = Path.GetPathRoot(full);
-        DriveInfo drive;
+        DriveInfo? drive;
         try
         {
-            drive = new DriveInfo(root!);
-            if (!drive.IsReady)
+            // A network share has no drive letter; its availability is shown by the write test below.
+            drive = root!.StartsWith(@"\\", StringComparison.Ordinal) ? null : new DriveInfo(root!);
+            if (drive is { IsReady: false })
             {
                 // An external disk that is unplugged - say so, rather than
                 // letting CreateDirectory fail with "path not found".
@@ -92,7 +94,7 @@ public static class RecoveryFolder
 
         // This is the space available to the current user, which can be less than the drive's
         // total free space under quotas.
-        var free = drive.AvailableFreeSpace;
+        var free = drive?.AvailableFreeSpace ?? ShareFreeBytes(full);
         var message = Loc.F("{0} free on {1}", FormatBytes(free), root);
         // Exactly 2 GB counts as enough. One byte less is accepted but flagged LowSpace.
         return free >= LowSpaceBytes
@@ -122,4 +124,14 @@ public static class RecoveryFolder
         : Loc.F("{0:N0} bytes", b);
 
     public sealed record Check(bool Ok, bool LowSpace, string Message, long FreeBytes);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
+
+    /// <summary>Space available to the current user in a folder on a network share, whose name
+    /// needs a trailing separator here.</summary>
+    private static long ShareFreeBytes(string folder) =>
+        GetDiskFreeSpaceEx(Path.EndsInDirectorySeparator(folder) ? folder : folder + Path.DirectorySeparatorChar,
+            out var available, out _, out _) ? (long)available : 0;
 }
