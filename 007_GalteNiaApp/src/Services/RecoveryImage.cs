@@ -23,6 +23,7 @@ public static class RecoveryImage
             // image is "D:\Rec\Rec.zip".
             var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
             var image = Path.Combine(folder, name + ".zip");
+            File.Delete(image + ".partial");
             // The image and checksum from an earlier run are skipped, so running again never packs
             // the old archive into the new one. KeptOutside matches top-level names only.
             var items = Directory.EnumerateFileSystemEntries(folder)
