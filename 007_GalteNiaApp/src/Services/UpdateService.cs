@@ -153,6 +153,8 @@ public sealed partial class UpdateService : ObservableObject
             // A silent re-check offers a version once. Re-checking while that same
             // version is still on offer — or downloading — changes nothing.
             if (quiet && _offeredVersion is { } shown && offer.Version <= shown) return;
+            // A download in progress keeps the card; the offer is made again by a later check.
+            if (ToastState == UpdateToastState.Downloading) return;
             // A manual check may re-offer a version the user postponed.
             if (!quiet) _shownVersion = null;
             _offeredVersion = offer.Version;
