@@ -124,7 +124,11 @@ public sealed partial class HomeDeviceCard : ObservableObject
         RefreshPhase();
     }
 
-    partial void OnIsPausedChanged(bool value) => OnPropertyChanged(nameof(ScanStateText));
+    partial void OnIsPausedChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ScanStateText));
+        OnPropertyChanged(nameof(RowNote));
+    }
 
     partial void OnBackupWarningChanged(string? value) => OnPropertyChanged(nameof(ShowStorage));
 
