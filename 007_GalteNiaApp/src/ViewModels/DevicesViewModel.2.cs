@@ -261,6 +261,10 @@ public sealed partial class DevicesViewModel : ObservableObject, IPageBack
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException)
         {
+            if (Selected?.DeviceId != device.DeviceId) return;
+            Apps.Clear();
+            AppsSource = null;
+            OtherAppsText = null;
             AppsProblem = Loc.T("App list not available right now");
             AppsProblemDetail = ex.Message;
         }
