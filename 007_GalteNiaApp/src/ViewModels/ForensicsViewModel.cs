@@ -157,7 +157,7 @@ public sealed partial class ForensicsViewModel : ObservableObject
         // object that is on screen.
         _report = r;
 
-        ImageInfo = $"{ImageName} · {r.ImageSizeText} · {r.ImageFormat}";
+        ImageInfo = $"{Path.GetFileName(r.ImagePath)} · {r.ImageSizeText} · {r.ImageFormat}";
         // The analyzer reports a missing table as the literal kind "none", which is shown as a
         // sentence instead of a count.
         TableInfo = r.PartitionTableKind is "none"
