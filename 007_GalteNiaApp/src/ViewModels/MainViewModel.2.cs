@@ -244,9 +244,8 @@ public sealed partial class MainViewModel : ObservableObject
     public bool IsLight
     {
         get => !IsDark;
-        // Only a true write has an effect; writing false leaves the theme unchanged, so the pill
-        // can switch to light but not back from here.
-        set { if (value) IsDark = false; }
+        // Writing true switches to light and writing false switches back to dark.
+        set => IsDark = !value;
     }
 
     partial void OnIsDarkChanged(bool value)
