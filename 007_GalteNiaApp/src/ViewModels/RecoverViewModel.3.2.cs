@@ -362,7 +362,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // after Stop still reads as stopped.
         var cancelled = _cts?.IsCancellationRequested == true;
         foreach (var i in _queue.Where(q => q.Status == RecoverStatus.Recovering))
-            i.Status = cancelled ? RecoverStatus.Waiting : RecoverStatus.Completed;
+            i.Status = cancelled ? RecoverStatus.Waiting : outcome.IsFailure ? RecoverStatus.Failed : RecoverStatus.Completed;
 
         // Paths are mapped before SettleStaged, because settling uses RecoveredPath to replace
         // staged output paths.
