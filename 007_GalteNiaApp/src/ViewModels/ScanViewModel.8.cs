@@ -1402,9 +1402,9 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
 
         try
         {
-            // Nothing is saved when no case is current; save failures become a warning, not an
-            // error.
-            if (_state.CurrentCaseId is { } c)
+            // Nothing is saved when no case is current, or for a multi-device scan whose devices
+            // were each saved already; save failures become a warning, not an error.
+            if (!IsMulti && _state.CurrentCaseId is { } c)
             {
                 await _cases.SaveResultAsync(c, r);
             }
