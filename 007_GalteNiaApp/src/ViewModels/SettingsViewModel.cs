@@ -279,7 +279,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void OpenOutput()
     {
         // Missing but recoverable -> create it, so the button works before the first scan.
-        try { Directory.CreateDirectory(OutputDirectory); } catch (IOException) { }
+        try { Directory.CreateDirectory(OutputDirectory); } catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { }
         Shell.OpenFolder(OutputDirectory);
     }
 
