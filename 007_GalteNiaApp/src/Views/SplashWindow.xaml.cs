@@ -42,13 +42,23 @@ public partial class SplashWindow : Window
     public static Handle Start(string status, string version)
     {
         var shown = new ManualResetEventSlim();
+        var gate = new object();
+        var abandoned = false;
         SplashWindow? window = null;
         var thread = new Thread(() =>
         {
             try
             {
-                window = new SplashWindow(status, version);
-                window.Show();
+                var created = new SplashWindow(status, version);
+                lock (gate)
+                {
+                    // Show only while Start is still waiting, so the returned handle always holds a shown window.
+                    if (!abandoned)
+                    {
+                        created.Show();
+                        window = created;
+                    }
+                }
             }
             catch
             {
@@ -79,10 +89,15 @@ public partial class SplashWindow : Window
         thread.Start();
 
         // Cap the wait: if the splash thread couldn't build/show its window, don't stall the host's startup on it.
-        shown.Wait(TimeSpan.FromSeconds(2));
+        if (!shown.Wait(TimeSpan.FromSeconds(2)))
+        {
+            lock (gate)
+            {
+                abandoned = true;
+            }
+        }
 
-        // If the wait timed out, window may still be null here even though the thread later shows
-        // one.
+        // If the wait timed out, window is null here only when the thread will not show one.
         return new Handle(window, shownUtc: DateTime.UtcNow);
     }
 
