@@ -192,6 +192,15 @@ namespace GalteNia.App.Views
             // and is clipped to the overlay's bounds.
             var hole = new Rect(origin.X - 6, origin.Y - 6, target.ActualWidth + 12, target.ActualHeight + 12);
             hole.Intersect(new Rect(0, 0, w, h));
+            if (hole.IsEmpty)
+            {
+                // A control lying wholly outside the overlay is shown as if it were missing.
+                MaskHole.Rect = Rect.Empty;
+                Ring.Visibility = Visibility.Collapsed;
+                Attach(Rect.Empty, default, cardH);
+                Move((w - CardWidth) / 2, Math.Max(40, (h - cardH) / 2), animate);
+                return;
+            }
             MaskHole.Rect = hole;
 
             Ring.Visibility = Visibility.Visible;
