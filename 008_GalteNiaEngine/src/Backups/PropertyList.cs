@@ -168,6 +168,7 @@ public static class PropertyList
     {
         private readonly byte[] _d;
         private readonly long[] _offsets;
+        private readonly object?[] _cache;
         private readonly int _refSize;
         private readonly long _top;
 
@@ -204,6 +205,7 @@ public static class PropertyList
 
             _top = (long)topObject;
             _offsets = new long[numObjects];
+            _cache = new object?[numObjects];
             for (long i = 0; i < (long)numObjects; i++)
             {
                 ulong off = ReadUInt((long)tableOffset + (i * offsetSize), offsetSize);
@@ -232,6 +234,13 @@ public static class PropertyList
             if (index < 0 || index >= _offsets.Length)
             {
                 throw new FormatException("binary plist object ref out of range");
+            }
+
+            // Arrays and dicts that were already decoded are reused, so shared references are
+            // decoded once.
+            if (_cache[index] is { } cached)
+            {
+                return cached;
             }
 
             long p = _offsets[index];
@@ -332,6 +341,7 @@ public static class PropertyList
                             arr.Add(Read((long)ReadUInt(start + (i * _refSize), _refSize), depth + 1));
                         }
 
+                        _cache[index] = arr;
                         return arr;
                     }
 
@@ -351,6 +361,7 @@ public static class PropertyList
                             dict[key] = Read((long)ReadUInt(valuesStart + (i * _refSize), _refSize), depth + 1);
                         }
 
+                        _cache[index] = dict;
                         return dict;
                     }
 
