@@ -163,7 +163,7 @@ public abstract partial class DumpContainer : IDisposable
     /// Backslashes become slashes first so that leading "./" or ".\" and any root slashes are all
     /// stripped.
     /// </summary>
-    internal static string Clean(string p) => p.Replace('\\', '/').TrimStart('.', '/').TrimStart('/');
+    internal static string Clean(string p) => Regex.Replace(p.Replace('\\', '/'), @"^(?:\.?/)+", "");
 }
 
 /// <summary>A dump as a folder tree on disk.</summary>
