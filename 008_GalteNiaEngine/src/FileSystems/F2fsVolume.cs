@@ -141,6 +141,9 @@ internal sealed class F2fsVolume
     // belongs to another file is a damaged map or a freed block that has been reused.
     private readonly HashSet<long> _liveDataBlocks = [];
 
+    // Path of each live folder reached by the walk, keyed by its inode number.
+    private readonly Dictionary<uint, string> _dirPaths = [];
+
     private F2fsVolume(Stream s, long baseOffset, long length, Geometry g)
     {
         _s = s;
@@ -299,7 +302,7 @@ internal sealed class F2fsVolume
         long main = _g.NatBlkaddr + blkOff - (seg & (_g.BlocksPerSeg - 1));
         // A NAT block beyond the bitmap's length counts as an unset bit, so the first block of its
         // pair is taken as current.
-        bool inBitmap = (seg >> 3) < _natBitmap.Length && (_natBitmap[(int)(seg >> 3)] & (1 << (int)(seg & 7))) != 0;
+        bool inBitmap = (seg >> 3) < _natBitmap.Length && (_natBitmap[(int)(seg >> 3)] & (0x80 >> (int)(seg & 7))) != 0;
         // A set bit means the second copy is current. Asking for the alternate flips the choice,
         // so the two calls for one nid always return different blocks.
         if (inBitmap == current) { main += _g.BlocksPerSeg; }
@@ -415,6 +418,7 @@ internal sealed class F2fsVolume
     {
         if (list.Count >= need) return;
         var e = NatEntry(nid, current: true);
+        if (e is null || !ValidDataAddr(e.Value.BlockAddress)) { e = NatEntry(nid, current: false) ?? e; }
         if (e is null || !ValidDataAddr(e.Value.BlockAddress))
         {
             damage ??= "a node block is missing";
@@ -655,7 +659,7 @@ internal sealed class F2fsVolume
                     if (ti.Encrypted) { c.EncryptedDirs++; continue; }
                     // seenDirs stops a directory reached twice, through a loop or a hard-linked
                     // folder, from being walked again. The depth cap bounds a deep chain.
-                    if (job.Depth < MaxDirDepth && seenDirs.Add(ch.Ino)) { liveInodes.Add(ch.Ino); queue.Push(new DirWork(ti, path, job.Depth + 1)); }
+                    if (job.Depth < MaxDirDepth && seenDirs.Add(ch.Ino)) { liveInodes.Add(ch.Ino); _dirPaths[ch.Ino] = path; queue.Push(new DirWork(ti, path, job.Depth + 1)); }
                 }
                 else if (ti.Type == ModeFile)
                 {
@@ -754,8 +758,9 @@ internal sealed class F2fsVolume
     {
         if (pino == _g.RootIno) return "";          // volume root
         // Nothing adds to the cache in the code shown, so every call falls through to the
-        // live-folder test.
+        // walked-folder path lookup.
         if (cache.TryGetValue(pino, out string? known)) return known;
+        if (liveDirs.Contains(pino) && _dirPaths.TryGetValue(pino, out string? dirPath)) return dirPath;
         // A recorded parent that is not a live folder has no known path; mark the file as orphaned
         // rather than pretending it still lived where it did.
         return liveDirs.Contains(pino) ? "" : "/(deleted folder)";
