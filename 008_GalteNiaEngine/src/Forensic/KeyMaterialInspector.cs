@@ -76,14 +76,13 @@ public static class KeyMaterialInspector
                         "Replay-Protected Memory Block artifact. Catalogued only; GalteNia does not use it to unwrap keys."));
             }
 
-            // A number that does not fit an int makes GetInt32 throw FormatException, which
-            // neither catch clause handles.
+            // A number that does not fit an int is recorded as absent rather than failing the read.
             int? type = root.ValueKind == JsonValueKind.Object
                 && root.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.Number
-                ? t.GetInt32() : null;
+                && t.TryGetInt32(out var typeValue) ? typeValue : null;
             int? version = root.ValueKind == JsonValueKind.Object
                 && root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.Number
-                ? v.GetInt32() : null;
+                && v.TryGetInt32(out var versionValue) ? versionValue : null;
 
             return Result.Ok(new KeyMaterialSummary
             {
