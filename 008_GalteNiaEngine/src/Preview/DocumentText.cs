@@ -172,6 +172,12 @@ public static class DocumentText
             var item = new StringBuilder();
             while (!reader.EOF)
             {
+                // Phonetic reading runs carry their own t elements, which are not the cell's text.
+                if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "rPh")
+                {
+                    reader.Skip();
+                    continue;
+                }
                 if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "t")
                 {
                     item.Append(reader.ReadElementContentAsString());
@@ -180,7 +186,11 @@ public static class DocumentText
                 // A rich-text item has several t runs; they are joined into one entry at the
                 // closing si.
                 if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "si")
+                {
                     item.Clear();
+                    // A self-closing si has no end node, so its empty entry is added here.
+                    if (reader.IsEmptyElement) shared.Add(string.Empty);
+                }
                 else if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "si")
                     shared.Add(item.ToString());
                 reader.Read();
@@ -336,6 +346,9 @@ public static class DocumentText
     {
         using var reader = Open(zip, "content.xml");
         bool inBody = false;
+        // How many table cells are open, and whether the current cell has had a paragraph yet.
+        int cells = 0;
+        bool cellFirst = false;
         // This loop reads before it looks at each node and never reads element content in one go,
         // so each node is seen once.
         while (reader.Read() && !text.Full)
@@ -356,6 +369,12 @@ public static class DocumentText
                             break;
                         case "tab": text.Add('\t'); break;
                         case "line-break": text.Add('\n'); break;
+                        case "table-cell" when reader.IsEmptyElement: text.Add('\t'); break;
+                        case "table-cell": cells++; cellFirst = true; break;
+                        case "p" or "h" when cells > 0:
+                            if (!cellFirst) text.Add(' ');
+                            cellFirst = false;
+                            break;
                         case "table" when reader.GetAttribute("name", reader.NamespaceURI) is { } sheet:
                             text.Blank();
                             text.Add("— " + sheet + " —\n");
@@ -374,8 +393,8 @@ public static class DocumentText
                 case XmlNodeType.EndElement when inBody:
                     switch (reader.LocalName)
                     {
-                        case "p" or "h": text.Line(); break;
-                        case "table-cell": text.Add('\t'); break;
+                        case "p" or "h": if (cells == 0) text.Line(); break;
+                        case "table-cell": text.Add('\t'); if (cells > 0) cells--; break;
                         case "table-row": text.Line(); break;
                     }
                     break;
