@@ -108,9 +108,11 @@ public sealed class ArtifactExportService : IArtifactExportService
                     if (verifyError is not null)
                     {
                         copyErrors.Add(a.Title + ": " + verifyError);
-                        // A failed copy is removed so nothing unverified stays in the export; a
-                        // failed delete is ignored and the error is still reported.
-                        try { File.Delete(target); } catch (IOException) { }
+                        // A failed copy is removed so nothing unverified stays in the export, but a
+                        // moved file is kept since it is the only copy; a failed delete is ignored
+                        // and the error is still reported.
+                        if (!moved)
+                            try { File.Delete(target); } catch (IOException) { }
                     }
                     else if (a.ContentTimestampUtc is { } ts)
                     {
@@ -261,6 +263,11 @@ public sealed class ArtifactExportService : IArtifactExportService
         {
             string candidate = i == 0 ? target : Path.Combine(dir, $"{stem}_{i}{ext}");
             if (!File.Exists(candidate)) return null;
+            if (sha256 is null)
+            {
+                using var sourceStream = File.OpenRead(source);
+                sha256 = Convert.ToHexString(SHA256.HashData(sourceStream));
+            }
             if (VerifyCopy(source, candidate, sha256) is null) return candidate;
         }
         return null;
