@@ -367,7 +367,9 @@ public sealed class HtmlReportExporter : IReportExporter
 
             // The target folder is created first so a report can go into a folder that does not
             // exist yet. An existing folder is left as it is.
-            Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+            var outputDir = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(outputDir))
+                Directory.CreateDirectory(outputDir);
             // Nothing is written until the whole document is built, so a failure earlier leaves no
             // part-written file.
             await File.WriteAllTextAsync(outputPath, sb.ToString(), ct).ConfigureAwait(false);
