@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using GalteNia.App.Localization;
 
 namespace GalteNia.App.Services;
@@ -77,11 +78,12 @@ public static class RecoveryFolder
 
         // The destination may not exist yet, so the drive is checked through its root.
         var root = Path.GetPathRoot(full)!;
-        DriveInfo drive;
+        DriveInfo? drive;
         try
         {
-            drive = new DriveInfo(root);
-            if (!drive.IsReady)
+            // A network share has no drive letter; its availability is shown by the write test below.
+            drive = root.StartsWith(@"\\", StringComparison.Ordinal) ? null : new DriveInfo(root);
+            if (drive is { IsReady: false })
                 return new(false, false, Loc.F("Drive {0} is not available — is it disconnected?", root), 0);
         }
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
@@ -107,7 +109,7 @@ public static class RecoveryFolder
         }
 
         // AvailableFreeSpace is the space this user may use, so quotas count against it.
-        var free = drive.AvailableFreeSpace;
+        var free = drive?.AvailableFreeSpace ?? ShareFreeBytes(full);
         var text = Loc.F("{0} free on {1}", FormatBytes(free), root);
         // Low space still returns Ok; LowSpace only asks the caller to warn. For example, 1.5 GiB
         // free gives "Low disk space: 1.5 GB free on D:\. …".
@@ -142,4 +144,14 @@ public static class RecoveryFolder
 
     /// <param name="FreeBytes">Space available to the current user on the drive, where it could be read.</param>
     public sealed record Check(bool Ok, bool LowSpace, string Message, long FreeBytes);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
+
+    /// <summary>Space available to the current user in a folder on a network share, whose name
+    /// needs a trailing separator here.</summary>
+    internal static long ShareFreeBytes(string folder) =>
+        GetDiskFreeSpaceEx(Path.EndsInDirectorySeparator(folder) ? folder : folder + Path.DirectorySeparatorChar,
+            out var available, out _, out _) ? (long)available : 0;
 }

@@ -843,7 +843,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
                 File.Delete(probe);
             }
             var root = Path.GetPathRoot(Path.GetFullPath(saveFolder));
-            var free = root is null ? 0 : new DriveInfo(root).AvailableFreeSpace;
+            var free = root is null ? 0 : root.StartsWith(@"\\", StringComparison.Ordinal) ? RecoveryFolder.ShareFreeBytes(saveFolder) : new DriveInfo(root).AvailableFreeSpace;
             OutputFreeText = Loc.F("{0} free on {1}", BytesToTextConverter.Format(free), root);
             // Under 2 GiB free gives a warning, which still lets the scan start.
             output.State = free < 2L * 1024 * 1024 * 1024 ? CheckState.Warn : CheckState.Pass;
