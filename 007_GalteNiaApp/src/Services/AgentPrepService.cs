@@ -58,6 +58,9 @@ public sealed partial class AgentPrepService : ObservableObject
     /// </summary>
     private readonly HashSet<string> _collected = new(StringComparer.Ordinal);
 
+    /// <summary>Phones whose agent was removed: their `_handled` entry survives a loss of eligibility.</summary>
+    private readonly HashSet<string> _removed = new(StringComparer.Ordinal);
+
     /// <summary>What each phone's agent last said it was showing.</summary>
     private readonly Dictionary<string, string> _phoneShows = new(StringComparer.Ordinal);
 
@@ -243,6 +246,7 @@ public sealed partial class AgentPrepService : ObservableObject
             _phoneShows.Remove(gone.DeviceId);
             // A copy that finished stays handled: the pull can end the
             // connection before anything else notices the phone is gone.
+            _removed.Remove(gone.DeviceId);
             if (!_collected.Contains(gone.DeviceId)) _handled.Remove(gone.DeviceId);
         }
 
@@ -265,8 +269,9 @@ public sealed partial class AgentPrepService : ObservableObject
                 if (item.State != AgentPrepState.Idle || item.Title.Length == 0)
                     Set(item, AgentPrepState.Idle, Loc.Label("Waiting For USB Debugging"));
                 // Forgetting the phone here lets it be set up afresh once it can take the agent
-                // again.
-                _handled.Remove(d.DeviceId);
+                // again, unless it was collected from or had the agent removed.
+                if (!_collected.Contains(d.DeviceId) && !_removed.Contains(d.DeviceId))
+                    _handled.Remove(d.DeviceId);
                 continue;
             }
             if (_handled.Contains(d.DeviceId)) continue;
@@ -319,6 +324,7 @@ public sealed partial class AgentPrepService : ObservableObject
         }
         // A new attempt begins a new collection, so an earlier "collected" mark no longer applies.
         _collected.Remove(deviceId);
+        _removed.Remove(deviceId);
 
         var task = Start(deviceId, item, device.Model.Manufacturer);
 
@@ -363,6 +369,7 @@ public sealed partial class AgentPrepService : ObservableObject
         }
         // Handled, so the next Sync does not put the agent straight back.
         _handled.Add(deviceId);
+        _removed.Add(deviceId);
         item.InstalledByUs = false;
         item.PinnedByOwner = false;
         Set(item, AgentPrepState.Idle, Loc.Label("MRP-Agent Removed"));
@@ -391,6 +398,7 @@ public sealed partial class AgentPrepService : ObservableObject
         }
 
         _handled.Add(deviceId);
+        _removed.Add(deviceId);
         if (item is not null)
         {
             item.InstalledByUs = false;
@@ -490,6 +498,7 @@ public sealed partial class AgentPrepService : ObservableObject
         {
             Note(deviceId, Loc.T("MRP-Agent removed by this PC"));
             _handled.Add(deviceId);
+            _removed.Add(deviceId);
             if (_running.TryGetValue(deviceId, out var run)) run.Cts.Cancel();
             var item = For(deviceId);
             if (item is null) return;
