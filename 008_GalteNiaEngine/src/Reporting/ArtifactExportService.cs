@@ -99,8 +99,9 @@ public sealed class ArtifactExportService : IArtifactExportService
                     {
                         copyErrors.Add($"{a.Title}: {copyError}");
                         // A copy that cannot be deleted is left in place. The error is already
-                        // recorded above.
-                        try { File.Delete(target); } catch (IOException) { }
+                        // recorded above. A moved file is kept, since it is the only copy.
+                        if (!moved)
+                            try { File.Delete(target); } catch (IOException) { }
                     }
                     // A file carried its recovery time, not when the owner made it; the
                     // examiner's own file explorer should show the original time too.
@@ -327,7 +328,13 @@ public sealed class ArtifactExportService : IArtifactExportService
             var candidate = n == 0 ? target
                                    : Path.Combine(directory, $"{stem}_{n}{extension}");
             if (!File.Exists(candidate)) return null;
-            // Without a hash, an equal length is what counts as identical here.
+            // Without a recorded hash, the source's own is compared, so an unrelated file of the
+            // same length is not reused.
+            if (sha256 is null)
+            {
+                using var sourceStream = File.OpenRead(source);
+                sha256 = Convert.ToHexString(SHA256.HashData(sourceStream));
+            }
             if (VerifyCopy(source, candidate, sha256) is null) return candidate;
         }
         return null;
