@@ -38,6 +38,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
     /// </summary>
     private readonly ConcurrentDictionary<string, MobileDevice> _imported = new();
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private int _refreshPending;
     /// <summary>
     /// Ids whose identity read has succeeded while connected; cleared when the device leaves
     /// Connected or disappears.
@@ -120,10 +121,13 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
     public async Task<IReadOnlyList<MobileDevice>> RefreshAsync(CancellationToken ct = default)
     {
         // never let two passes run at once: a second USB event would otherwise
-        // race the first and emit duplicate Connected events for the same device
+        // race the first and emit duplicate Connected events for the same device; the running
+        // pass starts one more pass when it ends
+        Interlocked.Exchange(ref _refreshPending, 1);
         if (!await _refreshGate.WaitAsync(0, ct).ConfigureAwait(false)) return CurrentDevices;
         try
         {
+        Interlocked.Exchange(ref _refreshPending, 0);
         // Every id upserted in this pass; whatever is in _devices but not here counts as
         // disconnected at the end.
         var seen = new HashSet<string>();
@@ -337,7 +341,11 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
 
         return CurrentDevices;
         }
-        finally { _refreshGate.Release(); }
+        finally
+        {
+            _refreshGate.Release();
+            if (Interlocked.Exchange(ref _refreshPending, 0) == 1) _ = SafeRefreshAsync();
+        }
     }
 
     /// <summary>

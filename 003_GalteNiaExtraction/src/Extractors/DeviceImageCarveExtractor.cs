@@ -83,6 +83,7 @@ public sealed class DeviceImageCarveExtractor : IArtifactExtractor
             }
 
             ctx.Work.SetActivity("Copying the internal storage image (read-only)");
+            ctx.CarveOffsets.Remove(destination);
             var copied = await raw.CopyBlockDeviceAsync(
                 name, destination, ctx.Work.BytesFrom(0), ct).ConfigureAwait(false);
             var length = File.Exists(destination) ? new FileInfo(destination).Length : 0;
@@ -104,7 +105,7 @@ public sealed class DeviceImageCarveExtractor : IArtifactExtractor
         }
 
         // The image is hashed once, before any carving has been done on it.
-        if (ctx.CarveOffsets.Count == 0)
+        if (!ctx.CarveOffsets.ContainsKey(destination))
         {
             await using var copy = File.OpenRead(destination);
             var hash = Convert.ToHexString(await System.Security.Cryptography.SHA256
