@@ -16,7 +16,7 @@ public sealed record GalleryCacheRecord(
     /// <summary>
     /// Key "a/image/42+1600000000+x" gives ItemPath "a/image/42".
     /// </summary>
-    public string ItemPath => Key.Split('+')[0];
+    public string ItemPath => Key.Split('+') is var p && p.Length > 2 ? string.Join('+', p[..^2]) : p[0];
 
     /// <summary>"image", "video", or null when the name says neither.</summary>
     public string? MediaKind =>
