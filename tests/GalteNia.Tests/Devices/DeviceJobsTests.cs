@@ -101,20 +101,24 @@ public class DeviceJobsTests
     public async Task SessionReadsHeadersOfTheChosenKindsOnly()
     {
         var phones = new PhoneFolders();
-        phones.Android("R58M12345", files: new Dictionary<string, string>
+        var files = new Dictionary<string, string>
         {
             ["sdcard/DCIM/IMG_0001.JPG"] = "JFIFxxxxphoto bytes",
             ["sdcard/Download/blob"] = "abc",
             ["sdcard/Download/notes.txt"] = "call Ana",
             ["sdcard/Download/empty.jpg"] = "",
-        });
+        };
+        // Enough short files with long names that xargs runs head in several batches.
+        var many = Enumerable.Range(0, 800).Select(i => $"/sdcard/Pictures/{new string('p', 100)}{i}.jpg").ToList();
+        foreach (var path in many) files[path[1..]] = "abc";
+        phones.Android("R58M12345", files: files);
         using var sp = phones.Services();
         var device = (await sp.GetRequiredService<IDeviceMonitor>().RefreshAsync()).Single();
         await using var session = (await sp.GetRequiredService<IDeviceSessionFactory>().CreateAsync(device)).Value;
 
         var heads = await ((IFileHeaderProbe)session).ReadHeadersAsync("/sdcard", [".jpg"], 8);
 
-        Assert.Equal(["/sdcard/DCIM/IMG_0001.JPG=JFIFxxxx", "/sdcard/Download/blob=abc"],
+        Assert.Equal(many.Select(p => p + "=abc").Append("/sdcard/DCIM/IMG_0001.JPG=JFIFxxxx").Append("/sdcard/Download/blob=abc").Order(),
             heads.Value.Select(h => h.Key + "=" + System.Text.Encoding.ASCII.GetString(h.Value)).Order());
     }
 

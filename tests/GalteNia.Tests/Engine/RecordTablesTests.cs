@@ -37,5 +37,17 @@ public class RecordTablesTests
         using var xlsx = ZipFile.OpenRead(Path.Combine(folder, "Records.xlsx"));
         Assert.Contains("name=\"Messages\"", new StreamReader(xlsx.GetEntry("xl/workbook.xml")!.Open()).ReadToEnd());
         Assert.Contains("see you at the station", new StreamReader(xlsx.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd());
+
+        // A resumed export reuses an existing file only when its bytes are the staged ones, and a
+        // file moved out of staging that fails its size check is kept, being the only copy.
+        var photos = Path.GetDirectoryName(Directory.GetFiles(folder, "IMG_0001.jpg", SearchOption.AllDirectories).Single())!;
+        File.WriteAllBytes(Path.Combine(photos, "IMG_0001.jpg"), [0xFF, 0xD8, 0x00, 0xD9]);
+        var staging = Path.GetDirectoryName(staged)!;
+        var moved = Path.Combine(staging, "IMG_0002.jpg");
+        File.WriteAllBytes(moved, [0xFF, 0xD8, 0xFF, 0xD9]);
+        result.Artifacts.Add(new RecoveredArtifact { Type = ArtifactType.Photo, Title = "IMG_0002.jpg", OutputPath = moved, SizeBytes = 5 });
+        await exporter.ExportAsync(result, folder, new ArtifactExportOptions { SkipExisting = true, MoveFromDirectory = staging });
+        Assert.Equal([0xFF, 0xD8, 0xFF, 0xD9], File.ReadAllBytes(Path.Combine(photos, "IMG_0001_1.jpg")));
+        Assert.True(File.Exists(Path.Combine(photos, "IMG_0002.jpg")));
     }
 }

@@ -451,11 +451,14 @@ public sealed class ImportedSourceScanTests : IDisposable
         var bundle = Directory.CreateDirectory(Path.Combine(_dir, "companion-bundle")).FullName;
         File.WriteAllText(Path.Combine(bundle, "contacts.json"), """[{"name":"Ann Lee","numbers":[{"number":"+15551234567","type":"mobile"}]}]""");
         File.WriteAllText(Path.Combine(bundle, "sms.json"), """[{"address":"+15557654321","body":"See you at noon","date":1682935200000,"type":1}]""");
-        File.WriteAllText(Path.Combine(bundle, "calllog.json"), """[{"number":"+15557654321","date":1682935200000,"duration":65,"type":2}]""");
+        File.WriteAllText(Path.Combine(bundle, "calllog.json"), """[{"number":"+15557654321","date":1682935200000,"duration":65,"type":2},{"number":"+15550001111","date":1682935200000,"type":6}]""");
+        File.WriteAllText(Path.Combine(bundle, "blocked.json"), """[{"number":"+15550001111"}]""");
         var result = await ScanAsync(bundle, companionBundle: bundle);
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Message && a.TextContent?.Contains("See you at noon") == true);
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CallLog);
+        var blocked = Assert.Single(result.Artifacts, a => a.Metadata.GetValueOrDefault("Kind") == "Blocked number");
+        Assert.Equal("1", blocked.Metadata["Blocked calls"]);
     }
 
     private sealed class CancelOnFirstStage(CancellationTokenSource cts) : IProgress<ScanProgress>
