@@ -843,7 +843,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
                 File.Delete(probe);
             }
             var root = Path.GetPathRoot(Path.GetFullPath(saveFolder));
-            var free = root is null ? 0 : new DriveInfo(root).AvailableFreeSpace;
+            var free = root is null ? 0 : root.StartsWith(@"\\", StringComparison.Ordinal) ? RecoveryFolder.ShareFreeBytes(saveFolder) : new DriveInfo(root).AvailableFreeSpace;
             OutputFreeText = Loc.F("{0} free on {1}", BytesToTextConverter.Format(free), root);
             // Under 2 GiB free gives a warning, which still lets the scan start.
             output.State = free < 2L * 1024 * 1024 * 1024 ? CheckState.Warn : CheckState.Pass;
@@ -1402,9 +1402,9 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
 
         try
         {
-            // Nothing is saved when no case is current; save failures become a warning, not an
-            // error.
-            if (_state.CurrentCaseId is { } c)
+            // Nothing is saved when no case is current, or for a multi-device scan whose devices
+            // were each saved already; save failures become a warning, not an error.
+            if (!IsMulti && _state.CurrentCaseId is { } c)
             {
                 await _cases.SaveResultAsync(c, r);
             }
