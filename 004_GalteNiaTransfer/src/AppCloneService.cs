@@ -97,7 +97,7 @@ public sealed partial class AppCloneService : IAppCloneService
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_log, ex, "AppClone failed for {pkg}", (object?)pkg);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, ex, "AppClone failed for {pkg}", pkg);
                 result.Skipped.Add($"{pkg}: {ex.Message}");
             }
             finally

@@ -70,7 +70,7 @@ public sealed class TransferService : ITransferService
         // Skipped when an exception or cancellation escapes the loop, so the staging folder stays
         // behind in that case.
         try { Directory.Delete(stageDir, recursive: true); } catch { }
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((Microsoft.Extensions.Logging.ILogger)_log,"Transfer complete: {N} items, {B} bytes", (object?)(result.ItemsTransferred),(object?)(result.BytesTransferred));
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log,"Transfer complete: {N} items, {B} bytes", result.ItemsTransferred,result.BytesTransferred);
         return Result.Ok(result);
     }
 
