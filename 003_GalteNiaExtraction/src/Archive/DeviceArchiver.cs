@@ -105,15 +105,15 @@ public sealed class DeviceArchiver : IDeviceArchiver
         // size actually pulled.
         var bytesTotal = files.Sum(f => Math.Max(0, f.SizeBytes));
         var apps = new Dictionary<string, Dictionary<ArchiveCategory, (int Files, long Bytes, ArchiveReach Reach)>>(StringComparer.OrdinalIgnoreCase);
-        void Count(string app, ArchiveCategory cat, int files1, long bytes, ArchiveReach reach)
+        void Count(string app, ArchiveCategory cat, int fileCount, long bytes, ArchiveReach reach)
         {
             if (!apps.TryGetValue(app, out var cats)) apps[app] = cats = new Dictionary<ArchiveCategory, (int, long, ArchiveReach)>();
             cats.TryGetValue(cat, out var prev);
             // Once a category has a copied file it stays Recovered. A zero-file call changes the
             // reach only while the entry holds no files and still reads Recovered. Otherwise the
             // first non-recovered reach is kept, so OnDevice followed by Withheld stays OnDevice.
-            cats[cat] = (prev.Files + files1, prev.Bytes + bytes,
-                         files1 > 0 ? ArchiveReach.Recovered
+            cats[cat] = (prev.Files + fileCount, prev.Bytes + bytes,
+                         fileCount > 0 ? ArchiveReach.Recovered
                                     : prev.Reach == ArchiveReach.Recovered && prev.Files == 0 ? reach : prev.Reach);
         }
 
@@ -248,10 +248,10 @@ public sealed class DeviceArchiver : IDeviceArchiver
         // name matches is used.
         var store = AppDataCatalog.Stores.FirstOrDefault(s => string.Equals(s.AppName, app, StringComparison.OrdinalIgnoreCase));
         return store?.Package
-            ?? packages.FirstOrDefault(p => string.Equals(AppArchiveMapName(p), app, StringComparison.OrdinalIgnoreCase));
+            ?? packages.FirstOrDefault(p => string.Equals(CatalogAppName(p), app, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string? AppArchiveMapName(string pkg) => AppDataCatalog.ForPackage(pkg)?.AppName;
+    private static string? CatalogAppName(string pkg) => AppDataCatalog.ForPackage(pkg)?.AppName;
 
     /// <summary>An installed chat app whose data is not in the archive, with the note that says why.</summary>
     private sealed record WithheldApp(string Name, string Note);
