@@ -72,14 +72,14 @@ public static class RecycleBin
             var dash = rest.IndexOf('-');
             // A dash at the start or the end means there is no stamp or no name, and a stamp that
             // is not an integer is not this format; each gives null.
-            if (dash <= 0 || dash == rest.Length - 1 || !long.TryParse(rest.AsSpan(0, dash), out var epochMillis)) return null;
+            if (dash <= 0 || dash == rest.Length - 1 || !long.TryParse(rest.AsSpan(0, dash), out var epochSeconds)) return null;
             // The stamp is read as seconds and scaled to milliseconds, because Epoch works in
             // milliseconds.
-            var deleted = Epoch(epochMillis * 1000);
+            var purge = Epoch(epochSeconds * 1000);
             // The original path is the same folder with the prefix and stamp removed. The stamp is
             // kept as the purge time, and the deletion time is placed 30 days before it.
             return new TrashedFile(path[..(slash + 1)] + rest[(dash + 1)..], rest[(dash + 1)..],
-                deleted - MediaStoreRetention, deleted, "Android recycle bin");
+                purge - MediaStoreRetention, purge, "Android recycle bin");
         }
         return null;
     }

@@ -139,9 +139,9 @@ public static class GalleryCache {
     /// image starting within the first 2048 bytes.
     /// </summary>
     private static (string Key, int ImageOffset, string Type)? Split(ReadOnlySpan<byte> data) {
-        int like = Math.Min(data.Length, 2048);
+        int limit = Math.Min(data.Length, 2048);
         // Stopping 12 bytes short keeps the WebP test in range, since it reads up to byte i + 11.
-        for (int i = 0; i + 12 <= like; i++) {
+        for (int i = 0; i + 12 <= limit; i++) {
             string? kind =
                 data[i] == 0xFF && data[i + 1] == 0xD8 && data[i + 2] == 0xFF ? "jpeg" :
                 data[i..].StartsWith((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47]) ? "png" :

@@ -32,7 +32,7 @@ public static partial class ThumbnailCache
     /// The <c>MediaStore</c> collections whose thumbnails a <c>.thumbdata</c>
     /// file can hold.
     /// </summary>
-    private const string DocumentsCollection = "content://media/external/images/media",
+    private const string ImagesCollection = "content://media/external/images/media",
                          VideoCollection = "content://media/external/video/media";
 
     /// <summary>
@@ -47,7 +47,7 @@ public static partial class ThumbnailCache
     /// <summary>The collections, keyed by the Java hash of their URI as a <c>.thumbdata</c> file's name carries it.</summary>
     private static readonly Dictionary<int, ThumbnailOf> ThumbDataCollections = new()
     {
-        [JavaHash(DocumentsCollection)] = ThumbnailOf.Photo,
+        [JavaHash(ImagesCollection)] = ThumbnailOf.Photo,
         [JavaHash(VideoCollection)] = ThumbnailOf.Video,
     };
 
