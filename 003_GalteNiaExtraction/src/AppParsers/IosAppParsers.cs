@@ -567,7 +567,7 @@ public static class IosAppParsers
         var cols = Require(cn, "ZMESSAGE", "LINE", "ZTEXT");
         // Message texts LINE stores encrypted come back as BLOBs and have no
         // readable text.
-        var chats = new Dictionary<long, string>();
+        var senders = new Dictionary<long, string>();
         var users = new Dictionary<string, string>(StringComparer.Ordinal);
         // User names are keyed by row id (for senders) and by mid (for chat naming). The custom
         // name is preferred over the profile name.
@@ -577,7 +577,7 @@ public static class IosAppParsers
             {
                 if ((Str(r[2]) ?? Str(r[3])) is string name)
                 {
-                    chats[Long(r[0])] = name;
+                    senders[Long(r[0])] = name;
                     if (Str(r[1]) is { } mid) users[mid] = name;
                 }
             }
@@ -585,10 +585,10 @@ public static class IosAppParsers
         if (Columns(cn, "ZGROUP") is var gCols && gCols is { Count: > 0 } && gCols.Contains("ZMID") && gCols.Contains("ZNAME"))
             foreach (var r in Rows(cn, "SELECT ZMID, ZNAME FROM ZGROUP WHERE ZNAME IS NOT NULL"))
                 users[Str(r[0])!] = Str(r[1])!;
-        var byMid = new Dictionary<long, string>();
+        var chatNames = new Dictionary<long, string>();
         if (Columns(cn, "ZCHAT").Contains("ZMID"))
             foreach (var r in Rows(cn, "SELECT Z_PK, ZMID FROM ZCHAT"))
-                if (Str(r[1]) is { } mid) byMid[Long(r[0])] = users.GetValueOrDefault(mid) ?? mid;
+                if (Str(r[1]) is { } mid) chatNames[Long(r[0])] = users.GetValueOrDefault(mid) ?? mid;
         int encrypted = 0, empty = 0;
         foreach (var r in Rows(cn, "SELECT ZTEXT, " + C(cols, "ZTIMESTAMP") + ", " + C(cols, "ZSENDER") + ", "
                                    + C(cols, "ZCHAT") + ", " + C(cols, "ZCONTENTTYPE") + " FROM ZMESSAGE"))
@@ -599,16 +599,15 @@ public static class IosAppParsers
             // Encrypted texts are BLOBs. Str returns null for them, so with type Text or Other
             // they are also counted as empty and skipped.
             if (r[0] is byte[]) encrypted++;
-            bool empty2 = text == null && (kind == "Text" || kind == "Other");
-            if (empty2)
+            if (text == null && (kind == "Text" || kind == "Other"))
             {
                 empty++;
                 continue;
             }
             // A NULL sender marks the user's own messages.
             bool fromMe = r[2] == null;
-            var conversation = byMid.GetValueOrDefault(Long(r[3])) ?? "LINE chat";
-            var sender = fromMe ? "Me" : chats.GetValueOrDefault(Long(r[2]));
+            var conversation = chatNames.GetValueOrDefault(Long(r[3])) ?? "LINE chat";
+            var sender = fromMe ? "Me" : senders.GetValueOrDefault(Long(r[2]));
             yield return ChatRecord("LINE", path, conversation, text ?? kind, kind,
                 fromMe ? "Sent" : "Received", sender, LineTime(r[1]));
         }
@@ -1131,12 +1130,12 @@ public static class IosAppParsers
         // only the columns it really has.
         bool hasTable = Columns(cn, "ZREMCDREMINDER").Count > 0;
         string from = hasTable ? "ZREMCDREMINDER" : "ZREMCDOBJECT";
-        var mine = Columns(cn, from);
+        var cols = Columns(cn, from);
         // A reminder without a known title column cannot be listed, so the whole database is
         // rejected.
-        var titleCol = TitleColumns.FirstOrDefault(mine.Contains)
+        var titleCol = TitleColumns.FirstOrDefault(cols.Contains)
             ?? throw new InvalidOperationException("Reminders: layout not recognised (no reminder title column).");
-        var notesCol = NotesColumns.FirstOrDefault(mine.Contains);
+        var notesCol = NotesColumns.FirstOrDefault(cols.Contains);
         // On the shared table, only reminder rows (the REMCDReminder entity);
         // on the dedicated layout every row is one.
         string where = "";
@@ -1149,23 +1148,23 @@ public static class IosAppParsers
         // List names come from ZREMCDBASELIST when it has ZNAME, else from the reminder table
         // itself when that holds ZNAME.
         string? listTable = Columns(cn, "ZREMCDBASELIST").Contains("ZNAME") ? "ZREMCDBASELIST"
-            : mine.Contains("ZNAME") ? from : null;
-        bool hasLists = listTable != null && mine.Contains("ZLIST");
+            : cols.Contains("ZNAME") ? from : null;
+        bool hasLists = listTable != null && cols.Contains("ZLIST");
         int deleted = 0;
         foreach (var r in Rows(cn, $"SELECT r.{titleCol}, "
             + (notesCol != null ? "r." + notesCol : "NULL") + ", "
-            + C(mine, "r.ZDUEDATE") + ", " + C(mine, "r.ZCREATIONDATE") + ",\r\n       "
-            + C(mine, "r.ZCOMPLETED") + ", " + C(mine, "r.ZCOMPLETIONDATE") + ", "
-            + C(mine, "r.ZMARKEDFORDELETION") + ", " + C(mine, "r.ZFLAGGED") + ",\r\n       "
+            + C(cols, "r.ZDUEDATE") + ", " + C(cols, "r.ZCREATIONDATE") + ",\r\n       "
+            + C(cols, "r.ZCOMPLETED") + ", " + C(cols, "r.ZCOMPLETIONDATE") + ", "
+            + C(cols, "r.ZMARKEDFORDELETION") + ", " + C(cols, "r.ZFLAGGED") + ",\r\n       "
             + (hasLists ? "l.ZNAME" : "NULL") + "\r\nFROM " + from + " r "
             + (hasLists ? "LEFT JOIN " + listTable + " l ON l.Z_PK = r.ZLIST" : "") + "\r\n" + where))
         {
             // Rows without a title are skipped.
             var title = Str(r[0]);
             if (title == null) continue;
-            // Despite its name, this value is the due date (column 2). Creation time is only used
-            // as the fallback timestamp below.
-            var created = AppleTime(r[2]);
+            // This value is the due date (column 2). Creation time is only used as the fallback
+            // timestamp below.
+            var dueDate = AppleTime(r[2]);
             bool completed = Long(r[4]) == 1, gone = Long(r[6]) == 1;
             var meta = new Dictionary<string, string>
             {
@@ -1174,7 +1173,7 @@ public static class IosAppParsers
                 ["List"] = Str(r[8]) ?? "Reminders",
                 ["Completed"] = completed ? "Yes" : "No",
             };
-            if (created is { } c) meta["Due"] = c.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC";
+            if (dueDate is { } c) meta["Due"] = c.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC";
             if (AppleTime(r[5]) is { } done) meta["Completed on"] = done.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC";
             if (Long(r[7]) == 1) meta["Flagged"] = "Yes";
             // Rows marked for deletion are still listed, tagged and counted for the note.
@@ -1185,11 +1184,11 @@ public static class IosAppParsers
                 Source = ArtifactSource.AppDatabase,
                 Method = RecoveryMethod.RelationalParse,
                 Title = title,
-                TextContent = string.Join(" · ", new[] { title, Str(r[1]), created is { } due ? "due " + meta["Due"] : null }
+                TextContent = string.Join(" · ", new[] { title, Str(r[1]), dueDate is { } due ? "due " + meta["Due"] : null }
                     .Where(s => !string.IsNullOrWhiteSpace(s))),
                 SourceApp = "Reminders",
                 OriginalPath = path,
-                ContentTimestampUtc = created ?? AppleTime(r[3]),
+                ContentTimestampUtc = dueDate ?? AppleTime(r[3]),
                 Integrity = IntegrityScore.Verified("reminder record"),
                 Metadata = meta,
             }
