@@ -90,7 +90,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
             return false;
         }
 
-        var contentBody = ThumbnailCache.ThumbDataCollection(file.FullPath);
+        var collection = ThumbnailCache.ThumbDataCollection(file.FullPath);
         // The random name keeps parallel decodes in the same working directory from sharing a
         // scratch file.
         string work = Path.Combine(ctx.WorkingDirectory, "read", Guid.NewGuid().ToString("N"));
@@ -106,7 +106,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
                 File.WriteAllBytes(work, jpeg.ToArray());
                 var integrity = IntegrityValidator.Validate(work, "jpeg");
 
-                string kind = contentBody is null ? "item" : Word(contentBody.Value);
+                string kind = collection is null ? "item" : Word(collection.Value);
                 _slots.Add((new RecoveredArtifact
                 {
                     Type = ArtifactType.Photo,
@@ -136,7 +136,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
                         ["Cache format"] = $"Android media library thumbnails ({parsed.SlotSize:N0}-byte slots)",
                         ["Listed on device"] = ctx.Request.DeviceId,
                     },
-                }, contentBody, slot.Id));
+                }, collection, slot.Id));
             }
         }
         finally
@@ -177,7 +177,7 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
         // Legacy rows are asked for only on Android major versions below 10 and only when both id
         // lists came back. Otherwise rows stays null and every legacy thumbnail is returned
         // unchecked, never marked deleted.
-        if (_legacy.Count > 0 && AndroidMajor(ctx.Session.Device) is { } sdk && sdk < 10 &&
+        if (_legacy.Count > 0 && AndroidMajor(ctx.Session.Device) is { } androidMajor && androidMajor < 10 &&
             photos is not null && videos is not null)
         {
             rows = await LegacyRowsAsync(osSource, ct).ConfigureAwait(false);
@@ -209,14 +209,14 @@ internal sealed class ThumbnailEvidence(ExtractionContext ctx)
             // The creation time from the legacy file name is added before comparing, so it stays
             // on every result, including unchecked ones.
             var held = item;
-            var doneAt = ThumbnailCache.LegacyMadeAt(item.OriginalPath);
-            if (doneAt is not null)
+            var madeAt = ThumbnailCache.LegacyMadeAt(item.OriginalPath);
+            if (madeAt is not null)
             {
                 held = item with
                 {
                     Metadata = new Dictionary<string, string>(item.Metadata)
                     {
-                        ["Thumbnail made"] = doneAt.Value.ToString("u", CultureInfo.InvariantCulture),
+                        ["Thumbnail made"] = madeAt.Value.ToString("u", CultureInfo.InvariantCulture),
                     },
                 };
             }
