@@ -152,7 +152,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
             case ArtifactType.Contact:
                 // The contact name is the text with the most letters; ties keep record order
                 // because OrderByDescending is stable.
-                var name = words.OrderByDescending(Lettery).FirstOrDefault();
+                var name = words.OrderByDescending(LetterCount).FirstOrDefault();
                 if (name is not null)
                     meta["Name"] = name;
                 PutMany(meta, "Phone", phones);
@@ -175,7 +175,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
 
             case ArtifactType.CallLog:
                 var number = phones.FirstOrDefault();
-                var caller = words.OrderByDescending(Lettery).FirstOrDefault();
+                var caller = words.OrderByDescending(LetterCount).FirstOrDefault();
                 if (number is not null)
                     meta["Number"] = number;
                 if (caller is not null)
@@ -188,7 +188,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
                 var subject = words.OrderByDescending(t => t.Length).FirstOrDefault();
                 if (subject is not null)
                     meta["Subject"] = subject;
-                if (words.Where(t => t != subject).OrderByDescending(Lettery).FirstOrDefault() is { } where)
+                if (words.Where(t => t != subject).OrderByDescending(LetterCount).FirstOrDefault() is { } where)
                     meta["Location / details"] = where;
                 title = subject ?? "Calendar entry";
                 body = string.Join("\n", texts);
@@ -291,7 +291,7 @@ public sealed class BlackBerryIpdExtractor : IArtifactExtractor
     /// 254 characters is the overall limit on an e-mail address.
     /// </summary>
     public static bool IsEmail(string s) => EmailRx.IsMatch(s) && s.Length <= 254;
-    private static int Lettery(string s) => s.Count(char.IsLetter);
+    private static int LetterCount(string s) => s.Count(char.IsLetter);
 
     /// <summary>The first plausible millisecond- or second-since-1970 instant in a record, in either endianness.</summary>
     public static DateTimeOffset? Timestamp(IpdRecord r)

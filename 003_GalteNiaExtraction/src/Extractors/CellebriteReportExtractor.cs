@@ -182,19 +182,19 @@ public sealed class CellebriteReportExtractor : IArtifactExtractor
             yield return Message(model, type, null, null, false, files);
             yield break;
         }
-        var list2 = Fields(model);
-        var text = Text(list2);
+        var fields = Fields(model);
+        var text = Text(fields);
         // A record with no non-empty fields other than Source produces nothing.
         if (text.Length == 0) yield break;
         // Records with no name of their own fall back to a piece of their text; calls are
         // labelled by their direction and parties.
-        var name = Get(list2, "Name") ?? Get(list2, "Title") ?? Get(list2, "Subject") ?? Get(list2, "Url")
-            ?? Get(list2, "Value") ?? Get(list2, "Identifier") ?? Snip(text);
+        var name = Get(fields, "Name") ?? Get(fields, "Title") ?? Get(fields, "Subject") ?? Get(fields, "Url")
+            ?? Get(fields, "Value") ?? Get(fields, "Identifier") ?? Snip(text);
         // For example, Direction "Outgoing" and Parties "Bob" give "Outgoing Bob". With neither
         // present the name is "Call".
         if (type == ArtifactType.CallLog)
-            name = ((Get(list2, "Direction") ?? Get(list2, "Type") ?? "Call") + " " + (Get(list2, "Parties") ?? Get(list2, "From") ?? Get(list2, "To") ?? "")).Trim();
-        yield return Record(model, type, kind, name, text, list2);
+            name = ((Get(fields, "Direction") ?? Get(fields, "Type") ?? "Call") + " " + (Get(fields, "Parties") ?? Get(fields, "From") ?? Get(fields, "To") ?? "")).Trim();
+        yield return Record(model, type, kind, name, text, fields);
     }
 
     /// <summary>A chat line: who said what, in which chat, where it was stored.</summary>

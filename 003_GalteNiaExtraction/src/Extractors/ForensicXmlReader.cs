@@ -93,13 +93,13 @@ internal static partial class ForensicXmlReader
 
         int emitted = 0;
         var perType = new Dictionary<ArtifactType, int>();
-        foreach ((XElement er, ArtifactType type) in Records(doc.Root, inherited: null))
+        foreach ((XElement element, ArtifactType type) in Records(doc.Root, inherited: null))
         {
             ct.ThrowIfCancellationRequested();
             // Records of types the request does not want are skipped before Build, so they are
             // neither counted nor included in the summary.
             if (!ctx.Request.Wants(type)) { continue; }
-            RecoveredArtifact? rec = Build(type, er, vendor, path);
+            RecoveredArtifact? rec = Build(type, element, vendor, path);
             if (rec is null) { continue; }
             emitted++;
             perType[type] = perType.GetValueOrDefault(type) + 1;
@@ -150,9 +150,8 @@ internal static partial class ForensicXmlReader
 
         foreach (XElement child in kids)
         {
-            // The local ct here is an ArtifactType and shadows the cancellation token.
-            // Cancellation is still checked once per record in RunAsync.
-            foreach ((XElement cr, ArtifactType ct) in Records(child, cat)) { yield return (cr, ct); }
+            // Cancellation is checked once per record in RunAsync.
+            foreach ((XElement childRecord, ArtifactType childType) in Records(child, cat)) { yield return (childRecord, childType); }
         }
     }
 
