@@ -200,7 +200,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
             var subject = Str(line, "subject");
             var text = string.Join("\n", new[] { subject, Str(line, "text") }.Where(x => x.Length > 0));
             var when = Epoch(line, "date");
-            var facts = new List<(string Name, string File, long Size, ArtifactType Type)>();
+            var copiedParts = new List<(string Name, string File, long Size, ArtifactType Type)>();
             // Parts only listed on the phone: they keep the phone's own part URI and are read from there.
             var parts = new List<(string Name, string Uri, ArtifactType Type)>();
             var richCards = new List<string>();
@@ -217,8 +217,8 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                         var device = Str(part, "device");
                         if (device is { Length: > 0 } && device.StartsWith("content://mms/part/", StringComparison.Ordinal))
                         {
-                            var at = device[(device.LastIndexOf('/') + 1)..];
-                            var synthetic = $"part-{at}{MimeTypes.Extension(Str(part, "type"), Str(part, "name"))}";
+                            var partId = device[(device.LastIndexOf('/') + 1)..];
+                            var synthetic = $"part-{partId}{MimeTypes.Extension(Str(part, "type"), Str(part, "name"))}";
                             var kindOfSyn = PartType(Str(part, "type"), synthetic);
                             parts.Add((PartName(Str(part, "name"), synthetic), device, kindOfSyn));
                             continue;
@@ -243,12 +243,12 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                         continue;
                     }
                     // The size is taken from the copied file on disk.
-                    facts.Add((PartName(Str(part, "name"), fileName), fileName, new FileInfo(fileName).Length, PartType(mimeType, fileName)));
+                    copiedParts.Add((PartName(Str(part, "name"), fileName), fileName, new FileInfo(fileName).Length, PartType(mimeType, fileName)));
                 }
             }
             // Rich-card text is appended after the subject and body.
             if (richCards.Count > 0) text = string.Join("\n", new[] { text }.Concat(richCards).Where(x => x.Length > 0));
-            var attached = facts.Count + parts.Count;
+            var attached = copiedParts.Count + parts.Count;
             // With no text, the preview counts attachments, for example "[2 attachments]", or
             // shows "(empty)".
             var preview = text.Length > 0 ? Snip(text) : attached > 0 ? $"[{attached} attachment{(attached == 1 ? "" : "s")}]" : "(empty)";
@@ -257,16 +257,16 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
             {
                 ["Conversation"] = conversation, ["Direction"] = direction, [sent ? "To" : "From"] = conversation, ["Kind"] = "MMS",
                 ["Sent by app"] = mmsSentBy, ["Subject"] = subject,
-                ["Attachments"] = string.Join("; ", facts.Select(f => f.Name).Concat(parts.Select(p => p.Name))),
+                ["Attachments"] = string.Join("; ", copiedParts.Select(f => f.Name).Concat(parts.Select(p => p.Name))),
                 ["Business message"] = richCards.Count > 0 ? "RCS rich card (text shown above)" : "",
                 ["Attachments not copied"] = lost > 0 ? lost.ToString(CultureInfo.InvariantCulture) : "",
             };
             var message = Record(origin, ArtifactType.Message, mmsApp, $"{conversation}: {preview}", text, when, meta);
             // The first attachment also rides in the message row's own locator; every attachment gets its own row below.
-            if (facts.Count > 0)
+            if (copiedParts.Count > 0)
             {
                 // A copied file is preferred over an on-phone part for the message's own locator.
-                message = message with { AttachmentLocator = Local(facts[0].File, facts[0].Name, facts[0].Size) };
+                message = message with { AttachmentLocator = Local(copiedParts[0].File, copiedParts[0].Name, copiedParts[0].Size) };
             }
             else if (parts.Count > 0)
             {
@@ -285,7 +285,7 @@ public sealed class CompanionBundleExtractor : IArtifactExtractor
                     Metadata = new() { ["App"] = mmsApp, ["Conversation"] = conversation, ["Attached to"] = $"MMS {(sent ? "sent to " : "from ")}{conversation}", ["Listed on device"] = deviceId },
                 };
             }
-            foreach (var (attName, fileName, size, attType) in facts)
+            foreach (var (attName, fileName, size, attType) in copiedParts)
             {
                 yield return new RecoveredArtifact
                 {
