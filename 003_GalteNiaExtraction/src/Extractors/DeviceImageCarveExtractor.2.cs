@@ -119,14 +119,14 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
             StartOffset = startOffset,
         };
         await using var stream = File.OpenRead(imagePath);
-        var cfEn = carver.CarveAsync(stream, Path.Combine(ctx.WorkingDirectory, "carve-image"),
+        var carvedFiles = carver.CarveAsync(stream, Path.Combine(ctx.WorkingDirectory, "carve-image"),
                                      options, null, ct)
                          .ConfigureAwait(false).GetAsyncEnumerator();
         try
         {
-            while (await cfEn.MoveNextAsync())
+            while (await carvedFiles.MoveNextAsync())
             {
-                var file = cfEn.Current;
+                var file = carvedFiles.Current;
                 // The cursor goes past this file so that a resumed run does not
                 // search it again; the carved copy is deleted, the artifact points
                 // into the image instead.
@@ -160,7 +160,7 @@ public sealed class DeviceImageCarveExtractor(IFileCarver carver) : IArtifactExt
         {
             // The enumerator is disposed even when the consumer stops early or the carve is
             // cancelled, which releases the carver's work on the open image stream.
-            await cfEn.DisposeAsync();
+            await carvedFiles.DisposeAsync();
         }
     }
 }

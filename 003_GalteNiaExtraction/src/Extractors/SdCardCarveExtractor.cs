@@ -82,10 +82,10 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
         var fileSystemRanges = new List<ByteRange>();
         // The key suffix keeps this count separate from the carve offset, which is stored under
         // the bare image path.
-        string carveCheckpoint = image + "|file-system";
-        long carveStart = ctx.CarveOffsets.GetValueOrDefault(carveCheckpoint);
+        string fileSystemCheckpoint = image + "|file-system";
+        long listedBefore = ctx.CarveOffsets.GetValueOrDefault(fileSystemCheckpoint);
         // On an Android device without an imported image, present files are not listed here.
-        bool hostCarveEnabled = (ctx.Session.Device.Platform != MobilePlatform.Android
+        bool listPresentFiles = (ctx.Session.Device.Platform != MobilePlatform.Android
                 || ImportedImage(ctx) is not null)
             // A card that was also picked up as a backup has its present files listed by that
             // backup's reader; here only their ranges are noted.
@@ -109,7 +109,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                     fileSystemRanges.AddRange(file.Extents);
                     // The range has already been noted, so skipping here drops only the listing of
                     // a present file.
-                    if (!hostCarveEnabled) continue;
+                    if (!listPresentFiles) continue;
                 }
 
                 var artifact = ToArtifact(ctx, image, content, file);
@@ -129,10 +129,10 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                 else fileSystemPresent++;
                 // Every finding is a checkpoint: the file system's own listing can hold hundreds
                 // of entries, and a cancel mid-way must not lose the ones already yielded.
-                if (++fileSystemRecords <= carveStart) continue;   // listed earlier by the previous pass
+                if (++fileSystemRecords <= listedBefore) continue;   // listed earlier by the previous pass
                 // The checkpoint is written before the yield, so an entry that was handed over is
                 // never listed again after a cancel.
-                ctx.CarveOffsets[carveCheckpoint] = fileSystemRecords;
+                ctx.CarveOffsets[fileSystemCheckpoint] = fileSystemRecords;
                 yield return artifact;
             }
         }
@@ -142,7 +142,7 @@ public sealed class SdCardCarveExtractor : IArtifactExtractor
                 + $"their original names and folders ({fileSystemInPlace:N0} with "
                 + $"their content still in place, {fileSystemLost:N0} whose content has been "
                 + "overwritten — listed for the record)"
-                + (hostCarveEnabled ? $"; {fileSystemPresent:N0} present file(s)." : "."));
+                + (listPresentFiles ? $"; {fileSystemPresent:N0} present file(s)." : "."));
 
         // Sorted once: checked per carver hit below, which can turn up tens of thousands of
         // finds; a linear scan over the file list each would be quadratic. Zero-length listings
