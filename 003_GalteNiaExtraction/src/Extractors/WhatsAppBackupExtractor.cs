@@ -80,8 +80,8 @@ public sealed class WhatsAppBackupExtractor : IArtifactExtractor
 		}
 
 		var sources = files.Select(f => new WhatsAppBackups.Source(f, f, File.GetLastWriteTimeUtc(f))).ToList();
-		var backupsDir = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(dir)) ?? dir;
-		var siblings = new[] { dir, Path.Combine(backupsDir, "Backups") }
+		var parentDir = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(dir)) ?? dir;
+		var siblings = new[] { dir, Path.Combine(parentDir, "Backups") }
 			.Where(Directory.Exists)
 			.SelectMany(d => Directory.EnumerateFiles(d, "wa.db.crypt*"))
 			.Select(f => new WhatsAppBackups.Source(f, f, File.GetLastWriteTimeUtc(f))).ToList();

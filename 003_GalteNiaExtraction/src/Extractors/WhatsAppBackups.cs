@@ -68,7 +68,7 @@ internal static partial class WhatsAppBackups
         // The number after the dot counts as minutes, so same-day sets keep their order. For
         // example, "2026-08-05.11" becomes 2026-08-05 00:11 UTC.
         return (false, day.AddMinutes(parts.Length > 1 && int.TryParse(parts[1],
-            System.Globalization.CultureInfo.InvariantCulture, out var min10) ? min10 : 0));
+            System.Globalization.CultureInfo.InvariantCulture, out var minutes) ? minutes : 0));
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ internal static partial class WhatsAppBackups
                 foreach (var (source, place) in chats)
                 {
                     ct.ThrowIfCancellationRequested();
-                    var path = Path.GetFileName(source.DisplayPath);
+                    var fileName = Path.GetFileName(source.DisplayPath);
                     if (place.Increment) anyIncrement = true;
 
                     // This file is deleted in the finally below, also on failure, continue or
@@ -223,7 +223,7 @@ internal static partial class WhatsAppBackups
                     {
                         var decrypted = await WhatsAppBackupCrypto.DecryptAsync(source.LocalPath, keys, working, ct)
                             .ConfigureAwait(false);
-                        if (decrypted.IsFailure) { openFailures.Add($"{path}: {decrypted.Error}"); continue; }
+                        if (decrypted.IsFailure) { openFailures.Add($"{fileName}: {decrypted.Error}"); continue; }
                         opened++;
 
                         var warnings = new List<string>();
@@ -238,7 +238,7 @@ internal static partial class WhatsAppBackups
                         }
                         catch (Exception x) when (x is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException)
                         {
-                            openFailures.Add($"{path}: decrypted, but its database could not be read ({x.Message})");
+                            openFailures.Add($"{fileName}: decrypted, but its database could not be read ({x.Message})");
                             continue;
                         }
                         // When the newest set is empty (unknown), every backup with an unknown set
@@ -252,7 +252,7 @@ internal static partial class WhatsAppBackups
                             if (!place.Increment)
                             {
                                 newestFull = true;
-                                newestName = path;
+                                newestName = fileName;
                             }
                         }
                         // Parser warnings are taken only from the first backup that parsed, so
@@ -271,7 +271,7 @@ internal static partial class WhatsAppBackups
 
                             var meta = new Dictionary<string, string>(artifact.Metadata)
                             {
-                                ["Backup"] = path, ["Backup format"] = decrypted.Value.Format,
+                                ["Backup"] = fileName, ["Backup format"] = decrypted.Value.Format,
                             };
                             // In an older backup but not in the newest full one: probably deleted
                             // there, as comparison evidence.
@@ -281,7 +281,7 @@ internal static partial class WhatsAppBackups
                                 // hold only changes, so absence from them proves nothing.
                                 recoveredByCompare++;
                                 meta["Original deleted"] =
-                                    $"Probably: it is in the older backup {path} but not in the newest one ({newestName})"
+                                    $"Probably: it is in the older backup {fileName} but not in the newest one ({newestName})"
                                   + $" — deleted on the phone, or its chat cleared, after {(backupAge.Unknown ? "that backup was made" : backupAge.When.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))}";
                             }
                             if (artifact.Type == ArtifactType.Message) messages++; else calls++;
@@ -313,7 +313,7 @@ internal static partial class WhatsAppBackups
                                     Metadata = new Dictionary<string, string>
                                     {
                                         ["App"] = app.Key,
-                                        ["Backup"] = path,
+                                        ["Backup"] = fileName,
                                         ["Recovered from"] = "Free space inside the decrypted backup's database",
                                         ["Original deleted"] = "Deleted record still held in the backup's free space",
                                     },
@@ -344,9 +344,8 @@ internal static partial class WhatsAppBackups
             // failures below are reported.
             if (opened > 0)
             {
-                var total = chats.Count;
                 ctx.Warnings.Add(
-                    $"{app.Key}: {opened} of {total} chat backup(s) opened with the key — {messages:N0} messages and {calls:N0} calls"
+                    $"{app.Key}: {opened} of {chats.Count} chat backup(s) opened with the key — {messages:N0} messages and {calls:N0} calls"
                     + $"{(recoveredByCompare > 0 ? $", of which {recoveredByCompare:N0} are only in older backups (listed as probably deleted)" : "")}"
                     + $"{(fromFreeSpace > 0 ? $"; {fromFreeSpace:N0} deleted records rebuilt from the backups' free space" : "")}.");
             }
