@@ -403,30 +403,30 @@ public static partial class SystemRecordParsers
 
         var info = infoPlist as IDictionary<string, object?>;
         var manifest = manifestPlist as IDictionary<string, object?>;
-        var lockdown = G(manifest, "Lockdown") as IDictionary<string, object?>;
+        var lockdown = Get(manifest, "Lockdown") as IDictionary<string, object?>;
 
         // Info.plist uses spaced names; Manifest.plist's Lockdown copy uses the bare ones.
-        string? S(string key) => PlistString(G(info, key)) ?? PlistString(G(lockdown, key.Replace(" ", "", StringComparison.Ordinal)));
+        string? InfoValue(string key) => PlistString(Get(info, key)) ?? PlistString(Get(lockdown, key.Replace(" ", "", StringComparison.Ordinal)));
 
         // ---- the device itself -----------------------------------------
         if (info is not null || lockdown is not null)
         {
             var fields = new Dictionary<string, string>
             {
-                ["Device name"] = S("Device Name") ?? "",
-                ["Product type"] = S("Product Type") ?? "",
-                ["iOS version"] = S("Product Version") ?? "",
-                ["Build"] = S("Build Version") ?? "",
-                ["Serial number"] = S("Serial Number") ?? "",
-                ["Unique device id (UDID)"] = S("Unique Identifier") is { Length: > 0 } id ? id : S("Target Identifier") ?? "",
-                ["Last backup"] = PlistString(G(info, "Last Backup Date")) ?? "",
-                ["Backup encrypted"] = G(manifest, "IsEncrypted") is true ? "Yes" : manifest is null ? "" : "No"
+                ["Device name"] = InfoValue("Device Name") ?? "",
+                ["Product type"] = InfoValue("Product Type") ?? "",
+                ["iOS version"] = InfoValue("Product Version") ?? "",
+                ["Build"] = InfoValue("Build Version") ?? "",
+                ["Serial number"] = InfoValue("Serial Number") ?? "",
+                ["Unique device id (UDID)"] = InfoValue("Unique Identifier") is { Length: > 0 } id ? id : InfoValue("Target Identifier") ?? "",
+                ["Last backup"] = PlistString(Get(info, "Last Backup Date")) ?? "",
+                ["Backup encrypted"] = Get(manifest, "IsEncrypted") is true ? "Yes" : manifest is null ? "" : "No"
             };
             var text = string.Join("\n", fields.Where(kv => kv.Value.Length > 0).Select(kv => $"{kv.Key}: {kv.Value}"));
             list.Add(Record("Device information",
                 fields["Device name"].Length > 0 ? fields["Device name"] : "iPhone backup",
                 text,
-                G(info, "Last Backup Date") is DateTime d ? new DateTimeOffset(DateTime.SpecifyKind(d, DateTimeKind.Utc)) : null,
+                Get(info, "Last Backup Date") is DateTime d ? new DateTimeOffset(DateTime.SpecifyKind(d, DateTimeKind.Utc)) : null,
                 fields,
                 ArtifactSource.CommandLine,
                 "read from the backup's Info.plist"));
@@ -434,11 +434,11 @@ public static partial class SystemRecordParsers
             // ---- the SIM card ----------------------------------------------
             var sim = new Dictionary<string, string>
             {
-                ["Phone number"] = S("Phone Number") ?? "",
-                ["ICCID"] = S("ICCID") ?? "",
-                ["IMEI"] = S("IMEI") ?? "",
-                ["IMEI 2"] = S("IMEI 2") ?? "",
-                ["MEID"] = S("MEID") ?? ""
+                ["Phone number"] = InfoValue("Phone Number") ?? "",
+                ["ICCID"] = InfoValue("ICCID") ?? "",
+                ["IMEI"] = InfoValue("IMEI") ?? "",
+                ["IMEI 2"] = InfoValue("IMEI 2") ?? "",
+                ["MEID"] = InfoValue("MEID") ?? ""
             };
             // A SIM record is made only when at least one cellular identifier is present.
             if (sim.Values.Any(v => v.Length > 0))
@@ -449,11 +449,11 @@ public static partial class SystemRecordParsers
 
         // ---- installed apps --------------------------------------------
         var apps = new SortedDictionary<string, string>(StringComparer.Ordinal);
-        if (G(manifest, "Applications") is IDictionary<string, object?> appDict)
+        if (Get(manifest, "Applications") is IDictionary<string, object?> appDict)
             foreach (var (bundle, v) in appDict)
-                apps[bundle] = PlistString(G(v as IDictionary<string, object?>, "CFBundleShortVersionString"))
-                    ?? PlistString(G(v as IDictionary<string, object?>, "CFBundleVersion")) ?? "";
-        if (G(info, "Installed Applications") is IEnumerable<object?> listNames)
+                apps[bundle] = PlistString(Get(v as IDictionary<string, object?>, "CFBundleShortVersionString"))
+                    ?? PlistString(Get(v as IDictionary<string, object?>, "CFBundleVersion")) ?? "";
+        if (Get(info, "Installed Applications") is IEnumerable<object?> listNames)
             foreach (var name in listNames.Select(PlistString).OfType<string>())
                 apps.TryAdd(name, "");
         // The apps come out in ordinal bundle-id order because a sorted dictionary is used.
@@ -506,7 +506,7 @@ public static partial class SystemRecordParsers
     /// This returns null for a missing dictionary or a missing key, so lookups on an absent plist
     /// simply yield nothing.
     /// </summary>
-    private static object? G(IDictionary<string, object?>? d, string key) => d is not null && d.TryGetValue(key, out var v) ? v : null;
+    private static object? Get(IDictionary<string, object?>? d, string key) => d is not null && d.TryGetValue(key, out var v) ? v : null;
 
     private static string? PlistString(object? v) => v switch
     {
