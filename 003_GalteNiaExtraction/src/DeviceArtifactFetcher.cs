@@ -313,7 +313,7 @@ public sealed class DeviceArtifactFetcher : IArtifactFetcher
                             j.Error = "the bytes differ from what the scan found (the export changed since the scan)";
                     }
                 }
-                catch (Exception m) when (m is IOException or InvalidDataException) { j.Error = m.Message; }
+                catch (Exception ex) when (ex is IOException or InvalidDataException) { j.Error = ex.Message; }
                 // The timestamp is only set on a copy that is kept.
                 if (j.Error is null)
                 {

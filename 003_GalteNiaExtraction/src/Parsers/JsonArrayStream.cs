@@ -15,8 +15,7 @@ public static class JsonArrayStream
         var buffer = new byte[64 * 1024];
         var filled = 0;
         var eof = false;
-        var state = new JsonReaderState(new JsonReaderOptions { CommentHandling = JsonCommentHandling.Skip });
-        var walk = new Walk { State = state };
+        var walk = new Walk { State = new JsonReaderState(new JsonReaderOptions { CommentHandling = JsonCommentHandling.Skip }) };
         var found = new List<JsonElement>();
 
         while (!eof)

@@ -162,7 +162,7 @@ public static partial class PimParsers
         string box = props.FirstOrDefault(x => x.Name == "X-IRMC-BOX")?.Value.Trim().ToUpperInvariant() ?? "";
         string? status = props.FirstOrDefault(x => x.Name == "X-IRMC-STATUS")?.Value.Trim();
 
-        string? addr = null, aux = null;
+        string? addr = null, envelopeAddr = null;
         bool isEnv = false, inBody = false;
         var bodyLines = new StringBuilder();
         var date = ParseDate(props.FirstOrDefault(x => x.Name is "X-NOK-DT" or "X-NOKIA-DT")?.Value);
@@ -188,13 +188,13 @@ public static partial class PimParsers
                 // The first TEL outside VENV is the message address; TEL lines inside VENV fill
                 // the envelope address instead. Only the first of each is kept.
                 if (!isEnv) { addr ??= a; }
-                else aux ??= a;                             // alamat di dalam VENV
+                else envelopeAddr ??= a;                    // alamat di dalam VENV
             }
         }
         string body = bodyLines.ToString().Trim();
         // A message with no body and no address of either kind carries nothing and is dropped.
-        if (body.Length == 0 && addr == null && aux == null) return null;
-        return new VMessage(box, addr, aux, body, date, status);
+        if (body.Length == 0 && addr == null && envelopeAddr == null) return null;
+        return new VMessage(box, addr, envelopeAddr, body, date, status);
     }
 
     public static IEnumerable<CalendarItem> CalendarItems(string block)
