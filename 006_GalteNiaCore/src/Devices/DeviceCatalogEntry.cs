@@ -7,9 +7,9 @@ namespace GalteNia.Core.Devices;
 /// One row of the embedded device catalog (<c>Resources/device-catalog.json</c>),
 /// keyed by hardware model identity rather than serial — see
 /// <c>docs/DEVICE_DATABASE_ARCHITECTURE.md</c>. This is deliberately the
-/// phone-shaped subset of the fuller schema that document describes: IPWS
-/// firmware coordinates and region rollups are iOS-only and out of scope for
-/// the current road-test phase (Android and MTK-recovered files only).
+/// phone-shaped subset of the fuller schema that document describes: IPSW
+/// firmware coordinates and region rollups are iOS-only and left out here
+/// (Android and MTK-recovered files only).
 /// </summary>
 public sealed class DeviceCatalogEntry
 {
