@@ -55,10 +55,10 @@ public sealed record PartitionInfo
     internal static string BytesText(long n)
     {
         // Units step by 1024, so KB here means 1024 bytes; the last entry caps the loop index.
-        string[] U = ["B", "KB", "MB", "GB", "TB"];
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
         double d = n;
         var i = 0;
-        while (d >= 1024 && i < U.Length - 1)
+        while (d >= 1024 && i < units.Length - 1)
         {
             d /= 1024;
             i++;
@@ -66,6 +66,6 @@ public sealed record PartitionInfo
 
         // The format keeps at most two decimals and drops trailing zeros, so 1024 bytes shows as 1
         // KB. A negative length is never scaled and prints in B.
-        return $"{d:0.##} {U[i]}";
+        return $"{d:0.##} {units[i]}";
     }
 }

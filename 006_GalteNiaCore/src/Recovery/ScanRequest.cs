@@ -42,14 +42,14 @@ public sealed class ScanRequest
     {
         // Wants decides from the type alone; Accepts also uses the source app, so a chat-app
         // message is judged as Chat.
-        ArtifactType a = ResultCategories.Of(type);
-        return ResultCategories.ShownIn(this.Mode, a) && this.Selected(type, a);
+        ArtifactType category = ResultCategories.Of(type);
+        return ResultCategories.ShownIn(this.Mode, category) && this.Selected(type, category);
     }
 
     public bool Accepts(RecoveredArtifact artifact)
     {
-        ArtifactType a = ResultCategories.Of(artifact);
-        return ResultCategories.ShownIn(this.Mode, a) && this.Selected(artifact.Type, a);
+        ArtifactType category = ResultCategories.Of(artifact);
+        return ResultCategories.ShownIn(this.Mode, category) && this.Selected(artifact.Type, category);
     }
 
     private bool Selected(ArtifactType type, ArtifactType category)
