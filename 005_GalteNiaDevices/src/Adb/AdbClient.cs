@@ -162,21 +162,21 @@ public sealed partial class AdbClient
         if (all.IsSuccess)
             foreach (Match m in GetpropLineRegex().Matches(all.Value))
                 props[m.Groups[1].Value] = m.Groups[2].Value.Trim();
-        var d = new List<DeviceDetail>();
+        var details = new List<DeviceDetail>();
         device.Imei = await ReadImeiAsync(device.SerialNumber, ct).ConfigureAwait(false);
         Add("IMEI", device.Imei ?? "Restricted by Android 10+ (dial *#06# on the phone)");
-        Add("Hardware serial", Sn("ro.serialno", "ro.boot.serialno"));
-        Add("Android SDK", Sn("ro.build.version.sdk"));
-        Add("Security patch", Sn("ro.build.version.security_patch"));
-        Add("Bootloader", Sn("ro.bootloader"));
-        Add("Baseband", Commas(Sn("gsm.version.baseband")));
-        Add("Carrier", Commas(Sn("gsm.sim.operator.alpha", "gsm.operator.alpha")));
+        Add("Hardware serial", Prop("ro.serialno", "ro.boot.serialno"));
+        Add("Android SDK", Prop("ro.build.version.sdk"));
+        Add("Security patch", Prop("ro.build.version.security_patch"));
+        Add("Bootloader", Prop("ro.bootloader"));
+        Add("Baseband", Commas(Prop("gsm.version.baseband")));
+        Add("Carrier", Commas(Prop("gsm.sim.operator.alpha", "gsm.operator.alpha")));
         // CPU is added only when the ABI is known. The chip name falls back to ro.hardware.
-        Add("CPU", Sn("ro.product.cpu.abi") is { } abi ? (device.Chipset ?? Sn("ro.hardware")) + " · " + abi : null);
-        string? Sn(params string[] keys) => keys.Select(k => props.GetValueOrDefault(k)).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
+        Add("CPU", Prop("ro.product.cpu.abi") is { } abi ? (device.Chipset ?? Prop("ro.hardware")) + " · " + abi : null);
+        string? Prop(params string[] keys) => keys.Select(k => props.GetValueOrDefault(k)).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
         void Add(string label, string? value)
         {
-            if (!string.IsNullOrWhiteSpace(value)) d.Add(new DeviceDetail(label, value.Trim()));
+            if (!string.IsNullOrWhiteSpace(value)) details.Add(new DeviceDetail(label, value.Trim()));
         }
         var mem = await ShellAsync(device.SerialNumber, ["cat", "/proc/meminfo"], ct).ConfigureAwait(false);
         // MemTotal is in kB, so dividing by 1024 twice gives GB. Example: 7864320 kB shows as 7.5
@@ -193,10 +193,10 @@ public sealed partial class AdbClient
         if (batt.IsSuccess)
             Add("Battery", DescribeBattery(batt.Value));
         // The crypto type is appended only when the state is known.
-        Add("Encryption", Sn("ro.crypto.state") is { } c
-            ? c + (Sn("ro.crypto.type") is { } t ? " (" + t.ToUpperInvariant() + ")" : "") : null);
-        Add("Fingerprint", Sn("ro.build.fingerprint"));
-        device.Details = d;
+        Add("Encryption", Prop("ro.crypto.state") is { } c
+            ? c + (Prop("ro.crypto.type") is { } t ? " (" + t.ToUpperInvariant() + ")" : "") : null);
+        Add("Fingerprint", Prop("ro.build.fingerprint"));
+        device.Details = details;
     }
 
     /// <summary>
@@ -334,10 +334,10 @@ public sealed partial class AdbClient
 
         // A confirmation screen left open by an earlier attempt would answer that
         // old request instead of this one.
-        var lock0 = await ShellAsync(serial, ["sh", "-c", "dumpsys window | grep -m 1 mCurrentFocus"], ct).ConfigureAwait(false);
+        var focusBefore = await ShellAsync(serial, ["sh", "-c", "dumpsys window | grep -m 1 mCurrentFocus"], ct).ConfigureAwait(false);
         // Aborts before starting a new request. The phone would otherwise pair the user's tap with
         // the old screen.
-        if (lock0.IsSuccess && lock0.Value.Contains("com.android.backupconfirm", StringComparison.Ordinal))
+        if (focusBefore.IsSuccess && focusBefore.Value.Contains("com.android.backupconfirm", StringComparison.Ordinal))
             return Result.Fail(StaleConfirmation);
 
         var args = new List<string> { "-s", serial, "backup", "-all" };
@@ -349,9 +349,9 @@ public sealed partial class AdbClient
 
         var r = await _runner.RunAsync(_adb, args, TimeSpan.FromMinutes(45), ct).ConfigureAwait(false);
         // A zero-byte file is no backup, whatever the exit status says.
-        var okFile = File.Exists(outputAb) ? new FileInfo(outputAb).Length : -1;
-        if (r.Success && okFile > 0) return Result.Ok();
-        if (okFile == 0)
+        var backupLength = File.Exists(outputAb) ? new FileInfo(outputAb).Length : -1;
+        if (r.Success && backupLength > 0) return Result.Ok();
+        if (backupLength == 0)
             try { File.Delete(outputAb); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 
         // adb names the cause in its own output (disk full, name too long, pipe reset).
@@ -362,8 +362,8 @@ public sealed partial class AdbClient
             return Result.Fail($"The backup file could not be written to {outputAb}. Check that the recovery folder's drive is connected and writable. ({detail})");
 
         // The confirmation screen still being up means the request was never answered.
-        var lock1 = await ShellAsync(serial, ["sh", "-c", "dumpsys window | grep -m 1 mCurrentFocus"], CancellationToken.None).ConfigureAwait(false);
-        if (lock1.IsSuccess && lock1.Value.Contains("com.android.backupconfirm", StringComparison.Ordinal))
+        var focusAfter = await ShellAsync(serial, ["sh", "-c", "dumpsys window | grep -m 1 mCurrentFocus"], CancellationToken.None).ConfigureAwait(false);
+        if (focusAfter.IsSuccess && focusAfter.Value.Contains("com.android.backupconfirm", StringComparison.Ordinal))
             return Result.Fail("The phone did not confirm the backup in time (it waits about one minute). " + StaleConfirmation);
 
         return Result.Fail("The phone did not make a backup. Unlock it and tap \"Back up my data\" on its screen within about one minute (leave the password empty unless you want the backup encrypted)" + (detail.Length > 0 ? ". (" + detail + ")" : "."));
@@ -531,7 +531,7 @@ public sealed partial class AdbClient
     }
 
     /// <summary>
-    /// Unauthorized maps to Trusting: the phone is waiting for the user to accept this computer's
+    /// Unauthorized maps to NeedsAuthorization: the phone is waiting for the user to accept this computer's
     /// key.
     /// </summary>
     private static ConnectionState MapState(string s) => s switch
@@ -565,21 +565,21 @@ public sealed partial class AdbClient
         var df = await ShellAsync(serial, ["df", "-k", "/data"], ct, statsTimeout).ConfigureAwait(false);
         if (df.IsSuccess && TryParseDf(df.Value, out var t, out var f)) { total = t; free = f; }
 
-        int? level = null; bool? charging = null; string? lastBattery = null;
+        int? level = null; bool? charging = null; string? batteryText = null;
         var bat = await ShellAsync(serial, ["dumpsys", "battery"], ct, statsTimeout).ConfigureAwait(false);
-        if (bat.IsSuccess) (level, charging, lastBattery) = ParseBattery(bat.Value);
+        if (bat.IsSuccess) (level, charging, batteryText) = ParseBattery(bat.Value);
 
         // Fails only when both storage and battery went unanswered. The df error is reported
         // before the battery one.
         return total is null && level is null ? Result.Fail<LiveStats>(df.Error ?? bat.Error ?? "no answer")
-            : Result.Ok(new LiveStats(total, free, level, charging, lastBattery));
+            : Result.Ok(new LiveStats(total, free, level, charging, batteryText));
     }
 
     /// <summary>
     /// `dumpsys battery` answers with key: value lines; the percentage is level
     /// over scale, and status 2 means Android considers the phone charging.
     /// </summary>
-    public static (int? Level, bool? Charging, string? CorruptLog) ParseBattery(string dumpsys)
+    public static (int? Level, bool? Charging, string? Text) ParseBattery(string dumpsys)
     {
         static string? Field(string key, string text)
         {
