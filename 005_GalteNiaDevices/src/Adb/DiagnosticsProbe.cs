@@ -43,7 +43,7 @@ public static class DiagnosticsProbe
         MobileDevice? device = null, CancellationToken ct = default)
     {
         // Every probe redirects stderr, so a path missing on this device yields an empty `key=`
-        // line rather than an error, and G then treats that key as absent.
+        // line rather than an error, and Get then treats that key as absent.
         var raw = await adb.ShellAsync(serial, new[] { "sh", "-c", Script }, ct).ConfigureAwait(false);
         if (!raw.IsSuccess) return Result.Fail<DiagnosticReport>("Could not read the phone's health over the shell: " + raw.Error);
         return Result.Ok(Parse(raw.Value, device));
@@ -80,10 +80,10 @@ public static class DiagnosticsProbe
 
         // ---------- Identity & boot ----------
         var ident = new List<DiagnosticItem>();
-        string? fp = G("fp", kv); if (fp != null) ident.Add(new("Build fingerprint", fp, DiagnosticSeverity.Info));
-        string? bootCompleted = G("bc", kv);
+        string? fp = Get("fp", kv); if (fp != null) ident.Add(new("Build fingerprint", fp, DiagnosticSeverity.Info));
+        string? bootCompleted = Get("bc", kv);
         // The ro.boot reason takes precedence; sys.boot.reason is only the fallback.
-        string? bootReason = G("br", kv) ?? G("abr", kv);
+        string? bootReason = Get("br", kv) ?? Get("abr", kv);
         // A missing boot_completed means unknown, not "not booted". Only a present value other
         // than "1" counts as not booted.
         bool notBooted = bootCompleted != null && bootCompleted != "1";
@@ -96,9 +96,9 @@ public static class DiagnosticsProbe
             var sev = Regex.IsMatch(bootReason, "watchdog|panic|hw_reset|kernel|oemerror", RegexOptions.IgnoreCase) ? DiagnosticSeverity.Warning : DiagnosticSeverity.Info;
             ident.Add(new("Last boot reason", bootReason, sev));
         }
-        string? crypt = G("cs", kv);
+        string? crypt = Get("cs", kv);
         if (crypt != null) ident.Add(new("Encryption state", crypt, crypt == "encrypted" || crypt == "unencrypted" ? DiagnosticSeverity.Ok : DiagnosticSeverity.Info));
-        string? vb = G("vbs", kv);
+        string? vb = Get("vbs", kv);
         if (vb != null) ident.Add(new("Verified boot", vb, vb == "green" ? DiagnosticSeverity.Ok : DiagnosticSeverity.Info,
             vb == "orange" ? "Bootloader is unlocked (owner-authorised unsigned code)." : null));
         if (ident.Count > 0) sections.Add(new("Identity & boot", ident));
@@ -108,9 +108,9 @@ public static class DiagnosticsProbe
         // Worst storage verdict across all sources: 0 = fine, 1 = watch, 2 = failing. It only ever
         // rises, via Math.Max.
         int wear = 0;
-        string? emmcName = G("emmc_name", kv);
+        string? emmcName = Get("emmc_name", kv);
         if (emmcName != null) health.Add(new("eMMC model", emmcName, DiagnosticSeverity.Info));
-        string? lifeRaw = G("emmc_life", kv);
+        string? lifeRaw = Get("emmc_life", kv);
         if (lifeRaw != null)
         {
             // life_time can hold two values, e.g. "0x02 0x09". That yields [2, 9], so band 9 shows
@@ -124,7 +124,7 @@ public static class DiagnosticsProbe
                 health.Add(new("eMMC life used", $"{LifePct(band)} (band 0x{band:X2})", sev, msg));
             }
         }
-        string? pre = G("emmc_preeol", kv);
+        string? pre = Get("emmc_preeol", kv);
         if (pre != null && TryHex(pre, out int preEol))
         {
             var (sev, msg, w) = PreEol(preEol);
@@ -134,7 +134,7 @@ public static class DiagnosticsProbe
         foreach (var (key, label) in new[] {
             ("ufs_lta", "UFS life (A)"), ("ufs_ltb", "UFS life (B)") })
         {
-            string? v = G(key, kv);
+            string? v = Get(key, kv);
             // Band 0 is skipped here, so an unreported UFS value adds no row. The eMMC path above
             // shows it as "Not reported".
             if (v != null && TryHex(v, out int band) && band > 0)
@@ -144,14 +144,14 @@ public static class DiagnosticsProbe
                 health.Add(new(label, $"{LifePct(band)} (band 0x{band:X2})", sev, msg));
             }
         }
-        string? ufsEol = G("ufs_eol", kv);
+        string? ufsEol = Get("ufs_eol", kv);
         if (ufsEol != null && TryHex(ufsEol, out int ufs) && ufs > 0)
         {
             var (sev, msg, w) = PreEol(ufs);
             wear = Math.Max(wear, w);
             health.Add(new("UFS EOL", PreEolText(ufs), sev, msg));
         }
-        string? df = G("dffree", kv);
+        string? df = Get("dffree", kv);
         if (df != null)
         {
             // `df -h /data | tail -n1` e.g. "/dev/block/dm-11   52G   41G   11G  79% /data".
@@ -168,17 +168,17 @@ public static class DiagnosticsProbe
 
         // ---------- Power & thermal ----------
         var power = new List<DiagnosticItem>();
-        string? cap = G("bat_cap", kv);
+        string? cap = Get("bat_cap", kv);
         // A non-numeric level is still shown, at Ok severity. Only a parsed value below 5 warns.
         if (cap != null) power.Add(new("Battery level", cap + "%", int.TryParse(cap, out int c) && c < 5 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Ok,
             int.TryParse(cap, out int c2) && c2 < 5 ? "Very low — charge before diagnosing a no-boot." : null));
-        string? bh = G("bat_health", kv);
+        string? batteryHealth = Get("bat_health", kv);
         // A bare "2" is accepted as Ok alongside "Good"; every other text warns.
-        if (bh != null) power.Add(new("Battery health", bh, bh.Equals("Good", StringComparison.OrdinalIgnoreCase) || bh == "2" ? DiagnosticSeverity.Ok : DiagnosticSeverity.Warning));
-        string? tmp = G("bat_temp", kv);
+        if (batteryHealth != null) power.Add(new("Battery health", batteryHealth, batteryHealth.Equals("Good", StringComparison.OrdinalIgnoreCase) || batteryHealth == "2" ? DiagnosticSeverity.Ok : DiagnosticSeverity.Warning));
+        string? batteryTemp = Get("bat_temp", kv);
         // The value is in tenths of a degree: 480 → "48.0 °C", the warning threshold.
-        if (tmp != null && int.TryParse(tmp, out int tRaw)) power.Add(new("Battery temp", $"{tRaw / 10.0:0.0} °C", tRaw >= 480 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Ok));
-        string? thermal = G("thermal", kv);
+        if (batteryTemp != null && int.TryParse(batteryTemp, out int tRaw)) power.Add(new("Battery temp", $"{tRaw / 10.0:0.0} °C", tRaw >= 480 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Ok));
+        string? thermal = Get("thermal", kv);
         if (thermal != null && int.TryParse(thermal, out int tz))
         {
             // Values above 1000 are taken as millidegrees (45000 → 45.0 °C); smaller ones are used
@@ -263,7 +263,7 @@ public static class DiagnosticsProbe
         evidence.Add("Read-only triage over the shell: it cannot see inside a locked bootloader, a BootROM/Download mode, or below the OS. GalteNia never writes to or flashes the phone — all fixes are steps the owner performs.");
 
         // Falls back to the eMMC model name before the generic "Device".
-        var name = device?.DisplayName ?? G("emmc_name", kv) ?? "Device";
+        var name = device?.DisplayName ?? Get("emmc_name", kv) ?? "Device";
         // Three states: "1" → booted, missing → plain shell, any other value → recovery/early
         // boot.
         var bootMode = bootCompleted == "1" ? "Booted (adb shell)" : bootCompleted == null ? "Shell" : "Recovery / early boot";
@@ -280,7 +280,7 @@ public static class DiagnosticsProbe
     /// <summary>
     /// Missing keys, empty values and the literal text "null" all count as absent.
     /// </summary>
-    private static string? G(string k, Dictionary<string, string> d) => d.TryGetValue(k, out var v) && v.Length > 0 && v != "null" ? v : null;
+    private static string? Get(string k, Dictionary<string, string> d) => d.TryGetValue(k, out var v) && v.Length > 0 && v != "null" ? v : null;
     private static bool TryHex(string s, out int val)
     {
         s = s.Trim();
