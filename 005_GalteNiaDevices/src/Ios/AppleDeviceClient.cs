@@ -15,7 +15,7 @@ public sealed class AppleDeviceClient
     /// <summary>
     /// Default timeout for every short tool call; only backup uses its own.
     /// </summary>
-    private static readonly TimeSpan T = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(30);
     private readonly ProcessRunner _runner;
     private readonly ToolLocator _tools;
     /// <summary>
@@ -38,7 +38,7 @@ public sealed class AppleDeviceClient
             return Result.Fail<IReadOnlyList<string>>("libimobiledevice not installed (idevice_id.exe missing)");
         }
 
-        var run = await _runner.RunAsync(_tools.IDeviceIdPath, new[] { "-l" }, T, ct).ConfigureAwait(false);
+        var run = await _runner.RunAsync(_tools.IDeviceIdPath, new[] { "-l" }, DefaultTimeout, ct).ConfigureAwait(false);
         if (!run.Success)
         {
             return Result.Fail<IReadOnlyList<string>>(run.StdErr.Trim());
@@ -74,7 +74,7 @@ public sealed class AppleDeviceClient
         device.Capabilities.SupportsLockdownPairing = true;
         device.Capabilities.EncryptedAtRest = true;
 
-        var run = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid }, T, ct).ConfigureAwait(false);
+        var run = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid }, DefaultTimeout, ct).ConfigureAwait(false);
         if (!run.Success)
         {
             // Trust hasn't happened yet (or was revoked). Kick off pairing (at most every 20 seconds
@@ -84,7 +84,7 @@ public sealed class AppleDeviceClient
                 && DateTime.UtcNow - (_lastPairAttempt.TryGetValue(udid, out var last) ? last : DateTime.MinValue) > TimeSpan.FromSeconds(20))
             {
                 _lastPairAttempt[udid] = DateTime.UtcNow;
-                _ = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "pair" }, T, ct).ConfigureAwait(false);
+                _ = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "pair" }, DefaultTimeout, ct).ConfigureAwait(false);
             }
             device.ConnectionState = ConnectionState.NeedsAuthorization;
             device.Capabilities.Notes.Add("Device not trusted yet — tap 'Trust' on the iPhone and enter its passcode.");
@@ -129,32 +129,32 @@ public sealed class AppleDeviceClient
         Add("Time zone", dict.GetValueOrDefault("TimeZone"));
 
         // Battery from the battery domain.
-        var battery = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid, "-q", "com.apple.mobile.battery" }, T, ct).ConfigureAwait(false);
+        var battery = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid, "-q", "com.apple.mobile.battery" }, DefaultTimeout, ct).ConfigureAwait(false);
         if (battery.Success)
         {
-            var b = ParseKeyValues(battery.StdOut);
-            if (b.TryGetValue("BatteryCurrentCapacity", out var cap))
+            var batteryInfo = ParseKeyValues(battery.StdOut);
+            if (batteryInfo.TryGetValue("BatteryCurrentCapacity", out var cap))
             {
                 // The capacity is shown as reported; only the exact string "true" counts as
                 // charging.
-                Add("Battery", cap + " % · " + (b.GetValueOrDefault("BatteryIsCharging") == "true" ? "Charging" : "Not charging"));
+                Add("Battery", cap + " % · " + (batteryInfo.GetValueOrDefault("BatteryIsCharging") == "true" ? "Charging" : "Not charging"));
             }
         }
 
         // Storage from the disk-usage domain.
-        var disk = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid, "-q", "com.apple.disk_usage" }, T, ct).ConfigureAwait(false);
+        var disk = await _runner.RunAsync(_tools.IDeviceInfoPath, new[] { "-u", udid, "-q", "com.apple.disk_usage" }, DefaultTimeout, ct).ConfigureAwait(false);
         if (disk.Success)
         {
-            var d = ParseKeyValues(disk.StdOut);
+            var diskInfo = ParseKeyValues(disk.StdOut);
             // NumberStyles.None rejects signs, separators and whitespace, so only plain digit
             // strings set the sizes; otherwise the fields stay unset.
-            if (long.TryParse(d.GetValueOrDefault("TotalDiskCapacity"), NumberStyles.None, CultureInfo.InvariantCulture, out var total))
+            if (long.TryParse(diskInfo.GetValueOrDefault("TotalDiskCapacity"), NumberStyles.None, CultureInfo.InvariantCulture, out var total))
             {
                 device.TotalStorageBytes = total;
             }
             // AmountDataAvailable is preferred, and TotalDataAvailable is used only when it is
             // absent.
-            if (long.TryParse(d.GetValueOrDefault("AmountDataAvailable") ?? d.GetValueOrDefault("TotalDataAvailable"), NumberStyles.None, CultureInfo.InvariantCulture, out var free))
+            if (long.TryParse(diskInfo.GetValueOrDefault("AmountDataAvailable") ?? diskInfo.GetValueOrDefault("TotalDataAvailable"), NumberStyles.None, CultureInfo.InvariantCulture, out var free))
             {
                 device.FreeStorageBytes = free;
             }
@@ -171,7 +171,7 @@ public sealed class AppleDeviceClient
             return Result.Fail("idevicepair.exe missing");
         }
 
-        var validate = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "validate" }, T, ct).ConfigureAwait(false);
+        var validate = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "validate" }, DefaultTimeout, ct).ConfigureAwait(false);
         // An existing valid pairing is detected from stdout text, not the exit code, and skips the
         // Trust prompt.
         if (validate.StdOut.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase))
@@ -179,7 +179,7 @@ public sealed class AppleDeviceClient
             return Result.Ok();
         }
 
-        var pair = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "pair" }, T, ct).ConfigureAwait(false);
+        var pair = await _runner.RunAsync(_tools.IDevicePairPath, new[] { "-u", udid, "pair" }, DefaultTimeout, ct).ConfigureAwait(false);
         // Both the exit code and a "SUCCESS" marker are required, since the tool's text alone
         // decides what pairing reported.
         return pair.Success && pair.StdOut.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase)
