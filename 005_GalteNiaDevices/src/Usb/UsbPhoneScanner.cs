@@ -89,14 +89,14 @@ public static partial class UsbPhoneScanner
             // Reasons, strongest first: a competing OEM driver bound to the composite parent
             // instead of usbccgp, then a device with a problem, then no ADB interface at all,
             // then an ADB interface whose driver has a problem.
-            var parents = RegMulti(n.Dev, CM_DRP_COMPATIBLEIDS);
+            var compatibleIds = RegMulti(n.Dev, CM_DRP_COMPATIBLEIDS);
             var currentService = RegString(n.Dev, CM_DRP_SERVICE) ?? "";
             string? badInf = null;
             UsbOnlyReason cause;
             // This is checked first because without usbccgp no interface children are created for
             // the composite device, so the phone would otherwise read as having no ADB interface.
             // Third-party driver packages are published under oem*.inf names.
-            if (parents.Contains(@"USB\COMPOSITE", StringComparer.OrdinalIgnoreCase) &&
+            if (compatibleIds.Contains(@"USB\COMPOSITE", StringComparer.OrdinalIgnoreCase) &&
                 !string.Equals(currentService, "usbccgp", StringComparison.OrdinalIgnoreCase) &&
                 DevString(n.Dev, DriverInfPathKey) is { } inf && inf.StartsWith("oem", StringComparison.OrdinalIgnoreCase))
             { cause = UsbOnlyReason.WrongDriver; badInf = inf; }
