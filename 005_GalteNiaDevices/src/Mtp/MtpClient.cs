@@ -94,12 +94,12 @@ public sealed partial class MtpClient
     public Task<Result<IReadOnlyList<FileSystemNode>>> ListAsync(string shellPath, IReadOnlyList<string> segments, string virtualPath, CancellationToken ct) =>
         Sta(() =>
         {
-            dynamic fol = Navigate(NewShell(), shellPath, segments);
-            if (fol == null)
+            dynamic folder = Navigate(NewShell(), shellPath, segments);
+            if (folder == null)
                 return Result.Fail<IReadOnlyList<FileSystemNode>>($"'{virtualPath}' not found on the device");
 
             var list = new List<FileSystemNode>();
-            var items = fol.Items();
+            var items = folder.Items();
             for (var i = 0; i < items.Count; i++)
             {
                 dynamic item = items.Item(i);
