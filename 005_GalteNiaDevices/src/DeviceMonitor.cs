@@ -147,9 +147,9 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
         // A network transport is the same phone as its USB cable, not a second one.
         var physical = android.Where(a => !IsNetworkSerial(a.Device.DeviceId))
                               .Select(a => HardwareSerial(a.Device.DeviceId)).ToHashSet();
-        foreach (var (u, identified) in android)
-            if (!IsNetworkSerial(u.DeviceId) || !physical.Contains(HardwareSerial(u.DeviceId)))
-                Upsert(u, seen, identified);
+        foreach (var (phone, identified) in android)
+            if (!IsNetworkSerial(phone.DeviceId) || !physical.Contains(HardwareSerial(phone.DeviceId)))
+                Upsert(phone, seen, identified);
 
         var udids = await _ios.ListUdidsAsync(ct).ConfigureAwait(false);
         if (udids.IsSuccess)
@@ -235,7 +235,7 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
             var letter = drive.Name.TrimEnd('\\', ':');
             var label = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "Removable storage" : drive.VolumeLabel;
             var isBlackBerry = UsbStorageIdentity.ForDriveLetter(letter)?.IsBlackBerry == true;
-            var u = new MobileDevice
+            var storage = new MobileDevice
             {
                 DeviceId = "drive:" + letter,
                 SerialNumber = drive.RootDirectory.FullName,
@@ -248,16 +248,16 @@ public sealed class DeviceMonitor : IDeviceMonitor, IImportedSourceHost, IDispos
                 TotalStorageBytes = drive.TotalSize,
                 FreeStorageBytes = drive.AvailableFreeSpace,
             };
-            u.Capabilities.EncryptedAtRest = false;
-            u.Capabilities.Notes.Add("USB mass storage (" + drive.DriveFormat +
+            storage.Capabilities.EncryptedAtRest = false;
+            storage.Capabilities.Notes.Add("USB mass storage (" + drive.DriveFormat +
                                      "): present files are copied directly; deleted photos, videos and documents are recovered by imaging the volume (Scan › Create card image) and carving it.");
             if (isBlackBerry)
             {
-                u.Manufacturer = "BlackBerry";
-                u.Capabilities.Notes.Add("This is the phone's memory card only. Internal memory — contacts, call logs, messages, email and internal photos — is encrypted and is NOT reachable over mass storage.");
-                u.Capabilities.Notes.Add("To recover internal data: make a BlackBerry Link backup (.bbb) and open it here, or (BlackBerry 10) turn on Developer Mode on the phone for a live pull.");
+                storage.Manufacturer = "BlackBerry";
+                storage.Capabilities.Notes.Add("This is the phone's memory card only. Internal memory — contacts, call logs, messages, email and internal photos — is encrypted and is NOT reachable over mass storage.");
+                storage.Capabilities.Notes.Add("To recover internal data: make a BlackBerry Link backup (.bbb) and open it here, or (BlackBerry 10) turn on Developer Mode on the phone for a live pull.");
             }
-            Upsert(u, seen, false);
+            Upsert(storage, seen, false);
         }
 
         // Anything not upserted on this pass is gone. Clearing its identity, hardware serial and
