@@ -38,10 +38,10 @@ public sealed class CompanionService : ICompanionService
         //  - a missing or older agent is installed over;
         //  - an install refused for a different signing key gets one clean
         //    uninstall+retry and otherwise fails loud.
-        var vc = await _adb.GetVersionCodeAsync(deviceId, CompanionPackage, ct).ConfigureAwait(false);
-        // A null version code means the package is absent. Any code below 19 is installed over,
-        // and 19 or above skips the install entirely.
-        if (vc is null or < 19)
+        var installedCode = await _adb.GetVersionCodeAsync(deviceId, CompanionPackage, ct).ConfigureAwait(false);
+        // A null version code means the package is absent. Any code below the bundled one is
+        // installed over, and the bundled code or above skips the install entirely.
+        if (installedCode is null or < MrpAgent.BundledVersionCode)
         {
             var install = await _adb.InstallApkAsync(deviceId, apkPath, ct).ConfigureAwait(false);
             // Only a signature refusal earns the uninstall and retry; any other install error goes
@@ -93,8 +93,8 @@ public sealed class CompanionService : ICompanionService
     public async Task<Result> InstallAsync(
         string deviceId, string apkPath, CancellationToken ct = default)
     {
-        var vc = await _adb.GetVersionCodeAsync(deviceId, CompanionPackage, ct).ConfigureAwait(false);
-        if (vc is null or < 19)
+        var installedCode = await _adb.GetVersionCodeAsync(deviceId, CompanionPackage, ct).ConfigureAwait(false);
+        if (installedCode is null or < MrpAgent.BundledVersionCode)
         {
             var install = await _adb.InstallApkAsync(deviceId, apkPath, ct).ConfigureAwait(false);
             if (install.IsFailure && AgentInstallFailure.IsOtherSignature(install.Error ?? ""))
