@@ -3,7 +3,7 @@ using GalteNia.Core.Common;
 namespace GalteNia.Devices.Adb;
 
 /// <summary>
-/// Developer options as backup findings (doc/improvements.md #3). All of them are optional — the scan works
+/// Developer options as backup findings. All of them are optional — the scan works
 /// without them — so each one is a recommendation with
 /// the resulting trade-off, applied by the user on the phone, never automatically.
 /// </summary>
