@@ -65,7 +65,7 @@ public sealed class AgentPreparer
                 ct.ThrowIfCancellationRequested();
                 Emit(new AgentPrepUpdate(AgentPrepPhase.Installing, AgentBlock.None, false, null));
 
-                // Each pass emits Installing again, so the UI leaves AwaitingConfirmation or
+                // Each pass emits Installing again, so the UI leaves WaitingForOwner or
                 // Blocked as soon as a retry starts.
                 var result = await _device.InstallAsync(deviceId, apkPath, ct).ConfigureAwait(false);
                 if (result.IsSuccess) { installedNow = true; break; }   // package current; open now
