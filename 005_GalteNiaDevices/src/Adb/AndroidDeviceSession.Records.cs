@@ -35,13 +35,13 @@ public sealed partial class AndroidDeviceSession : IPhoneRecordReader
         var problems = new List<string>();
         foreach (var kind in kinds)
         {
-            if (!RecordKinds.TryGetValue(kind, out var k)) { problems.Add($"{kind} (not a kind of record this reads)"); continue; }
+            if (!RecordKinds.TryGetValue(kind, out var recordKind)) { problems.Add($"{kind} (not a kind of record this reads)"); continue; }
             var output = await _adb.ShellAsync(Device.SerialNumber!,
-                ["content", "query", "--uri", k.Uri, "--projection", string.Join(':', k.Columns)], ct).ConfigureAwait(false);
+                ["content", "query", "--uri", recordKind.Uri, "--projection", string.Join(':', recordKind.Columns)], ct).ConfigureAwait(false);
             var error = output.IsFailure ? output.Error : ContentQuery.Error(output.Value);
             if (error is not null) { problems.Add($"its {kind} ({error})"); continue; }
-            var rows = ContentQuery.Parse(output.Value, k.Columns).Select(k.Row).ToList();
-            await File.WriteAllTextAsync(Path.Combine(directory, k.File), JsonSerializer.Serialize(rows), ct).ConfigureAwait(false);
+            var rows = ContentQuery.Parse(output.Value, recordKind.Columns).Select(recordKind.Row).ToList();
+            await File.WriteAllTextAsync(Path.Combine(directory, recordKind.File), JsonSerializer.Serialize(rows), ct).ConfigureAwait(false);
         }
         // Nothing at all came back: the export failed rather than fell short.
         return problems.Count == kinds.Count && kinds.Count > 0
