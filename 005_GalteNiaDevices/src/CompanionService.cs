@@ -186,11 +186,11 @@ public sealed class CompanionService : ICompanionService
             // reinstall advice.
             if (agent != "MRP-Agent")
                 return Result.Fail<AgentStatus>("agent.json is not from MRP-Agent.");
-            if (proto != 1)
+            if (proto != MrpAgent.Protocol)
             {
                 // WaitForExportAsync stops polling on the word "protocol" in these messages; keep
                 // it when rewording.
-                return Result.Fail<AgentStatus>(proto > 1
+                return Result.Fail<AgentStatus>(proto > MrpAgent.Protocol
                     ? $"MRP-Agent on the phone uses protocol {proto}; this GalteNia Pro understands 1. Update GalteNia Pro."
                     : $"MRP-Agent on the phone uses an old protocol ({proto}); reinstall it from Tools › MRP-Agent.");
             }
