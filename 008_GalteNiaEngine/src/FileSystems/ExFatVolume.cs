@@ -12,17 +12,17 @@ internal sealed class ExFatVolume
     public static ExFatVolume Open(Stream s, long offset, ICollection<string> notes)
     {
         var boot = ImageIo.Read(s, offset, 512);
-        var bits = boot[108];
-        var sectorBits = boot[109];
+        var bytesPerSectorShift = boot[108];
+        var sectorsPerClusterShift = boot[109];
         // The geometry is bounded by the exFAT specification: 512 to 4096 bytes per sector and
         // clusters of up to 32 MiB. A boot sector of the right shape but with impossible sizes is
         // reported and skipped.
-        if (bits is < 9 or > 12 || sectorBits > 25 - bits)
+        if (bytesPerSectorShift is < 9 or > 12 || sectorsPerClusterShift > 25 - bytesPerSectorShift)
         {
             notes.Add($"An exFAT boot sector at byte {offset:N0} has impossible sizes; that volume was not read.");
             return null;
         }
-        var sectorSize = 1L << bits;
+        var sectorSize = 1L << bytesPerSectorShift;
         var clusterCount = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(92));
         var rootCluster = BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(96));
         // Clusters are numbered from 2, so the last valid one is count+1.
@@ -33,14 +33,14 @@ internal sealed class ExFatVolume
         }
         // The length is stored in sectors; shifting by the sector-size exponent gives bytes, e.g.
         // 1,000 sectors of 512 bytes is 512,000.
-        var volumeLength = BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(72)) << bits;
+        var volumeLength = BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(72)) << bytesPerSectorShift;
         // A cut-short image is still read, since files before its end are recoverable.
         if (offset + (long)volumeLength > s.Length)
             notes.Add($"The exFAT volume at byte {offset:N0} is larger than the image: the image is cut short, files past its end cannot be read.");
         return new ExFatVolume(s, offset,
             fatOffset: offset + BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(80)) * sectorSize,
             heapOffset: offset + BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(88)) * sectorSize,
-            sectorSize << sectorBits, clusterCount, rootCluster);
+            sectorSize << sectorsPerClusterShift, clusterCount, rootCluster);
     }
 
     public static bool IsBootSector(ReadOnlySpan<byte> b) => b.Length >= 512
@@ -322,10 +322,10 @@ internal sealed class ExFatVolume
                 i += 32;
                 continue;
             }
-            // Despite its name, this slice is the stream-extension entry, carrying the flags, name
-            // length, first cluster and size.
-            var file = set.AsSpan(32, 32);
-            var nameLength = file[3];
+            // This slice is the stream-extension entry, carrying the flags, name length, first
+            // cluster and size.
+            var streamEntry = set.AsSpan(32, 32);
+            var nameLength = streamEntry[3];
             var name = new StringBuilder();
             for (var k = 2; k <= count && name.Length < nameLength; k++)
                 if ((set[32 * k] & 0x7F) == 0x41) name.Append(Encoding.Unicode.GetString(set, 32 * k + 2, 30));
@@ -342,21 +342,21 @@ internal sealed class ExFatVolume
                 continue;
             // And this slice is the primary file entry, carrying the attributes and the three
             // timestamps.
-            var stream = set.AsSpan(0, 32);
+            var fileEntry = set.AsSpan(0, 32);
             // A timestamp whose offset byte lacks the valid bit is read as local time, so the
             // entry is flagged as having times without a zone.
-            var zones = (stream[22] & 0x80) == 0 || (stream[23] & 0x80) == 0;
+            var noZone = (fileEntry[22] & 0x80) == 0 || (fileEntry[23] & 0x80) == 0;
             yield return new EntrySet(
                 text,
                 deleted,
-                (BinaryPrimitives.ReadUInt16LittleEndian(stream[4..]) & 0x10) != 0,
-                BinaryPrimitives.ReadUInt32LittleEndian(file[20..]),
-                (long)BinaryPrimitives.ReadUInt64LittleEndian(file[24..]),
-                (file[1] & 0x02) != 0,
-                Time(BinaryPrimitives.ReadUInt32LittleEndian(stream[8..]), stream[20], stream[22]),
-                Time(BinaryPrimitives.ReadUInt32LittleEndian(stream[12..]), stream[21], stream[23]),
-                Time(BinaryPrimitives.ReadUInt32LittleEndian(stream[16..]), 0, stream[24]),
-                zones);
+                (BinaryPrimitives.ReadUInt16LittleEndian(fileEntry[4..]) & 0x10) != 0,
+                BinaryPrimitives.ReadUInt32LittleEndian(streamEntry[20..]),
+                (long)BinaryPrimitives.ReadUInt64LittleEndian(streamEntry[24..]),
+                (streamEntry[1] & 0x02) != 0,
+                Time(BinaryPrimitives.ReadUInt32LittleEndian(fileEntry[8..]), fileEntry[20], fileEntry[22]),
+                Time(BinaryPrimitives.ReadUInt32LittleEndian(fileEntry[12..]), fileEntry[21], fileEntry[23]),
+                Time(BinaryPrimitives.ReadUInt32LittleEndian(fileEntry[16..]), 0, fileEntry[24]),
+                noZone);
         }
     }
 

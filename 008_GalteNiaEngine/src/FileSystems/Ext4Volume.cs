@@ -261,7 +261,7 @@ internal sealed partial class Ext4Volume
     {
         if (field + 4 > _g.InodeSize) return null;
         long secs = BinaryPrimitives.ReadInt32LittleEndian(i.Raw.AsSpan(field));
-        long ticks = 0;
+        long nanoseconds = 0;
         if (extraField > 0 && HasExtraField(i, extraField))
         {
             var extra = LeU32(i.Raw, extraField);
@@ -269,13 +269,13 @@ internal sealed partial class Ext4Volume
             // are nanoseconds, capped at 999,999,999. Example: extra = 0x00000005 adds 1 << 32
             // seconds and 1 nanosecond.
             secs += (long)(extra & 3) << 32;
-            ticks = Math.Min(extra >> 2, 999_999_999u);
+            nanoseconds = Math.Min(extra >> 2, 999_999_999u);
         }
         // Zero, negative or far-future seconds (past 15e9, roughly the year 2445) are taken as
         // unset or garbage, and no time is given.
         if (secs <= 0 || secs > 15_000_000_000L) return null;
         // One tick is 100 ns, so nanoseconds are divided by 100 and the last two digits are lost.
-        return DateTimeOffset.FromUnixTimeSeconds(secs).AddTicks(ticks / 100);
+        return DateTimeOffset.FromUnixTimeSeconds(secs).AddTicks(nanoseconds / 100);
     }
 
     // ---------- content blocks ----------
@@ -314,23 +314,23 @@ internal sealed partial class Ext4Volume
             long logical = LeU32(rec, 0);
             if (depth == 0)
             {
-                int len0 = LeU16(rec, 4);
+                int length = LeU16(rec, 4);
                 // A length over 0x8000 marks an unwritten extent whose real length is len -
                 // 0x8000; exactly 0x8000 is a written extent of 32768 blocks.
-                var unwritten = len0 > 0x8000;
-                if (unwritten) len0 -= 0x8000;
+                var unwritten = length > 0x8000;
+                if (unwritten) length -= 0x8000;
                 long start = ((long)LeU16(rec, 6) << 32) | LeU32(rec, 8);
                 // Zero-length extents and extents starting past the file's end are skipped without
                 // counting as damage.
-                if (len0 == 0 || logical >= maxLogical) continue;
-                if (!ValidBlock(start) || start + len0 > _g.BlocksCount)
+                if (length == 0 || logical >= maxLogical) continue;
+                if (!ValidBlock(start) || start + length > _g.BlocksCount)
                 {
                     map.Damage ??= "an extent points outside the volume";
                     continue;
                 }
                 // An extent running past the end of the file is trimmed to the blocks the size
                 // still needs.
-                map.Add(logical, start, Math.Min(len0, maxLogical - logical), unwritten);
+                map.Add(logical, start, Math.Min(length, maxLogical - logical), unwritten);
             }
             else
             {
