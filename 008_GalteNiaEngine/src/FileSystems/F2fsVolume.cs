@@ -167,14 +167,14 @@ internal sealed class F2fsVolume
     private static Geometry? Parse(byte[] sb)
     {
         if (U32(sb, 0) != Magic) return null;
-        if (U32(sb, ISize) != 12) return null; // log_blocksize: only 4 KiB blocks are read
+        if (U32(sb, 16) != 12) return null; // log_blocksize: only 4 KiB blocks are read
 
-        uint blockShift = U32(sb, 20);
-        if (blockShift is < 3 or > 20) return null;
-        int blockSize = 1 << (int)blockShift;
+        uint logBlocksPerSeg = U32(sb, 20);
+        if (logBlocksPerSeg is < 3 or > 20) return null;
+        int blocksPerSeg = 1 << (int)logBlocksPerSeg;
 
         long blockCount = (long)U64(sb, 36);
-        long segmentCount = U32(sb, 60);
+        long natSegmentCount = U32(sb, 60);
         long natBlkaddr = U32(sb, 84);
         long cpBlkaddr = U32(sb, 76);
         long sitBlkaddr = U32(sb, 80);
@@ -182,18 +182,18 @@ internal sealed class F2fsVolume
         uint rootIno = U32(sb, 96);
 
         if (blockCount is <= 0 or > (1L << 40)) return null;
-        if (segmentCount is <= 0 or > (1 << 20)) return null;
+        if (natSegmentCount is <= 0 or > (1 << 20)) return null;
         if (natBlkaddr <= 0 || mainBlkaddr <= natBlkaddr || cpBlkaddr <= 0
             || mainBlkaddr > blockCount) return null;
         if (rootIno < 3) return null;
 
         // One NAT block covers 455 inodes; the logical population is half the NAT blocks.
-        long blocksPerSeg = segmentCount * blockSize / 2;
-        if (blocksPerSeg <= 0) return null;
-        long natBlocksLogical = blocksPerSeg * NatEntriesPerBlock;
+        long natBlocksLogical = natSegmentCount * blocksPerSeg / 2;
+        if (natBlocksLogical <= 0) return null;
+        long maxNid = natBlocksLogical * NatEntriesPerBlock;
 
-        return new Geometry(blockCount, blockSize, natBlkaddr, cpBlkaddr, sitBlkaddr,
-            mainBlkaddr, blocksPerSeg, natBlocksLogical, rootIno, Utf16(sb, 124, 512));
+        return new Geometry(blockCount, blocksPerSeg, natBlkaddr, cpBlkaddr, sitBlkaddr,
+            mainBlkaddr, natBlocksLogical, maxNid, rootIno, Utf16(sb, 124, 512));
     }
 
     public static F2fsVolume? Open(Stream s, long offset, long length, string? partitionName, ICollection<string> notes)
@@ -232,12 +232,12 @@ internal sealed class F2fsVolume
         {
             byte[] first = ReadBlock(start);
             ulong ver = U64(first, 0);              // checkpoint_ver
-            int payload = (int)U32(first, 136);     // cp_pack_total_block_count
+            int packBlocks = (int)U32(first, 136);     // cp_pack_total_block_count
             // A pack length of 0 or longer than a segment cannot be a real pack. It is skipped
             // before its last block is read.
-            if (payload < 1 || payload > _g.BlocksPerSeg) continue;
-            if (start + payload > _g.BlockCount) continue;
-            byte[] last = ReadBlock(start + payload - 1L);
+            if (packBlocks < 1 || packBlocks > _g.BlocksPerSeg) continue;
+            if (start + packBlocks > _g.BlockCount) continue;
+            byte[] last = ReadBlock(start + packBlocks - 1L);
             // The first and last blocks of a pack carry the same version number when the pack was
             // written completely.
             if (U64(last, 0) != ver) continue;
@@ -254,15 +254,15 @@ internal sealed class F2fsVolume
         }
 
         byte[] cp = best.Value.Block;
-        int sitBits = (int)U32(cp, 156); // bitmap size for SIT
-        int natBits = (int)U32(cp, 160); // bitmap size for NAT
+        int sitBitmapBytes = (int)U32(cp, 156); // bitmap size for SIT
+        int natBitmapBytes = (int)U32(cp, 160); // bitmap size for NAT
         uint flags = U32(cp, 132);
         // The bitmaps follow the fixed checkpoint header, the SIT one first.
         int headerSize = 192;
         // The flag 0x400 and an oversized SIT or NAT bitmap both mean the bitmap does not sit at
-        // byte 192 + sitBits. Reading it there would choose the wrong NAT half for every entry.
-        if ((flags & 0x400) != 0 || sitBits < 0 || natBits <= 0
-            || headerSize + sitBits + natBits > BlockSize)
+        // byte 192 + sitBitmapBytes. Reading it there would choose the wrong NAT half for every entry.
+        if ((flags & 0x400) != 0 || sitBitmapBytes < 0 || natBitmapBytes <= 0
+            || headerSize + sitBitmapBytes + natBitmapBytes > BlockSize)
         {
             notes.Add($"{VolumeName}: its checkpoint uses a NAT bitmap this version does not read, so "
                       + "deleted inodes were not recovered from the previous file-system state (deleted names still are).");
@@ -270,7 +270,7 @@ internal sealed class F2fsVolume
         }
         // The bitmap is copied out of the cached checkpoint block, so clearing the block cache
         // later does not take it away.
-        _natBitmap = cp.AsSpan(headerSize + sitBits, natBits).ToArray();
+        _natBitmap = cp.AsSpan(headerSize + sitBitmapBytes, natBitmapBytes).ToArray();
         _altNatUsable = true;
     }
 
@@ -297,16 +297,16 @@ internal sealed class F2fsVolume
         // Each NAT block number is doubled because the blocks come in pairs (current and
         // alternate). For example nid 1000 falls in NAT block 1000 / 455 = 2, whose pair starts 4
         // blocks in, before the segment adjustment.
-        long seg = nid / NatEntriesPerBlock;
-        long blkOff = seg << 1;
-        long main = _g.NatBlkaddr + blkOff - (seg & (_g.BlocksPerSeg - 1));
+        long natBlock = nid / NatEntriesPerBlock;
+        long blkOff = natBlock << 1;
+        long blockAddr = _g.NatBlkaddr + blkOff - (natBlock & (_g.BlocksPerSeg - 1));
         // A NAT block beyond the bitmap's length counts as an unset bit, so the first block of its
         // pair is taken as current.
-        bool inBitmap = (seg >> 3) < _natBitmap.Length && (_natBitmap[(int)(seg >> 3)] & (0x80 >> (int)(seg & 7))) != 0;
+        bool inBitmap = (natBlock >> 3) < _natBitmap.Length && (_natBitmap[(int)(natBlock >> 3)] & (0x80 >> (int)(natBlock & 7))) != 0;
         // A set bit means the second copy is current. Asking for the alternate flips the choice,
         // so the two calls for one nid always return different blocks.
-        if (inBitmap == current) { main += _g.BlocksPerSeg; }
-        return main;
+        if (inBitmap == current) { blockAddr += _g.BlocksPerSeg; }
+        return blockAddr;
     }
 
     private (uint Version, uint BlockAddress)? NatEntry(long nid, bool current)
@@ -405,8 +405,8 @@ internal sealed class F2fsVolume
         int[] depth = [1, 1, 2, 2, 3];
         for (int k = 0; k < NidsPerInode && result.Count < need; k++)
         {
-            uint input = U32(i.Raw, INidBase + k * 4);
-            if (input != 0) { WalkNode(input, depth[k], result, need, visited, ref damage); }
+            uint nid = U32(i.Raw, INidBase + k * 4);
+            if (nid != 0) { WalkNode(nid, depth[k], result, need, visited, ref damage); }
         }
         // Only padding can push the list past `need`, since every add loop checks `need`. Trimming
         // here keeps the list equal to the block count the size asks for.
@@ -505,12 +505,11 @@ internal sealed class F2fsVolume
     {
         problem = null;
         (int start, int count) = AddrRegion(i);
-        const int inlineRsvd = 1;
         // The first address slot is reserved, so inline bytes start 4 bytes in. For a plain inode
         // that is byte 364.
-        int dataAt = start + inlineRsvd * 4;                         // first byte after the reserved slot
+        int dataAt = start + InlineReservedSlots * 4;                         // first byte after the reserved slot
         // For a plain inode with inline xattrs this is (873 - 1) * 4 = 3488 bytes.
-        long space = (count - inlineRsvd) * 4L;                  // bytes inline data may use
+        long space = (count - InlineReservedSlots) * 4L;                  // bytes inline data may use
         // An empty inline file with no data flag yields no ranges, while a zero-size file with the
         // flag still yields an empty range.
         if ((i.Inline & DataExist) == 0 && i.Size == 0) return [];
@@ -519,12 +518,12 @@ internal sealed class F2fsVolume
             problem = "its inline content is shorter than its size";
             // The offset is relative to _currentInodeBlk, so ToEntry must set that field before
             // Content runs.
-            return [new ByteRange(_base_at(dataAt), space)];
+            return [new ByteRange(InodeByteOffset(dataAt), space)];
         }
-        return [new ByteRange(_base_at(dataAt), i.Size)];
+        return [new ByteRange(InodeByteOffset(dataAt), i.Size)];
     }
 
-    private long _base_at(int inodeOffset) => _base + _currentInodeBlk * BlockSize + inodeOffset;
+    private long InodeByteOffset(int inodeOffset) => _base + _currentInodeBlk * BlockSize + inodeOffset;
 
     // set by ToEntry before each file's content is laid out: the block of the inode being read
     private long _currentInodeBlk;
@@ -561,9 +560,8 @@ internal sealed class F2fsVolume
     {
         // the address slots after the reserved one serve as the bitmap, the entries and the names
         (int start, int count) = AddrRegion(dir);
-        const int inlineRsvd = 1;
-        int bitmap = start + inlineRsvd * 4;
-        int bytes = (count - inlineRsvd) * 4;
+        int bitmap = start + InlineReservedSlots * 4;
+        int bytes = (count - InlineReservedSlots) * 4;
         if (bytes <= 0) return;
         // This uses the same 153 as NrDentryInBlock, meaning 19 bytes times 8 plus one bitmap bit.
         // For 3488 inline bytes it gives 182 entries, a 23-byte bitmap and 7 reserved bytes.
@@ -617,8 +615,8 @@ internal sealed class F2fsVolume
         }
 
         var c = new Counts();
-        var queue = new Stack<DirWork>();
-        queue.Push(new DirWork(Parse(_g.RootIno, rootBlock), "", 0));
+        var pending = new Stack<DirWork>();
+        pending.Push(new DirWork(Parse(_g.RootIno, rootBlock), "", 0));
         var seenDirs = new HashSet<uint> { _g.RootIno };
         var liveInodes = new HashSet<uint> { _g.RootIno };
         // Deleted names are the self-contained way to reach their inodes, but a folder only turns a
@@ -630,10 +628,10 @@ internal sealed class F2fsVolume
         var deletedNames = new Dictionary<uint, (string Path, byte Type)>();
 
         var emitted = new List<VolumeFileEntry>();
-        while (queue.Count > 0)
+        while (pending.Count > 0)
         {
             ct.ThrowIfCancellationRequested();
-            DirWork job = queue.Pop();
+            DirWork job = pending.Pop();
             if (job.Inode.Encrypted) { c.EncryptedDirs++; continue; } // Android file-based encryption: scrambled names
 
             List<Child> children = Children(job.Inode, out string? brokenBlock);
@@ -659,7 +657,7 @@ internal sealed class F2fsVolume
                     if (ti.Encrypted) { c.EncryptedDirs++; continue; }
                     // seenDirs stops a directory reached twice, through a loop or a hard-linked
                     // folder, from being walked again. The depth cap bounds a deep chain.
-                    if (job.Depth < MaxDirDepth && seenDirs.Add(ch.Ino)) { liveInodes.Add(ch.Ino); _dirPaths[ch.Ino] = path; queue.Push(new DirWork(ti, path, job.Depth + 1)); }
+                    if (job.Depth < MaxDirDepth && seenDirs.Add(ch.Ino)) { liveInodes.Add(ch.Ino); _dirPaths[ch.Ino] = path; pending.Push(new DirWork(ti, path, job.Depth + 1)); }
                 }
                 else if (ti.Type == ModeFile)
                 {
