@@ -98,15 +98,15 @@ public static class EvidenceImage
     private static bool IsEwfName(string ext)
     {
         // Four characters including the dot, e.g. ".E01" or ".s12"; the letter check ignores case.
-        var upper = ext.Length == 4 && ext[0] == '.';
-        if (upper)
+        var fourCharMatch = ext.Length == 4 && ext[0] == '.';
+        if (fourCharMatch)
         {
             var first = char.ToUpperInvariant(ext[1]);
-            upper = (first == 'E' || first == 'L' || first == 'S') && char.IsAsciiDigit(ext[2]) && char.IsAsciiDigit(ext[3]);
+            fourCharMatch = (first == 'E' || first == 'L' || first == 'S') && char.IsAsciiDigit(ext[2]) && char.IsAsciiDigit(ext[3]);
         }
         // A five-character ".Ex.." or ".Lx.." name matches on its prefix alone; the rest is not
         // checked.
-        return upper
+        return fourCharMatch
             || (ext.Length == 5 && (ext.StartsWith(".Ex", StringComparison.OrdinalIgnoreCase) ||
                                     ext.StartsWith(".Lx", StringComparison.OrdinalIgnoreCase)));
     }

@@ -62,7 +62,7 @@ public sealed class EwfStream: Stream
         {
             // Opening always starts from segment 1, whichever segment was named.
             string firstPath = FirstSegmentPath(anySegmentPath, out Func<int, string?> nameOf);
-            var byteTables = new List<long>();
+            var chunkEntries = new List<long>();
             Volume? volume = null;
             bool finished = false;
             for (int expected = 1; !finished; expected++)
@@ -93,7 +93,7 @@ public sealed class EwfStream: Stream
                 {
                     throw new InvalidDataException("The image has more segment files than EWF allows.");
                 }
-                finished = ReadSegment(seg, expected, byteTables, ref volume);
+                finished = ReadSegment(seg, expected, chunkEntries, ref volume);
             }
 
             if (volume is null)
@@ -108,14 +108,14 @@ public sealed class EwfStream: Stream
             // of 1,000,000 bytes with 32,768-byte chunks gives 31 chunks, and the last one holds
             // only 16,960 bytes.
             _chunkCount = (Length + ChunkSize - 1) / ChunkSize;
-            if (byteTables.Count < _chunkCount)
+            if (chunkEntries.Count < _chunkCount)
             {
                 throw new InvalidDataException(
-                    $"The image is incomplete: its tables list {byteTables.Count:N0} of the {_chunkCount:N0} data chunks the media needs (a segment may be missing).");
+                    $"The image is incomplete: its tables list {chunkEntries.Count:N0} of the {_chunkCount:N0} data chunks the media needs (a segment may be missing).");
             }
             // Tables may list more entries than the media needs; only the first _chunkCount are
             // kept, in media order.
-            _chunks = [ .. byteTables.Take((int) _chunkCount) ];
+            _chunks = [ .. chunkEntries.Take((int) _chunkCount) ];
             // -1 marks an empty slot, so it can never match chunk 0.
             Array.Fill(_cacheIndex, -1);
 
@@ -278,7 +278,7 @@ public sealed class EwfStream: Stream
     /// unsigned shift keeps the sign from smearing into the segment bits.
     /// </summary>
     private static (int Segment, long Offset, bool Compressed) Unpack(long packed) =>
-        ((int) (((ulong) packed >> 48) & 0x7fff), packed & (long) OffsetMask, packed < 0);
+        ((int) (((ulong) packed >> 48) & 0x7fff), packed & OffsetMask, packed < 0);
 
     private static long Pack(int segment, long offset, bool compressed)
     {
@@ -442,7 +442,7 @@ public sealed class EwfStream: Stream
 
     #region Chunk- table discovery (locate every data chunk by walking the section chain)
 
-    private bool ReadSegment(Segment seg, int number, List<long> byteTables, ref Volume? volume)
+    private bool ReadSegment(Segment seg, int number, List<long> chunkEntries, ref Volume? volume)
     {
         string name = Path.GetFileName(seg.Path);
         if (seg.Length < FileHeaderSize + DescriptorSize)
@@ -466,8 +466,8 @@ public sealed class EwfStream: Stream
                 $"Segment '{name}' says it is segment {segmentNumber}, but it is in place {number} of the set (files renamed or mixed from different images).");
         }
 
-        var sectors = new byte[DescriptorSize];
-        List<long>? tableBytes = null;   // the current table's packed entries, committed once it is known whether a table2 copy replaces them
+        var descriptor = new byte[DescriptorSize];
+        List<long>? tableEntries = null;   // the current table's packed entries, committed once it is known whether a table2 copy replaces them
         bool tableBad = false;
         long offset = FileHeaderSize;
         // Each hop must move forward (checked at the end of the loop); the hop limit is an extra
@@ -482,15 +482,15 @@ public sealed class EwfStream: Stream
             {
                 throw new InvalidDataException($"Segment '{name}' ends early (truncated): a section at offset {offset:N0} is cut off.");
             }
-            seg.ReadExactly(sectors, offset, "a section descriptor");
+            seg.ReadExactly(descriptor, offset, "a section descriptor");
             // The descriptor checksum covers its first 72 bytes and is stored in the last 4.
-            if (Adler32(sectors.AsSpan(0, 72)) != BinaryPrimitives.ReadUInt32LittleEndian(sectors.AsSpan(72, 4)))
+            if (Adler32(descriptor.AsSpan(0, 72)) != BinaryPrimitives.ReadUInt32LittleEndian(descriptor.AsSpan(72, 4)))
             {
                 throw new InvalidDataException($"Segment '{name}' is damaged: the section descriptor at offset {offset:N0} fails its checksum.");
             }
-            string type = Encoding.ASCII.GetString(sectors, 0, 16).TrimEnd('\0', ' ');
-            long next = (long) BinaryPrimitives.ReadUInt64LittleEndian(sectors.AsSpan(16, 8));
-            long size = (long) BinaryPrimitives.ReadUInt64LittleEndian(sectors.AsSpan(24, 8));
+            string type = Encoding.ASCII.GetString(descriptor, 0, 16).TrimEnd('\0', ' ');
+            long next = (long) BinaryPrimitives.ReadUInt64LittleEndian(descriptor.AsSpan(16, 8));
+            long size = (long) BinaryPrimitives.ReadUInt64LittleEndian(descriptor.AsSpan(24, 8));
             // Recorded before done/next returns, so the last chunk before those sections is
             // bounded by them in NextSectionStart.
             seg.AddSectionStart(offset);
@@ -498,7 +498,7 @@ public sealed class EwfStream: Stream
             if (type is "done" or "next")
             {
                 // A pending table is committed, or rejected when bad, before the segment ends.
-                FinishTables(ref tableBytes, ref tableBad, byteTables, name);
+                FinishTables(ref tableEntries, ref tableBad, chunkEntries, name);
                 return type == "done";  // "next": the image continues in the next segment file
             }
             // Size is checked only after done/next, since those sections may carry a size that
@@ -534,23 +534,23 @@ public sealed class EwfStream: Stream
                 case "table":
                     // A new table first commits the previous one. Until then, a following table2
                     // may still replace it.
-                    FinishTables(ref tableBytes, ref tableBad, byteTables, name);
-                    tableBytes = ReadTable(seg, payload, payloadSize, out tableBad);
+                    FinishTables(ref tableEntries, ref tableBad, chunkEntries, name);
+                    tableEntries = ReadTable(seg, payload, payloadSize, out tableBad);
                     break;
                 case "table2": // table2 replaces the preceding table when that one is bad; otherwise it is just an extra copy.
                     // An intact table is never replaced by its table2; a bad table2 leaves the bad
                     // table to fail in FinishTables.
-                    if (tableBytes is not null && tableBad)
+                    if (tableEntries is not null && tableBad)
                     {
                         bool mirrorBad;
                         var mirror = ReadTable(seg, payload, payloadSize, out mirrorBad);
                         if (!mirrorBad)
                         {
-                            tableBytes = mirror;
+                            tableEntries = mirror;
                             tableBad = false;
                         }
                     }
-                    FinishTables(ref tableBytes, ref tableBad, byteTables, name);
+                    FinishTables(ref tableEntries, ref tableBad, chunkEntries, name);
                     break;
                 case "hash":
                     ReadHash(seg, payload, payloadSize);
@@ -596,29 +596,29 @@ public sealed class EwfStream: Stream
             bad = true;
             return [];
         }
-        var tableBits = new byte[(int) entries * 4];
-        seg.ReadExactly(tableBits, start + 24, "a chunk table");
+        var entryBytes = new byte[(int) entries * 4];
+        seg.ReadExactly(entryBytes, start + 24, "a chunk table");
         // The checksum is only enforced when the section ends exactly after it. A longer section
         // with a mismatch is still accepted.
-        if (length >= 24 + tableBits.Length + 4)  // the trailing checksum is optional: a mismatch only counts when the section ends right after it
+        if (length >= 24 + entryBytes.Length + 4)  // the trailing checksum is optional: a mismatch only counts when the section ends right after it
         {
             var recorded = new byte[4];
-            seg.ReadExactly(recorded, start + 24 + tableBits.Length, "a chunk table");
-            if (Adler32(tableBits) != BinaryPrimitives.ReadUInt32LittleEndian(recorded) && length == 24 + tableBits.Length + 4)
+            seg.ReadExactly(recorded, start + 24 + entryBytes.Length, "a chunk table");
+            if (Adler32(entryBytes) != BinaryPrimitives.ReadUInt32LittleEndian(recorded) && length == 24 + entryBytes.Length + 4)
             {
                 bad = true;
                 return [];
             }
         }
-        var byteTables = new List<long>((int) entries);
+        var packedEntries = new List<long>((int) entries);
         for (int n = 0; n < (long) entries; n++)
         {
-            uint raw = BinaryPrimitives.ReadUInt32LittleEndian(tableBits.AsSpan(n * 4, 4));
+            uint raw = BinaryPrimitives.ReadUInt32LittleEndian(entryBytes.AsSpan(n * 4, 4));
             // The low 31 bits are added to the base; bit 31 is the compressed flag. For example,
             // base 0x1000 and raw 0x80000200 give offset 0x1200, compressed.
-            byteTables.Add(Pack(seg.Index, baseOffset + (raw & 0x7fff_ffff), (raw & 0x8000_0000u) != 0));
+            packedEntries.Add(Pack(seg.Index, baseOffset + (raw & 0x7fff_ffff), (raw & 0x8000_0000u) != 0));
         }
-        return byteTables;
+        return packedEntries;
     }
 
     /// <summary> The volume section payload: sectors per chunk at 8 and bytes per sector at 12, then the sector count at 16— 32 bits in the short

@@ -180,11 +180,11 @@ public sealed partial class SplitRawStream : Stream
 
         foreach (string file in Directory.EnumerateFiles(dir!, baseName + ".*"))
         {
-            string fileExt = Path.GetFileName(file);
+            string fileName = Path.GetFileName(file);
             // The wildcard result is re-checked against the name itself, so the slice past
             // baseName plus the dot stays valid.
-            if (!fileExt.StartsWith(baseName + ".", StringComparison.OrdinalIgnoreCase)) continue;
-            string e = fileExt[(baseName.Length + 1)..];
+            if (!fileName.StartsWith(baseName + ".", StringComparison.OrdinalIgnoreCase)) continue;
+            string e = fileName[(baseName.Length + 1)..];
             if (e.Contains('.')) continue;                      // deeper than a plain part
             if (ordinal(e) is int n) found[n] = file;
         }
