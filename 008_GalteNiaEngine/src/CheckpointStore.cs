@@ -86,12 +86,12 @@ public sealed class CheckpointStore : ICheckpointStore
     public async Task<ScanCheckpoint?> LoadAsync(
         string outputDirectory, string id, CancellationToken ct = default)
     {
-        var invariant = StatePath(id);
+        var statePath = StatePath(id);
         // An index entry takes precedence over a checkpoint in the case folder; the legacy path is
         // read only when no index file exists for the id.
-        if (File.Exists(invariant))
+        if (File.Exists(statePath))
         {
-            var moved = await ReadAsync(invariant, ct).ConfigureAwait(false);
+            var moved = await ReadAsync(statePath, ct).ConfigureAwait(false);
             // Returns null when the stored output directory differs, so an id can't resume a scan
             // against a different case folder.
             return moved is not null && SamePath(moved.OutputDirectory, outputDirectory) ? moved : null;
@@ -173,10 +173,10 @@ public sealed class CheckpointStore : ICheckpointStore
     /// <inheritdoc />
     public Task DeleteAsync(string outputDirectory, string id, CancellationToken ct = default)
     {
-        var invariant = StatePath(id);
-        if (File.Exists(invariant))
+        var statePath = StatePath(id);
+        if (File.Exists(statePath))
         {
-            File.Delete(invariant);
+            File.Delete(statePath);
         }
 
         var path = LegacyPath(outputDirectory, id);

@@ -56,9 +56,9 @@ public sealed partial class PhoneLayout
         var ios = 0;
         var android = 0;
 
-        string? variable = null;
-        string? data = null;
-        string? full = null;
+        string? privateRoot = null;
+        string? varRoot = null;
+        string? androidRoot = null;
 
         foreach (var path in paths)
         {
@@ -69,12 +69,12 @@ public sealed partial class PhoneLayout
                 ios++;
                 // Only the first match sets the root; later paths under other prefixes still count
                 // towards the platform but do not move it.
-                variable ??= private_.Groups["root"].Value;
+                privateRoot ??= private_.Groups["root"].Value;
             }
             else if (IosVar().Match(path) is { Success: true } var_)
             {
                 ios++;
-                data ??= var_.Groups["root"].Value;
+                varRoot ??= var_.Groups["root"].Value;
             }
             else
             {
@@ -93,8 +93,8 @@ public sealed partial class PhoneLayout
                 // Only what precedes the data directory varies, and the shortest root is the one every other of those
                 // paths is nested inside.
                 var root = match.Groups["root"].Value;
-                if (full is null || root.Length < full.Length)
-                    full = root;
+                if (androidRoot is null || root.Length < androidRoot.Length)
+                    androidRoot = root;
             }
         }
 
@@ -102,14 +102,14 @@ public sealed partial class PhoneLayout
         if (ios > 0 && ios >= android)
         {
             // A /private/ root wins over a bare /var/ one; in both the root ends right before 'var/'.
-            return variable is null
-                ? new PhoneLayout(DumpPlatform.Ios, data!)
-                : new PhoneLayout(DumpPlatform.Ios, variable + "private/");
+            return privateRoot is null
+                ? new PhoneLayout(DumpPlatform.Ios, varRoot!)
+                : new PhoneLayout(DumpPlatform.Ios, privateRoot + "private/");
         }
 
         // The Android root stops before data/, user/N or media/0/, which is why Logical adds
         // "data/" back.
-        return android > 0 ? new PhoneLayout(DumpPlatform.Android, full!) : None;
+        return android > 0 ? new PhoneLayout(DumpPlatform.Android, androidRoot!) : None;
     }
 
     /// <summary>
