@@ -122,7 +122,7 @@ public static class WhatsAppBackupCrypto
     /// Returns null for an offset past the end of the file, or for an IV and offset pair already
     /// yielded. This way a layout that is reached by more than one route is probed only once.
     /// </summary>
-    private static Layout? L(byte[] iv, long offset, string format, ref LayoutState state)
+    private static Layout? UnseenLayout(byte[] iv, long offset, string format, ref LayoutState state)
         => offset >= state.Length || !state.Seen.Add(Convert.ToHexString(iv) + "@" + offset)
             ? null : new Layout(iv, offset, format);
 
@@ -146,22 +146,22 @@ public static class WhatsAppBackupCrypto
             var msg = head.AsSpan(start, len).ToArray();
             // The label becomes "crypt15" only when the header carries a field 3. It does not
             // change how the data is decrypted.
-            var delta = Fields(msg).Any(f => f.Field == 3);
+            var hasField3 = Fields(msg).Any(f => f.Field == 3);
             foreach (var blob in SixteenByteFields(msg, 0))
-                if (L(blob, start + len, delta ? "crypt15" : "crypt14", ref state) is { } l)
+                if (UnseenLayout(blob, start + len, hasField3 ? "crypt15" : "crypt14", ref state) is { } l)
                     yield return l;
         }
 
         // crypt14 (older app releases): IV at bytes 67..83; every data start
         // from 185 to 200 is tried.
         if (head.Length >= 83)
-            for (var iv = 185; iv <= 200; iv++)
-                if (L(head[67..83], iv, "crypt14 (older)", ref state) is { } l)
+            for (var dataOffset = 185; dataOffset <= 200; dataOffset++)
+                if (UnseenLayout(head[67..83], dataOffset, "crypt14 (older)", ref state) is { } l)
                     yield return l;
 
         // crypt12: IV at bytes 51..67, data from byte 67.
         if (head.Length >= 67 &&
-            L(head[51..67], 67, "crypt12", ref state) is { } crypt12)
+            UnseenLayout(head[51..67], 67, "crypt12", ref state) is { } crypt12)
             yield return crypt12;
     }
 
