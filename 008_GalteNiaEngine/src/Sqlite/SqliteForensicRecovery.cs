@@ -191,7 +191,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
                 // read together with the page version it was written with.
                 var commitView = new PageReader(db, index, index.CommitEnd(f));
                 foreach (var rec in CarvePage(db, commitView, index.Bytes, baseOff, pgNo == 1,
-                             RecoveryMethod.WalRecovery, 0.6, WalReason))
+                             RecoveryMethod.WalRecovery, WalConfidence, WalReason))
                 {
                     if (!seen.Add(Key(rec))) continue;
                     yield return rec;
@@ -203,7 +203,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
                 // Left behind when a later frame replaced the page: only cells absent from the
                 // page's latest version are reported.
                 foreach (var rec in SupersededCells(db, commitView, pages, index.Bytes, baseOff, pgNo,
-                             RecoveryMethod.WalRecovery, 0.6, WalOlderReason))
+                             RecoveryMethod.WalRecovery, WalConfidence, WalOlderReason))
                 {
                     if (!seen.Add(Key(rec))) continue;
                     yield return rec;
@@ -535,7 +535,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
         var stored = db.Usable - 4;
         // This is a ceiling division of the remaining bytes. Example: usable 4096, payload 5000,
         // local 908 leaves 4092 bytes; (4092 + 4091) / 4092 = 1 page.
-        var max = (long)((payload.Length - local + (long)stored - 1) / stored);
+        var max = (payload.Length - local + (long)stored - 1) / stored;
         // A chain needing more pages than the database has cannot be genuine.
         if (max > pages.PageCount) return new ChainResult(false, 0, "chain longer than the database");
         var seen = new HashSet<uint>();
