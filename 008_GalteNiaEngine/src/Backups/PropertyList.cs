@@ -166,22 +166,22 @@ public static class PropertyList
 
     private sealed class BinaryDecoder
     {
-        private readonly byte[] _d;
+        private readonly byte[] _data;
         private readonly long[] _offsets;
         private readonly object?[] _cache;
         private readonly int _refSize;
         private readonly long _top;
 
-        public BinaryDecoder(byte[] d)
+        public BinaryDecoder(byte[] data)
         {
-            _d = d;
+            _data = data;
             // The header and the 32-byte trailer must both fit before the trailer can be read.
-            if (d.Length < 8 + 32)
+            if (data.Length < 8 + 32)
             {
                 throw new FormatException("binary plist truncated");
             }
 
-            Span<byte> t = d.AsSpan(d.Length - 32);
+            Span<byte> t = data.AsSpan(data.Length - 32);
             int offsetSize = t[6];
             _refSize = t[7];
             ulong numObjects = BinaryPrimitives.ReadUInt64BigEndian(t.Slice(8, 8));
@@ -197,8 +197,8 @@ public static class PropertyList
             // so a huge numObjects cannot overflow. For example a 100-byte table with 2-byte
             // offsets allows at most 50 objects.
             if (numObjects == 0 || topObject >= numObjects
-                || tableOffset >= (ulong)d.Length
-                || numObjects > (ulong)(d.Length - (long)tableOffset) / (ulong)offsetSize)
+                || tableOffset >= (ulong)data.Length
+                || numObjects > (ulong)(data.Length - (long)tableOffset) / (ulong)offsetSize)
             {
                 throw new FormatException("binary plist offset table out of range");
             }
@@ -211,7 +211,7 @@ public static class PropertyList
                 ulong off = ReadUInt((long)tableOffset + (i * offsetSize), offsetSize);
                 // Object offsets must point before the trailer, which also guarantees the marker
                 // byte read later is in range.
-                if (off >= (ulong)(d.Length - 32))
+                if (off >= (ulong)(data.Length - 32))
                 {
                     throw new FormatException("binary plist object offset out of range");
                 }
@@ -244,7 +244,7 @@ public static class PropertyList
             }
 
             long p = _offsets[index];
-            byte marker = _d[p];
+            byte marker = _data[p];
             int type = marker >> 4;
             int lo = marker & 0xF;
 
@@ -273,7 +273,7 @@ public static class PropertyList
                     {
                         int width = 1 << lo;
                         Need(p + 1, width);
-                        Span<byte> s = _d.AsSpan((int)(p + 1), width);
+                        Span<byte> s = _data.AsSpan((int)(p + 1), width);
                         return width switch
                         {
                             4 => (double)BinaryPrimitives.ReadSingleBigEndian(s),
@@ -285,7 +285,7 @@ public static class PropertyList
                 case 0x3:
                     {
                         Need(p + 1, 8);
-                        double secs = BinaryPrimitives.ReadDoubleBigEndian(_d.AsSpan((int)(p + 1), 8));
+                        double secs = BinaryPrimitives.ReadDoubleBigEndian(_data.AsSpan((int)(p + 1), 8));
                         return AppleEpoch.AddSeconds(secs);
                     }
 
@@ -295,28 +295,28 @@ public static class PropertyList
                         // Need runs before the cast to int; Count already caps a length at
                         // int.MaxValue.
                         Need(start, len);
-                        return _d.AsSpan((int)start, (int)len).ToArray();
+                        return _data.AsSpan((int)start, (int)len).ToArray();
                     }
 
                 case 0x5:
                     {
                         (long len, long start) = Count(p, lo);
                         Need(start, len);
-                        return Encoding.ASCII.GetString(_d, (int)start, (int)len);
+                        return Encoding.ASCII.GetString(_data, (int)start, (int)len);
                     }
 
                 case 0x6:
                     {
                         (long len, long start) = Count(p, lo); // code units
                         Need(start, len * 2);
-                        return Encoding.BigEndianUnicode.GetString(_d, (int)start, (int)(len * 2));
+                        return Encoding.BigEndianUnicode.GetString(_data, (int)start, (int)(len * 2));
                     }
 
                 case 0x7:
                     {
                         (long len, long start) = Count(p, lo);
                         Need(start, len);
-                        return Encoding.UTF8.GetString(_d, (int)start, (int)len);
+                        return Encoding.UTF8.GetString(_data, (int)start, (int)len);
                     }
 
                 case 0x8:
@@ -381,7 +381,7 @@ public static class PropertyList
             // Nibble 0xF means the real length follows as an integer object, for example 0x10 0x20
             // for a length of 32.
             Need(off + 1, 1);
-            byte hi = _d[off + 1];
+            byte hi = _data[off + 1];
             if ((hi >> 4) != 0x1)
             {
                 throw new FormatException("binary plist length marker invalid");
@@ -409,7 +409,7 @@ public static class PropertyList
         {
             // start+len cannot overflow here because callers pass lengths capped at int.MaxValue
             // times at most 16.
-            if (start < 0 || len < 0 || start + len > _d.Length)
+            if (start < 0 || len < 0 || start + len > _data.Length)
             {
                 throw new FormatException("binary plist object runs past end of data");
             }
@@ -422,7 +422,7 @@ public static class PropertyList
             for (int i = 0; i < size; i++)
             {
                 // Big-endian accumulation: bytes 01 02 produce 0x0102 = 258.
-                v = (v << 8) | _d[off + i];
+                v = (v << 8) | _data[off + i];
             }
 
             return v;
