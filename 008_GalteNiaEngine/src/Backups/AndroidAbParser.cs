@@ -252,8 +252,7 @@ public sealed class AndroidAbParser : IBackupParser
 
             // Compression wraps the decrypted stream: the body was compressed before it was
             // encrypted.
-            Stream tarStream = compressed.Trim() == "1" ? new InflaterInputStream(body) : body;
-            return Core.Common.Result.Ok(tarStream);
+            return Core.Common.Result.Ok(compressed.Trim() == "1" ? new InflaterInputStream(body) : body);
         }
         catch
         {

@@ -199,8 +199,7 @@ internal sealed class F2fsVolume
     public static F2fsVolume? Open(Stream s, long offset, long length, string? partitionName, ICollection<string> notes)
     {
         string name = VolumeFileSystemReader.Describe("F2FS", partitionName, offset);
-        byte[] sb = ImageIo.Read(s, offset + 1024, 1024);
-        Geometry? g = Parse(sb);
+        Geometry? g = Parse(ImageIo.Read(s, offset + 1024, 1024));
         if (g is null)
         {
             notes.Add($"An {name} has an unreadable superblock, so that volume was not read; its files were searched by their content only.");
@@ -315,8 +314,7 @@ internal sealed class F2fsVolume
         // slot. Both give null rather than a read of an unrelated block.
         if (nid < _g.RootIno || nid >= _g.MaxNid) return null;
         if (!current && !_altNatUsable) return null;
-        long blk = NatBlockAddr(nid, current);
-        byte[] block = ReadBlock(blk);
+        byte[] block = ReadBlock(NatBlockAddr(nid, current));
         // Byte 0 of the entry is its version, so the inode number at bytes 1 to 4 is skipped and
         // only the version and the block address are read.
         int o = (int)(nid % NatEntriesPerBlock) * NatEntrySize;
@@ -797,8 +795,7 @@ internal sealed class F2fsVolume
         if (i.HasInlineData)
         {
             List<ByteRange> inline = InlineRanges(i, out string? problem);
-            VolumeFileState inlineState = deleted ? VolumeFileState.Recoverable : VolumeFileState.Intact;
-            return (inline, inlineState, problem);
+            return (inline, deleted ? VolumeFileState.Recoverable : VolumeFileState.Intact, problem);
         }
         // A deleted empty file has nothing to recover, so it is reported as name-only instead of
         // recoverable.

@@ -329,8 +329,7 @@ public sealed class AndroidEncryptionAnalyzer : IEncryptionAnalyzer
             // when there is a single window.
             long pos = first + (long)((double)w / Math.Max(1, windows - 1) * room);
             pos = pos / 4096 * 4096;                        // keep windows 4 KB-aligned
-            var data = ImageIo.Read(image, pos, 64 * 1024);
-            sum += Entropy(data);
+            sum += Entropy(ImageIo.Read(image, pos, 64 * 1024));
             n++;
         }
         return n == 0 ? 0 : sum / n;

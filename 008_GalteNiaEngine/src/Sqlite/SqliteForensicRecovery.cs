@@ -580,8 +580,7 @@ public sealed class SqliteForensicRecovery : ISqliteRecovery
         // Continuing the example, for payload 5000: k = 489 + (4511 % 4092) = 908. Since that is
         // at most 4061, 908 bytes stay on the page.
         var k = minLocal + (payloadLen - minLocal) % (usable - 4);
-        var local = k <= maxLocal ? k : minLocal;
-        return (int)local;
+        return (int)(k <= maxLocal ? k : minLocal);
     }
 
     // A page size of 65536 is stored in the header as 1.
