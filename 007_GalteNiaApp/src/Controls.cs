@@ -46,8 +46,8 @@ public sealed class EqualsToVisibilityConverter : IValueConverter
         }
 
         // A null value counts as empty text, so an empty alternative such as "A|" matches it.
-        var value0 = value?.ToString() ?? "";
-        var match = param.Split('|').Any(x => string.Equals(x, value0, StringComparison.OrdinalIgnoreCase));
+        var valueText = value?.ToString() ?? "";
+        var match = param.Split('|').Any(x => string.Equals(x, valueText, StringComparison.OrdinalIgnoreCase));
         return (match ^ invert) ? Visibility.Visible : Visibility.Collapsed;
     }
 
