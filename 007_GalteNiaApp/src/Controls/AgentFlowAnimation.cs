@@ -98,7 +98,7 @@ public sealed class AgentFlowAnimation : ContentControl
     {
         // The PC at the top, joined to the phone by a dashed cable whose
         // dashes keep flowing.
-        var san = new Border
+        var pc = new Border
         {
             Width = 120, Height = 70, CornerRadius = new CornerRadius(10),
             BorderThickness = new Thickness(5),
@@ -106,14 +106,14 @@ public sealed class AgentFlowAnimation : ContentControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center },
         };
-        san.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
-        san.SetResourceReference(Border.BorderBrushProperty, "TextPrimaryBrush");
-        ((TextBlock)san.Child).SetResourceReference(TextBlock.ForegroundProperty, "AccentTextBrush");
-        Place(san, 100, 6);
+        pc.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
+        pc.SetResourceReference(Border.BorderBrushProperty, "TextPrimaryBrush");
+        ((TextBlock)pc.Child).SetResourceReference(TextBlock.ForegroundProperty, "AccentTextBrush");
+        Place(pc, 100, 6);
 
-        var beads = new Rectangle { Width = 50, Height = 6, RadiusX = 3, RadiusY = 3 };
-        beads.SetResourceReference(Shape.FillProperty, "TextPrimaryBrush");
-        Place(beads, 135, 78);
+        var stand = new Rectangle { Width = 50, Height = 6, RadiusX = 3, RadiusY = 3 };
+        stand.SetResourceReference(Shape.FillProperty, "TextPrimaryBrush");
+        Place(stand, 135, 78);
 
         var cable = new Line
         {
@@ -166,8 +166,7 @@ public sealed class AgentFlowAnimation : ContentControl
             var file = Tile(fliers[i], 36, "SurfaceBrush", "AccentTextBrush");
             // Rows are centred on x 142 and spaced 46 apart: i = 0, 1, 2 gives 96, 142, 188.
             Place(file, 142 + (i - 1) * 46, 300);
-            var fxf = new TranslateTransform();
-            file.RenderTransform = fxf;
+            file.RenderTransform = new TranslateTransform();
 
             // Flights start 0.25 s apart: 6.6, 6.85 and 7.1 s, so the last ends by 8.45 s, shortly
             // before the loop ends at 10.5 s.
