@@ -38,8 +38,8 @@ public static class InstallVerifier
         }
         else
         {
-            string hashedManifest = File.ReadAllText(manifestPath);
-            var entries = JsonSerializer.Deserialize<List<Entry>>(hashedManifest,
+            string manifestJson = File.ReadAllText(manifestPath);
+            var entries = JsonSerializer.Deserialize<List<Entry>>(manifestJson,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [];
             foreach (Entry entry in entries)
             {
