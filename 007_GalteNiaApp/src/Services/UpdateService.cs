@@ -152,7 +152,7 @@ public sealed partial class UpdateService : ObservableObject
             StatusText = Loc.F("Version {0} is available.", offer.Version.ToString(3));
             // A silent re-check offers a version once. Re-checking while that same
             // version is still on offer — or downloading — changes nothing.
-            if (quiet && _offeredVersion is { } shown && offer.Version <= shown) return;
+            if (quiet && _offeredVersion is { } offered && offer.Version <= offered) return;
             // A download in progress keeps the card; the offer is made again by a later check.
             if (ToastState == UpdateToastState.Downloading) return;
             // A manual check may re-offer a version the user postponed.
