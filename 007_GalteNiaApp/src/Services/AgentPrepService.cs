@@ -632,7 +632,7 @@ public sealed partial class AgentPrepService : ObservableObject
                     u.Block == AgentBlock.VerifierPrompt ? Loc.Label("Tap Install Anyway On The Phone") : Loc.Label("Tap Install On The Phone"));
                 break;
             case AgentPrepPhase.Blocked:
-                var (why, fix) = u.Block switch
+                var (fix, hint) = u.Block switch
                 {
                     AgentBlock.InstallViaUsbOff => (Loc.Label("Turn On Install Via USB"), Loc.Label("In Developer Options")),
                     AgentBlock.AutoBlocker => (Loc.Label("Turn Off Auto Blocker"), Loc.Label("In Security And Privacy")),
@@ -645,7 +645,7 @@ public sealed partial class AgentPrepService : ObservableObject
                 // Arguments are passed in order, so Hint gets the second text of each pair (where
                 // to look, e.g. "In Developer Options") and Fix gets the action. NoteState logs
                 // Fix first.
-                Set(item, AgentPrepState.Blocked, Loc.Label("Install Blocked"), fix, why);
+                Set(item, AgentPrepState.Blocked, Loc.Label("Install Blocked"), hint, fix);
                 break;
             default:
                 Set(item, AgentPrepState.Failed, Loc.Label("MRP-Agent Not Installed"),
