@@ -237,7 +237,7 @@ namespace GalteNia.App.Views
             // Only a card placed below the control has its notch on the card's top edge.
             bool onTop = false;
             Point from, to;
-            double portion;
+            double notchAngle;
             if (card.Y >= hole.Bottom)
             {
                 // The wire's end on the card stays at least 32 from the card's corners, and its
@@ -245,7 +245,7 @@ namespace GalteNia.App.Views
                 var x = Math.Clamp(hole.Left + hole.Width / 2, card.X + 32, card.X + CardWidth - 32);
                 from = new Point(x, card.Y);
                 to = new Point(Math.Clamp(x, hole.Left + 6, hole.Right - 6), hole.Bottom);
-                portion = 45; // notch on the card's top edge
+                notchAngle = 45; // notch on the card's top edge
                 onTop = true;
             }
             else if (card.Y + cardH <= hole.Top)
@@ -253,7 +253,7 @@ namespace GalteNia.App.Views
                 var x = Math.Clamp(hole.Left + hole.Width / 2, card.X + 32, card.X + CardWidth - 32);
                 from = new Point(x, card.Y + cardH);
                 to = new Point(Math.Clamp(x, hole.Left + 6, hole.Right - 6), hole.Top);
-                portion = 225; // notch on the card's bottom edge
+                notchAngle = 225; // notch on the card's bottom edge
             }
             else
             {
@@ -263,7 +263,7 @@ namespace GalteNia.App.Views
                 var y = Math.Clamp(hole.Top + hole.Height / 2, card.Y + 32, card.Y + cardH - 32);
                 from = new Point(right ? card.X : card.X + CardWidth, y);
                 to = new Point(right ? hole.Right : hole.Left, Math.Clamp(y, hole.Top + 6, hole.Bottom - 6));
-                portion = right ? -45 : 135;
+                notchAngle = right ? -45 : 135;
             }
 
             // The wire runs from the control (the end with the dot) to the card (the end with the
@@ -276,13 +276,13 @@ namespace GalteNia.App.Views
             Canvas.SetTop(Notch, from.Y - Notch.Height / 2);
             // The notch is a square with only two sides bordered, and this rotation turns its
             // bordered corner toward the control.
-            NotchTurn.Angle = portion;
+            NotchTurn.Angle = notchAngle;
             // A notch on the card's top edge gets a thick accent border; anywhere
             // else a hairline in the border colour.
             Notch.BorderBrush = (System.Windows.Media.Brush)FindResource(onTop ? "AccentBrush" : "BorderBrush");
             Notch.BorderThickness = onTop ? new Thickness(3, 3, 0, 0) : new Thickness(1, 1, 0, 0);
             // A notch on the bottom edge takes the subtle fill, elsewhere the surface.
-            Notch.Background = (System.Windows.Media.Brush)FindResource(portion == 225
+            Notch.Background = (System.Windows.Media.Brush)FindResource(notchAngle == 225
                 ? "SubtleFillBrush" : "SurfaceBrush");
 
             foreach (var p in pieces)
