@@ -267,16 +267,16 @@ public partial class RecoverView : UserControl
         // wide tiles down to 210 — so the grid is the columns at least 112
         // wide, and the strip is the columns at least 210 wide.
         const double pad = 16;
-        double wide = e.NewSize.Width - pad;
-        // Width 500: wide 484, 484/118 gives 4 columns, each tile floor(121)-6 = 115. A narrow
+        double usable = e.NewSize.Width - pad;
+        // Width 500: usable 484, 484/118 gives 4 columns, each tile floor(121)-6 = 115. A narrow
         // pane still gets one column, even if that column is under the minimum.
-        int cols = Math.Max(1, (int)(wide / (MinTile + Gap)));
-        vm.TileWidth = Math.Floor(wide / cols) - Gap;
+        int cols = Math.Max(1, (int)(usable / (MinTile + Gap)));
+        vm.TileWidth = Math.Floor(usable / cols) - Gap;
         vm.GridColumns = cols;
 
         // Same pane, 484/218 gives 2 wide columns of floor(242)-8 = 234.
-        int wideCols = Math.Max(1, (int)(wide / (MinWideTile + WideGap)));
-        vm.TileWideWidth = Math.Floor(wide / wideCols) - WideGap;
+        int wideCols = Math.Max(1, (int)(usable / (MinWideTile + WideGap)));
+        vm.TileWideWidth = Math.Floor(usable / wideCols) - WideGap;
         vm.TileColumns = wideCols;
     }
 
