@@ -335,13 +335,12 @@ internal sealed class PreviewViewer
             stack.Children.Add(details);
         }
 
-        var scroll = new ScrollViewer
+        return new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Content = stack,
             Focusable = false,
         };
-        return scroll;
     }
 
     private static TextBlock Message(string text)
