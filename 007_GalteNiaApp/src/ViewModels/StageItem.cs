@@ -4,13 +4,13 @@ using GalteNia.App.Localization;
 namespace GalteNia.App.ViewModels;
 
 /// <summary>
-/// Whether a step of the Phase 2 stage list has not started, is running,
+/// Whether a step of the stage list has not started, is running,
 /// or is finished.
 /// </summary>
 public enum StageState { Pending, Current, Done }
 
 /// <summary>
-/// One row of the Phase 2 stage list: whether a step has not started, is
+/// One row of the stage list: whether a step has not started, is
 /// running, or is finished — plus the line of detail under its name
 /// (page-scan.jsx's Stage, but with real work behind every tick).
 /// </summary>
