@@ -55,10 +55,10 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     public string DestinationRoot => SafeRoot(DestinationPath) ?? "—";
 
     /// <summary>
-    /// The cast makes the sum a long, so a large queue cannot wrap around.
+    /// SizeBytes is a long, so the sum of a large queue cannot wrap around.
     /// </summary>
     public string TotalSizeText => BytesToTextConverter.Format(
-        _queue.Sum(q => (long)q.SizeBytes));
+        _queue.Sum(q => q.SizeBytes));
 
     public void Load()
     {
@@ -394,9 +394,9 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         if (string.IsNullOrWhiteSpace(app) && item.IsFile)
         {
             // The original path is preferred; the locator's path is used only when there is none.
-            var b = item.Model.OriginalPath ?? item.Model.Locator?.Path;
-            if (!string.IsNullOrEmpty(b))
-                app = AppArchiveMap.Classify(b).App;
+            var path = item.Model.OriginalPath ?? item.Model.Locator?.Path;
+            if (!string.IsNullOrEmpty(path))
+                app = AppArchiveMap.Classify(path).App;
         }
         if (string.IsNullOrWhiteSpace(app)) return null;
         // A Unity project keeps package IDs; "com.netmarble.mherosgb" was showing

@@ -216,10 +216,10 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
     private async Task RenderFileAsync(ArtifactItem item, CancellationToken ct)
     {
         // A repaired copy supersedes the raw file as the preview's content.
-        var previewPath = item.Model.Metadata.GetValueOrDefault("Repaired copy");
+        var repairedPath = item.Model.Metadata.GetValueOrDefault("Repaired copy");
         // The repaired copy is used only while it still exists on disk. Otherwise the raw output
         // is shown.
-        var path = previewPath is not null && File.Exists(previewPath) ? previewPath : item.Model.OutputPath;
+        var path = repairedPath is not null && File.Exists(repairedPath) ? repairedPath : item.Model.OutputPath;
         switch (PreviewKinds.Of(item.Extension))
         {
             case FileKind.Image:

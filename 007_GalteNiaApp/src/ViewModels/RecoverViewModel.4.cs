@@ -114,27 +114,27 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var total = fs.Length;
         // Capped at 4 KiB. An empty file gives an empty buffer and an empty dump.
-        var buf = new byte[Math.Min(4096L, total)];
+        var buf = new byte[Math.Min(HexBytes, total)];
         // A single Read may return fewer bytes than asked for, so the count actually read is what
         // gets dumped and reported as shown.
-        var offset = fs.Read(buf, 0, buf.Length);
+        var bytesRead = fs.Read(buf, 0, buf.Length);
 
-        var sb = new StringBuilder(offset * 4);
+        var sb = new StringBuilder(bytesRead * 4);
         // 8 bytes per row. A full 4096-byte buffer gives 512 rows, and the last row starts at
         // 00000FF8.
-        for (var row = 0; row < offset; row += 8)
+        for (var row = 0; row < bytesRead; row += 8)
         {
             sb.Append(row.ToString("X8", CultureInfo.InvariantCulture)).Append("  ");
             for (var i = 0; i < 8; i++)
             {
                 // Short final rows are padded so the text column stays aligned.
-                if (row + i < offset)
+                if (row + i < bytesRead)
                     sb.Append(buf[row + i].ToString("X2", CultureInfo.InvariantCulture)).Append(' ');
                 else
                     sb.Append("   ");
             }
             sb.Append(' ');
-            for (var i = 0; i < 8 && row + i < offset; i++)
+            for (var i = 0; i < 8 && row + i < bytesRead; i++)
             {
                 var b = buf[row + i];
                 // Only printable ASCII (32 to 126) is shown; every other byte becomes a dot.
@@ -142,7 +142,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             }
             sb.Append('\n');
         }
-        return (sb.ToString(), offset, total);
+        return (sb.ToString(), bytesRead, total);
     }
 
     private static async Task<string?> ReadTextAsync(string path)

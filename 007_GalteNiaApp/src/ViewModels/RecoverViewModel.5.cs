@@ -78,7 +78,7 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         if (r.IsFailure) { AddLog(r.Error!, LogKind.Error); return r.Error; }
         // Results are matched to items by position, so the fetcher must return one result per
         // input, in the same order.
-        for (int g = 0; g < need.Count; g++) UpdateModel(need[g], r.Value![g]);
+        for (int i = 0; i < need.Count; i++) UpdateModel(need[i], r.Value![i]);
 
         // Some copies can fail while the phone hands several thousand pieces over. Try those once
         // more, two seconds later, so a busy moment does not cost a photo.
@@ -88,12 +88,12 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
             foreach (ArtifactItem f in again)
                 Serilog.Log.Warning("Copy of {Item} failed: {Reason}", f.Name, f.Model.Metadata.GetValueOrDefault("Copy failed") ?? "unknown");
             try { await Task.Delay(2_000, ct); } catch (OperationCanceledException) { return "cancelled"; }
-            Result<IReadOnlyList<RecoveredArtifact>> again2;
-            try { again2 = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, computeHash: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
+            Result<IReadOnlyList<RecoveredArtifact>> retried;
+            try { retried = await Task.Run(() => _fetcher.FetchAsync(result.DeviceId, again.Select(i => i.Model).ToList(), staging, null, ct, computeHash: _settings.HashArtifacts, backupPasswords: _backupPasswords)); }
             catch (OperationCanceledException) { return "cancelled"; }
             // If the retry fails as a whole, the models from the first pass stay in place, still
             // marked as pending.
-            if (again2.IsSuccess) for (int g = 0; g < again.Count; g++) UpdateModel(again[g], again2.Value![g]);
+            if (retried.IsSuccess) for (int i = 0; i < again.Count; i++) UpdateModel(again[i], retried.Value![i]);
             if (!quiet) AddLog(Loc.F("Tried {0:N0} item(s) again", again.Count), LogKind.Info);
         }
 
@@ -334,8 +334,8 @@ public sealed partial class RecoverViewModel : ObservableObject, IPageBack
         // Must run before SettleStaged, which uses RecoveredPath to repoint staged files.
         MapRecoveredPaths(dest);
         SettleStaged();
-        string rp = Path.Combine(dest, "report.pdf");
-        ReportPath = File.Exists(rp) ? rp : null;
+        string reportPdf = Path.Combine(dest, "report.pdf");
+        ReportPath = File.Exists(reportPdf) ? reportPdf : null;
         TimeSpan dur = DateTime.Now - _started;
         DurationText = dur < TimeSpan.FromSeconds(1) ? Loc.T("Under 1 s") : ScanViewModel.Format(dur);
         try
