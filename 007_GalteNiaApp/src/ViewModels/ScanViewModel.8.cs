@@ -172,7 +172,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
             UseCompanionApp = true;
         }
         OnPropertyChanged(nameof(ShowAgentHint));
-        ((IRelayCommand)GoPrepareCommand).NotifyCanExecuteChanged();
+        GoPrepareCommand.NotifyCanExecuteChanged();
         ShowAdvanced = req.FocusWhatsAppKey;
         Step = ScanStep.Mode;
     }
@@ -601,9 +601,8 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
         var was = Device?.DeviceId;
         // With no selection, the first ready device is taken only while the page shows no device;
         // otherwise the view can end up with none.
-        var min = Store.Find(_state.SelectedDevice)
+        Device = Store.Find(_state.SelectedDevice)
             ?? (Step == ScanStep.NoDevice ? Store.Devices.FirstOrDefault(d => d.IsReady) : null);
-        Device = min;
         // The choice is written back to the app state only when it differs, which keeps the
         // PropertyChanged handler from calling back in for nothing.
         if (Device is not null && _state.SelectedDevice?.DeviceId != Device.DeviceId)
@@ -885,10 +884,10 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
         if (d.IsAndroid && d.IsReady && d.Model.MtpShellPath is null)
         {
             // Stay Awake keeps the screen on while the phone is connected.
-            var dev = await DeveloperOptionsProbe.ReadAsync(_adb, d.DeviceId);
+            var devOptions = await DeveloperOptionsProbe.ReadAsync(_adb, d.DeviceId);
             // A Developer Options setting that reads Recommended (off) for StayAwake is shown as the Stay
             // Awake tip; a failed read adds no tip.
-            if (dev.IsSuccess && dev.Value.Any(c => c is not null && c.Setting == DevSetting.StayAwake && c.State == DevSettingState.Recommended))
+            if (devOptions.IsSuccess && devOptions.Value.Any(c => c is not null && c.Setting == DevSetting.StayAwake && c.State == DevSettingState.Recommended))
             {
                 PrepTips.Add("Turn on Stay Awake in Developer Options so the screen stays on.");
             }
@@ -1096,7 +1095,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
         }
         // The window is closed only if it is still the one on screen, so a dialog opened meanwhile
         // is left alone.
-        if (_dialogs.Current == (object)prompt)
+        if (_dialogs.Current == prompt)
         {
             _dialogs.Close(false);
         }
@@ -1810,7 +1809,7 @@ public sealed partial class ScanViewModel : ObservableObject, IPageBack
             AddLog("MRP-Agent step skipped", LogKind.Warning);
             return;
         }
-        if (_dialogs.Current == (object)prompt)
+        if (_dialogs.Current == prompt)
         {
             _dialogs.Close(false);
         }
