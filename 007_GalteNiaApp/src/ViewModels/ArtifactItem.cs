@@ -35,8 +35,8 @@ public sealed partial class ArtifactItem : ObservableObject
         // lookup to the title, not to the locator or the original path. An empty string also
         // yields no extension and falls to the title. Example: with no output path and a locator
         // file name of "IMG_1.jpg", this gives ".jpg".
-        var path = Path.GetExtension(m.OutputPath ?? m.Locator?.FileName ?? m.OriginalPath ?? "");
-        return path is { Length: > 0 } ? path : Path.GetExtension(m.Title);
+        var extension = Path.GetExtension(m.OutputPath ?? m.Locator?.FileName ?? m.OriginalPath ?? "");
+        return extension is { Length: > 0 } ? extension : Path.GetExtension(m.Title);
     }
 
     public RecoveredArtifact Model { get; private set; }

@@ -267,18 +267,18 @@ public sealed partial class CreateImageViewModel : ObservableObject
             // is 10 / 0.25 × 0.75 = 30 s. There is no estimate before 1% and 2 s, which also
             // avoids dividing by zero.
             var left = f > 0.01 && elapsed > 2 ? TimeSpan.FromSeconds(elapsed / f * (1 - f)) : (TimeSpan?)null;
-            Status = Loc.F("Checking the image… {0:P0}", f) + (left is { } g ? " · " + Loc.F("{0} left", TimeText(g)) : "");
+            Status = Loc.F("Checking the image… {0:P0}", f) + (left is { } remaining ? " · " + Loc.F("{0} left", TimeText(remaining)) : "");
         });
         try
         {
             // A token cancelled before the work starts throws OperationCanceledException, which is
             // caught below.
-            var h = await Task.Run(() => RawImager.VerifyAsync(path, progress, ct), ct).ConfigureAwait(true);
+            var matches = await Task.Run(() => RawImager.VerifyAsync(path, progress, ct), ct).ConfigureAwait(true);
             // Null means no checksum could be read, which is a different result from a mismatch.
-            if (h is null) { Status = ""; await _dialogs.AlertAsync(Loc.T("Not checked"), Loc.T("The checksum could not be read."), isError: true); return; }
-            HashMatches = h.Value;
+            if (matches is null) { Status = ""; await _dialogs.AlertAsync(Loc.T("Not checked"), Loc.T("The checksum could not be read."), isError: true); return; }
+            HashMatches = matches.Value;
             Progress = 1;
-            Status = h.Value
+            Status = matches.Value
                 ? Loc.T("The image matches its recorded checksum and has not been changed.")
                 : Loc.T("This file is not the image that was checked: its SHA-256 is different.");
         }

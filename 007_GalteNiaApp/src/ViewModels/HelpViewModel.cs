@@ -171,11 +171,11 @@ public sealed record OemGuide(string Brand, string Steps)
         [
             .. guides.Brands.Select(b =>
             {
-                AndroidSetupGuide skin = guides.Resolve(b);
+                AndroidSetupGuide guide = guides.Resolve(b);
                 // Developer-option steps come before USB-debugging steps, and a missing list on
                 // either side counts as empty.
                 string steps = string.Join(" ",
-                    [.. (skin.DeveloperOptions ?? []), .. (skin.UsbDebugging ?? [])]);
+                    [.. (guide.DeveloperOptions ?? []), .. (guide.UsbDebugging ?? [])]);
                 // The label pairs the brand with its skin, for example "Brand (Skin)".
                 return new OemGuide($"{b.Brand} ({b.Skin})", steps);
             }),

@@ -503,7 +503,7 @@ public sealed partial class LiveTreeViewModel : ObservableObject
             long bytes = 0; int files = 0; bool known = true;
             foreach (var t in tops)
                 if (!t.IsDirectory) { files++; bytes += Math.Max(0, t.Model.SizeBytes); }
-                else if (_folderTotals is not null && _folderTotals.TryGetValue(t.Model.FullPath.TrimEnd('/'), out var tt)) { files += tt.Items; bytes += tt.Bytes; }
+                else if (_folderTotals is not null && _folderTotals.TryGetValue(t.Model.FullPath.TrimEnd('/'), out var folderTotal)) { files += folderTotal.Items; bytes += folderTotal.Bytes; }
                 else if (_folderTotals is null) known = false;
             CheckedText = known
                 ? Loc.F("{0:N0} files · {1} ({2:N0} folders, {3:N0} single files checked)", files, BytesToTextConverter.Format(bytes), folderCount, tops.Count - folderCount)

@@ -299,10 +299,10 @@ public sealed partial class ReportsViewModel : ObservableObject
         string reportsFolder, string output, IReadOnlyDictionary<string, RecoveryResult> session)
     {
         var files = new List<string>();
-        var eo = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = false };
+        var topLevel = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = false };
         // Only the top level of the reports folder is read, while the output tree is searched up
         // to three levels down.
-        if (Directory.Exists(reportsFolder)) files.AddRange(Directory.EnumerateFiles(reportsFolder, "report-*.*", eo));
+        if (Directory.Exists(reportsFolder)) files.AddRange(Directory.EnumerateFiles(reportsFolder, "report-*.*", topLevel));
         if (Directory.Exists(output))
             files.AddRange(Directory.EnumerateFiles(output, "report.*",
                 new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, MaxRecursionDepth = 3 }));
@@ -316,7 +316,7 @@ public sealed partial class ReportsViewModel : ObservableObject
         {
             // Keys are upper-case extensions without the dot, e.g. "C:\out\report.json" gives
             // "JSON", matching the format names used by Match and the Files lookups.
-            Dictionary<string, string> fm = g.ToDictionary(
+            Dictionary<string, string> byFormat = g.ToDictionary(
                 f => Path.GetExtension(f).TrimStart('.').ToUpperInvariant(), f => f);
             // A group's date is its newest file, so re-exporting one format moves the whole row to
             // the top.
@@ -328,7 +328,7 @@ public sealed partial class ReportsViewModel : ObservableObject
 
             // Metadata precedence is JSON header, then the result kept from this session's export,
             // then none, in which case counts and groups stay empty.
-            Meta? meta = fm.TryGetValue("JSON", out string? js) ? ReadJsonHeader(js) : null;
+            Meta? meta = byFormat.TryGetValue("JSON", out string? jsonFile) ? ReadJsonHeader(jsonFile) : null;
             if (meta is null && session.TryGetValue(g.Key, out RecoveryResult? live))
             {
                 meta = new Meta(live.DeviceId, live.Mode, live.TotalCount, live.DeletedCount,
@@ -346,7 +346,7 @@ public sealed partial class ReportsViewModel : ObservableObject
                 Title = title,
                 Folder = folder,
                 Created = created,
-                Files = fm,
+                Files = byFormat,
                 DeviceId = meta?.DeviceId,
                 Mode = meta?.Mode,
                 Items = meta?.Total,

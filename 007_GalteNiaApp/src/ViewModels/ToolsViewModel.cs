@@ -401,9 +401,9 @@ public sealed partial class ToolsViewModel : ObservableObject, IPageBack
                     AgentStatusText = UserText.Plain(polled.Error);
                     return;
                 }
-                var st2 = polled.Value;
-                AgentStatusText = Loc.F("Export {0}: {1}", st2.State, ScanViewModel.AgentSummary(st2, true));
-                UpdateAgentTiles(st2);
+                var finalStatus = polled.Value;
+                AgentStatusText = Loc.F("Export {0}: {1}", finalStatus.State, ScanViewModel.AgentSummary(finalStatus, true));
+                UpdateAgentTiles(finalStatus);
                 // Set before collecting, so the step moves to 3 even if the collection below
                 // fails. CollectBundle can then be retried from that step.
                 AgentExported = true;
