@@ -76,11 +76,10 @@ public sealed partial class DeviceStore : ObservableObject
             // iPhone/iPad is seen. A missing Android part warns even with no phone attached. A
             // missing iPhone/iPad part warns only once one is seen. When nothing is missing the
             // result is null.
-            var missing = !_androidTools && !_appleTools && AppleSeen ? GalteNia.App.Localization.Loc.T("Part of GalteNia Pro is missing, so no phone can be found. Reinstall GalteNia Pro, then restart it.")
+            return !_androidTools && !_appleTools && AppleSeen ? GalteNia.App.Localization.Loc.T("Part of GalteNia Pro is missing, so no phone can be found. Reinstall GalteNia Pro, then restart it.")
                 : !_androidTools ? GalteNia.App.Localization.Loc.T("Part of GalteNia Pro that talks to Android phones is missing. Reinstall GalteNia Pro, then restart it.")
                 : !_appleTools && AppleSeen ? GalteNia.App.Localization.Loc.T("Part of GalteNia Pro that talks to iPhones and iPads is missing. Reinstall GalteNia Pro, then restart it.")
                 : null;
-            return missing;
         }
     }
 

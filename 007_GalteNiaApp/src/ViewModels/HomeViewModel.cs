@@ -305,8 +305,7 @@ public sealed partial class HomeViewModel : ObservableObject
     {
         try
         {
-            var full = Path.GetFullPath(_settings.OutputDirectory);
-            var driveRoot = Path.GetPathRoot(full);
+            var driveRoot = Path.GetPathRoot(Path.GetFullPath(_settings.OutputDirectory));
             if (string.IsNullOrEmpty(driveRoot))
             {
                 DiskFreeText = "";
