@@ -7,7 +7,7 @@ using GalteNia.App.Converters;
 namespace GalteNia.App.ViewModels;
 
 /// <summary>
-/// The capability matrix as data (FR-80): which categories each device allows here,
+/// The capability matrix as data: which categories each device allows here,
 /// in one place, derived from the device card. "Application Data" is a section of
 /// several parts; its row combines them.
 /// </summary>
@@ -88,16 +88,16 @@ public static class CapabilityMatrix
             return new CategorySupport(t, SupportLevel.Unavailable,
                 locked ? Loc.T("Unlock the device and tap “Trust” to continue.") : Loc.T("Allow USB debugging on the device to continue."), RecoverHint.None);
 
-        // An imported source gets its own, per-kind answer (ADR-010).
+        // An imported source gets its own, per-kind answer.
         if (d.Platform == MobilePlatform.Imported)
             return Imported(d.ImportedKind ?? ImportedSourceKind.Unknown, t);
 
-        // Storage cards (ADR-010 amendment): files only, present or deleted from the card's
+        // Storage cards: files only, present or deleted from the card's
         // file system, or found by their content when only an image of the card is loaded.
         if (d.Platform == MobilePlatform.Storage)
             return Storage(t);
 
-        // Device and system records (FR-305): with USB debugging on Android,
+        // Device and system records: with USB debugging on Android,
         // from the device backup on iPhone.
         if (t == ArtifactType.DeviceSystemInfo)
         {
@@ -118,7 +118,7 @@ public static class CapabilityMatrix
                 Loc.T("Device information from the iPhone; SIM identity and installed apps from a device backup."), RecoverHint.None);
         }
 
-        // Email client files (FR-306).
+        // Email client files.
         if (t == ArtifactType.Email)
         {
             if (!locked)
@@ -128,7 +128,7 @@ public static class CapabilityMatrix
                 Loc.T("iPhone backups do not include the Mail app's messages."), RecoverHint.None);
         }
 
-        // Location data (FR-307): Google Takeout's history on Android, device photos' GPS on iPhone.
+        // Location data: Google Takeout's history on Android, device photos' GPS on iPhone.
         if (t == ArtifactType.Location)
         {
             // Rooting changes only the wording here, not the level; Android location data stays
@@ -142,7 +142,7 @@ public static class CapabilityMatrix
                 Loc.T("Where photos and videos were taken, from a device backup."), RecoverHint.None);
         }
 
-        // Notes (FR-308): note files in shared storage on Android, from a device backup on iPhone.
+        // Notes: note files in shared storage on Android, from a device backup on iPhone.
         if (t == ArtifactType.Note)
         {
             if (!locked)
@@ -159,13 +159,13 @@ public static class CapabilityMatrix
                 Loc.T("Notes stored on the iPhone, from a device backup; locked notes show their title only."), RecoverHint.None);
         }
 
-        // App data and web data (ADR-012) from shared storage on a device that is not rooted.
+        // App data and web data from shared storage on a device that is not rooted.
         if (t is ArtifactType.ApplicationData or ArtifactType.Url && !locked
             && !d.Capabilities.IsRooted)
         {
             if (d.AccessLevel >= AccessLevel.Debug)
             {
-                // Web pages saved for offline reading (FR-315); browsing history is private.
+                // Web pages saved for offline reading; browsing history is private.
                 if (t != ArtifactType.Url)
                     return new CategorySupport(t, SupportLevel.Limited,
                         Loc.T("App files in shared storage: app folders, databases (Deep Scan also rebuilds their deleted records from free space, the write-ahead log and the rollback journal), .apk and .obb packages and WhatsApp's encrypted chat backups. Each app's private data needs an owner-rooted device."), RecoverHint.None);
@@ -176,7 +176,7 @@ public static class CapabilityMatrix
                 Loc.T("Turn on USB debugging to search the phone's shared storage."), RecoverHint.None);
         }
 
-        // Chat apps (FR-317).
+        // Chat apps.
         if (t == ArtifactType.MessengerChat)
         {
             if (!locked)
@@ -186,7 +186,7 @@ public static class CapabilityMatrix
                 // MtpShellPath.
                 if (!d.Capabilities.IsRooted)
                 {
-                    // WhatsApp's chat backup, when the owner has its 64-digit key (FR-319).
+                    // WhatsApp's chat backup, when the owner has its 64-digit key.
                     if (d.AccessLevel >= AccessLevel.Debug && d.MtpShellPath is null)
                         return new CategorySupport(t, SupportLevel.Limited,
                             Loc.T("WhatsApp chats from its encrypted backup on the phone, when the owner enters the backup's 64-digit key in the scan options (Deep Scan); older backups show messages deleted since. Other chat apps keep their messages private; files sent in chats are found under their own categories."), RecoverHint.WhatsAppKey);
@@ -200,7 +200,7 @@ public static class CapabilityMatrix
                 Loc.T("WhatsApp (with attachments), Viber, LINE, Kik and WeChat chats, from a device backup on this PC. Other chat apps are listed as app databases under Application Data."), RecoverHint.None);
         }
 
-        // Calendar events (FR-304): with the owner's permission on Android, from a backup on iPhone.
+        // Calendar events: with the owner's permission on Android, from a backup on iPhone.
         if (t == ArtifactType.CalendarEvent)
         {
             // Android calendar answers point to the agent through RecoverHint.Agent; the Apple
@@ -244,7 +244,7 @@ public static class CapabilityMatrix
                 return new CategorySupport(t, SupportLevel.Supported,
                     Loc.T("Copied from shared storage (incl. WhatsApp media, recordings, Documents, Download); deleted files from the phone's recycle bin (Samsung, Android 11+) and from a card image; previews and thumbnails of deleted photos and videos from the Gallery's cache and the phone's media library."), RecoverHint.None);
 
-            // Media without USB debugging: only what the file transfer tree shows (FR-72).
+            // Media without USB debugging: only what the file transfer tree shows.
             case ArtifactType.Photo or ArtifactType.Video or ArtifactType.Audio or ArtifactType.Document
                 when !locked:
                 return new CategorySupport(t, SupportLevel.Limited,
@@ -297,7 +297,7 @@ public static class CapabilityMatrix
             Loc.T("A card holds files only; this kind of data lives in the phone's own memory."), RecoverHint.None);
     }
 
-    /// <summary>What an imported source can give for a category (ADR-010).</summary>
+    /// <summary>What an imported source can give for a category.</summary>
     private static CategorySupport Imported(ImportedSourceKind kind, ArtifactType t) => kind switch
     {
         ImportedSourceKind.IosBackup => t switch
@@ -348,7 +348,7 @@ public static class CapabilityMatrix
             : new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("Readable text of each record; fields are not fully decoded, so check results by hand."), RecoverHint.None),
 
-        // A BlackBerry 10 backup (FR-328 - FR-330): its app archives and databases are read directly.
+        // A BlackBerry 10 backup: its app archives and databases are read directly.
         ImportedSourceKind.BlackBerry10Backup => t switch
         {
             ArtifactType.Location or ArtifactType.DeviceSystemInfo =>
@@ -362,7 +362,7 @@ public static class CapabilityMatrix
                     Loc.T("Decoded from the BlackBerry 10 backup's app databases, including the deleted records they still hold."), RecoverHint.None)
         },
 
-        // A disk image (ADR-013): files with their names, folders and dates; app databases
+        // A disk image: files with their names, folders and dates; app databases
         // only when the image holds an unencrypted Android file system.
         ImportedSourceKind.DiskImage => t switch
         {
@@ -385,7 +385,7 @@ public static class CapabilityMatrix
                     Loc.T("Decoded from the phone's databases in the dump (iPhone or Android), including the deleted records they still hold."), RecoverHint.None)
         },
 
-        // A Cellebrite report (FR-350 - FR-353): records as it decoded them.
+        // A Cellebrite report: records as it decoded them.
         ImportedSourceKind.CellebriteReport => IsMedia(t)
             ? new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Files the report includes; Cellebrite's own deleted marks are kept."), RecoverHint.None)
@@ -404,14 +404,14 @@ public static class CapabilityMatrix
             : new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("An XRY container's data is encrypted by XRY; export it from XRY as a report and open that."), RecoverHint.None),
 
-        // WhatsApp chats presented on their own (FR-355-FR-356), with the owner's key.
+        // WhatsApp chats presented on their own, with the owner's key.
         ImportedSourceKind.WhatsAppBackup => t is ArtifactType.MessengerChat or ArtifactType.CallLog
             ? new CategorySupport(t, SupportLevel.Supported,
                 Loc.T("Read with the owner's key (entered in the scan options); messages found only in older backups are marked as probably deleted."), RecoverHint.None)
             : new CategorySupport(t, SupportLevel.Unavailable,
                 Loc.T("A WhatsApp chat backup holds messages and calls only."), RecoverHint.None),
 
-        // A folder of opened files (FR-358-FR-361).
+        // A folder of opened files.
         _ => t is ArtifactType.MessengerChat or ArtifactType.CallLog
             ? new CategorySupport(t, SupportLevel.Limited,
                 Loc.T("WhatsApp chats and calls from a copied WhatsApp folder's chat backups, with the owner's key."), RecoverHint.None)
