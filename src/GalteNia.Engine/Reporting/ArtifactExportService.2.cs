@@ -263,7 +263,7 @@ public sealed class ArtifactExportService : IArtifactExportService
         {
             string candidate = i == 0 ? target : Path.Combine(dir, $"{stem}_{i}{ext}");
             if (!File.Exists(candidate)) return null;
-            if (sha256 is null)
+            if (sha256 is null && new FileInfo(candidate).Length == new FileInfo(source).Length)
             {
                 using var sourceStream = File.OpenRead(source);
                 sha256 = Convert.ToHexString(SHA256.HashData(sourceStream));

@@ -329,8 +329,8 @@ public sealed class ArtifactExportService : IArtifactExportService
                                    : Path.Combine(directory, $"{stem}_{n}{extension}");
             if (!File.Exists(candidate)) return null;
             // Without a recorded hash, the source's own is compared, so an unrelated file of the
-            // same length is not reused.
-            if (sha256 is null)
+            // same length is not reused. It is made once, when a candidate of that length turns up.
+            if (sha256 is null && new FileInfo(candidate).Length == new FileInfo(source).Length)
             {
                 using var sourceStream = File.OpenRead(source);
                 sha256 = Convert.ToHexString(SHA256.HashData(sourceStream));
