@@ -30,6 +30,7 @@ public static class IosAppParsers
                 WhatsAppCalls(dbPath, resolve(WhatsAppDomain + "/ChatStorage.sqlite"), notes),
             "AppDomainGroup-group.com.apple.notes/NoteStore.sqlite" => Notes(dbPath, notes),
             "HomeDomain/Library/Calendar/Calendar.sqlitedb" => Calendar(dbPath),
+            PhotosDb => PhotoLocations(dbPath),
             _ => ParseMore(logicalPath, dbPath, resolve, notes),
         };
 
@@ -1092,8 +1093,8 @@ public static class IosAppParsers
                 yield return new RecoveredArtifact
                 {
                     Type = ArtifactType.Location,
-                    Source = ArtifactSource.SqliteDeletedRow,
-                    Method = RecoveryMethod.SqliteUnallocatedCarve,
+                    Source = ArtifactSource.AppDatabase,
+                    Method = RecoveryMethod.RelationalParse,
                     Title = file + " · " + place,
                     TextContent = "Photo " + file + " taken at " + place,
                     SourceApp = "Photos",
