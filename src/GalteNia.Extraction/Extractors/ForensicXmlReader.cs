@@ -32,16 +32,17 @@ internal static partial class ForensicXmlReader
 
     /// <summary>Ordered most-specific-first: the first keyword stem found in an element's name (or a
     /// related attribute) decides what that wrapper records. A stem that contains another stem
-    /// precedes it (<c>calllog</c> before <c>call</c>, <c>instantmessage</c> before <c>message</c>), so
-    /// the right bucket wins when one vendor's label holds two words.</summary>
+    /// precedes it (<c>calllog</c> before <c>call</c>, <c>instantmessage</c> before <c>message</c>), and
+    /// a label's own kind precedes the generic <c>message</c> (<c>email</c>), so the right bucket wins
+    /// when one vendor's label holds two words.</summary>
     private static readonly (string Stem, ArtifactType Type)[] Keywords =
     [
         ("contact", ArtifactType.Contact), ("addressbook", ArtifactType.Contact), ("phonebook", ArtifactType.Contact),
         ("calllog", ArtifactType.CallLog), ("call", ArtifactType.CallLog), ("voicemail", ArtifactType.CallLog),
-        ("sms", ArtifactType.Message), ("mms", ArtifactType.Message), ("instantmessage", ArtifactType.Message), ("message", ArtifactType.Message), ("text", ArtifactType.Message),
+        ("sms", ArtifactType.Message), ("mms", ArtifactType.Message), ("instantmessage", ArtifactType.Message),
+        ("email", ArtifactType.Email), ("mail", ArtifactType.Email), ("message", ArtifactType.Message), ("text", ArtifactType.Message),
         ("chat", ArtifactType.Message), ("im", ArtifactType.Message),
         ("conversation", ArtifactType.Message),
-        ("email", ArtifactType.Email), ("mail", ArtifactType.Email),
         ("calendar", ArtifactType.CalendarEvent), ("appointment", ArtifactType.CalendarEvent),
         ("event", ArtifactType.CalendarEvent), ("meeting", ArtifactType.CalendarEvent), ("task", ArtifactType.CalendarEvent),
         ("note", ArtifactType.Note), ("memo", ArtifactType.Note),
@@ -181,9 +182,9 @@ internal static partial class ForensicXmlReader
             foreach ((string stem, ArtifactType type) in Keywords)
             {
                 // The first stem found in the Keywords order wins, and matching is by substring.
-                // "Calllog" hits "calllog" before "call", but any name that merely contains a stem
-                // such as "im" or "cell" also matches.
-                if (lower.Contains(stem, StringComparison.Ordinal)) { return type; }
+                // "Calllog" hits "calllog" before "call". A two-letter stem ("im") counts only as the
+                // whole signal or its plural, so "Timestamp", "Image" or "SimCard" are not messages.
+                if (stem.Length > 2 ? lower.Contains(stem, StringComparison.Ordinal) : lower == stem || lower == stem + "s") { return type; }
             }
         }
         return null;
