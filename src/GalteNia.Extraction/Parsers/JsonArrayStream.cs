@@ -38,16 +38,9 @@ public static class JsonArrayStream
             filled += read;
 
             found.Clear();
-            int consumed;
-            try
-            {
-                consumed = Step(buffer.AsSpan(0, filled), eof, ref walk, property, found);
-            }
-            catch (JsonException)
-            {
-                // Malformed JSON ends the sequence quietly, keeping the elements already yielded.
-                yield break;
-            }
+            // Malformed or cut-short JSON throws a JsonException after the elements already
+            // yielded, so the caller learns that the list is incomplete.
+            var consumed = Step(buffer.AsSpan(0, filled), eof, ref walk, property, found);
 
             foreach (var element in found)
             {
