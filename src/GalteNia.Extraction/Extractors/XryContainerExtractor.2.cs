@@ -27,10 +27,10 @@ namespace GalteNia.Extraction.Extractors;
 public sealed class XryContainerExtractor : IArtifactExtractor
 {
     /// <summary>
-    /// LocationRecord is the only type this extractor can ever yield. The container summary is
+    /// UnknownBinary is the only type this extractor can ever yield. The container summary is
     /// carried as that type.
     /// </summary>
-    public IReadOnlyCollection<ArtifactType> Produces { get; } = [ArtifactType.LocationRecord];
+    public IReadOnlyCollection<ArtifactType> Produces { get; } = [ArtifactType.UnknownBinary];
     public string Name => "XRY container (.xry)";
     public bool CanHandle(ExtractionContext ctx) =>
         ctx.Session.Device.ImportedKind == ImportedSourceKind.XryContainer;
@@ -68,8 +68,8 @@ public sealed class XryContainerExtractor : IArtifactExtractor
             // The warning carries the same gist for a session export (and the box when the scope left it out).
             ctx.Warnings.Add(detail);
             // The warning above is always added, but the artifact only exists when the request
-            // asks for LocationRecord. Without it the method yields nothing.
-            if (ctx.Request.Wants(ArtifactType.LocationRecord))
+            // asks for UnknownBinary. Without it the method yields nothing.
+            if (ctx.Request.Wants(ArtifactType.UnknownBinary))
             {
                 var meta = new Dictionary<string, string>
                 {
@@ -86,7 +86,7 @@ public sealed class XryContainerExtractor : IArtifactExtractor
 
                 found = new RecoveredArtifact
                 {
-                    Type = ArtifactType.LocationRecord,
+                    Type = ArtifactType.UnknownBinary,
                     Source = ArtifactSource.ExtractionReport,
                     Method = RecoveryMethod.DirectRead,
                     Title = xry.CaseId is { } id ? $"XRY case {id}" : "XRY case",

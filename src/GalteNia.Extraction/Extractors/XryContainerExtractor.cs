@@ -104,7 +104,7 @@ public sealed class XryContainerExtractor : IArtifactExtractor
             TextContent = note,
             SourceApp = "MSAB XRY",
             Integrity = new IntegrityScore(
-                IntegrityLevel.Corrupt, 0.0,
+                IntegrityLevel.Unknown, 0.0,
                 "XRY container framing read; the data inside is encrypted by XRY"),
             Metadata = metadata,
         };
