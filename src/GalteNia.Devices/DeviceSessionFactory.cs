@@ -46,7 +46,7 @@ public sealed class DeviceSessionFactory : IDeviceSessionFactory
         return device.Platform switch
         {
             MobilePlatform.Android or MobilePlatform.BlackBerry10 => Result.Ok<IDeviceSession>(new AndroidDeviceSession(device, _adb, _runner, _tools.AdbPath ?? "adb")),
-            MobilePlatform.Ios => Result.Ok<IDeviceSession>(new IosDeviceSession(device, _ios)),
+            MobilePlatform.Ios or MobilePlatform.IPad => Result.Ok<IDeviceSession>(new IosDeviceSession(device, _ios)),
             MobilePlatform.Imported => Result.Ok<IDeviceSession>(new ImportedSourceSession(device)),
             _ => Result.Fail<IDeviceSession>("Recovery is wired for Android and Apple handsets: " +
                                              device.Platform + " is not supported in this build.")

@@ -21,7 +21,7 @@ public sealed class DeviceSystemExtractor : IArtifactExtractor
     ];
 
     public bool CanHandle(ExtractionContext ctx)
-        => ctx.Session.Device.Platform is MobilePlatform.Android or MobilePlatform.Ios or MobilePlatform.Unknown
+        => ctx.Session.Device.Platform is MobilePlatform.Android or MobilePlatform.Ios or MobilePlatform.IPad or MobilePlatform.Unknown
            && ctx.Session.Device.ConnectionState == ConnectionState.Connected;
 
     public async IAsyncEnumerable<RecoveredArtifact> ExtractAsync(
