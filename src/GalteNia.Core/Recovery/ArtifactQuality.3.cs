@@ -48,6 +48,7 @@ public static class ArtifactQualityExtensions
     public static string Label(this ArtifactQuality q) => q switch
     {
         ArtifactQuality.Verified => "Verified",
+        ArtifactQuality.Recovered => "Recovered",
         ArtifactQuality.Reconstructed => "Reconstructed",
         ArtifactQuality.Partial => "Partial",
         ArtifactQuality.Damaged => "Damaged",
