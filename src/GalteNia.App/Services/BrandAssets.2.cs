@@ -72,7 +72,7 @@ public sealed class BrandAssets
             return image;
         }
         // A bad certification file must never stop the app from starting — chrome simply omits it.
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException or InvalidOperationException) { return null; }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException or InvalidOperationException or FileFormatException) { return null; }
     }
 
     private static string? TryReadFirstLine(string path)
