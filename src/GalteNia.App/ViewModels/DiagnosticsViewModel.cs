@@ -219,9 +219,9 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
         }
         else
         {
-            // A report with sections but no positive fault counts as healthy; one without sections
-            // is a mode or not-applicable report.
-            var healthy = r.Sections.Count > 0;
+            // A report with sections but no positive fault counts as healthy. A service-mode report
+            // (its one fault names its mode) and a not-applicable one (no sections) are not.
+            var healthy = r.Sections.Count > 0 && r.LikelyFaults.FirstOrDefault()?.Title != r.ModeText;
             VerdictTitle = healthy ? Localization.Loc.T("No fault found in these readings") : r.ModeText;
             // Can fall back to a 0%-confidence fault's explanation, which is how the service-mode
             // report gets its message.
