@@ -205,7 +205,7 @@ public sealed partial class ShellPreviewHost : HwndHost
             _handler.DoPreview();
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
-            or UnauthorizedAccessException or ArgumentException or FileNotFoundException)
+            or UnauthorizedAccessException or ArgumentException or IOException or NotImplementedException)
         {
             // Only the file name is logged, not the full path.
             Serilog.Log.Warning("Preview handler for {File} failed: {Reason}", Path.GetFileName(path), ex.Message);
