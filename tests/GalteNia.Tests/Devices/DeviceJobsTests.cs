@@ -1,3 +1,4 @@
+using GalteNia.Core;
 using GalteNia.Core.Abstractions;
 using GalteNia.Core.Devices;
 using GalteNia.Devices;
@@ -208,7 +209,7 @@ public class DeviceJobsTests
     {
         var phones = new PhoneFolders();
         const string udid = "00008110-001A2B3C4D5E6F7A";
-        phones.IPhone(udid, new Dictionary<string, string> { ["HomeDomain/Library/SMS/sms.db"] = "sqlite bytes" });
+        var phone = phones.IPhone(udid, new Dictionary<string, string> { ["HomeDomain/Library/SMS/sms.db"] = "sqlite bytes" });
         using var sp = phones.Services();
         var ios = sp.GetRequiredService<AppleDeviceClient>();
 
@@ -225,6 +226,14 @@ public class DeviceJobsTests
         using var cmd = db.CreateCommand();
         cmd.CommandText = "SELECT domain || '/' || relativePath FROM Files";
         Assert.Equal("HomeDomain/Library/SMS/sms.db", cmd.ExecuteScalar());
+
+        // An iPad opens an Apple session as an iPhone does.
+        PhoneFolders.Write(phone, "lockdown", "ProductType: iPad13,4\nProductVersion: 17.4\n");
+        var ipad = (await ios.DescribeAsync(udid)).Value;
+        Assert.Equal(MobilePlatform.IPad, ipad.Platform);
+        var opened = await sp.GetRequiredService<IDeviceSessionFactory>().CreateAsync(ipad);
+        Assert.True(opened.IsSuccess, opened.Error);
+        await opened.Value.DisposeAsync();
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public class ReportTests
         var r = new RecoveryResult { DeviceId = "R58M", DeviceName = "Galaxy S9", StartedUtc = DateTimeOffset.UtcNow, Completed = true };
         r.DeviceFacts.Add(("Device Model", "SM-G960F"));
         r.Artifacts.Add(new RecoveredArtifact { Title = "Deleted note", Type = ArtifactType.Note, TextContent = "meet at the bridge", Source = ArtifactSource.SqliteDeletedRow });
-        r.Artifacts.Add(new RecoveredArtifact { Title = "IMG_0001.jpg", Type = ArtifactType.Photo, SizeBytes = 2048 });
+        r.Artifacts.Add(new RecoveredArtifact { Title = "IMG_0001.jpg", Type = ArtifactType.Photo, SizeBytes = 2048, Source = ArtifactSource.CarvedFile, Integrity = IntegrityScore.Verified() });
         return r;
     }
 
@@ -43,6 +43,8 @@ public class ReportTests
             var page = File.ReadAllText(full.Value);
             Assert.Contains("SM-G960F", page);
             Assert.Contains("<b>Deleted note</b> <span class=\"del\">Deleted</span>", page);
+            // A verified carved file is labelled Recovered.
+            Assert.Contains("<span class=\"pill warn\">RECOVERED</span>", page);
             Assert.DoesNotContain("FREE TRIAL", page);
 
             HtmlReportExporter.IsTrial = () => true;

@@ -70,11 +70,16 @@ public sealed class ImportedSourceScanTests : IDisposable
                 <Export generator="{vendor}">
                   <Contacts><Contact><Name>Ann Lee</Name><Phone>+15551234567</Phone></Contact></Contacts>
                   <SmsMessages><SmsMessage><From>+15557654321</From><Body>See you at noon</Body><Date>2023-05-01 10:00:00</Date></SmsMessage></SmsMessages>
+                  <EmailMessages><EmailMessage><From>ann@example.com</From><Subject>Minutes</Subject></EmailMessage></EmailMessages>
+                  <DeviceInfo><SimCard><Iccid>8901260000000000001</Iccid><Operator>Acme Mobile</Operator></SimCard></DeviceInfo>
                 </Export>
                 """);
             var result = await ScanAsync(file);
             Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title == "Ann Lee");
             Assert.Contains(result.Artifacts, a => a.TextContent?.Contains("See you at noon") == true);
+            // An email message is an email, and a SIM card (a name holding "im") stays in its device record.
+            Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Email);
+            Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.DeviceSystemInfo && a.TextContent?.Contains("Acme Mobile") == true);
         }
     }
 
@@ -110,6 +115,14 @@ public sealed class ImportedSourceScanTests : IDisposable
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.CalendarEvent);
         Assert.Contains(result.Artifacts, a => a.TextContent?.Contains("example.com") == true || a.Title.Contains("Example"));
         Assert.Contains(result.Artifacts, a => a.Title == "IMG_1.jpg");
+
+        // A history file cut short keeps what was read before the cut and says so.
+        var cut = Directory.CreateDirectory(Path.Combine(_dir, "cut", "Takeout", "Chrome")).FullName;
+        File.WriteAllText(Path.Combine(cut, "..", "archive_browser.html"), "<html></html>");
+        File.WriteAllText(Path.Combine(cut, "History.json"), """{"Browser History":[{"title":"Example","url":"https://example.com/"},{"title":"Cut""");
+        var partial = await ScanAsync(Path.GetDirectoryName(cut)!);
+        Assert.Contains(partial.Artifacts, a => a.Title == "Example");
+        Assert.Contains(partial.Warnings, w => w.StartsWith("Google Takeout export:", StringComparison.Ordinal));
     }
 
     [Fact]
@@ -185,6 +198,7 @@ public sealed class ImportedSourceScanTests : IDisposable
         var result = await ScanAsync(file);
         var item = Assert.Single(result.Artifacts);
         Assert.Equal($"XRY case {id}", item.Title);
+        Assert.NotEqual(IntegrityLevel.Corrupt, item.Integrity.Level);
         Assert.Contains(result.Warnings, w => w.Contains("encrypted"));
     }
 
@@ -433,16 +447,23 @@ public sealed class ImportedSourceScanTests : IDisposable
     }
 
     [Fact]
-    public async Task Ios_backup_folder_yields_the_contacts_of_its_address_book()
+    public async Task Ios_backup_folder_yields_the_contacts_of_its_address_book_and_its_photo_locations()
     {
         var book = File.ReadAllBytes(Database("AddressBook.sqlitedb",
             "CREATE TABLE ABPerson(ROWID INTEGER PRIMARY KEY, First TEXT, Middle TEXT, Last TEXT, Organization TEXT, Nickname TEXT, ModificationDate REAL);" +
             "CREATE TABLE ABMultiValue(UID INTEGER PRIMARY KEY, record_id INTEGER, property INTEGER, value TEXT);" +
             "INSERT INTO ABPerson VALUES (1, 'Ann', NULL, 'Lee', NULL, NULL, 700000000);" +
             "INSERT INTO ABMultiValue VALUES (1, 1, 3, '+15551234567');"));
-        var dir = Engine.IosBackupParserTests.MakeBackup(null, ("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", book));
+        var photos = File.ReadAllBytes(Database("Photos.sqlite",
+            "CREATE TABLE ZASSET(ZFILENAME TEXT, ZDIRECTORY TEXT, ZLATITUDE REAL, ZLONGITUDE REAL, ZDATECREATED REAL, ZTRASHEDSTATE INTEGER);" +
+            "INSERT INTO ZASSET VALUES ('IMG_0001.HEIC', 'DCIM/100APPLE', 48.8584, 2.2945, 700000000, 0);"));
+        var dir = Engine.IosBackupParserTests.MakeBackup(null, ("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", book),
+            ("CameraRollDomain", "Media/PhotoData/Photos.sqlite", photos));
         var result = await ScanAsync(dir);
         Assert.Contains(result.Artifacts, a => a.Type == ArtifactType.Contact && a.Title.Contains("Ann") && a.TextContent?.Contains("+15551234567") == true);
+        // A live photo's place is read from the library, not carved from a deleted row.
+        var place = Assert.Single(result.Artifacts, a => a.Type == ArtifactType.Location);
+        Assert.Equal(("48.858400", false), (place.Metadata["Latitude"], place.WasDeleted));
     }
 
     [Fact]
