@@ -183,7 +183,8 @@ internal static partial class ForensicXmlReader
             {
                 // The first stem found in the Keywords order wins, and matching is by substring.
                 // "Calllog" hits "calllog" before "call". A two-letter stem ("im") counts only as the
-                // whole signal or its plural, so "Timestamp", "Image" or "SimCard" are not messages.
+                // whole signal or its plural, so "Timestamp", "Image" or "SimCard" are not messages;
+                // a longer stem such as "cell" still matches inside any name.
                 if (stem.Length > 2 ? lower.Contains(stem, StringComparison.Ordinal) : lower == stem || lower == stem + "s") { return type; }
             }
         }
